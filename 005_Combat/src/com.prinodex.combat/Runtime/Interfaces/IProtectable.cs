@@ -1,0 +1,9 @@
+namespace Prinodex.Combat
+{
+    public interface IProtectable
+    {
+        bool IsDead { get; }
+        float ProtectionLeft { get; }
+        bool Shimmering { get; }
+    }
+}
