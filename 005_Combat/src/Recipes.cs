@@ -229,7 +229,7 @@ namespace Prinodex.Combat
         {
             Id = "recycle_" + scrap, Name = "Recycle " + Items.Name(scrap), Kind = Kind.Recycling,
             Inputs = new[] { (scrap, 1) }, Output = "metal",
-            OutputCount = Items.Scrap.First(s => s.item == scrap).count,
+            OutputCount = Items.Scrap.First(s => s.Id == scrap).Per,
             Seconds = seconds, Description = "Break " + Items.Name(scrap) + " down into metal.",
         };
 

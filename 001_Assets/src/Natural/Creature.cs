@@ -194,10 +194,10 @@ namespace Prinodex.Creatures
             return TryGround(transform.position, out Vector3 ground, 4f, 12f) ? ground : transform.position;
         }
 
-        protected static bool TryGround(Vector3 position, out Vector3 ground, float above = 4f, float below = 12f)
+        protected static bool TryGround(Vector3 position, out Vector3 ground, float up = 4f, float down = 12f)
         {
-            int hits = Physics.RaycastNonAlloc(position + Vector3.up * above, Vector3.down, _groundHits,
-                above + below, SolidMask, QueryTriggerInteraction.Ignore);
+            int hits = Physics.RaycastNonAlloc(position + Vector3.up * up, Vector3.down, _groundHits,
+                up + down, SolidMask, QueryTriggerInteraction.Ignore);
             float best = float.MaxValue;
             ground = position;
             for (int i = 0; i < hits; i++)

@@ -149,7 +149,7 @@ namespace Prinodex.Player
             {
                 Materials.Kind.Wood => Icon.Wood,
                 Materials.Kind.Metal => Icon.Metal,
-                Materials.Kind.Stone => Icon.Ore,
+                Materials.Kind.Ore => Icon.Ore,
                 _ => Icon.None
             },
         };

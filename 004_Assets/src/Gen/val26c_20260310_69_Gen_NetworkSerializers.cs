@@ -1,6 +1,5 @@
 namespace FishNet.Serializing.Generated
 {
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
 	public static partial class GeneratedComparers___Internal
 	{
 		
@@ -55,12 +54,21 @@ namespace FishNet.Serializing.Generated
 		{
 			return (value0 == value1);
 		}
+
+		public static bool Compare(UnityEngine.Vector3 value0, UnityEngine.Vector3 value1)
+		{
+			return (value0 == value1);
+		}
+
+		public static bool Compare(UnityEngine.Vector2 value0, UnityEngine.Vector2 value1)
+		{
+			return (value0 == value1);
+		}
 	}
 }
 namespace FishNet.Serializing.Generated
 {
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
-	public static class GeneratedWriters___Internal
+	public static partial class GeneratedWriters___Internal
 	{
 		
 		[UnityEngine.RuntimeInitializeOnLoadMethodAttribute]
@@ -71,9 +79,7 @@ namespace FishNet.Serializing.Generated
 			GenericWriter<Prinodex.Combat.Items.Wear>.SetWrite((FishNet.Serializing.Writer writer, Prinodex.Combat.Items.Wear value) => { writer.WriteUInt8Unpacked((byte)value); });
 			GenericWriter<Prinodex.Player.MachineItem>.SetWrite((FishNet.Serializing.Writer writer, Prinodex.Player.MachineItem value) => { writer.WriteString(value.Machine);writer.WriteBoolean(value.Done);writer.WriteString(value.Item);writer.WriteInt32(value.Amount); });
 			GenericWriter<Prinodex.Player.MachineJob>.SetWrite((FishNet.Serializing.Writer writer, Prinodex.Player.MachineJob value) => { writer.WriteString(value.Machine);writer.WriteString(value.Recipe);writer.WriteUInt32(value.StartTick);writer.WriteUInt32(value.DoneTick); });
-			GenericWriter<Prinodex.Core.CharacterLook>.SetWrite((FishNet.Serializing.Writer writer, Prinodex.Core.CharacterLook value) => { writer.WriteUInt8Unpacked(value.Version);writer.WriteBoolean(value.Female);writer.WriteUInt8Unpacked(value.Skin);writer.WriteUInt8Unpacked(value.HairStyle);writer.WriteUInt8Unpacked(value.HairColour);writer.WriteUInt8Unpacked(value.Outfit);writer.WriteUInt8Unpacked(value.Colourway);writer.WriteBoolean(value.Beard);writer.WriteBoolean(value.Hood);writer.WriteString(value.Name); });
 			GenericWriter<System.Int32[]>.SetWrite((FishNet.Serializing.Writer writer, System.Int32[] value) => { writer.WriteArray<System.Int32>(value); });
-			GenericWriter<System.Byte[]>.SetWrite((FishNet.Serializing.Writer writer, System.Byte[] value) => { writer.WriteArray<System.Byte>(value); });
 			GenericWriter<UnityEngine.Vector3[]>.SetWrite((FishNet.Serializing.Writer writer, UnityEngine.Vector3[] value) => { writer.WriteArray<UnityEngine.Vector3>(value); });
 			GenericWriter<Prinodex.Player.PlayerChat.Channel>.SetWrite((FishNet.Serializing.Writer writer, Prinodex.Player.PlayerChat.Channel value) => { writer.WriteUInt8Unpacked((byte)value); });
 			GenericWriter<Prinodex.Player.CraftOrder>.SetWrite((FishNet.Serializing.Writer writer, Prinodex.Player.CraftOrder value) => { writer.WriteString(value.Recipe);writer.WriteInt32(value.Count); });
@@ -266,8 +272,7 @@ namespace FishNet.Serializing.Generated
 }
 namespace FishNet.Serializing.Generated
 {
-	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
-	public static class GeneratedReaders___Internal
+	public static partial class GeneratedReaders___Internal
 	{
 		
 		[UnityEngine.RuntimeInitializeOnLoadMethodAttribute]
@@ -298,19 +303,6 @@ namespace FishNet.Serializing.Generated
 				Recipe = reader.ReadStringAllocated(),
 				StartTick = reader.ReadUInt32(),
 				DoneTick = reader.ReadUInt32(),
-			}; });
-			GenericReader<Prinodex.Core.CharacterLook>.SetRead((FishNet.Serializing.Reader reader) => { return new Prinodex.Core.CharacterLook()
-			{
-				Version = reader.ReadUInt8Unpacked(),
-				Female = reader.ReadBoolean(),
-				Skin = reader.ReadUInt8Unpacked(),
-				HairStyle = reader.ReadUInt8Unpacked(),
-				HairColour = reader.ReadUInt8Unpacked(),
-				Outfit = reader.ReadUInt8Unpacked(),
-				Colourway = reader.ReadUInt8Unpacked(),
-				Beard = reader.ReadBoolean(),
-				Hood = reader.ReadBoolean(),
-				Name = reader.ReadStringAllocated(),
 			}; });
 			GenericReader<System.Int32[]>.SetRead((FishNet.Serializing.Reader reader) => { return reader.ReadArrayAllocated<System.Int32>(); });
 			GenericReader<UnityEngine.Vector3[]>.SetRead((FishNet.Serializing.Reader reader) => { return reader.ReadArrayAllocated<UnityEngine.Vector3>(); });

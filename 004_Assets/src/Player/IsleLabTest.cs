@@ -129,8 +129,8 @@ namespace Prinodex.Player
             yield return Settle(start + side * 20f + Vector3.up * 1.6f);
             var at = _mover.transform.position;
             var ahead = _mover.Graphics.forward;
-            var ram = Spawn(_ram, at + ahead * 14f - side * 2f + Vector3.up * 2f);
-            var strider = Spawn(_strider, at + ahead * 14f + side * 2.5f + Vector3.up * 2f);
+            var ram = Spawn(_ram.GetComponent<Creature>(), at + ahead * 14f - side * 2f + Vector3.up * 2f);
+            var strider = Spawn(_strider.GetComponent<Creature>(), at + ahead * 14f + side * 2.5f + Vector3.up * 2f);
             yield return new WaitForSeconds(2f);
             Report("grazers: a " + ram.Species + " and an " + strider.Species + " on the meadow",
                 ram.IsSpawned && strider.IsSpawned);

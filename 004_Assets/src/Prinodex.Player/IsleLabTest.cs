@@ -4,7 +4,7 @@ using FishNet;
 using FishNet.Managing;
 using FishNet.Object;
 using Prinodex.Combat;
-using Prinodex.Combat.Knowledge;
+using static Prinodex.Combat.Knowledge;
 using Prinodex.Core;
 using Prinodex.Creatures;
 using Prinodex.Net;
@@ -16,10 +16,10 @@ namespace Prinodex.Player
 {
     public sealed partial class IsleLabTest : MonoBehaviour
     {
-        internal static int CountCrewChests()
+        internal static int ChestsPlaced()
             => Placed.All.Count(p => p.Item == "crew_chest");
 
-        internal static bool ChatHas(PlayerChat.Channel channel, string part)
+        internal static bool Said(PlayerChat.Channel channel, string part)
             => PlayerChat.Lines.Any(l => l.Channel == channel && l.Text.Contains(part));
 
         /// Names aren't unique; this takes the first design with the name.

@@ -614,12 +614,6 @@ namespace Prinodex.Player
 			Correct(state);
 		}
 
-		[Reconcile]
-		private void Correct(MoveState state, Channel channel = Channel.Unreliable)
-		{
-			Reconcile_Current(0u, ref _lastReadReconcile___Correct, _reconcilesHistory___Correct, state, channel);
-		}
-
 		private void Place(Vector3 position)
 		{
 			//the controller is switched off so it doesn't fight the move

@@ -111,7 +111,7 @@ namespace Prinodex.Ship
 
             if (!_open)
             {
-                if (PlayerNearby && Controls.Pressed(Act.BuildShip) && !LocalPlayer.InputLocked)
+                if (PlayerNearby && Controls.Pressed(Act.HullEditor) && !LocalPlayer.InputLocked)
                 {
                     Open();
                 }
@@ -119,7 +119,7 @@ namespace Prinodex.Ship
                 return;
             }
 
-            if (Controls.Pressed(Act.BuildShip) || keyboard.escapeKey.wasPressedThisFrame
+            if (Controls.Pressed(Act.HullEditor) || keyboard.escapeKey.wasPressedThisFrame
                 || LocalPlayer.Transform == null)
             {
                 Close(LocalPlayer.Transform != null);
@@ -438,7 +438,7 @@ namespace Prinodex.Ship
                 if (PlayerNearby && !LocalPlayer.InputLocked)
                 {
                     GUI.Label(new Rect(Screen.width / 2f - 120f, Screen.height - 110f, 300f, 24f),
-                        $"{Controls.Name(Act.BuildShip)}: open the hull editor");
+                        $"{Controls.Name(Act.HullEditor)}: open the hull editor");
                 }
                 return;
             }
@@ -536,7 +536,7 @@ namespace Prinodex.Ship
                 _slip.RequestLaunch(null);
             }
             GUI.enabled = true;
-            if (GUILayout.Button($"Close ({Controls.Name(Act.BuildShip)})")) Close();
+            if (GUILayout.Button($"Close ({Controls.Name(Act.HullEditor)})")) Close();
             if (!string.IsNullOrEmpty(_message) && Time.unscaledTime < _messageUntil)
             {
                 GUILayout.Label(_message);
@@ -606,7 +606,7 @@ namespace Prinodex.Ship
                 _pickWait = Time.unscaledTime + 2f;
                 ClosePicker();
             }
-            if (GUILayout.Button($"Close ({Controls.Name(Act.BuildShip)})")) Close();
+            if (GUILayout.Button($"Close ({Controls.Name(Act.HullEditor)})")) Close();
             if (!string.IsNullOrEmpty(_message) && Time.unscaledTime < _messageUntil)
             {
                 GUILayout.Label(_message);

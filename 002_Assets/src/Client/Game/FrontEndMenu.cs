@@ -27,10 +27,10 @@ namespace Prinodex.Net
         private const float SceneTimeout = 30f;    // stop waiting for the title to settle after this long
 
         // Official servers: always listed, and never removable. Entries are keyed on address and port,
-        // so a server is only ever listed once.
+        // so a server is only ever listed once. PRINODEX_OFFICIAL_HOST points the entry elsewhere (a test machine).
         private static readonly (string name, string region, string address, ushort port)[] OfficialServers =
         {
-            ("Prinodex Official 1", "US Central", "203.0.113.10", 7770)
+            ("Prinodex Official 1", "US Central", Environment.GetEnvironmentVariable("PRINODEX_OFFICIAL_HOST") ?? "203.0.113.10", 7770)
         };
 
         // Two colours for each outfit, in outfit order.

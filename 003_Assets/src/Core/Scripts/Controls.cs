@@ -177,7 +177,7 @@ namespace Prinodex.Core
             ("Combat and grapple", new[]
             {
                 (Act.Fire, "Fire"), (Act.Aim, "Aim, grapple, look around"), (Act.Reload, "Reload"),
-                (Act.Pistol, "Draw or holster pistol"),
+                (Act.Pistol, "Draw or holster pistol"), (Act.Lantern, "Lantern"),
             }),
             ("Actions", new[]
             {
@@ -208,7 +208,7 @@ namespace Prinodex.Core
             [Act.Bag] = new(Key.Tab), [Act.Crew] = new(Key.O),
             [Act.HullEditor] = new(Key.B), [Act.SwapShoulder] = new(Key.V),
             [Act.CentreWheel] = new(Key.X), [Act.AllStop] = new(Key.Z),
-            [Act.Talk] = new(Key.N), [Act.Crafting] = new(Key.C), [Act.Knowledge] = new(Key.K), [Act.Chart] = new(Key.M),
+            [Act.Talk] = new(Key.N), [Act.Crafting] = new(Key.C), [Act.Knowledge] = new(Key.K), [Act.Chart] = new(Key.M), [Act.Lantern] = new(Key.L),
         };
 
         /// <summary>A key or a mouse button: <see cref="Mouse"/> is 0 for a key, and 1 to 5 for a mouse

@@ -32,15 +32,15 @@ namespace Prinodex.Player
             if (!IsOpen)
             {
                 // The craft key opens the tool crafter from anywhere; the stations open their own menus.
-                if (Controls.Pressed(Act.Craft) && !LocalPlayer.InputLocked) Show(Prinodex.Combat.Recipes.Kind.Tool);
+                if (Controls.Pressed(Act.Crafting) && !LocalPlayer.InputLocked) Show(Prinodex.Combat.Recipes.Kind.Crafting);
                 return;
             }
             // A station's menu closes when you walk off the station.
-            if (_kind != Prinodex.Combat.Recipes.Kind.Tool && _crafting != null && !_crafting.AtStationFor(_kind)) { Hide(true); return; }
-            if (Controls.EscapePressed || (_kind == Prinodex.Combat.Recipes.Kind.Tool && Controls.Pressed(Act.Craft)))
+            if (_kind != Prinodex.Combat.Recipes.Kind.Crafting && _crafting != null && !_crafting.AtStationFor(_kind)) { Hide(true); return; }
+            if (Controls.EscapePressed || (_kind == Prinodex.Combat.Recipes.Kind.Crafting && Controls.Pressed(Act.Crafting)))
             { Hide(true); return; }
             // A station's menu also closes on the key that opened it, and the press is spent there.
-            if (_kind != Prinodex.Combat.Recipes.Kind.Tool && Controls.Pressed(Act.Use))
+            if (_kind != Prinodex.Combat.Recipes.Kind.Crafting && Controls.Pressed(Act.Interact))
             {
                 Hide(true);
                 GetComponent<PlayerUse>()?.SwallowPress();
@@ -98,9 +98,9 @@ namespace Prinodex.Player
 
             float cx = card.x + 30 * s, cy = card.y + 20 * s;
             MenuStyle.Shadowed(new Rect(cx, cy, 700 * s, 54 * s),
-                _kind == Prinodex.Combat.Recipes.Kind.Tool ? "Crafting" : _kind == Prinodex.Combat.Recipes.Kind.Cooking ? "Cooking pot" : "Part crafter",
+                _kind == Prinodex.Combat.Recipes.Kind.Crafting ? "Crafting" : _kind == Prinodex.Combat.Recipes.Kind.Cooking ? "Cooking pot" : "Part crafter",
                 MenuStyle.Heading, 2 * s);
-            var close = _kind == Prinodex.Combat.Recipes.Kind.Tool ? Act.Craft : Act.Use;
+            var close = _kind == Prinodex.Combat.Recipes.Kind.Crafting ? Act.Crafting : Act.Interact;
             MenuStyle.Shadowed(new Rect(card.xMax - 330 * s, cy + 14 * s, 300 * s, 30 * s), Controls.Name(close) + " or Esc to close",
                 new GUIStyle(MenuStyle.Small) { alignment = TextAnchor.MiddleRight }, 1f * s, MenuStyle.Dim);
             cy += 76 * s;

@@ -31,7 +31,7 @@ public sealed class PlayerAppearance : NetworkBehaviour {
   public override void OnStartServer() {
     base.OnStartServer();
     CharacterLook granted = default;
-    if (CharacterService.ChosenLook(Owner, ref granted))
+    if (CharacterService.ChosenLook(Owner, out granted))
       _look.Value = granted.Clamped();
   }
 
@@ -45,7 +45,7 @@ public sealed class PlayerAppearance : NetworkBehaviour {
   [ServerRpc]
   void SendLook(CharacterLook look) {
     CharacterLook held = default;
-    if (CharacterService.ChosenLook(Owner, ref held)) return;  // a grant holds the seat
+    if (CharacterService.ChosenLook(Owner, out held)) return;  // a grant holds the seat
     CharacterLook next = look.Clamped();
     _look.Value = next;
     Debug.Log($"[Prinodex] Player {OwnerId}'s look: {next}.");

@@ -6,7 +6,7 @@ using FishNet;
 using FishNet.Managing;
 using FishNet.Object;
 using Prinodex.Combat;
-using Prinodex.Combat.Loot;
+using static Prinodex.Combat.Loot;
 using Prinodex.Core;
 using Prinodex.Creatures;
 using Prinodex.Ship;
@@ -50,18 +50,18 @@ namespace Prinodex.Player
         {
             var cases = new[]
             {
-                (IsleForm.Konoike, 300f, 61),
-                (IsleForm.Konoike, 110f, 62),
-                (IsleForm.Tsuri, 350f, 63),
-                (IsleForm.Aa, 260f, 64),
-                (IsleForm.Horizon, 150f, 65),
-                (IsleForm.Horizon, 80f, 66),
+                (IsleForm.Mesa, 300f, 61),
+                (IsleForm.Mesa, 110f, 62),
+                (IsleForm.Crescent, 350f, 63),
+                (IsleForm.Shattered, 260f, 64),
+                (IsleForm.Spire, 150f, 65),
+                (IsleForm.Spire, 80f, 66),
             };
             var at = isle.transform.position + new Vector3(4000f, 200f, 4000f);
             foreach (var (form, radius, seed) in cases)
             {
                 var baseline = IsleLayout.SettingsFor(form, seed, radius);
-                baseline.Theme = IsleTheme.Grass;
+                baseline.Theme = IsleTheme.Wild;
                 var island = isle.Wake(at, baseline);
                 yield return null;
                 var walk = island.Layout.Walk.Select(p => island.transform.TransformPoint(p)).ToArray();
@@ -114,7 +114,7 @@ namespace Prinodex.Player
             if (_stag == null) { Report("trees: the lab has the stag prefab", false); yield break; }
             var start = _mover.transform.position;
             var tree = FindObjectsByType<IsleTree>(FindObjectsSortMode.None)
-                .Where(t => t.What == IsleTree.Kind.Standing && t.Label.EndsWith(" tree")
+                .Where(t => t.What == IsleTree.Kind.Tree && t.Label.EndsWith(" tree")
                             && Vector3.Distance(t.transform.position, start) > 150f
                             && Vector3.Distance(t.transform.position, start) < 250f)
                 .OrderBy(t => Vector3.Distance(t.transform.position, start)).FirstOrDefault();
@@ -305,7 +305,7 @@ namespace Prinodex.Player
         }
 
         // A hound tamed to the host, spawned on the server.
-        private Hound TameHound(Vector3 at)
+        private Hound Spawn(Vector3 at)
         {
             var spawned = Instantiate(_hound, at, Quaternion.identity);
             InstanceFinder.ServerManager.Spawn(spawned);
@@ -314,13 +314,13 @@ namespace Prinodex.Player
             return dog;
         }
 
-        private float Gap(Component a, Component b) => Vector3.Distance(a.transform.position, b.transform.position);
+        private float Separation(Component a, Component b) => Vector3.Distance(a.transform.position, b.transform.position);
 
-        private static int CountOf(MachineStorage machines, string key, string item)
+        private static int CountOf(MachineWorld machines, string key, string item)
             => machines.Load(key, true).Where(i => i.Item == item).Sum(i => i.Amount);
 
         internal static LootChest[] CrewChests()
-            => FindObjectsByType<LootChest>(FindObjectsSortMode.None).Where(c => c.Kind == Chest.CrewStorage && c.IsSpawned).ToArray();
+            => FindObjectsByType<LootChest>(FindObjectsSortMode.None).Where(c => c.Kind == Chest.Pack && c.IsSpawned).ToArray();
 
         // A spot ahead (or to either side) of the player, at chest height.
         private Vector3 AheadOf(Vector3 here, float metres, float degrees = 0f)

@@ -99,10 +99,10 @@ namespace Prinodex.Player
             foreach (var tip in ribs)
             {
                 Ship.PartMeshes.Prism(mesh, Vector3.zero, tip, 0.030f, 0.020f, 6, 1);
-                mesh.Blob(tip, Vector3.one * 0.03f, new System.Random(0), 0.0f);
+                mesh.Blob(tip, Vector3.one * 0.03f, new System.Random(0), 0.0f, 2);
             }
             for (int i = 0; i + 1 < ribs.Length; i++) Sail(mesh, Vector3.zero, ribs[i], ribs[i + 1], 3);
-            mesh.Blob(Vector3.zero, Vector3.one * 0.07f, new System.Random(0), 0.0f);
+            mesh.Blob(Vector3.zero, Vector3.one * 0.07f, new System.Random(0), 0.0f, 2);
 
             // The grip, over the middle of the wing, where the hands hold it.
             Vector3 gripAt = ribs[0] * 0.45f + new Vector3(0f, 0f, 0.12f);

@@ -4,7 +4,6 @@ using FishNet.Object;
 using Prinodex.Core;
 using Prinodex.Net;
 using Prinodex.World.Isle;
-using Prinodex.World.Region1;
 using UnityEngine;
 
 namespace Prinodex.Player
@@ -119,7 +118,7 @@ namespace Prinodex.Player
             foreach (var source in LootChestSpawner.Active)
                 foreach (var chest in source.Chests)
                     if (chest != null && Vector3.Distance(chest.transform.position, me) <= FoundReach)
-                        NoteNew(chest.Kind == Combat.Loot.Chest.Family ? (byte)0 : (byte)1, chest.transform.position);
+                        NoteNew(chest.Kind == Combat.Loot.Chest.OldChest ? (byte)0 : (byte)1, chest.transform.position);
 
             foreach (var station in RecyclingStation.All)
                 if (Vector3.Distance(station.transform.position, me) <= FoundReach)

@@ -312,7 +312,7 @@ namespace Prinodex.Player
             }
 
             // Tap to switch camera shoulder sides.
-            if (keyboard != null && CursorLocked && Controls.Pressed(Act.Shoulder)) _shoulderSide = -_shoulderSide;
+            if (keyboard != null && CursorLocked && Controls.Pressed(Act.SwapShoulder)) _shoulderSide = -_shoulderSide;
 
             if (mouse == null || !CursorLocked) return;
 
@@ -325,7 +325,7 @@ namespace Prinodex.Player
             if (IsOwner && PilotedShip() != null)
             {
                 Vector2 pilot = MouseLook(mouse);
-                if (Controls.Held(Act.PilotLook))
+                if (Controls.Held(Act.Aim))
                 {
                     // The pilot's own look: free yaw, pitch within a limited reach.
                     _pilotLookYaw = Mathf.Repeat(_pilotLookYaw + pilot.x + 180f, 360f) - 180f;
@@ -462,14 +462,14 @@ namespace Prinodex.Player
                 GrappleAimPoint = IsOwner && _camera != null ?
                     _camera.position + _camera.forward * 30f : Vector3.zero,
                 // The hands on the glider's grips while gliding.
-                GripLeft = _glideBlend > 0.5f && _gliderView != null ? _gliderView.GripLeft : (System.Nullable<Vector3>)null,
-                GripRight = _glideBlend > 0.5f && _gliderView != null ? _gliderView.GripRight : (System.Nullable<Vector3>)null,
+                GripLeft = _glideBlend > 0.5f && _gliderView != null ? _gliderView.GripLeft : null,
+                GripRight = _glideBlend > 0.5f && _gliderView != null ? _gliderView.GripRight : null,
                 Gliding = _glideBlend > 0.5f,
                 Flailing = Flailing,
                 GlideTuck = _glideTuck,
                 VoiceLevel = VoiceLevel,
                 // Holding the babble button plays the babble on the body.
-                Babble = IsOwner && CursorLocked && Controls.Held(Act.Babble),
+                Babble = IsOwner && CursorLocked && Controls.Held(Act.Talk),
             };
 
             Vector3 flat = new Vector3(_curVelocity.x, 0f, _curVelocity.z);

@@ -2,7 +2,7 @@ using FishNet.Object;
 using FishNet.Object.Prediction;
 using FishNet.Transporting;
 using Prinodex.Core;
-using Prinodex.Core.Sound;
+using static Prinodex.Core.Sound;
 using Prinodex.Ship;
 using Prinodex.Weather;
 using Prinodex.Combat;
@@ -346,7 +346,7 @@ namespace Prinodex.Player
             float distance = 0f;
             foreach (ShipGuns guns in ShipGuns.All)
             {
-                int seat = guns.NearestSeat(transform.position, ref distance);
+                int seat = guns.NearestSeat(transform.position, out distance);
                 if (seat >= 0 && distance < _gunNearbyDistance)
                     (_gunsNearby, _gunNearby, _gunNearbyDistance) = (guns, seat, distance);
             }
@@ -417,7 +417,7 @@ namespace Prinodex.Player
             if (ship != null && !ship.IsCrew(OwnerId))
                 return "Moored by someone else: only their crew can take the " + spec.Name + "\n";
             if (_gunsNearby.GunnerOf(_gunNearby) < 0)
-                return K(Act.Use) + ": take the " + spec.Name + "\n";
+                return K(Act.Interact) + ": take the " + spec.Name + "\n";
             return "Someone has the " + spec.Name + "\n";
         }
 
@@ -427,7 +427,7 @@ namespace Prinodex.Player
             if (spec == null) return;
 
             float reload = guns.ReloadLeft(index);
-            Crosshair.Draw(reload > 0f || guns.Broken(index) ? Crosshair.Look.Waiting : Crosshair.Look.Ready);
+            Crosshair.Draw(reload > 0f || guns.Broken(index) ? Crosshair.Look.Open : Crosshair.Look.Ready);
 
             IInventory bag = GetComponent<IInventory>();
             int ammo = bag != null ? bag.Count(spec.Ammo) : 0;
@@ -436,7 +436,7 @@ namespace Prinodex.Player
                 : ammo > 0 ? "LOADED"
                 : "no " + Items.Name(spec.Ammo);
             GUI.Label(area, string.Format("{0}   {1}   {2} {3} in your bag\n", spec.Name.ToUpperInvariant(), state, ammo, Items.Name(spec.Ammo))
-                + "mouse aims   left mouse fires   " + K(Act.Use) + " leave");
+                + "mouse aims   left mouse fires   " + K(Act.Interact) + " leave");
 
             string said = ShipGuns.LastSaid != null && Time.unscaledTime - ShipGuns.LastSaidAt < 4f ? ShipGuns.LastSaid
                 : _gunSaid != null && Time.unscaledTime - _gunSaidAt < 4f ? _gunSaid

@@ -13,8 +13,6 @@ namespace Prinodex.Player
 {
     public sealed partial class PlayerMover : NetworkBehaviour, ITravelling
     {
-        private MooringPost _postNearby;
-        private ShipyardSlip _slipNearby;
 
         private void LateUpdate()
         {

@@ -141,7 +141,7 @@ namespace Prinodex.Player
         void ServerTick()
         {
             float t = (float)TimeManager.TickDelta;
-            _hungerExact = VitalsRules.Drain(_hungerExact, t * Factor(Meals.Buff.Endurance));
+            _hungerExact = VitalsRules.Drain(_hungerExact, t * Factor(Meals.Buff.WellFed));
 
             // A buff that's run out is gone (checkpoint six).
             for (int i = _buffs.Count - 1; i >= 0; i--)
@@ -167,7 +167,7 @@ namespace Prinodex.Player
             }
 
             float regen = VitalsRules.Regeneration(UnityEngine.Time.time - _lastDamageTime, _hungerExact)
-                * Factor(Meals.Buff.Recovery) * t;
+                * Factor(Meals.Buff.Hearty) * t;
             float heal = 0f;
             if (_mealLeft > 0f) { heal = UnityEngine.Mathf.Min(_mealLeft, _mealRate * t); _mealLeft -= heal; }
             _healthExact = UnityEngine.Mathf.Min(100f, _healthExact + regen + heal);
@@ -196,7 +196,7 @@ namespace Prinodex.Player
                 && (Crews.SameCrew(info.AttackerId, OwnerId) || IsProtected))
                 return false;
             // The stomach buff scales incoming damage.
-            float amount = info.Amount * Factor(Meals.Buff.Stomach);
+            float amount = info.Amount * Factor(Meals.Buff.Sturdy);
             _healthExact = UnityEngine.Mathf.Max(0f, _healthExact - amount);
             _lastDamageTime = UnityEngine.Time.time;
             if (info.FromPlayer) { LastHurtBy = info.AttackerId; LastHurtByAt = UnityEngine.Time.time; }
@@ -329,6 +329,25 @@ namespace Prinodex.Player
         {
             for (int i = 0; i < _buffs.Count; i++)
                 _buffs[i] = new BuffState { Buff = _buffs[i].Buff, Level = _buffs[i].Level, Ends = Now };
+        }
+
+        /// <summary>Labs' door: health to nothing, dying as any death does (the pack where
+        /// the zone drops it); yielded, it waits for that to settle. Server-side.</summary>
+        public System.Collections.IEnumerator ServerKill()
+        {
+            _healthExact = 0f;
+            Die();
+            Share();
+            yield return new UnityEngine.WaitForSeconds(0.5f);
+        }
+
+        /// <summary>Labs' door: back now rather than after the wait, at the reviver or the
+        /// home temple; yielded, it waits for the landing. Server-side.</summary>
+        public System.Collections.IEnumerator ServerRespawn()
+        {
+            Respawn();
+            Share();
+            yield return new UnityEngine.WaitForSeconds(1f);
         }
     }
 }

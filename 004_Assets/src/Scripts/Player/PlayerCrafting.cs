@@ -73,8 +73,8 @@ namespace Prinodex.Player
         /// is made at? (The server re-checks this in ServerCraft.)</summary>
         public bool AtStationFor(Kind kind) => kind switch
         {
-            Kind.Hand => true,
-            Kind.Crafter => PartCrafterStation.Near(transform.position, 4f) != null,
+            Kind.Crafting => true,
+            Kind.PartCrafter => PartCrafterStation.Near(transform.position, 4f) != null,
             Kind.Cooking => AtCookingPot(transform.position),
             _ => false,
         };
@@ -127,11 +127,11 @@ namespace Prinodex.Player
         {
             why = null;
             string idea = Locked(recipe);
-            if (idea != null) why = $"It {idea}: read data disks from chests and spend the knowledge ({Controls.Name(Act.Learn)}).";
+            if (idea != null) why = $"It {idea}: read data disks from chests and spend the knowledge ({Controls.Name(Act.Knowledge)}).";
             else if (!AtStationFor(recipe.Kind))
                 why = recipe.Kind switch
                 {
-                    Kind.Crafter => "Make it at a part crafter: stand next to one.",
+                    Kind.PartCrafter => "Make it at a part crafter: stand next to one.",
                     Kind.Cooking => "Cook it in the pot: stand at a lit campfire or a stove.",
                     _            => "That's made in a machine.",
                 };

@@ -95,7 +95,7 @@ namespace Prinodex.Player
             {
                 bool hasIt = _inventory != null && _inventory.Count(Holding) != 0;
                 if (!hasIt || (_vitals != null && _vitals.IsDead) || (_weapon != null && _weapon.Drawn)
-                    || Controls.Pressed(Act.PlaceCancel) || PilotingSomething())
+                    || Controls.Pressed(Act.Aim) || PilotingSomething())
                 {
                     Select(null);
                 }
@@ -119,9 +119,9 @@ namespace Prinodex.Player
                 Tint(colour, GhostAlpha + holdGlow);
             }
 
-            if (Controls.Pressed(Act.PlaceInPlace)) _pressedAt = Time.time;
+            if (Controls.Pressed(Act.Fire)) _pressedAt = Time.time;
             if (_pressedAt < 0f) return;
-            if (!Controls.Held(Act.PlaceInPlace))
+            if (!Controls.Held(Act.Fire))
             {
                 _pressedAt = -1f;                       // let go too soon: nothing placed
                 return;
@@ -362,7 +362,7 @@ namespace Prinodex.Player
                         case "personal_reviver": ShipParts.BuildReviver(_ghostRoot, look); break;
                         case "bunk": ShipParts.BuildBunk(_ghostRoot, look); break;
                         case "ship_table": ShipParts.BuildTable(_ghostRoot, look); break;
-                        case "ship_stove": ShipParts.BuildStove(_ghostRoot, look); break;
+                        case "ship_stove": ShipParts.BuildStove(_ghostRoot, look, 2.6f); break;
                         default: ShipParts.BuildLamp(_ghostRoot, look); break;
                     }
                     break;

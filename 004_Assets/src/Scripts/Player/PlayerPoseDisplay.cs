@@ -1,3 +1,4 @@
+using Prinodex.Core;
 using UnityEngine;
 
 namespace Prinodex.Player

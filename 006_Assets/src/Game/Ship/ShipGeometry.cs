@@ -223,11 +223,11 @@ namespace Prinodex.Ship
         {
             if (hull.Lanterns.Count == 0) return;
             var mb = new LowPolyMesh(2);
-            PartMeshes.Prism(mb, new Vector3(0f, 0f, 0f), new Vector3(0f, -0.15f, 0f), 0.02f, 0.020f, 4, 0, tops: true);
-            PartMeshes.Prism(mb, new Vector3(0f, -0.15f, 0f), new Vector3(0f, -0.25f, 0f), 0.060f, 0.16f, 6, 0, tops: true); // collar
-            PartMeshes.Prism(mb, new Vector3(0f, -0.25f, 0f), new Vector3(0f, -0.55f, 0f), 0.11f, 0.110f, 6, 1, tops: true); // wick glass
+            PartMeshes.Prism(mb, new Vector3(0f, 0f, 0f), new Vector3(0f, -0.15f, 0f), 0.02f, 0.020f, 4, 0, caps: true);
+            PartMeshes.Prism(mb, new Vector3(0f, -0.15f, 0f), new Vector3(0f, -0.25f, 0f), 0.060f, 0.16f, 6, 0, caps: true); // collar
+            PartMeshes.Prism(mb, new Vector3(0f, -0.25f, 0f), new Vector3(0f, -0.55f, 0f), 0.11f, 0.110f, 6, 1, caps: true); // wick glass
             foreach (float y in new[] { -0.25f, -0.55f })
-                PartMeshes.Prism(mb, new Vector3(0f, y + 0.02f, 0f), new Vector3(0f, y - 0.02f, 0f), 0.15f, 0.15f, 6, 0, tops: true);
+                PartMeshes.Prism(mb, new Vector3(0f, y + 0.02f, 0f), new Vector3(0f, y - 0.02f, 0f), 0.15f, 0.15f, 6, 0, caps: true);
             var mesh = mb.ToMesh("Lantern");
             var materialsArray = new[] { materials.Metal, ShipParts.Tinted(materials.Wood, new Color(1.6f, 1.35f, 0.8f)) };
             foreach (var local in hull.Lanterns)
@@ -290,10 +290,10 @@ namespace Prinodex.Ship
                 float stanchion = railHeight + ironBottom - (level ? postHeight : 0f);
                 var postA = bottom0 + Vector3.up * stanchion;
                 var postB = bottom1 + Vector3.up * stanchion;
-                PartMeshes.Prism(mb, bottom0, postA, 0.04f, 0.035f, 6, 2, tops: true);           // post at
-                PartMeshes.Prism(mb, bottom1, postB, 0.04f, 0.035f, 6, 2, tops: true);           // post to
-                PartMeshes.Prism(mb, postA, postB, 0.035f, 0.035f, 6, 2, tops: true);            // top rail
-                PartMeshes.Prism(mb, Vector3.Lerp(bottom0, postA, 0.5f), Vector3.Lerp(bottom1, postB, 0.5f), 0.022f, 0.022f, 5, 2, tops: true); // knuckle rail
+                PartMeshes.Prism(mb, bottom0, postA, 0.04f, 0.035f, 6, 2, caps: true);           // post at
+                PartMeshes.Prism(mb, bottom1, postB, 0.04f, 0.035f, 6, 2, caps: true);           // post to
+                PartMeshes.Prism(mb, postA, postB, 0.035f, 0.035f, 6, 2, caps: true);            // top rail
+                PartMeshes.Prism(mb, Vector3.Lerp(bottom0, postA, 0.5f), Vector3.Lerp(bottom1, postB, 0.5f), 0.022f, 0.022f, 5, 2, caps: true); // knuckle rail
                 // The collision box for the same edge, from the deck up to the top rail.
                 var staff = new GameObject("Rail").AddComponent<BoxCollider>();
                 staff.transform.SetParent(root.transform, false);

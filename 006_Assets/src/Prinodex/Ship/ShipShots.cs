@@ -76,7 +76,7 @@ namespace Prinodex.Ship
                     Remove(i);
                 }
 
-            if (landing == ShipGuns.Landing.Open || !Shown) return;
+            if (landing == ShipGuns.Landing.Air || !Shown) return;
 
             bool cannon = spec == null || spec == ShipGuns.Cannon;
             Sound.Play("land", point, 1f, cannon ? 0.45f : 0.7f);

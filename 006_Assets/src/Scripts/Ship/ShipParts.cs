@@ -272,8 +272,8 @@ namespace Prinodex.Ship
             float radius, Material[] mats, int ticks, float sweep, System.Action<LowPolyMesh> extra = null)
         {
             var mesh = new LowPolyMesh(mats.Length);
-            PartMeshes.Prism(mesh, new Vector3(0f, 0f, 0.020f), new Vector3(0f, 0f, -0.012f), radius + 0.022f, radius + 0.018f, 18, 2, collider: true); // brass rim ridge
-            PartMeshes.Prism(mesh, new Vector3(0f, 0f, -0.012f), new Vector3(0f, 0f, -0.016f), radius, radius, 18, 3, collider: true);               // face
+            PartMeshes.Prism(mesh, new Vector3(0f, 0f, 0.020f), new Vector3(0f, 0f, -0.012f), radius + 0.022f, radius + 0.018f, 18, 2, caps: true); // brass rim ridge
+            PartMeshes.Prism(mesh, new Vector3(0f, 0f, -0.012f), new Vector3(0f, 0f, -0.016f), radius, radius, 18, 3, caps: true);               // face
             for (var i = 0; i < ticks; i++)
             {
                 var a = (ticks > 1 && sweep < 360f ? -sweep * 0.5f + sweep * i / (ticks - 1) : 360f * i / ticks) * Mathf.Deg2Rad;
@@ -294,7 +294,7 @@ namespace Prinodex.Ship
         {
             var mesh = new LowPolyMesh(mats.Length);
             PartMeshes.Box(mesh, new Vector3(0f, length * 0.42f, 0f), new Vector3(0.012f, length, 0.004f), submesh);
-            PartMeshes.Prism(mesh, new Vector3(0f, 0f, 0.003f), new Vector3(0f, 0f, -0.006f), 0.016f, 0.016f, 8, 2, collider: true);
+            PartMeshes.Prism(mesh, new Vector3(0f, 0f, 0.003f), new Vector3(0f, 0f, -0.006f), 0.016f, 0.016f, 8, 2, caps: true);
             var go = MeshPart(dial, name, mesh, mats, new Vector3(0f, 0f, -0.024f));
             return go.transform;
         }
@@ -430,7 +430,7 @@ namespace Prinodex.Ship
             Stroke(0.12f, -0.03f, 0.12f, 0.03f, 5); Stroke(0.12f, 0.03f, 0.16f, 0.03f, 5); Stroke(0.12f, 0f, 0.15f, 0f, 5); Stroke(0.12f, -0.03f, 0.16f, -0.03f, 5); // E
             Stroke(-0.02f, -0.09f, 0.02f, -0.09f, 5); Stroke(-0.02f, -0.09f, -0.02f, -0.12f, 5); Stroke(-0.02f, -0.12f, 0.02f, -0.12f, 5); Stroke(0.02f, -0.12f, 0.02f, -0.15f, 5); Stroke(-0.02f, -0.15f, 0.02f, -0.15f, 5); // S
             Stroke(-0.17f, 0.03f, -0.155f, -0.03f, 5); Stroke(-0.155f, -0.03f, -0.14f, 0.005f, 5); Stroke(-0.14f, 0.005f, -0.125f, -0.03f, 5); Stroke(-0.125f, -0.03f, -0.11f, 0.03f, 5); // W
-            PartMeshes.Prism(card, new Vector3(0, 0f, 0.002f), new Vector3(0, 0f, -0.006f), 0.024f, 0.018f, 8, 2, collider: true);
+            PartMeshes.Prism(card, new Vector3(0, 0f, 0.002f), new Vector3(0, 0f, -0.006f), 0.024f, 0.018f, 8, 2, caps: true);
             instruments.Compass = MeshPart(compass, "Compass Card", card, mats, new Vector3(0f, 0f, -0.024f)).transform;
 
             var height = Dial(root, "Height Dial", On(-0.76f, -0.17f, 0.06f), into, boardUp, 0.14f, mats, ticks: 20, sweep: 360f);

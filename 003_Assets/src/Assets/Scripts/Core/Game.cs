@@ -27,7 +27,7 @@ namespace Prinodex.Core
         Fire, Aim, Reload, Pistol, Interact, Gather, Eat, OfferBait, Grapple, PlacePost,
         PlaceSlipway, PlaceCampfire, PistolSlot, HotbarSlot6, HotbarSlot7, Crafting,
         Bag, Crew, HullEditor, SwapShoulder, CentreWheel, Talk, HotbarSlot8, AllStop,
-        Knowledge, Chart,
+        Knowledge, Chart, Lantern,
     }
     [Serializable]
     public struct ChartNote

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace Prinodex.Core
 {
-    public enum SoundBus { Effects, Ambience, Music }
+    public enum SoundBus { Effects, Ambience, Music, Ship }
 
     /// <summary>
     /// Plays what the bank holds. One-shots come from a pool of sources that are
@@ -78,6 +78,7 @@ namespace Prinodex.Core
         {
             SoundBus.Ambience => GameSettings.AmbienceVolume,
             SoundBus.Music => GameSettings.MusicVolume,
+            SoundBus.Ship => GameSettings.ShipVolume,
             _ => GameSettings.EffectsVolume,
         };
 

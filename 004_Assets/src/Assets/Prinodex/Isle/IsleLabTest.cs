@@ -57,7 +57,7 @@ namespace Prinodex.Player
         IEnumerator Start()
         {
             if (!LaunchArgs.Current.IslandTest) yield break;
-            Isle isle = FindAnyObjectByType<Isle>();
+            isle = FindAnyObjectByType<Isle>();
             float until = Time.time + 60f;
             while ((_mover = FindObjectsByType<PlayerMover>(FindObjectsSortMode.None).FirstOrDefault(m => m.IsOwner && m.IsServerStarted)) == null && Time.time < until)
                 yield return null;
@@ -82,11 +82,11 @@ namespace Prinodex.Player
                 yield return what switch
                 {
                     "shapes" => WalkTheForms(isle), "trees" => OffTheTree(isle), "inventory" => InventoryAtHome(isle),
-                    "decks" => DecksLoop(isle), "admin" => AdminLoop(), "slipway" => SlipwayLoop(isle), "slipcraft" => SlipwayCraftLoop(isle),
-                    "companions" => CompanionsLoop(isle), "machines" => MachinesLoop(isle), "materials" => MaterialsLoop(isle),
-                    "skills" => SkillsLoop(isle), "knowledge" => KnowledgeLoop(isle), "food" => FoodLoop(isle), "meals" => MealsLoop(isle),
-                    "deathdrops" => DeathDropsLoop(isle), "grapple" => ShipGrappleLoop(isle), "fill" => FillLoop(isle),
-                    "crewchest" => CrewChestLoop(isle), "chat" => ChatLoop(isle), "slipremove" => SlipRemoveLoop(isle), _ => PartCrafterLoop(isle)
+                    "decks" => DecksTest(), "admin" => AdminLoop(), "slipway" => SlipwayStandCheck(isle), "slipcraft" => SlipwayCraftCheck(isle),
+                    "companions" => Companions(isle), "machines" => MachinesLoop(isle), "materials" => MaterialsLoop(isle),
+                    "skills" => SkillsCheck(isle), "knowledge" => KnowledgeLoop(isle), "food" => RunPlants(isle), "meals" => MealsLoop(isle),
+                    "deathdrops" => PackTakesDying(isle), "grapple" => ShipGrappleLoop(isle), "fill" => RunFill(isle),
+                    "crewchest" => CrewChestKeepsToItsCrew(isle), "chat" => Chat(isle), "slipremove" => SlipRemoveCheck(isle), _ => PartCrafterLoop(isle)
                 };
                 Debug.Log($"[Prinodex] ISLE summary: {_checks - _failed} of {_checks} checks met.");
                 yield return new WaitForSeconds(0.5f);
@@ -119,7 +119,7 @@ namespace Prinodex.Player
             yield return CraftingLoop(isle);
 
             yield return InventoryLoop();
-            yield return Tier2Creatures();
+            yield return Exercise();
 
             yield return DiveIntoTheCliff(isle);
 
@@ -266,7 +266,7 @@ namespace Prinodex.Player
                 machinePanel.LabShow(fireKey);
                 yield return Picture("craft-cooking");
                 machinePanel.LabShow(null);
-                panel.LabShow(Recipes.Kind.Machines);
+                panel.LabShow(Recipes.Kind.Crafting);
                 yield return Picture("craft-menu");
                 panel.LabShow(null);
                 yield return new WaitForSeconds(6.5f);

@@ -107,8 +107,8 @@ namespace Prinodex.Player
                 var m = new LowPolyMesh(1);
                 var size = part ? Range(0.42f, 0.6f) : Range(0.28f, 0.38f);
                 var flz = part ? Range(0.10f, 0.14f) : Range(0.06f, 0.08f);
-                PartMeshes.Prism(m, Vector3.zero, Vector3.up * size * 0.30f, flz * 0.7f, flz, 5, 0, cap: true);
-                PartMeshes.Prism(m, Vector3.up * size * 0.30f, Vector3.up * size, flz, 0f, 5, 0, cap: false);
+                PartMeshes.Prism(m, Vector3.zero, Vector3.up * size * 0.30f, flz * 0.7f, flz, 5, 0, caps: true);
+                PartMeshes.Prism(m, Vector3.up * size * 0.30f, Vector3.up * size, flz, 0f, 5, 0, caps: false);
 
                 var go = new GameObject(part ? "Flame" : "Flame Heart");
                 go.transform.SetParent(transform, false);
@@ -151,7 +151,7 @@ namespace Prinodex.Player
                 m.Blob(new(Mathf.Cos(angle) * 0.5f, size * 0.5f, Mathf.Sin(angle) * 0.5f),
                     new(size * 1.35f, size * 0.8f, size * 1.15f), rng, 0.32f, 0, 1);
             }
-            PartMeshes.Prism(m, new(0f, 0f, 0f), new(0f, 0.04f, 0f), 0.46f, 0.40f, 9, Ash, cap: true);
+            PartMeshes.Prism(m, new(0f, 0f, 0f), new(0f, 0.04f, 0f), 0.46f, 0.40f, 9, Ash, caps: true);
 
             // Five logs, each leaning in from the ring toward the centre.
             for (var i = 0; i < 5; i++)
@@ -160,10 +160,10 @@ namespace Prinodex.Player
                 var leg = new Vector3(Mathf.Cos(angle) * 0.34f, 0.03f, Mathf.Sin(angle) * 0.34f);
                 var tip = new Vector3(Mathf.Cos(angle) * 0.04f, Range(0.50f, 0.60f), Mathf.Sin(angle) * 0.04f);
                 var rad = Range(0.05f, 0.065f);
-                PartMeshes.Prism(m, leg, tip, rad, rad * 0.9f, 6, Wood, cap: true);
+                PartMeshes.Prism(m, leg, tip, rad, rad * 0.9f, 6, Wood, caps: true);
                 // A cut end at each log's tip.
                 var outward = (tip - leg).normalized;
-                PartMeshes.Prism(m, tip, tip + outward * 0.012f, rad * 0.9f, rad * 0.75f, 6, Cut, cap: true);
+                PartMeshes.Prism(m, tip, tip + outward * 0.012f, rad * 0.9f, rad * 0.75f, 6, Cut, caps: true);
             }
 
             // Two sticks laid across the pit, their tips glowing.
@@ -173,8 +173,8 @@ namespace Prinodex.Player
                 var o = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
                 var a0 = -o * 0.42f + Vector3.up * 0.07f;
                 var b0 = o * 0.05f + Vector3.up * 0.06f;
-                PartMeshes.Prism(m, a0, b0, 0.06f, 0.055f, 6, Wood, cap: true);
-                PartMeshes.Prism(m, b0, b0 + o * 0.06f, 0.055f, 0.035f, 6, 5, cap: true); // ember tip
+                PartMeshes.Prism(m, a0, b0, 0.06f, 0.055f, 6, Wood, caps: true);
+                PartMeshes.Prism(m, b0, b0 + o * 0.06f, 0.055f, 0.035f, 6, 5, caps: true); // ember tip
             }
 
             // Embers: a few low octahedra already glowing before there's any flame up.

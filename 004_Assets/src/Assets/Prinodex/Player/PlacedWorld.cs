@@ -107,13 +107,13 @@ namespace Prinodex.Player
                 var blueprint = ship.GetComponent<ShipBuilder>().Blueprint;
                 if (blueprint == null) return false;
                 ship.ServerMoor(slip.NetworkObject, slip.BerthPosition(blueprint), player,
-                    slip.transform.rotation, hold: true);
+                    slip.transform.rotation, instant: true);
                 return true;
             }
             if (post.Tied != null) return false;
             ship.ServerMoor(post.NetworkObject,
                 MooringPost.HoldPoint(post.transform.position, ship.transform.position),
-                player, ship.transform.rotation, hold: true);
+                player, ship.transform.rotation, instant: true);
             return true;
         }
 
@@ -137,7 +137,7 @@ namespace Prinodex.Player
 
             // A reviver they left in nobody's bag will come around later and ask for a character
             // that is not there.
-            bool spare = PlayerInventory.RemoveReviver(key.Tag);
+            bool spare = PlayerInventory.RemoveReviver(key.Tag, null);
 
             foreach (var slip in new List<ShipyardSlip>(ShipyardSlip.All))
             {
@@ -358,7 +358,7 @@ namespace Prinodex.Player
                 if (saved.SecondsLeft <= 0f) continue;                       // a fire that could only go out again
                 if (CampfireSpawner.Instance == null) break;
 
-                var built = CampfireSpawner.Instance.Spawn(_manager, saved.Position, saved.Rotation);
+                var built = CampfireSpawner.Instance.Spawn(_manager, saved.Position, saved.Rotation, -1);
                 if (built == null) continue;
 
                 built.ServerSetSecondsLeft(saved.SecondsLeft);

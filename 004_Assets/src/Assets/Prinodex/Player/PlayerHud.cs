@@ -106,7 +106,7 @@ namespace Prinodex.Player
             if (Controls.Pressed(Act.Eat) && CanEat(out var food)) _inventory.RequestEat(food);
 
             // The hotbar keys: food eats what is held, anything else takes it out for placing.
-            var emotes = new[] { Act.Emote1, Act.Emote2, Act.Emote3 };
+            var emotes = new[] { Act.HotbarSlot6, Act.HotbarSlot7, Act.HotbarSlot8 };
             for (int slot = 0; slot < emotes.Length; slot++)
             {
                 var id = _inventory.Hotbar(slot);
@@ -116,7 +116,7 @@ namespace Prinodex.Player
             }
 
             // Holding the offer key offers to the nearest wild creature; letting go takes the offer back.
-            if (Controls.Held(Act.Offer)) { SetOffering(NearestWildKit()); _offeringByKey = true; }
+            if (Controls.Held(Act.OfferBait)) { SetOffering(NearestWildKit()); _offeringByKey = true; }
             else if (_offeringByKey) { SetOffering(null); _offeringByKey = false; }
         }
 
@@ -259,7 +259,7 @@ namespace Prinodex.Player
                 var calledHere = near.Visible ? near.Called : near.CalledHidden;
                 string prompt = _offeringTo == near
                     ? $"Offering {near.BaitName}... trust {near.Trust:F0}%  (stay calm: walk slowly, weapon away)"
-                    : haveBait ? $"{Controls.Name(Act.Offer)} (hold): offer {near.BaitName} to {calledHere}"
+                    : haveBait ? $"{Controls.Name(Act.OfferBait)} (hold): offer {near.BaitName} to {calledHere}"
                     : near.Visible ? $"A {near.Called.Replace("the ", "")}! Bring {near.BaitName} to tame it." : "";
                 if (_offeringTo == near)
                     Bar(new Rect(Screen.width / 2f - 100f, top - 60f, 200f, 8f), near.Trust / 100f,
@@ -286,14 +286,14 @@ namespace Prinodex.Player
                 var what = Items.Name(placing.Holding);
                 hint = placing.HoldProgress >= 0f && placing.Valid
                     ? $"Placing the {what}... {placing.HoldProgress * 100f:F0}%"
-                    : placing.Valid ? $"hold {Controls.Name(Act.Place)}: place the {what}    its key again: put it away"
+                    : placing.Valid ? $"hold {Controls.Name(Act.Fire)}: place the {what}    its key again: put it away"
                     : $"{placing.Problem}    (its key again: put it away)";
             }
             // Something to pick up: its prompt, or how far the hold over it has come.
             else if (GetComponent<PlayerUse>() is { Prompt: { Length: > 0 } carry } use)
                 hint = use.HoldProgress >= 0f ? $"Picking it up... {use.HoldProgress * 100f:F0}%" : carry;
             if (GetComponent<PlayerMover>() is { Flailing: true } flail)
-                hint = flail.CanGlide ? $"{Controls.Name(Act.Glide)}: open the glider" : "Falling!";
+                hint = flail.CanGlide ? $"{Controls.Name(Act.Jump)}: open the glider" : "Falling!";
             if (CanEat(out var food)) hint += (hint.Length > 0 ? "    " : "") + $"{Controls.Name(Act.Eat)}: eat {Items.Name(food)}";
             if (hint.Length > 0)
                 GUI.Label(new Rect(Screen.width / 2f - 160f, top - 46f, 400f, 22f), hint);
@@ -323,7 +323,7 @@ namespace Prinodex.Player
             // The placing row, then the weapon with its three item slots.
             var placingRow = new[]
             {
-                new HotbarView.Slot { Key = Short(Act.PlaceGrapple), Icon = HotbarView.Icon.Grapple, Selected = !drawn && holding == null },
+                new HotbarView.Slot { Key = Short(Act.Grapple), Icon = HotbarView.Icon.Grapple, Selected = !drawn && holding == null },
                 new HotbarView.Slot { Key = Short(Act.PlacePost), Icon = HotbarView.Icon.Post, Count = NonZero(Have(_inventory, "mooring_post")),
                     Dim = Have(_inventory, "mooring_post") == 0, Selected = holding == "mooring_post" },
                 new HotbarView.Slot { Key = Short(Act.PlaceSlipway), Icon = HotbarView.Icon.Slipway, Count = NonZero(Have(_inventory, "slipway")),
@@ -333,11 +333,11 @@ namespace Prinodex.Player
             };
             var weaponRow = new[]
             {
-                new HotbarView.Slot { Key = Short(Act.DrawSwitch), Icon = HotbarView.Icon.Pistol, Count = _weapon != null && _weapon.HasPistol ? ammo : "",
+                new HotbarView.Slot { Key = Short(Act.PistolSlot), Icon = HotbarView.Icon.Pistol, Count = _weapon != null && _weapon.HasPistol ? ammo : "",
                     Selected = drawn, Dim = _weapon == null || !_weapon.HasPistol },
-                FoodSlot(0, Act.Emote1),
-                FoodSlot(1, Act.Emote2),
-                FoodSlot(2, Act.Emote3),
+                FoodSlot(0, Act.HotbarSlot6),
+                FoodSlot(1, Act.HotbarSlot7),
+                FoodSlot(2, Act.HotbarSlot8),
             };
             // The last row: the bag, and the crew, dim while you have none.
             bool bagOpen = InventoryPanel.IsOpen;

@@ -10,9 +10,10 @@ namespace Prinodex.Player;
 
 public sealed partial class IsleLabTest : MonoBehaviour
 {
+    Prinodex.World.Isle.Isle isle;
     PlayerInventory inventory;
     ShipyardSlip slip;
-    Ship.Ship ship;
+    ShipController ship;
     ShipBlueprint built;
     int minX;
     int minZ;
@@ -26,7 +27,7 @@ public sealed partial class IsleLabTest : MonoBehaviour
     int jumps;
     int measured;
     bool measuring;
-    Ship.Ship bastion;
+    ShipController bastion;
     ShipBlueprint gunship;
     int gunX;
     int gunZ;
@@ -84,7 +85,7 @@ public sealed partial class IsleLabTest : MonoBehaviour
             slip.Working.Cells.FindAll(c => c.Y == 0).Count == 24 && slip.Working.Sheer > 0f && !editor.LabPicking);
         yield return Picture("decks-picked");
         editor.LabClose();
-        string why = slip.ServerLaunch(_mover.OwnerId, ref launchNote);
+        string why = slip.ServerLaunch(_mover.OwnerId, out launchNote);
         yield return new WaitForSeconds(2f);
 
         ship = slip.Berthed;
@@ -347,7 +348,7 @@ public sealed partial class IsleLabTest : MonoBehaviour
         ship.LabLevers(0f, 0f, 0f);
 
         slip.LabSetWorking(ShipPresets.Bastion());
-        string bastionWhy = slip.ServerLaunch(_mover.OwnerId, ref launchNote);
+        string bastionWhy = slip.ServerLaunch(_mover.OwnerId, out launchNote);
         yield return new WaitForSeconds(2f);
         bastion = slip.Berthed;
         Report($"bastion: launched into the berth ({bastion != null}{(bastionWhy != null ? ": " + bastionWhy : "")})", bastion != null);

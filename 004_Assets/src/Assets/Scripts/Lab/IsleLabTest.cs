@@ -52,7 +52,7 @@ namespace Prinodex.Player
             }
             slipway.LabUsePreset();
             string why = null;
-            slipway.ServerLaunch(owner, ref why);
+            slipway.ServerLaunch(owner, out why);
             yield return new WaitForSeconds(2f);
 
             Vector3? found = null;
@@ -143,7 +143,7 @@ namespace Prinodex.Player
             ZoneRules.Planned = _ => 2;
             yield return vitals.ServerKill();
 
-            LootChest pack = Packs().FirstOrDefault();
+            LootChest pack = LootChest.Packs.FirstOrDefault();
             ItemContainer held = pack != null ? pack.GetComponent<ItemContainer>() : null;
             Report($"pvp: dying left a pack {(pack != null ? Vector3.Distance(pack.transform.position, fell) : -1f):F1} m from where you fell ({Have(held, "wood")} wood, {Have(held, "metal")} metal, {Have(held, "berries")} berries)",
                 pack != null && Vector3.Distance(pack.transform.position, fell) < 3f && Have(held, "wood") == 30 && Have(held, "metal") == 10 && Have(held, "berries") == 5);
@@ -171,16 +171,16 @@ namespace Prinodex.Player
                 inventory.Count("wood") == 30 && inventory.Count("metal") == 10 && inventory.Count("berries") == 5 && held.Empty);
 
             ZoneRules.Planned = _ => 1;
-            int packsBefore = Packs().Length;
+            int packsBefore = LootChest.Packs.Count;
             yield return vitals.ServerKill();
-            Report($"safe: dying leaves no pack ({Packs().Length - packsBefore} new) and the bag keeps its things ({inventory.Count("wood")} wood)",
-                Packs().Length == packsBefore && inventory.Count("wood") == 30);
+            Report($"safe: dying leaves no pack ({LootChest.Packs.Count - packsBefore} new) and the bag keeps its things ({inventory.Count("wood")} wood)",
+                LootChest.Packs.Count == packsBefore && inventory.Count("wood") == 30);
 
             yield return vitals.ServerRespawn();
 
             ZoneRules.Planned = _ => 2;
             yield return vitals.ServerKill();
-            LootChest open = Packs().FirstOrDefault(p => !p.GetComponent<ItemContainer>().Empty);
+            LootChest open = LootChest.Packs.FirstOrDefault(p => !p.GetComponent<ItemContainer>().Empty);
             bool ran = open != null;
             if (ran) open.LabRunOut();
             yield return new WaitForSeconds(0.6f);

@@ -94,7 +94,7 @@ namespace Prinodex.Player
                 Hide();
                 return;
             }
-            if (Controls.Pressed(Act.Inventory))
+            if (Controls.Pressed(Act.Bag))
             {
                 Hide();
                 GetComponent<PlayerUse>()?.SwallowPress();
@@ -122,7 +122,7 @@ namespace Prinodex.Player
             MenuStyle.Shadowed(new Rect(box.x + 30 * s, box.y + 18 * s, 700 * s, 54 * s), title, MenuStyle.Heading, 2 * s);
             MenuStyle.Shadowed(
                 new Rect(box.xMax - 330 * s, box.y + 32 * s, 300 * s, 30 * s),
-                Controls.Name(Act.Inventory) + " or Esc to close",
+                Controls.Name(Act.Bag) + " or Esc to close",
                 new GUIStyle(MenuStyle.Small) { alignment = TextAnchor.MiddleRight },
                 1 * s, MenuStyle.Dim);
 
@@ -212,7 +212,7 @@ namespace Prinodex.Player
             if (kind == Recipes.Kind.Cooking && MenuStyle.MenuButton(new Rect(right + 422 * s, top, 200 * s, 46 * s), "Cooking pot", true, MenuStyle.Label))
             {
                 Hide();
-                GetComponent<CraftingPanel>()?.OpenOn(Recipes.Kind.Cook);
+                GetComponent<CraftingPanel>()?.OpenOn(Recipes.Kind.Cooking);
             }
             if (hint.Length > 0)
                 MenuStyle.Shadowed(new Rect(grid.x, grid.yMax + 12 * s, grid.width, 60 * s), hint, new GUIStyle(MenuStyle.Small) { wordWrap = true, fontSize = Mathf.RoundToInt(15 * s) }, 1 * s, new Color(1, 1, 1, 0.7f));

@@ -118,7 +118,7 @@ namespace Prinodex.Player
             if (nearest == null) return;
 
             nearest.ServerMoor(NetworkObject, HoldPoint(transform.position, nearest.transform.position),
-                caller.ClientId, charter: false, grow: true);
+                caller.ClientId, instant: false, claim: true);
         }
 
         [ServerRpc(RequireOwnership = false)] // the whole crew, not just the builder: it is one

@@ -107,13 +107,13 @@ namespace Prinodex.Player
             var stow = GetComponent<ItemContainer>();
             if (stow != null && !stow.Empty) { inventory.ServerSay("Empty the crate before picking it up."); return; }
 
-            if (inventory.Room(_item) < 1)
+            if (inventory.Room(_item, 1) < 1)
             {
                 inventory.ServerSay($"There's no room in your bag for the {Items.Name(_item)}.");
                 return;
             }
 
-            inventory.AddItem(_item);
+            inventory.AddItem(_item, 1);
             Debug.Log($"[Prinodex] Player {caller.ClientId} picked up a {Items.Name(_item)}.");
             Despawn();
         }

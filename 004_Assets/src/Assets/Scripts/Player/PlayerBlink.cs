@@ -11,10 +11,10 @@ public sealed class PlayerBlink : MonoBehaviour {
   const float UpperClose = 30f, LowerClose = -8f, BlinkTime = 0.16f;
 
   // Per lid bone: its rest rotation and how far it turns when shut.
-  (Transform Lid, Quaternion Rest, float Pull)[] _lids = System.Array.Empty<(Transform, Quaternion, float)>();
+  (Transform Lid, Quaternion AtRest, float Pull)[] _lids = System.Array.Empty<(Transform, Quaternion, float)>();
   // Blink-lid bands: rest rotation and mesh; the band tucks back as the lid opens and
   // its mesh hides while open.
-  (Transform Band, Quaternion Rest, Renderer Mesh)[] _added = System.Array.Empty<(Transform, Quaternion, Renderer)>();
+  (Transform Band, Quaternion AtRest, Renderer Mesh)[] _added = System.Array.Empty<(Transform, Quaternion, Renderer)>();
   const float AddedTuck = 85f;
   Renderer[] _eyes = System.Array.Empty<Renderer>();  // hidden while blink-lid bands are shut
 

@@ -3,7 +3,7 @@ using System.Linq;
 using FishNet.Object;
 using FishNet.Object.Synchronizing;
 using Prinodex.Combat;
-using Prinodex.Combat.Recipes;
+using static Prinodex.Combat.Recipes;
 using Prinodex.Core;
 using Prinodex.Net;
 using UnityEngine;

@@ -108,7 +108,7 @@ namespace Prinodex.Player
 
             // The use key does nothing here while a piece is held for placing, since the
             // same key sets it down, unless a helm or gun is already in use.
-            if (keyboard != null && Controls.Pressed(Act.Use)
+            if (keyboard != null && Controls.Pressed(Act.Interact)
                 && (using_ || !holding))
             {
                 if (piloted != null)
@@ -134,7 +134,7 @@ namespace Prinodex.Player
 
             if (_slipNearby != null && _slipPressedAt >= 0f && keyboard != null)
             {
-                if (!Controls.Held(Act.Use))
+                if (!Controls.Held(Act.Interact))
                 {
                     _slipPressedAt = -1f;
                 }
@@ -150,12 +150,12 @@ namespace Prinodex.Player
             }
 
             // A slipway to place, only when nothing is in use.
-            if (!using_ && keyboard != null && Controls.Pressed(Act.Slipway)) placing?.Toggle("slipway");
+            if (!using_ && keyboard != null && Controls.Pressed(Act.PlaceSlipway)) placing?.Toggle("slipway");
 
             // A short press ties up at the post, a long hold picks it up.
             if (_postNearby != null && _postPressedAt >= 0f && keyboard != null)
             {
-                if (!Controls.Held(Act.Use))
+                if (!Controls.Held(Act.Interact))
                 {
                     _postNearby.RequestTie(null);
                     _postPressedAt = -1f;
@@ -175,7 +175,7 @@ namespace Prinodex.Player
             if (!using_ && keyboard != null && Controls.Pressed(Act.Fire)) placing?.Toggle("campfire");
 
             // A mooring post to place.
-            if (!using_ && keyboard != null && Controls.Pressed(Act.Post)) placing?.Toggle("mooring_post");
+            if (!using_ && keyboard != null && Controls.Pressed(Act.PlacePost)) placing?.Toggle("mooring_post");
 
             // Taking the helm picks the levers up where the ship has them.
             var piloting = piloted != null;
@@ -193,8 +193,8 @@ namespace Prinodex.Player
 
             var dt = Time.deltaTime;
 
-            var turn = Axis(Controls.Held(Act.SteerRight), Controls.Held(Act.SteerLeft));
-            var climb = Axis(Controls.Held(Act.RaiseDeck), Controls.Held(Act.LowerDeck));
+            var turn = Axis(Controls.Held(Act.Right), Controls.Held(Act.Left));
+            var climb = Axis(Controls.Held(Act.Sprint), Controls.Held(Act.Crouch));
 
             if (!_notchSet)
             {
@@ -203,8 +203,8 @@ namespace Prinodex.Player
             }
             // A press takes one rung; a held key repeats after a short pause, but a
             // hold does not walk on past the stop rung.
-            var stepUp = Controls.Pressed(Act.ThrottleUp) ? 1 : Controls.Pressed(Act.ThrottleDown) ? -1 : 0;
-            var stepHeld = Controls.Held(Act.ThrottleUp) ? 1 : Controls.Held(Act.ThrottleDown) ? -1 : 0;
+            var stepUp = Controls.Pressed(Act.Forward) ? 1 : Controls.Pressed(Act.Back) ? -1 : 0;
+            var stepHeld = Controls.Held(Act.Forward) ? 1 : Controls.Held(Act.Back) ? -1 : 0;
             if (stepUp != 0)
                 _throttleHold = 0.35f;
             else if (stepHeld != 0)
@@ -223,7 +223,7 @@ namespace Prinodex.Player
             if (Mathf.Abs(scroll) > 0.01f) stepUp = scroll > 0f ? 1 : -1;
             _notch = Mathf.Clamp(_notch + stepUp, 0, ThrottleNotches.Length - 1);
             // Stop goes straight to the stop rung.
-            if (Controls.Pressed(Act.Stop))
+            if (Controls.Pressed(Act.AllStop))
                 _notch = System.Array.IndexOf(ThrottleNotches, 0f);
             var throttle = Mathf.MoveTowards(_throttle, ThrottleNotches[_notch], ThrottleRate * dt);
             var wheel = _wheel + turn * 3f * dt;
@@ -232,7 +232,7 @@ namespace Prinodex.Player
             var lift = climb != 0f ? _lift + climb * 4f * dt : Mathf.MoveTowards(_lift, 0f, 4f * dt);
 
             // Centres the wheel.
-            if (Controls.Pressed(Act.CenterWheel))
+            if (Controls.Pressed(Act.CentreWheel))
                 wheel = 0f;
 
             _throttle = Mathf.Clamp(throttle, -1f, 1f);
@@ -412,7 +412,7 @@ namespace Prinodex.Player
                 // Overlapping bands rather than one source whose pitch sweeps.
                 _airLoops = new Sound.Loop[AirBands.Length];
                 for (var i = 0; i < AirBands.Length; i++)
-                    _airLoops[i] = Sound.StartLoop(AirBands[i]);
+                    _airLoops[i] = Sound.StartLoop(AirBands[i], null);
             }
             if (_airLoops != null)
             {

@@ -15,7 +15,7 @@ namespace Prinodex.Player
     /// </summary>
     public sealed partial class IsleLabTest : MonoBehaviour
     {
-        private IEnumerator Run(TestIsland isle)
+        private IEnumerator PartCrafterLoop(Prinodex.World.Isle.Isle isle)
         {
             var inv = _mover.GetComponent<PlayerInventory>();
             var crafting = _mover.GetComponent<PlayerCrafting>();
@@ -75,7 +75,7 @@ namespace Prinodex.Player
 
             slip.LabUsePreset();
             string launchReason = null;
-            string launchProblem = slip.ServerLaunch(_mover.OwnerId, ref launchReason);
+            string launchProblem = slip.ServerLaunch(_mover.OwnerId, out launchReason);
             yield return new WaitForSeconds(2.0f);
             var ship = slip.Berthed;
 
@@ -463,7 +463,7 @@ namespace Prinodex.Player
                 yield return Settle(bench.transform.position + bench.transform.forward * 2f
                     + Vector3.up * 1.6f);
                 slip.LabUsePreset();
-                string rebuildProblem = slip.ServerLaunch(_mover.OwnerId, ref launchReason);
+                string rebuildProblem = slip.ServerLaunch(_mover.OwnerId, out launchReason);
                 yield return new WaitForSeconds(2f);
                 var rebuilt = slip.Berthed;
                 var carried = ShipCargo.All.FirstOrDefault(c => c.Owner == ownTag);

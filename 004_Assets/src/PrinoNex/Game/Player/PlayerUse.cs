@@ -74,7 +74,7 @@ namespace Prinodex.Player
                 return;
             }
 
-            string key = Controls.Name(Act.Use);
+            string key = Controls.Name(Act.Interact);
 
             // What kind of thing is this, and whose is it? The taking-it-off action is only
             // the owner's, so a stranger's lamp or locker says so instead.
@@ -142,14 +142,14 @@ namespace Prinodex.Player
             Highlight(pickable ? BodyOf(_target) : null);
 
             // Edge-detect the press ourselves so holding does not re-trigger.
-            if (Controls.Pressed(Act.Use) && Time.frameCount != _swallowFrame) _pressedAt = Time.time;
+            if (Controls.Pressed(Act.Interact) && Time.frameCount != _swallowFrame) _pressedAt = Time.time;
 
             float held = _pressedAt >= 0f ? Time.time - _pressedAt : 0f;
             // A slow pulse while idle so the thing you are about to use catches the eye; brighter
             // again the longer you hold, which is how the highlight tells you how close it is.
             if (_highlight != null)
             {
-                float fill = _pressedAt >= 0f && Controls.Held(Act.Use)
+                float fill = _pressedAt >= 0f && Controls.Held(Act.Interact)
                     ? Mathf.Clamp01(held / HoldSeconds) : 0f;
                 float pulse = 0.5f + 0.5f * Mathf.Sin(Time.time * 5f);
                 SetTint(0.22f + 0.08f * pulse + 0.3f * fill);
@@ -158,7 +158,7 @@ namespace Prinodex.Player
             if (_pressedAt < 0f) return;
 
             // Holding picks the thing up; letting go early uses it instead.
-            if (pickable && Controls.Held(Act.Use))
+            if (pickable && Controls.Held(Act.Interact))
             {
                 HoldProgress = Mathf.Clamp01(held / HoldSeconds);
                 if (held >= HoldSeconds)
@@ -176,7 +176,7 @@ namespace Prinodex.Player
                 return;
             }
 
-            if (!Controls.Held(Act.Use))
+            if (!Controls.Held(Act.Interact))
             {
                 _pressedAt = -1f;
                 switch (_target)
@@ -186,7 +186,7 @@ namespace Prinodex.Player
                         GetComponent<InventoryPanel>()?.OpenWith(c);
                         break;
                     case PartCrafterStation:
-                        GetComponent<CraftingPanel>()?.OpenOn(Recipes.Kind.Part);
+                        GetComponent<CraftingPanel>()?.OpenOn(Recipes.Kind.PartCrafter);
                         break;
                     case RecyclingStation recycler:
                         GetComponent<MachinePanel>()?.OpenOn(MachineWorld.KeyOf(recycler));

@@ -49,7 +49,7 @@ namespace Prinodex.Player
         private readonly HashSet<int> _down = new HashSet<int>();
 
         /// <summary>The saga trade the tree answers to.</summary>
-        public static string SkillFor(IsleTree tree) => tree.What == IsleTree.Kind.Ore ? "mining"
+        public static string SkillFor(IsleTree tree) => tree.What == IsleTree.Kind.Vein ? "mining"
             : tree.What == IsleTree.Kind.Plant ? "foraging" : "woodcutting";
 
         /// <summary>
@@ -59,14 +59,14 @@ namespace Prinodex.Player
         public static float SecondsFor(IsleTree tree)
         {
             string skill = SkillFor(tree);
-            float bite = tree.What == IsleTree.Kind.Ore ? MineSeconds
+            float bite = tree.What == IsleTree.Kind.Vein ? MineSeconds
                 : tree.What == IsleTree.Kind.Plant ? PickSeconds : SalvageSeconds;
             return bite * Skills.Faster(PlayerSkills.Local(skill))
-                         * PlayerVitals.LocalFactor(Meals.Buff.Haste);
+                         * PlayerVitals.LocalFactor(Meals.Buff.QuickHands);
         }
 
         /// <summary>How long the tree stays down, by its kind.</summary>
-        private static float RegrowFor(IsleTree tree) => tree.What == IsleTree.Kind.Ore ? VeinRegrowSeconds
+        private static float RegrowFor(IsleTree tree) => tree.What == IsleTree.Kind.Vein ? VeinRegrowSeconds
             : tree.What == IsleTree.Kind.Plant ? PlantRegrowSeconds : RegrowSeconds;
 
         public override void Awake()
@@ -162,7 +162,7 @@ namespace Prinodex.Player
             Felled(tree.transform.position);
 
             UnityEngine.Debug.Log($"[Prinodex] Player {caller.ClientId} " +
-                $"{(tree.What == IsleTree.Kind.Ore ? "mined" : tree.What == IsleTree.Kind.Plant ? "picked" : "salvaged")} " +
+                $"{(tree.What == IsleTree.Kind.Vein ? "mined" : tree.What == IsleTree.Kind.Plant ? "picked" : "salvaged")} " +
                 $"a {tree.Label} for {amount} {Items.Name(tree.Item)}.");
         }
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using FishNet.Object;
-using Prinodex.Combat.Loot;
+using static Prinodex.Combat.Loot;
 using Prinodex.Core;
 using Prinodex.Creatures;
 using Prinodex.World.Isle;
@@ -115,7 +115,7 @@ namespace Prinodex.Player
                 {
                     Position = entry.Position + c.Local,
                     Yaw = c.Yaw,
-                    Kind = c.OldChest ? Chest.Old : Chest.Cache
+                    Kind = c.OldChest ? Chest.OldChest : Chest.Cache
                 }).ToArray();
                 placed.Chests = root.AddComponent<LootChestSpawner>();
                 placed.Chests.Configure(_oldChestPrefab, _cachePrefab, spots,

@@ -104,7 +104,7 @@ namespace Prinodex.Player
 
             slip.LabSetWorking(ShipPresets.Meridian());
             string error = null;
-            string launched = slip.ServerLaunch(_mover.OwnerId, ref error);
+            string launched = slip.ServerLaunch(_mover.OwnerId, out error);
             yield return new WaitForSeconds(2f);
 
             var ship = slip.Berthed;
@@ -140,7 +140,7 @@ namespace Prinodex.Player
                 crafting.Making == null && inventory.Count("wood") == 60);
 
             inventory.AddItem("metal", 1);
-            panel.LabShow(Recipes.Kind.Resources);
+            panel.LabShow(Recipes.Kind.Crafting);
             yield return Picture("slipway-recipe");
             panel.LabShow(default(Recipes.Kind?));
             crafting.RequestCraft("slipway", 1);
@@ -186,7 +186,7 @@ namespace Prinodex.Player
 
             slip.LabUsePreset();
             string error = null;
-            string launched = slip.ServerLaunch(_mover.OwnerId, ref error);
+            string launched = slip.ServerLaunch(_mover.OwnerId, out error);
             yield return new WaitForSeconds(2f);
             Report(string.Format("slipway craft: a ship is berthed ({0}{1})", slip.Berthed != null, launched != null ? ": " + launched : ""), slip.Berthed != null);
 
@@ -233,7 +233,7 @@ namespace Prinodex.Player
 
             slip.LabUsePreset();
             string error = null;
-            string launched = slip.ServerLaunch(_mover.OwnerId, ref error);
+            string launched = slip.ServerLaunch(_mover.OwnerId, out error);
             yield return new WaitForSeconds(2f);
             Report(string.Format("slipway: a ship still launches into the berth ({0}{1})", slip.Berthed != null, launched != null ? ": " + launched : ""), slip.Berthed != null);
         }

@@ -107,7 +107,7 @@ namespace Prinodex.Player
             }
 
             bool kitted = HasPistol;
-            if (Controls.Pressed(Act.HolsterWeapon) || Controls.Pressed(Act.ToggleWeapon))
+            if (Controls.Pressed(Act.Pistol) || Controls.Pressed(Act.PistolSlot))
             {
                 if (kitted || _drawnLocal) SetDrawn(!_drawnLocal);
             }
@@ -299,7 +299,7 @@ namespace Prinodex.Player
         {
             if (!IsOwner || !_drawnLocal || ScreenshotMode.HideOverlays || LocalPlayer.InputLocked) return;
             var centre = new Vector2(Screen.width / 2f, Screen.height / 2f);
-            Crosshair.Draw(Time.time < _hitMarkerUntil && _hitKind == 1 ? Crosshair.Look.Lit : Crosshair.Look.Ordinary);
+            Crosshair.Draw(Time.time < _hitMarkerUntil && _hitKind == 1 ? Crosshair.Look.Hit : Crosshair.Look.Open);
             if (Time.time < _hitMarkerUntil && _hitKind == 2)
             {
                 GUI.Label(new Rect(centre.x - 120, centre.y + 20, 260, 22), "No harm to players in safe skies.");

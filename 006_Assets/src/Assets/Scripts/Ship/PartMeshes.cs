@@ -8,7 +8,7 @@ namespace Prinodex.Ship
     public static class PartMeshes
     {
         /// <summary>Box of the given size about its centre, optionally rotated.</summary>
-        public static void Box(LowPolyMesh mesh, Vector3 centre, Vector3 size, int submesh,
+        public static void Box(LowPolyMesh mesh, Vector3 centre, Vector3 size, int submesh = 0,
             Quaternion? rotation = null)
         {
             var r = rotation ?? Quaternion.identity;
@@ -69,7 +69,7 @@ namespace Prinodex.Ship
         /// <summary>A ring (torus-less hoop) around an axis — used for the circular gunports. A
         /// flat hoop of radius <paramref name="radius"/>, thickness <paramref name="thickness"/> about its rim.</summary>
         public static void Ring(LowPolyMesh mesh, Vector3 centre, Vector3 normal, float radius, float thickness,
-            int segments, int submesh)
+            int segments, int submesh = 0)
         {
             var n = normal.normalized;
             var u = Vector3.Cross(n, Mathf.Abs(Vector3.Dot(n, Vector3.up)) > 0.9f ? Vector3.right : Vector3.up).normalized;

@@ -195,12 +195,12 @@ namespace Prinodex.Ship
             return DefaultKind(spot);
         }
 
-        /// <summary>Sets what stands on a side; setting it open removes the entry.</summary>
+        /// <summary>Sets what stands on a side; setting it to the default removes the entry.</summary>
         public void SetFace(int x, int y, int z, HullSide side, FaceKind kind)
         {
             var (cx, cz, cs) = Canonical(x, z, side);
             Faces.RemoveAll(f => f.X == cx && f.Y == y && f.Z == cz && f.Side == cs);
-            if (kind == FaceKind.Open) return;
+            if (kind == FaceKind.Default) return;
             Faces.Add(new CellFace { X = cx, Y = y, Z = cz, Side = cs, Kind = kind });
         }
 

@@ -219,9 +219,9 @@ namespace Prinodex.Ship {
             var d = ship.transform.position - BerthCentre;
             var across = Flat(d);
             if (across > DockRadius) return $"Slipway {across - DockRadius:F0} m off: bring the ship over the cradle.";
-            if (d.y > DockAbove) return $"Slipway: {d.y - DockAbove:F0} m too high ({Controls.Name(Act.Descend)} to sink).";
-            if (d.y < -DockBelow) return $"Slipway: {-DockBelow - d.y:F0} m too low ({Controls.Name(Act.Ascend)} to climb).";
-            if (Mathf.Abs(ship.Throttle) > 0.05f) return $"Slipway: throttle to rest ({Controls.Name(Act.ThrottleUp)}/{Controls.Name(Act.ThrottleDown)} to zero) to be winched in.";
+            if (d.y > DockAbove) return $"Slipway: {d.y - DockAbove:F0} m too high ({Controls.Name(Act.Crouch)} to sink).";
+            if (d.y < -DockBelow) return $"Slipway: {-DockBelow - d.y:F0} m too low ({Controls.Name(Act.Sprint)} to climb).";
+            if (Mathf.Abs(ship.Throttle) > 0.05f) return $"Slipway: throttle to rest ({Controls.Name(Act.Forward)}/{Controls.Name(Act.Back)} to zero) to be winched in.";
             if (speed > DockSpeed) return $"Slipway: slow to {DockSpeed:F0} m/s to be winched in (now {speed:F1}).";
             return "Slipway: winching you in...";
         }

@@ -16,12 +16,8 @@ using FishNet.Object.Synchronizing.Internal;
 namespace FishNet.Serializing.Generated
 {
     [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
-    public static class GeneratedComparers___Internal
+    public static partial class GeneratedComparers___Internal
     {
-        [RuntimeInitializeOnLoadMethod]
-        private static void InitializeOnce()
-        {
-        }
     }
 }
 #pragma warning restore CS0109 // Member does not hide accessible member; it is marked as 'new' to force a compile-time error if the member already exists on the base

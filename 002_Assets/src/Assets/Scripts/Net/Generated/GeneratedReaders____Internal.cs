@@ -5,10 +5,10 @@ using UnityEngine;
 namespace FishNet.Serializing.Generated
 {
     [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
-    public static class GeneratedReaders___Internal
+    public static partial class GeneratedReaders___Internal
     {
         [RuntimeInitializeOnLoadMethod]
-        private static void InitializeOnce()
+        private static void InitializeBroadcasts()
         {
             GenericReader<global::Prinodex.Core.CharacterLook>.SetRead(new System.Func<Reader, global::Prinodex.Core.CharacterLook>(global::Prinodex.Net.CharacterLookSerializer.ReadCharacterLook));
             GenericReader<global::Prinodex.Net.HelloBroadcast>.SetRead(new System.Func<Reader, global::Prinodex.Net.HelloBroadcast>(ReadHelloBroadcast));
@@ -19,6 +19,7 @@ namespace FishNet.Serializing.Generated
             GenericReader<global::Prinodex.Net.CharacterSummary>.SetRead(new System.Func<Reader, global::Prinodex.Net.CharacterSummary>(ReadCharacterSummary));
             GenericReader<global::Prinodex.Net.CharacterSummary[]>.SetRead(new System.Func<Reader, global::Prinodex.Net.CharacterSummary[]>(ReadCharacterSummaryArray));
             GenericReader<string[]>.SetRead(new System.Func<Reader, string[]>(ReadStringArray));
+            GenericReader<byte[]>.SetRead(new System.Func<Reader, byte[]>(ReadByteArray));
         }
 
         public static global::Prinodex.Net.HelloBroadcast ReadHelloBroadcast(Reader reader)
@@ -82,6 +83,11 @@ namespace FishNet.Serializing.Generated
         public static string[] ReadStringArray(Reader reader)
         {
             return reader.ReadArrayAllocated<string>();
+        }
+
+        public static byte[] ReadByteArray(Reader reader)
+        {
+            return reader.ReadArrayAllocated<byte>();
         }
     }
 }

@@ -5,10 +5,10 @@ using UnityEngine;
 namespace FishNet.Serializing.Generated
 {
     [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
-    public static class GeneratedWriters___Internal
+    public static partial class GeneratedWriters___Internal
     {
         [RuntimeInitializeOnLoadMethod]
-        private static void InitializeOnce()
+        private static void InitializeBroadcasts()
         {
             GenericWriter<global::Prinodex.Core.CharacterLook>.SetWrite(new System.Action<Writer, global::Prinodex.Core.CharacterLook>(global::Prinodex.Net.CharacterLookSerializer.WriteCharacterLook));
             GenericWriter<global::Prinodex.Net.HelloBroadcast>.SetWrite(new System.Action<Writer, global::Prinodex.Net.HelloBroadcast>(WriteHelloBroadcast));

@@ -34,9 +34,9 @@ namespace Prinodex.Player
 
             if (!IsOpen)
             {
-                if (Controls.Pressed(Act.ChartPanel) && !LocalPlayer.InputLocked) Show();
+                if (Controls.Pressed(Act.Chart) && !LocalPlayer.InputLocked) Show();
             }
-            else if (Keyboard.current.escapeKey.wasPressedThisFrame || Controls.Pressed(Act.ChartPanel))
+            else if (Keyboard.current.escapeKey.wasPressedThisFrame || Controls.Pressed(Act.Chart))
             {
                 Hide();
             }
@@ -313,7 +313,7 @@ namespace Prinodex.Player
 
             GUILayout.FlexibleSpace();
             GUILayout.Label("Wheel: zoom. Drag: move.", _small);
-            if (GUILayout.Button("Close (" + Controls.Name(Act.ChartPanel) + " or Esc)")) Hide();
+            if (GUILayout.Button("Close (" + Controls.Name(Act.Chart) + " or Esc)")) Hide();
             GUILayout.EndArea();
         }
 

@@ -140,128 +140,125 @@ namespace Prinodex.Player
             b.Despawn();
         }
 
-        private sealed partial class ct
+        // Tracks the camera reach every frame while measuring: its range, and how often and how far it jumps in.
+        internal IEnumerator TrackCamera()
         {
-            // Tracks the camera reach every frame while measuring: its range, and how often and how far it jumps in.
-            internal IEnumerator MeasureReach()
+            while (measuring)
             {
-                while (measuring)
+                float reach = _mover.CameraReachNow;
+                if (measured > 0 && reachWas > 0f)
                 {
-                    float reach = ajs._mover.CameraReachNow;
-                    if (measured > 0 && reachWas > 0f)
+                    biggestJump = Mathf.Max(biggestJump, reachWas - reach);
+                    if (reachWas - reach > 0.25f)
                     {
-                        biggestJump = Mathf.Max(biggestJump, reachWas - reach);
-                        if (reachWas - reach > 0.25f)
-                        {
-                            jumps++;
-                        }
+                        jumps++;
                     }
-
-                    reachMin = Mathf.Min(reachMin, reach);
-                    reachMax = Mathf.Max(reachMax, reach);
-                    reachWas = reach;
-                    measured++;
-                    yield return null;
                 }
+
+                reachMin = Mathf.Min(reachMin, reach);
+                reachMax = Mathf.Max(reachMax, reach);
+                reachWas = reach;
+                measured++;
+                yield return null;
+            }
+        }
+
+        internal void ResetReach()
+        {
+            reachMin = float.MaxValue;
+            reachMax = 0f;
+            biggestJump = 0f;
+            jumps = 0;
+            measured = 0;
+        }
+
+        internal void NoteCameraRun(string route)
+        {
+            Debug.Log(string.Format(
+                "[Prinodex] ISLE camera {0}: boom {1:F2} to {2:F2} m, {3} jumps in, the biggest {4:F2} m, over {5} frames",
+                route, reachMin, reachMax, jumps, biggestJump, measured));
+        }
+
+        // Turns the view a full circle over the given seconds.
+        internal IEnumerator TurnAround(Vector3 at, float seconds)
+        {
+            yield return Settle(at);
+            _mover.LookTowards(ship.transform.eulerAngles.y);
+            yield return new WaitForSeconds(1.5f);
+            ResetReach();
+            float startYaw = ship.transform.eulerAngles.y;
+            float end = Time.time + seconds;
+            while (Time.time < end)
+            {
+                float yaw = startYaw + 360f * (1f - (end - Time.time) / seconds);
+                _mover.LookTowards(yaw);
+                _mover.Scripted = new PlayerMover.ScriptedControls { Yaw = yaw };
+                yield return null;
             }
 
-            internal void ResetReach()
-            {
-                reachMin = float.MaxValue;
-                reachMax = 0f;
-                biggestJump = 0f;
-                jumps = 0;
-                measured = 0;
-            }
+            _mover.Scripted = default(PlayerMover.ScriptedControls);
+        }
 
-            internal void LogReach(string route)
+        // Walks forward, facing the given yaw off the ship's heading, for the given seconds.
+        internal IEnumerator WalkMeasured(Vector3 from, float yaw, float seconds)
+        {
+            yield return Settle(from);
+            _mover.LookTowards(ship.transform.eulerAngles.y + yaw);
+            yield return new WaitForSeconds(1.5f);
+            ResetReach();
+            float end = Time.time + seconds;
+            while (Time.time < end)
             {
-                Debug.Log(string.Format(
-                    "[Prinodex] ISLE camera {0}: boom {1:F2} to {2:F2} m, {3} jumps in, the biggest {4:F2} m, over {5} frames",
-                    route, reachMin, reachMax, jumps, biggestJump, measured));
-            }
-
-            // Turns the view a full circle over the given seconds.
-            internal IEnumerator Spin(Vector3 at, float seconds)
-            {
-                yield return ajs.Settle(at);
-                ajs._mover.LookTowards(ship.transform.eulerAngles.y);
-                yield return new WaitForSeconds(1.5f);
-                ResetReach();
-                float startYaw = ship.transform.eulerAngles.y;
-                float end = Time.time + seconds;
-                while (Time.time < end)
+                _mover.LookTowards(ship.transform.eulerAngles.y + yaw);
+                _mover.Scripted = new PlayerMover.ScriptedControls
                 {
-                    float yaw = startYaw + 360f * (1f - (end - Time.time) / seconds);
-                    ajs._mover.LookTowards(yaw);
-                    ajs._mover.Scripted = new PlayerMover.ScriptedControls { Yaw = yaw };
-                    yield return null;
-                }
-
-                ajs._mover.Scripted = default(PlayerMover.ScriptedControls);
+                    Move = Vector2.up,
+                    Yaw = ship.transform.eulerAngles.y + yaw,
+                };
+                yield return null;
             }
 
-            // Walks forward, facing the given yaw off the ship's heading, for the given seconds.
-            internal IEnumerator WalkFacing(Vector3 from, float yaw, float seconds)
+            _mover.Scripted = default(PlayerMover.ScriptedControls);
+        }
+
+        internal Vector3 BastionPoint(int x, int y, int z, float offsetX, float offsetZ)
+        {
+            return bastion.transform.TransformPoint(
+                HullMesher.CellCentre(gunship, gunX + x, y, gunZ + z) + new Vector3(offsetX, 1.2f, offsetZ));
+        }
+
+        internal Vector3 BastionLocal()
+        {
+            return bastion.transform.InverseTransformPoint(_mover.transform.position);
+        }
+
+        internal float BastionFeet()
+        {
+            return BastionLocal().y - 1.05f;
+        }
+
+        // Walks forward on the bastion at a yaw off its heading, then lets go and waits a moment.
+        internal IEnumerator WalkBastion(Vector3 from, float localYaw, float seconds)
+        {
+            yield return Settle(from);
+            float end = Time.time + seconds;
+            while (Time.time < end)
             {
-                yield return ajs.Settle(from);
-                ajs._mover.LookTowards(ship.transform.eulerAngles.y + yaw);
-                yield return new WaitForSeconds(1.5f);
-                ResetReach();
-                float end = Time.time + seconds;
-                while (Time.time < end)
+                _mover.Scripted = new PlayerMover.ScriptedControls
                 {
-                    ajs._mover.LookTowards(ship.transform.eulerAngles.y + yaw);
-                    ajs._mover.Scripted = new PlayerMover.ScriptedControls
-                    {
-                        Move = Vector2.up,
-                        Yaw = ship.transform.eulerAngles.y + yaw,
-                    };
-                    yield return null;
-                }
-
-                ajs._mover.Scripted = default(PlayerMover.ScriptedControls);
+                    Move = Vector2.up,
+                    Yaw = bastion.transform.eulerAngles.y + localYaw,
+                };
+                yield return null;
             }
 
-            internal Vector3 GunCell(int x, int y, int z, float offsetX, float offsetZ)
-            {
-                return bastion.transform.TransformPoint(
-                    HullMesher.CellCentre(gunship, gunX + x, y, gunZ + z) + new Vector3(offsetX, 1.2f, offsetZ));
-            }
+            _mover.Scripted = default(PlayerMover.ScriptedControls);
+            yield return new WaitForSeconds(0.6f);
+        }
 
-            internal Vector3 LocalPosition()
-            {
-                return bastion.transform.InverseTransformPoint(ajs._mover.transform.position);
-            }
-
-            internal float HeightOverDeck()
-            {
-                return LocalPosition().y - 1.05f;
-            }
-
-            // Walks forward on the bastion at a yaw off its heading, then lets go and waits a moment.
-            internal IEnumerator WalkOnBastion(Vector3 from, float localYaw, float seconds)
-            {
-                yield return ajs.Settle(from);
-                float end = Time.time + seconds;
-                while (Time.time < end)
-                {
-                    ajs._mover.Scripted = new PlayerMover.ScriptedControls
-                    {
-                        Move = Vector2.up,
-                        Yaw = bastion.transform.eulerAngles.y + localYaw,
-                    };
-                    yield return null;
-                }
-
-                ajs._mover.Scripted = default(PlayerMover.ScriptedControls);
-                yield return new WaitForSeconds(0.6f);
-            }
-
-            internal bool OnBastion(ShipCargo cargo)
-            {
-                return cargo.Ship == bastion;
-            }
+        internal bool OnBastion(ShipCargo cargo)
+        {
+            return cargo.Ship == bastion;
         }
     }
 }

@@ -43,7 +43,7 @@ namespace Prinodex.Player
             }
 
             var veins = all.Where(v => v.Vein).ToList();
-            var tierOres = Materials.OresIn(1).Select(o => o.item).ToList();
+            var tierOres = Materials.OresIn(1).Select(o => o.ore).ToList();
             Report($"veins: the island has {veins.Count} ({string.Join(", ", veins.GroupBy(v => v.Label).Select(g => $"{g.Count()} {g.Key}"))}), all of tier 1 ores",
                 veins.Count >= 4 && veins.All(v => tierOres.Contains(v.Item) && v.Amount >= 6 && v.Amount <= 10));
 
@@ -263,9 +263,9 @@ namespace Prinodex.Player
 
             var pistols = inventory.Count("pistol");
             var gliders = inventory.Count("glider");
-            admin.RequestGive(admin, "pistol");
-            admin.RequestGive(admin, "glider");
-            admin.RequestGive(admin, "not_an_item");
+            admin.RequestGive(admin, "pistol", 1);
+            admin.RequestGive(admin, "glider", 1);
+            admin.RequestGive(admin, "not_an_item", 1);
             yield return new WaitForSeconds(0.4f);
             Report($"admin: gave a pistol ({pistols} to {inventory.Count("pistol")}) and a glider ({gliders} to {inventory.Count("glider")})",
                 inventory.Count("pistol") == pistols + 1 && inventory.Count("glider") == gliders + 1);

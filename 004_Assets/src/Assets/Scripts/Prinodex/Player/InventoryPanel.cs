@@ -87,7 +87,7 @@ namespace Prinodex.Player
                     placing?.Select(_placeNext);
                     _placeNext = null;
                 }
-                if (Controls.Pressed(Act.Inventory) && !LocalPlayer.InputLocked) Show();
+                if (Controls.Pressed(Act.Bag) && !LocalPlayer.InputLocked) Show();
                 return;
             }
             // An open box that's gone or too far away stops being shown.
@@ -109,7 +109,7 @@ namespace Prinodex.Player
                 else if (_carry != 0) _carry = 0;
                 else Hide(toGame: true);
             }
-            else if (Controls.Pressed(Act.Inventory))
+            else if (Controls.Pressed(Act.Bag))
             {
                 Hide(toGame: true);
             }
@@ -201,7 +201,7 @@ namespace Prinodex.Player
                 "Inventory", MenuStyle.Heading, 2f * s);
             MenuStyle.Shadowed(
                 new Rect(_box.xMax - 330f * s, _box.y + 32f * s, 300f * s, 30f * s),
-                Controls.Name(Act.Inventory) + " or Esc to close", new GUIStyle(MenuStyle.Small) { alignment = TextAnchor.MiddleRight }, 1f * s, MenuStyle.Dim);
+                Controls.Name(Act.Bag) + " or Esc to close", new GUIStyle(MenuStyle.Small) { alignment = TextAnchor.MiddleRight }, 1f * s, MenuStyle.Dim);
 
             bool dialog = _splitUid != 0 || _destroyUid != 0;
             var mouse = e.mousePosition;
@@ -316,10 +316,10 @@ namespace Prinodex.Player
             float by = _boxGrid.yMax + 12f * s;
             if (MenuStyle.MenuButton(new Rect(_boxGrid.x, by, 150f * s, 40f * s), "Take all",
                 _carry == 0 && !modal && _openStacks.Count > 0, MenuStyle.Label))
-                _inventory.RequestMoveAll(_open, toBox: false);
+                _inventory.RequestMoveAll(_open, store: false);
             if (!_open.Public && MenuStyle.MenuButton(
                 new Rect(_boxGrid.x + 170f * s, by, 150f * s, 40f * s), "Store all", _carry == 0 && !modal, MenuStyle.Label))
-                _inventory.RequestMoveAll(_open, toBox: true);
+                _inventory.RequestMoveAll(_open, store: true);
 
             int shownUid = _carry != 0 ? _carry : (_menuUid != 0 ? _menuUid : hoverUid);
             if (shownUid != 0 && Find(stacks, shownUid, out var st))
@@ -432,7 +432,7 @@ namespace Prinodex.Player
         }
 
         private static string SlotKey(int slot) => Controls.Name(
-            slot == 0 ? Act.HotbarOne : slot == 1 ? Act.HotbarTwo : Act.HotbarThree);
+            slot == 0 ? Act.HotbarSlot6 : slot == 1 ? Act.HotbarSlot7 : Act.HotbarSlot8);
 
         private void DrawWorn(List<BagStack> stacks, float s, int hoverUid)
         {
@@ -497,7 +497,7 @@ namespace Prinodex.Player
             MenuStyle.Shadowed(new Rect(x, y, w, 90f * s), Items.Describe(stack.Item), MenuStyle.Small, 1f * s, new Color(1f, 1f, 1f, 0.7f));
             y += 96f * s;
             var food = default(Items.Food);
-            if (Items.TryGetFood(stack.Item, ref food))
+            if (Items.TryGetFood(stack.Item, out food))
             {
                 MenuStyle.Shadowed(new Rect(x, y, w, 50f * s), $"Heals {food.Heal:0} over {food.Seconds:0} s, fills {food.Hunger:0} hunger.", MenuStyle.Small, 1f * s, new Color(0.7f, 1f, 0.7f, 0.85f));
                 y += 52f * s;
@@ -679,7 +679,7 @@ namespace Prinodex.Player
             }
             if (_menuUid < 0) { DrawActions(actions, s); return; }
             var food = default(Items.Food);
-            if (Items.TryGetFood(stack.Item, ref food))
+            if (Items.TryGetFood(stack.Item, out food))
                 actions.Add(("Eat", () => _inventory.RequestEat(stack.Item)));
             if (Items.ShapeOf(stack.Item).Worn != Items.Wear.None)
                 actions.Add(stack.InGrid

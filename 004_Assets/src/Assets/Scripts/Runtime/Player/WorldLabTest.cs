@@ -5,7 +5,7 @@ using System.IO;
 using System.Linq;
 using FishNet.Object;
 using Prinodex.Combat;
-using Prinodex.Combat.Loot;
+using static Prinodex.Combat.Loot;
 using Prinodex.Core;
 using Prinodex.Creatures;
 using Prinodex.Net;
@@ -172,7 +172,7 @@ namespace Prinodex.Player
                 _mover.ServerTeleport(chest.transform.position + chest.transform.forward * 2f + Vector3.up * 1.6f);
                 yield return new WaitForSeconds(0.5f);
                 chart.ServerCheck();
-                byte kind = chest.Kind == Chest.Treasure ? (byte)0 : (byte)1;
+                byte kind = chest.Kind == Chest.OldChest ? (byte)0 : (byte)1;
                 Report($"chart: the {chest.Kind} at {chest.transform.position} is noted from beside it", chart.Chart.HasNote(kind, chest.transform.position));
             }
             else Report($"chart: {other.Plan.Name} has no chest standing to find", false);
@@ -559,7 +559,7 @@ namespace Prinodex.Player
             Vector3 side = Vector3.Cross(Vector3.up, ahead);
             Vector3 place = Flat(home.Position) + ahead * (home.Radius + 150f) + Vector3.up * target.Position.y;
             Vector3 aim = Flat(target.Position) + side * (target.Radius + 120f) + Vector3.up * target.Position.y;
-            NetworkObject made = spawner.SpawnDesign(tern, place, Quaternion.LookRotation(Flat(aim - place)), out string refusal);
+            ShipController made = spawner.SpawnDesign(tern, place, Quaternion.LookRotation(Flat(aim - place)), out string refusal);
             if (made == null)
             {
                 Report("crossing: spawning the Tern: " + refusal, false);
@@ -648,7 +648,7 @@ namespace Prinodex.Player
             {
                 for (int i = 0; i < flights.Count; i++)
                 {
-                    float through = flights[i].Item1.Weather.Progress(flights[i].Item3.transform.position, ref within);
+                    float through = flights[i].Item1.Weather.Progress(flights[i].Item3.transform.position, out within);
                     furthest[i] = Mathf.Max(furthest[i], through);
                     lowest[i] = Mathf.Min(lowest[i], flights[i].Item3.transform.position.y);
                     if (through > 1f && finished[i] == 0f) finished[i] = Time.time - began;
@@ -691,7 +691,7 @@ namespace Prinodex.Player
             while (_mover.Settling && settling < 10f) { yield return new WaitForSeconds(0.1f); settling += 0.1f; }
             var spot = _mover.transform.position;
             yield return new WaitForSeconds(4f);
-            float pushed = lastWall.Weather.Progress(_mover.transform.position, ref within);
+            float pushed = lastWall.Weather.Progress(_mover.transform.position, out within);
             Report($"a player dropped into a wind wall is blown back out: {pushed * 100f:F0}% of the way through after 4 s, {Vector3.Distance(Flat(spot), Flat(_mover.transform.position)):F0} m off", pushed < 0f);
 
             // Near a wall, only its stretches are drawn in full.

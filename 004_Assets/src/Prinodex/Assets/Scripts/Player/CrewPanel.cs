@@ -28,7 +28,7 @@ namespace Prinodex.Player
 
             if (!IsOpen)
             {
-                if (Controls.Pressed(Act.CrewMenu) && !LocalPlayer.InputLocked) Show();
+                if (Controls.Pressed(Act.Crew) && !LocalPlayer.InputLocked) Show();
             }
             else if (keyboard.escapeKey.wasPressedThisFrame) Hide();
         }

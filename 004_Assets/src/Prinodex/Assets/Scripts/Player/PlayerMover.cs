@@ -282,8 +282,8 @@ namespace Prinodex.Player
             if ((CursorLocked || ScreenshotMode.ShowHud) && !WeaponDrawn && !Gunning)
             {
                 Crosshair.Draw(!_grappling && GrappleTarget(out _)
-                    ? Crosshair.Look.Grapple
-                    : Crosshair.Look.Normal);
+                    ? Crosshair.Look.Ready
+                    : Crosshair.Look.Open);
             }
             HoldDial.Draw();   // the healing's wheel, wind-up and all, or nothing
 
@@ -319,10 +319,10 @@ namespace Prinodex.Player
                 GUI.Label(line, $"{NotchName(own.Throttle)}   {vertical}   heading "
                     + $"{Mathf.RoundToInt(Mathf.Repeat(own.transform.eulerAngles.y, 360f)) % 360:000}\n"
                     + $"{Controls.Name(Act.Forward)}/{Controls.Name(Act.Back)} or mouse wheel: throttle a notch  "
-                    + $"{Controls.Name(Act.Stop)} all stop  "
-                    + $"{Controls.Name(Act.Left)}/{Controls.Name(Act.Right)} wheel  {Controls.Name(Act.Rudder)} centre it  "
+                    + $"{Controls.Name(Act.AllStop)} all stop  "
+                    + $"{Controls.Name(Act.Left)}/{Controls.Name(Act.Right)} wheel  {Controls.Name(Act.CentreWheel)} centre it  "
                     + $"hold {Controls.Name(Act.Sprint)}/{Controls.Name(Act.Crouch)} climb or sink  "
-                    + $"hold {Controls.Name(Act.Look)} look around  {Controls.Name(Act.Grapple)} leave");
+                    + $"hold {Controls.Name(Act.Aim)} look around  {Controls.Name(Act.Grapple)} leave");
             }
             else
             {
@@ -355,12 +355,12 @@ namespace Prinodex.Player
                             + $"{Controls.Name(Act.Forward)}{Controls.Name(Act.Left)}{Controls.Name(Act.Back)}{Controls.Name(Act.Right)} move  "
                             + $"{Controls.Name(Act.Sprint)} sprint  {Controls.Name(Act.Walk)} walk  "
                             + $"{Controls.Name(Act.Crouch)} crouch  {Controls.Name(Act.Jump)} jump  "
-                            + $"{Controls.Name(Act.CameraSide)} swap shoulder  "
-                            + $"{Controls.Name(Act.VoiceChat)} talk (test)  "
-                            + $"{Controls.Name(Act.Look)}: grapple (hold to aim, release to fire, again to let go)  "
+                            + $"{Controls.Name(Act.SwapShoulder)} swap shoulder  "
+                            + $"{Controls.Name(Act.Talk)} talk (test)  "
+                            + $"{Controls.Name(Act.Aim)}: grapple (hold to aim, release to fire, again to let go)  "
                             + $"On a rope: {Controls.Name(Act.Sprint)} reel in, {Controls.Name(Act.Crouch)} let out, "
                             + $"{Controls.Name(Act.Jump)} twice boost  "
-                            + $"{Controls.Name(Act.Shield)} plant a mooring post  {Controls.Name(Act.Build)} place a slipway");
+                            + $"{Controls.Name(Act.PlacePost)} plant a mooring post  {Controls.Name(Act.PlaceSlipway)} place a slipway");
                     }
                 }
             }
@@ -375,8 +375,8 @@ namespace Prinodex.Player
         string SlipPrompt(ShipyardSlip slip)
         {
             return slip.Berthed != null
-                ? $"Your crew's slipway (a ship's berthed: fly it out to pack the slipway up)   {K(Act.Shout)}: hull editor\n"
-                : $"Your crew's slipway   {K(Act.Shout)}: hull editor   hold {K(Act.Grapple)}: pack it up   (fly a ship in slowly, throttle at rest, to berth it)\n";
+                ? $"Your crew's slipway (a ship's berthed: fly it out to pack the slipway up)   {K(Act.HullEditor)}: hull editor\n"
+                : $"Your crew's slipway   {K(Act.HullEditor)}: hull editor   hold {K(Act.Grapple)}: pack it up   (fly a ship in slowly, throttle at rest, to berth it)\n";
         }
 
         // The prompt: that there is a wing, and what the keys do once it is open.
@@ -446,11 +446,6 @@ namespace Prinodex.Player
         public event Action<bool> Snapped;      // the rope pulled taut (feel cue)
         public event Action<bool> Boosted;      // a rope boost was used (feel cue)
 
-        public override void Awake()
-        {
-            SetUpMover();
-        }
-
         // ---- life and pass ----
 
         public override void OnStartNetwork()
@@ -514,13 +509,6 @@ namespace Prinodex.Player
         public float SimRopeDistance => _grappling
             ? Vector3.Distance(transform.position, AnchorWorld()) : 0f;
         public Transform Graphics => _graphics;
-
-        [Replicate]
-        void Simulate(MoveInput input, ReplicateState state = ReplicateState.Invalid,
-            Channel channel = Channel.Unreliable)
-        {
-            SimulateStep(input, state, channel);
-        }
 
         // The glider: extra air resistance easing in over GlideUnfold seconds
         // (a wing opens, it doesn't tick), aimed wherever the input points, while

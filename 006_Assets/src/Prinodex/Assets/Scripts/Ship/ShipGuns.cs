@@ -575,8 +575,8 @@ namespace Prinodex.Ship
             foreach (LagTarget t in LagTarget.All)
             {
                 if (t == null || t == shot.GunnerTarget) continue;
-                t.CurrentCapsule(ref lo, ref hi);
-                if (RayCapsule.Intersect(from, dir, nearest, lo, hi, t.Radius + shot.Spec.Radius, ref atCapsule) && atCapsule < nearest)
+                t.CurrentCapsule(out lo, out hi);
+                if (RayCapsule.Intersect(from, dir, nearest, lo, hi, t.Radius + shot.Spec.Radius, out atCapsule) && atCapsule < nearest)
                 { nearest = atCapsule; hitCollider = null; hitTarget = t; }
             }
             if (ShipyardField.Crossing(from, dir, nearest, out float atShield, out ShipyardField field))
@@ -661,7 +661,7 @@ namespace Prinodex.Ship
                 {
                     if (t == null || t == body || t == shot.GunnerTarget || t.Damageable == null)
                         continue;
-                    t.CurrentCapsule(ref lo, ref hi);
+                    t.CurrentCapsule(out lo, out hi);
                     float away = Vector3.Distance(point, ClosestOnSegment(lo, hi, point)) - t.Radius;
                     float share = SplashShare(spec, Mathf.Max(0f, away));
                     if (share > 0f) t.Damageable.ApplyDamage(Hit(shot, spec.Splash * share, point));

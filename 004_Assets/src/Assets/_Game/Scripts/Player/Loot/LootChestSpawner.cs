@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using FishNet.Object;
 using Prinodex.Combat;
-using Prinodex.Combat.Loot;
+using static Prinodex.Combat.Loot;
 using Prinodex.Core;
 using UnityEngine;
 
@@ -261,7 +261,7 @@ namespace Prinodex.Player
         private LootChest Spawn(int index, List<SavedStack> stacks)
         {
             var spot = _spots[index];
-            NetworkObject prefab = spot.Kind == Chest.Old ? _oldChestPrefab : _cachePrefab;
+            NetworkObject prefab = spot.Kind == Chest.OldChest ? _oldChestPrefab : _cachePrefab;
             if (prefab == null) return null;
             var instance = Instantiate(prefab, spot.Position, Quaternion.Euler(0f, spot.Yaw, 0f));
             var chest = instance.GetComponent<LootChest>();
@@ -323,7 +323,7 @@ namespace Prinodex.Player
                 if (!_filled.ContainsKey(i) && (best < 0 || Vector3.Distance(_spots[i].Position, at) < Vector3.Distance(_spots[best].Position, at))) best = i;
             if (best < 0) return null;
             var spot = _spots[best];
-            var prefab = spot.Kind == Chest.Old ? _oldChestPrefab : _cachePrefab;
+            var prefab = spot.Kind == Chest.OldChest ? _oldChestPrefab : _cachePrefab;
             var instance = Instantiate(prefab, spot.Position, Quaternion.Euler(0f, spot.Yaw, 0f));
             var chest = instance.GetComponent<LootChest>();
             chest.Spawner = this; chest.Spot = best;

@@ -17,7 +17,7 @@ namespace Prinodex.Player
     [RequireComponent(typeof(ItemContainer))]
     public sealed class LootChest : NetworkBehaviour
     {
-        [SerializeField] Loot.Chest _kind = Loot.Chest.Old;
+        [SerializeField] Loot.Chest _kind = Loot.Chest.OldChest;
         [SerializeField] Material[] _materials = new Material[0];
         float _emptySince = -1f;
         float _goneAt = -1f;
@@ -51,7 +51,7 @@ namespace Prinodex.Player
             base.OnStartClient();
             var kind = _kind switch
             {
-                Loot.Chest.Old => StationLooks.Kind.OldChest,
+                Loot.Chest.OldChest => StationLooks.Kind.OldChest,
                 Loot.Chest.Pack => StationLooks.Kind.Pack,
                 _ => StationLooks.Kind.Cache,
             };
@@ -139,7 +139,7 @@ namespace Prinodex.Player
         }
 
         /// <summary>Tier-scaled fill from the given random. Server only.</summary>
-        public void ServerFill(int tier, System.Random random, Loot.Theme theme = Loot.Theme.Plunder)
+        public void ServerFill(int tier, System.Random random, Loot.Theme theme = Loot.Theme.None)
         {
             var container = GetComponent<ItemContainer>();
             foreach (var (itemId, quantity) in Loot.Roll(_kind, tier, random, theme))

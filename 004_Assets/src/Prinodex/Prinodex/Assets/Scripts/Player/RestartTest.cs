@@ -43,6 +43,8 @@ namespace Prinodex.Player
         public readonly SyncVar<Spot> _spot = new();
         public ShipController Ship => _spot.Value.Ship != null ? _spot.Value.Ship.GetComponent<ShipController>() : null;
         public Spot Where => _spot.Value;
+        // Whose crate it is: the save tag of the character who set it down (none when built in).
+        public string Owner => GetComponent<Placed>()?.Owner.Tag;
 
         GameObject _standIn;
         Collider _ownCollider;

@@ -293,7 +293,7 @@ namespace Prinodex.Ship
                 foreach (var (from, to) in new[] { (a, b), (b, c), (c, a) })
                 {
                     var ends = (Key(from), Key(to));
-                    var first = ends.Item1, second = ends.Item2;
+                    Vector3Int first = ends.Item1, second = ends.Item2;
                     var ordered = first.x != second.x ? first.x < second.x
                         : first.y != second.y ? first.y < second.y
                         : first.z < second.z;

@@ -1,0 +1,1 @@
+namespace Prinodex { public class PrinodexScene : UnityEngine.MonoBehaviour { } }

@@ -1,0 +1,170 @@
+// Stand-in for FishNet: NetworkObject. Holds its id, owner and observers; the server manager starts and stops it
+// on the server side and, for the local client, on the client side, calling its NetworkBehaviours' callbacks in
+// FishNet's order (OnStartNetwork, OnStartServer, OnOwnershipServer, OnSpawnServer; OnStartClient,
+// OnOwnershipClient; SyncType callbacks after each side's start; OnStopServer, OnStopClient, OnStopNetwork).
+using System;
+using System.Collections.Generic;
+using FishNet.Connection;
+using FishNet.Managing;
+using FishNet.Managing.Client;
+using FishNet.Managing.Server;
+using FishNet.Managing.Timing;
+using UnityEngine;
+
+namespace FishNet.Object
+{
+    [DisallowMultipleComponent]
+    public sealed partial class NetworkObject : MonoBehaviour
+    {
+        NetworkManager _manager;
+        NetworkBehaviour[] _behaviours;
+        bool _networkStarted;
+
+        public int ObjectId { get; private set; } = -1;
+        public ushort PrefabId { get; internal set; } = ushort.MaxValue;
+        public bool IsSceneObject { get; internal set; }
+        public NetworkConnection Owner { get; private set; } = NetworkConnection.Empty;
+        public int OwnerId => Owner.ClientId;
+        public HashSet<NetworkConnection> Observers { get; } = new HashSet<NetworkConnection>();
+
+        public bool IsServerInitialized { get; private set; }
+        public bool IsClientInitialized { get; private set; }
+        public bool IsHostInitialized => IsServerInitialized && IsClientInitialized;
+        public bool IsSpawned => IsServerInitialized || IsClientInitialized;
+        public bool IsDeinitializing { get; private set; }
+        internal bool OnStartServerCalled { get; private set; }
+        internal bool OnStartClientCalled { get; private set; }
+
+        public NetworkManager NetworkManager => _manager != null ? _manager : InstanceFinder.NetworkManager;
+        public ServerManager ServerManager => NetworkManager?.ServerManager;
+        public ClientManager ClientManager => NetworkManager?.ClientManager;
+        public TimeManager TimeManager => NetworkManager?.TimeManager;
+        public bool IsServerStarted => NetworkManager?.IsServerStarted ?? false;
+        public bool IsClientStarted => NetworkManager?.IsClientStarted ?? false;
+        public bool IsHostStarted => IsServerStarted && IsClientStarted;
+        public bool IsOffline => !IsServerStarted && !IsClientStarted;
+        public bool IsOwner => IsClientInitialized && Owner.IsLocalClient;
+        public NetworkConnection LocalConnection => NetworkManager?.ClientManager.Connection ?? NetworkConnection.Empty;
+
+        // The behaviours whose nearest NetworkObject (self or parent) is this one.
+        public NetworkBehaviour[] NetworkBehaviours
+        {
+            get
+            {
+                if (_behaviours != null) return _behaviours;
+                var mine = new List<NetworkBehaviour>();
+                foreach (var nb in GetComponentsInChildren<NetworkBehaviour>(true))
+                    if (nb.NetworkObject == this) mine.Add(nb);
+                return _behaviours = mine.ToArray();
+            }
+        }
+
+        public void Despawn(DespawnType? despawnType = null)
+        {
+            if (IsServerInitialized) ServerManager.Despawn(this, despawnType);
+        }
+
+        public void GiveOwnership(NetworkConnection newOwner)
+        {
+            if (!IsServerInitialized) return;
+            newOwner ??= NetworkConnection.Empty;
+            var previous = Owner;
+            if (ReferenceEquals(previous, newOwner)) return;
+            previous.Objects.Remove(this);
+            Owner = newOwner;
+            if (newOwner.IsValid) newOwner.Objects.Add(this);
+            foreach (var nb in NetworkBehaviours) NetworkManager.Run(() => nb.OnOwnershipServer(previous));
+            if (IsClientInitialized) foreach (var nb in NetworkBehaviours) NetworkManager.Run(() => nb.OnOwnershipClient(previous));
+        }
+
+        public void RemoveOwnership() => GiveOwnership(NetworkConnection.Empty);
+
+        internal void StartServer(NetworkManager manager, int objectId, NetworkConnection owner)
+        {
+            _manager = manager;
+            _behaviours = null;
+            ObjectId = objectId;
+            Owner = owner;
+            if (owner.IsValid) owner.Objects.Add(this);
+            IsServerInitialized = true;
+            foreach (var nb in NetworkBehaviours) nb.BindSyncTypes();
+            StartNetwork();
+            foreach (var nb in NetworkBehaviours) NetworkManager.Run(nb.OnStartServer);
+            OnStartServerCalled = true;
+            foreach (var nb in NetworkBehaviours) NetworkManager.Run(() => nb.OnOwnershipServer(NetworkConnection.Empty));
+            foreach (var nb in NetworkBehaviours) nb.SyncTypesStarted(true);
+        }
+
+        internal void StartClient()
+        {
+            if (IsClientInitialized || !IsServerInitialized) return;
+            IsClientInitialized = true;
+            StartNetwork();
+            foreach (var nb in NetworkBehaviours) NetworkManager.Run(nb.OnStartClient);
+            OnStartClientCalled = true;
+            foreach (var nb in NetworkBehaviours) NetworkManager.Run(() => nb.OnOwnershipClient(NetworkConnection.Empty));
+            foreach (var nb in NetworkBehaviours) nb.SyncTypesStarted(false);
+        }
+
+        void StartNetwork()
+        {
+            if (_networkStarted) return;
+            _networkStarted = true;
+            foreach (var nb in NetworkBehaviours) NetworkManager.Run(nb.OnStartNetwork);
+        }
+
+        internal void InvokeSpawnServer(NetworkConnection connection)
+        {
+            foreach (var nb in NetworkBehaviours) NetworkManager.Run(() => nb.OnSpawnServer(connection));
+        }
+
+        internal void InvokeDespawnServer(NetworkConnection connection)
+        {
+            foreach (var nb in NetworkBehaviours) NetworkManager.Run(() => nb.OnDespawnServer(connection));
+        }
+
+        internal void StopClient()
+        {
+            if (!IsClientInitialized) return;
+            bool was = IsDeinitializing;
+            IsDeinitializing = true;
+            foreach (var nb in NetworkBehaviours) NetworkManager.Run(nb.OnStopClient);
+            IsClientInitialized = false;
+            OnStartClientCalled = false;
+            Observers.Remove(LocalConnection);
+            if (!IsServerInitialized) StopNetwork();
+            IsDeinitializing = was;
+        }
+
+        // Server side first, then the local client as it hears the despawn, then OnStopNetwork.
+        internal void StopServer()
+        {
+            if (!IsServerInitialized) return;
+            IsDeinitializing = true;
+            foreach (var nb in NetworkBehaviours) NetworkManager.Run(nb.OnStopServer);
+            IsServerInitialized = false;
+            OnStartServerCalled = false;
+            if (IsClientInitialized) StopClient();
+            StopNetwork();
+            Owner.Objects.Remove(this);
+            Observers.Clear();
+            IsDeinitializing = false;
+        }
+
+        void StopNetwork()
+        {
+            if (!_networkStarted) return;
+            _networkStarted = false;
+            foreach (var nb in NetworkBehaviours) NetworkManager.Run(nb.OnStopNetwork);
+            foreach (var nb in NetworkBehaviours) nb.ResetSyncTypes();
+        }
+
+        private void OnDestroy()
+        {
+            if (!IsServerInitialized) return;
+            var server = ServerManager;
+            StopServer();
+            server?.Forget(this);
+        }
+    }
+}

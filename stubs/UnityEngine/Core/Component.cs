@@ -1,0 +1,103 @@
+// Stand-in for Unity's engine (UnityEngine): Component, Behaviour, MonoBehaviour (coroutines, Invoke),
+// ScriptableObject and TextAsset. The messages themselves are found and sent by StandIn.Runtime.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public partial class Component : Object
+    {
+        [ThreadStatic] internal static GameObject s_attaching;
+        internal GameObject _gameObject;
+        internal StandIn.Runtime.Messages _m;
+
+        // Components get their GameObject before their constructor body runs, as in Unity.
+        public Component() { _gameObject = s_attaching; }
+
+        public GameObject gameObject => _gameObject;
+        public Transform transform => _gameObject?.transform;
+        public string tag { get => _gameObject.tag; set => _gameObject.tag = value; }
+        public bool CompareTag(string tag) => _gameObject.tag == tag;
+
+        public T GetComponent<T>() => _gameObject.GetComponent<T>();
+        public Component GetComponent(Type type) => _gameObject.GetComponent(type);
+        public Component GetComponent(string type) => _gameObject.GetComponent(type);
+        public bool TryGetComponent<T>(out T component) => _gameObject.TryGetComponent(out component);
+        public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
+        public void GetComponents<T>(List<T> results) => _gameObject.GetComponents(results);
+        public T GetComponentInChildren<T>() => _gameObject.GetComponentInChildren<T>(false);
+        public T GetComponentInChildren<T>(bool includeInactive) => _gameObject.GetComponentInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>() => _gameObject.GetComponentsInChildren<T>(false);
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => _gameObject.GetComponentsInChildren<T>(includeInactive);
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => _gameObject.GetComponentsInChildren(includeInactive, results);
+        public T GetComponentInParent<T>() => _gameObject.GetComponentInParent<T>(false);
+        public T GetComponentInParent<T>(bool includeInactive) => _gameObject.GetComponentInParent<T>(includeInactive);
+        public T[] GetComponentsInParent<T>(bool includeInactive = false) => _gameObject.GetComponentsInParent<T>(includeInactive);
+
+        public void SendMessage(string methodName) => _gameObject.SendMessage(methodName);
+        public void SendMessage(string methodName, object value) => _gameObject.SendMessage(methodName, value);
+        public void SendMessage(string methodName, object value, SendMessageOptions options) => _gameObject.SendMessage(methodName, value, options);
+    }
+
+    public partial class Behaviour : Component
+    {
+        internal bool _enabled = true;
+
+        public bool enabled
+        {
+            get => _enabled;
+            set { if (_enabled != value) { _enabled = value; StandIn.Runtime.EnabledChanged(this); } }
+        }
+
+        public bool isActiveAndEnabled => _enabled && _gameObject != null && _gameObject.activeInHierarchy && !_destroyed;
+    }
+
+    public partial class MonoBehaviour : Behaviour
+    {
+        public bool useGUILayout { get; set; } = true;
+
+        public Coroutine StartCoroutine(IEnumerator routine) => StandIn.Runtime.StartCoroutine(this, routine);
+        public Coroutine StartCoroutine(string methodName)
+        {
+            var m = GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+            return StartCoroutine((IEnumerator)m.Invoke(this, null));
+        }
+        public void StopCoroutine(Coroutine routine) => StandIn.Runtime.StopCoroutine(this, routine);
+        public void StopCoroutine(IEnumerator routine) => StandIn.Runtime.StopCoroutine(this, routine);
+        public void StopAllCoroutines() => StandIn.Runtime.StopAllCoroutines(this);
+
+        public void Invoke(string methodName, float time) => StandIn.Runtime.Invoke(this, methodName, time, -1f);
+        public void InvokeRepeating(string methodName, float time, float repeatRate) => StandIn.Runtime.Invoke(this, methodName, time, repeatRate);
+        public void CancelInvoke() => StandIn.Runtime.CancelInvoke(this, null);
+        public void CancelInvoke(string methodName) => StandIn.Runtime.CancelInvoke(this, methodName);
+        public bool IsInvoking() => StandIn.Runtime.IsInvoking(this, null);
+        public bool IsInvoking(string methodName) => StandIn.Runtime.IsInvoking(this, methodName);
+
+        public static void print(object message) => Debug.Log(message);
+    }
+
+    public partial class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
+        public static ScriptableObject CreateInstance(Type type)
+        {
+            var so = (ScriptableObject)Activator.CreateInstance(type, true);
+            StandIn.Runtime.AwakeScriptable(so);
+            return so;
+        }
+    }
+
+    public partial class TextAsset : Object
+    {
+        readonly string _text;
+        readonly byte[] _bytes;
+
+        public TextAsset() : this("") { }
+        public TextAsset(string text) { _text = text ?? ""; _bytes = System.Text.Encoding.UTF8.GetBytes(_text); }
+        public string text => _text;
+        public byte[] bytes => _bytes;
+        public long dataSize => _bytes.Length;
+        public override string ToString() => _text;
+    }
+}

@@ -1,0 +1,217 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Prinodex.Combat;
+using Prinodex.Core;
+using Prinodex.Net;
+using Prinodex.Weather;
+using UnityEngine;
+using Xunit;
+
+namespace Prinodex.Tests
+{
+    /// The rule classes the jobs rest on, through their public calls.
+    public class RulesTests
+    {
+        [Fact]
+        public void LootRollsFollowTheChestKind()
+        {
+            Assert.Empty(Loot.Roll(Loot.Chest.Pack, 1, new System.Random(1)));
+            for (int seed = 0; seed < 200; seed++)
+            {
+                var cache = Loot.Roll(Loot.Chest.Cache, 1, new System.Random(seed));
+                var old = Loot.Roll(Loot.Chest.OldChest, 2, new System.Random(seed), Loot.Theme.Keep);
+                Assert.InRange(cache.Count, 1, 2);
+                Assert.InRange(old.Count, 2, 4);
+                Assert.All(old, r => Assert.True(r.count > 0 && Items.All.Contains(r.item) || Knowledge.IsDisk(r.item)));
+                Assert.True(old.Count(r => Knowledge.IsDisk(r.item)) <= 1);
+            }
+        }
+
+        [Fact]
+        public void BagPlacesMergesSplitsAndRefuses()
+        {
+            var bag = new List<BagStack>();
+            int uid = 1;
+            Assert.Equal(0, Bag.Add(bag, "wood", 10, ref uid));
+            Assert.Equal(0, Bag.Add(bag, "wood", 5, ref uid));
+            Assert.Single(bag);
+            Assert.True(Bag.FindRoom(bag, "wood", out int x, out int y, out bool turned));
+            Assert.Null(Bag.Split(bag, bag[0].Uid, 4, x, y, turned, ref uid));
+            Assert.Equal(2, bag.Count);
+            Assert.Equal(15, Bag.Count(bag, "wood"));
+            Assert.NotNull(Bag.Split(bag, bag[0].Uid, bag[0].Amount, x, y, turned, ref uid));
+            Assert.True(Bag.Take(bag, "wood", 12));
+            Assert.Equal(3, Bag.Count(bag, "wood"));
+            Assert.False(Bag.Take(bag, "wood", 4));
+            Assert.NotNull(Bag.Move(bag, bag[0].Uid, 50, 50, false));
+            Assert.True(Bag.Room(bag, "wood", 10_000) < 10_000);
+        }
+
+        [Fact]
+        public void RecipesAndKnowledgeGateEachOther()
+        {
+            var gated = Recipes.All.First(r => r.Node != null);
+            var owned = new HashSet<string>();
+            Assert.StartsWith("needs", Knowledge.Locked(gated, owned));
+            owned.Add(gated.Node);
+            var node = Knowledge.Get(gated.Node);
+            Assert.NotNull(node);
+            Assert.Equal("known", Knowledge.Missing(node, owned, 0));
+
+            var root = Knowledge.All.First(n => n.Root && n.Tier == 1);
+            var next = Knowledge.All.First(n => n.Tree == root.Tree && n.Tier == 1 && !n.Root);
+            Assert.StartsWith("needs " + root.Name, Knowledge.Missing(next, new HashSet<string>(), 1000));
+            Assert.Contains("knowledge", Knowledge.Missing(root, new HashSet<string>(), 0));
+            Assert.Null(Knowledge.Missing(root, new HashSet<string>(), Knowledge.Cost(root)));
+
+            var recycle = Recipes.All.First(r => r.Kind == Recipes.Kind.Recycling);
+            Assert.Equal(Items.Scrap.First(s => s.Id == recycle.Inputs[0].item).Per, recycle.OutputCount);
+        }
+
+        [Fact]
+        public void MealsAndVitalsRules()
+        {
+            Assert.True(Meals.Factor(Meals.Buff.WellFed, 1) < 1f);
+            Assert.True(Meals.Factor(Meals.Buff.Hearty, 1) > 1f);
+            Assert.Equal(1f, Meals.Factor(Meals.Buff.None, 3));
+            Assert.True(Meals.Duration(2, true) > Meals.Duration(2, false));
+
+            Assert.Equal(0f, VitalsRules.Regeneration(VitalsRules.RegenDelay - 1f, 100f));
+            Assert.Equal(VitalsRules.RegenRate, VitalsRules.Regeneration(VitalsRules.RegenDelay, 100f));
+            Assert.Equal(VitalsRules.RegenRate * VitalsRules.HungryRegenShare, VitalsRules.Regeneration(60f, 10f), 4);
+            Assert.Equal(0f, VitalsRules.Drain(1f, 10_000f));
+            Assert.Equal(100f - VitalsRules.HungerDrain * 60f, VitalsRules.Drain(100f, 60f), 3);
+        }
+
+        [Fact]
+        public void SpawnProtectionAndKillCredit()
+        {
+            Assert.Equal(0f, SpawnProtection.Duration(true, true));
+            Assert.Equal(SpawnProtection.RepeatSeconds, SpawnProtection.Duration(false, true));
+            Assert.Equal(SpawnProtection.Seconds, SpawnProtection.Duration(false, false));
+            Assert.Equal(7, SpawnProtection.Killer(3, 7, 10f));
+            Assert.Equal(-1, SpawnProtection.Killer(3, 3, 1f));
+            Assert.Equal(-1, SpawnProtection.Killer(3, 7, SpawnProtection.KillCredit + 1f));
+            var kills = new SpawnProtection.Kills();
+            Assert.False(kills.Killed(7, 0f));
+            Assert.True(kills.Killed(7, 100f));
+            Assert.False(kills.Killed(7, 100f + SpawnProtection.RepeatWindow + 1f));
+        }
+
+        [Fact]
+        public void ZoneRulesAnswerByZone()
+        {
+            ZoneRules.Planned = p => p.x < 0 ? 1 : 3;
+            try
+            {
+                Assert.True(ZoneRules.IsSafe(new Vector3(-5, 0, 0)));
+                Assert.False(ZoneRules.PlayerMayHurtPlayer(new Vector3(-5, 0, 0), new Vector3(5, 0, 0)));
+                Assert.True(ZoneRules.ShipGunMayHurtShip(new Vector3(5, 0, 0), new Vector3(9, 0, 0)));
+                Assert.False(ZoneRules.DropsPackOnDeath(new Vector3(5, 0, 0), lostToAbyss: true));
+                Assert.True(ZoneRules.DropsPackOnDeath(new Vector3(5, 0, 0), lostToAbyss: false));
+            }
+            finally { ZoneRules.Planned = null; }
+        }
+
+        [Fact]
+        public void NameRulesRefuseBadNames()
+        {
+            Assert.Null(NameRules.Check("  Ada   Lovelace "));
+            Assert.NotNull(NameRules.Check(""));
+            Assert.Equal("That name isn't allowed.", NameRules.Check("TheAdmin"));
+            Assert.Equal("A name has to start with a letter.", NameRules.Check("9lives"));
+            Assert.Equal("Put a letter between spaces, hyphens and apostrophes.", NameRules.Check("Ann--Marie"));
+            Assert.Equal("Ada Lovelace", NameRules.Tidy("  Ada   Lovelace "));
+        }
+
+        [Fact]
+        public void CharacterStoreKeepsCharactersAcrossLoads()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "prinodex-store-" + Guid.NewGuid() + ".json");
+            try
+            {
+                var store = new CharacterStore(path);
+                string owner = CharacterStore.OwnerOf("key");
+                var made = store.Create(owner, "Wren", default, out string error);
+                Assert.Null(error);
+                Assert.NotNull(store.Create(owner, "Ivy", default, out _));
+                Assert.NotNull(store.Create(owner, "Moss", default, out _));
+                Assert.Null(store.Create(owner, "Fern", default, out error));
+                Assert.Contains("3 characters", error);
+                Assert.Null(store.Create(CharacterStore.OwnerOf("other"), "wren", default, out error));
+                Assert.Contains("already has that name", error);
+
+                var state = new CharacterState { Position = new Vector3(1, 2, 3), Hunger = 40f };
+                state.Stacks.Add(new SavedStack { Item = "wood", Amount = 12 });
+                Assert.True(store.SaveState(owner, made.Id, state));
+
+                var again = new CharacterStore(path);
+                var back = again.Get(owner, made.Id);
+                Assert.Equal("Wren", back.Name);
+                Assert.Equal(new Vector3(1, 2, 3), back.State.Position);
+                Assert.Equal(12, back.State.Stacks.Single().Amount);
+                Assert.True(again.Delete(owner, made.Id));
+                Assert.Equal(2, new CharacterStore(path).For(owner).Count);
+            }
+            finally { File.Delete(path); }
+        }
+
+        [Fact]
+        public void LaunchArgsReadOnlyTheShippedOptions()
+        {
+            var args = LaunchArgs.Parse(new[] { "-server", "-port", "7790", "-servername", "Test", "-maxplayers", "8", "-datadir", "/tmp/d", "-latency", "200", "-bot" });
+            Assert.Equal(LaunchMode.Server, args.Mode);
+            Assert.Equal(7790, args.Port);
+            Assert.Equal("Test", args.ServerName);
+            Assert.Equal(8, args.MaxPlayers);
+            Assert.Equal("/tmp/d", args.DataDir);
+            Assert.Equal(0, args.LatencyMs);
+            Assert.False(args.Bot);
+            Assert.Equal(200, LaunchArgs.Parse(new[] { "-latency", "200" }, false).LatencyMs);
+            var client = LaunchArgs.Parse(new[] { "-client", "10.1.2.3", "-maxplayers", "0" });
+            Assert.Equal(LaunchMode.Client, client.Mode);
+            Assert.Equal("10.1.2.3", client.Address);
+            Assert.Equal(50, client.MaxPlayers);
+        }
+
+        [Fact]
+        public void ServerStatusQuestionAndAnswer()
+        {
+            Assert.True(ServerStatus.IsQuestion(ServerStatus.Question, ServerStatus.Question.Length));
+            Assert.False(ServerStatus.IsQuestion(new byte[] { 1, 2 }, 2));
+            var info = ServerStatus.Read(ServerStatus.Answer("A|B", 3, 8, "1.0", false, "Vanilla", "w"), 12).Value;
+            Assert.Equal("A/B", info.Name);
+            Assert.Equal(3, info.Players);
+            Assert.Equal(8, info.MaxPlayers);
+            Assert.Equal("1.0", info.Version);
+            Assert.Equal(12, info.PingMs);
+            Assert.Null(ServerStatus.Read(System.Text.Encoding.UTF8.GetBytes("SKYR|1|x"), 0));
+            Assert.Equal(7791, ServerStatus.PortFor(7790));
+        }
+
+        [Fact]
+        public void RayCapsuleHitsAndMisses()
+        {
+            var a = new Vector3(0, 0, 10);
+            var b = new Vector3(0, 2, 10);
+            Assert.True(RayCapsule.Intersect(new Vector3(0, 1, 0), Vector3.forward, 20f, a, b, 0.5f, out float d));
+            Assert.Equal(9.5f, d, 2);
+            Assert.False(RayCapsule.Intersect(new Vector3(3, 1, 0), Vector3.forward, 20f, a, b, 0.5f, out _));
+            Assert.False(RayCapsule.Intersect(new Vector3(0, 1, 0), Vector3.forward, 5f, a, b, 0.5f, out _));
+            Assert.True(RayCapsule.Intersect(new Vector3(0, 2.3f, 0), Vector3.forward, 20f, a, b, 0.5f, out _));
+        }
+
+        [Fact]
+        public void SkyWeatherIsAPureFunctionOfPlaceAndTime()
+        {
+            var here = SkyWeather.At(120f, -40f, 1000);
+            Assert.Equal(here.Raw, SkyWeather.At(120f, -40f, 1000).Raw);
+            Assert.InRange(here.Cover, 0f, 1f);
+            Assert.InRange(here.Rain, 0f, 1f);
+            Assert.Equal("Rain", new WeatherHere(SkyWeather.RainFrom + SkyWeather.RainSpan).Name);
+            Assert.Equal("Fair", new WeatherHere(0f).Name);
+        }
+    }
+}
