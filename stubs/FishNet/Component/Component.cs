@@ -12,7 +12,6 @@ namespace FishNet.Component.Transforming
     public partial class NetworkTransform : NetworkBehaviour
     {
         public void ForceSend() { }
-        public void ForceSend(uint ticks) { }
     }
 }
 

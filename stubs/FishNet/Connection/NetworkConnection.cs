@@ -22,10 +22,7 @@ namespace FishNet.Connection
         public bool LoadedStartScenes { get; internal set; }
         public bool Disconnecting { get; internal set; }
         public bool IsLocalClient => IsValid && NetworkManager != null && ReferenceEquals(NetworkManager.ClientManager.Connection, this);
-        public bool IsHost => IsLocalClient && NetworkManager.IsServerStarted;
         internal bool Connected;
-
-        public NetworkConnection() : this(null, UNSET_CLIENTID_VALUE) { }
 
         internal NetworkConnection(NetworkManager manager, int clientId)
         {

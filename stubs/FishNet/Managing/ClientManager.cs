@@ -38,8 +38,6 @@ namespace FishNet.Managing.Client
 
         internal ClientManager(NetworkManager manager) => NetworkManager = manager;
 
-        public bool StartConnection() => StartConnection("localhost", NetworkManager.ServerManager.Port);
-
         public bool StartConnection(string address, ushort port)
         {
             if (Started) return false;

@@ -43,8 +43,6 @@ namespace FishNet.Managing
         public bool IsServerStarted => ServerManager.Started;
         public bool IsClientStarted => ClientManager.Started;
         public bool IsHostStarted => IsServerStarted && IsClientStarted;
-        public bool IsServerOnlyStarted => IsServerStarted && !IsClientStarted;
-        public bool IsClientOnlyStarted => !IsServerStarted && IsClientStarted;
         public bool IsOffline => !IsServerStarted && !IsClientStarted;
 
         private void Awake()
@@ -75,14 +73,8 @@ namespace FishNet.Managing
             _inbox.Clear();
         }
 
-        public NetworkObject GetPooledInstantiated(NetworkObject prefab, bool asServer)
-            => GetPooledInstantiated(prefab, prefab.transform.position, prefab.transform.rotation, asServer);
-
         public NetworkObject GetPooledInstantiated(NetworkObject prefab, Vector3 position, Quaternion rotation, bool asServer)
             => Instantiate(prefab, position, rotation);
-
-        public NetworkObject GetPooledInstantiated(GameObject prefab, Vector3 position, Quaternion rotation, bool asServer)
-            => Instantiate(prefab, position, rotation).GetComponent<NetworkObject>();
 
         // What is sent this frame is heard next frame.
         internal void Post(Action delivery) => _inbox.Enqueue(delivery);
@@ -139,12 +131,6 @@ namespace FishNet
         public static ServerManager ServerManager => NetworkManager?.ServerManager;
         public static ClientManager ClientManager => NetworkManager?.ClientManager;
         public static TimeManager TimeManager => NetworkManager?.TimeManager;
-        public static TransportManager TransportManager => NetworkManager?.TransportManager;
-        public static SceneManager SceneManager => NetworkManager?.SceneManager;
-        public static PredictionManager PredictionManager => NetworkManager?.PredictionManager;
         public static bool IsServerStarted => NetworkManager?.IsServerStarted ?? false;
-        public static bool IsClientStarted => NetworkManager?.IsClientStarted ?? false;
-        public static bool IsHostStarted => NetworkManager?.IsHostStarted ?? false;
-        public static bool IsOffline => NetworkManager?.IsOffline ?? true;
     }
 }

@@ -51,12 +51,6 @@ namespace FishNet.Managing.Object
             Objects.Add(networkObject);
         }
 
-        public void AddObjects(IEnumerable<NetworkObject> networkObjects, bool checkForDuplicates = false, bool initializeAdded = true)
-        {
-            foreach (var nob in networkObjects) AddObject(nob, checkForDuplicates, initializeAdded);
-        }
-
-        public void Clear() => Objects.Clear();
     }
 
     public partial class SinglePrefabObjects : PrefabObjects

@@ -17,13 +17,11 @@ namespace FishNet.Managing.Server
         public NetworkManager NetworkManager { get; }
         public bool Started { get; private set; }
         public ushort Port { get; private set; } = 7770;
-        public bool StartOnHeadless { get; private set; } = true;
         public Dictionary<int, NetworkConnection> Clients { get; } = new Dictionary<int, NetworkConnection>();
         public Dictionary<int, NetworkObject> Spawned { get; } = new Dictionary<int, NetworkObject>();
 
         public event Action<ServerConnectionStateArgs> OnServerConnectionState;
         public event Action<NetworkConnection, RemoteConnectionStateArgs> OnRemoteConnectionState;
-        public event Action<NetworkConnection, bool> OnAuthenticationResult;
 
         readonly Dictionary<Type, List<Delegate>> _handlers = new Dictionary<Type, List<Delegate>>();
         readonly List<NetworkObject> _sceneObjects = new List<NetworkObject>();
@@ -32,9 +30,7 @@ namespace FishNet.Managing.Server
 
         internal ServerManager(NetworkManager manager) => NetworkManager = manager;
 
-        public void SetStartOnHeadless(bool value) => StartOnHeadless = value;
-
-        public bool StartConnection() => StartConnection(Port);
+        public void SetStartOnHeadless(bool value) { }
 
         public bool StartConnection(ushort port)
         {
@@ -93,7 +89,6 @@ namespace FishNet.Managing.Server
         internal void Authenticate(NetworkConnection connection)
         {
             connection.IsAuthenticated = true;
-            NetworkManager.Invoke(OnAuthenticationResult, connection, true);
         }
 
         internal void LoadedStartScenes(NetworkConnection connection)
@@ -145,18 +140,11 @@ namespace FishNet.Managing.Server
                 if (connection.LoadedStartScenes && connection.IsActive && nob.IsSpawned) Observe(nob, connection);
         }
 
-        public void Despawn(GameObject go, DespawnType? despawnType = null)
-        {
-            var nob = go == null ? null : go.GetComponent<NetworkObject>();
-            if (nob != null) Despawn(nob, despawnType);
-        }
-
         public void Despawn(NetworkObject nob, DespawnType? despawnType = null) => Despawn(nob, false);
 
         void Despawn(NetworkObject nob, bool keepSceneObject)
         {
             if (nob == null || !nob.IsServerInitialized) return;
-            foreach (var connection in nob.Observers.ToArray()) nob.InvokeDespawnServer(connection);
             nob.StopServer();
             Spawned.Remove(nob.ObjectId);
             if (nob.IsSceneObject)
@@ -200,11 +188,6 @@ namespace FishNet.Managing.Server
             if (!Started || connection == null || !connection.IsActive) return;
             if (requireAuthenticated && !connection.IsAuthenticated) return;
             if (connection.IsLocalClient) NetworkManager.ClientManager.Receive(message, channel);
-        }
-
-        public void Broadcast<T>(T message, bool requireAuthenticated = true, Channel channel = Channel.Reliable) where T : struct, IBroadcast
-        {
-            foreach (var connection in Clients.Values.ToArray()) Broadcast(connection, message, requireAuthenticated, channel);
         }
     }
 }

@@ -10,37 +10,19 @@ namespace FishNet.Object
     public sealed partial class ServerRpcAttribute : Attribute
     {
         public bool RequireOwnership = true;
-        public bool RunLocally = false;
-        public int DataLength = -1;
     }
 
     [AttributeUsage(AttributeTargets.Method, Inherited = true, AllowMultiple = false)]
     public sealed partial class ObserversRpcAttribute : Attribute
     {
         public bool ExcludeOwner = false;
-        public bool ExcludeServer = false;
-        public bool BufferLast = false;
-        public bool RunLocally = false;
-        public int DataLength = -1;
     }
 
     [AttributeUsage(AttributeTargets.Method, Inherited = true, AllowMultiple = false)]
-    public sealed partial class TargetRpcAttribute : Attribute
-    {
-        public bool ExcludeServer = false;
-        public bool RunLocally = false;
-        public bool ValidateTarget = true;
-        public int DataLength = -1;
-    }
+    public sealed partial class TargetRpcAttribute : Attribute { }
 
     [AttributeUsage(AttributeTargets.Method | AttributeTargets.Property, Inherited = true, AllowMultiple = false)]
     public sealed partial class ServerAttribute : Attribute { }
-
-    [AttributeUsage(AttributeTargets.Method | AttributeTargets.Property, Inherited = true, AllowMultiple = false)]
-    public sealed partial class ClientAttribute : Attribute
-    {
-        public bool RequireOwnership = false;
-    }
 
     [AttributeUsage(AttributeTargets.Method, Inherited = true, AllowMultiple = false)]
     public sealed partial class ReplicateAttribute : Attribute { }
@@ -66,11 +48,7 @@ namespace FishNet.Object.Prediction
 
     public static partial class ReplicateStateExtensions
     {
-        public static bool IsValid(this ReplicateState value) => value != ReplicateState.Invalid;
-        public static bool IsTicked(this ReplicateState value) => (value & ReplicateState.Ticked) != 0;
         public static bool IsReplayed(this ReplicateState value) => (value & ReplicateState.Replayed) != 0;
-        public static bool IsCreated(this ReplicateState value) => (value & ReplicateState.Created) != 0;
-        public static bool IsFuture(this ReplicateState value) => value != ReplicateState.Invalid && (value & ReplicateState.Created) == 0;
     }
 
     public partial interface IReplicateData

@@ -11,7 +11,6 @@ using FishNet.Managing.Predicting;
 using FishNet.Managing.Scened;
 using FishNet.Managing.Server;
 using FishNet.Managing.Timing;
-using FishNet.Managing.Transporting;
 using FishNet.Object.Synchronizing;
 using UnityEngine;
 
@@ -36,7 +35,6 @@ namespace FishNet.Object
         public virtual void OnOwnershipServer(NetworkConnection prevOwner) { }
         public virtual void OnOwnershipClient(NetworkConnection prevOwner) { }
         public virtual void OnSpawnServer(NetworkConnection connection) { }
-        public virtual void OnDespawnServer(NetworkConnection connection) { }
         public virtual void CreateReconcile() { }
 
         // The nearest NetworkObject on this object or a parent.
@@ -60,20 +58,14 @@ namespace FishNet.Object
         public TimeManager TimeManager => NetworkManager?.TimeManager;
         public SceneManager SceneManager => NetworkManager?.SceneManager;
         public PredictionManager PredictionManager => NetworkManager?.PredictionManager;
-        public TransportManager TransportManager => NetworkManager?.TransportManager;
 
         public bool IsServerStarted => NetworkManager?.IsServerStarted ?? false;
         public bool IsClientStarted => NetworkManager?.IsClientStarted ?? false;
         public bool IsHostStarted => IsServerStarted && IsClientStarted;
-        public bool IsServerOnlyStarted => IsServerStarted && !IsClientStarted;
-        public bool IsClientOnlyStarted => !IsServerStarted && IsClientStarted;
         public bool IsOffline => !IsServerStarted && !IsClientStarted;
         public bool IsServerInitialized => NetworkObject != null && NetworkObject.IsServerInitialized;
         public bool IsClientInitialized => NetworkObject != null && NetworkObject.IsClientInitialized;
-        public bool IsHostInitialized => IsServerInitialized && IsClientInitialized;
         public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
-        public bool IsDeinitializing => NetworkObject != null && NetworkObject.IsDeinitializing;
-        public bool IsSceneObject => NetworkObject != null && NetworkObject.IsSceneObject;
         public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
         public NetworkConnection Owner => NetworkObject != null ? NetworkObject.Owner : NetworkConnection.Empty;
         public int OwnerId => Owner.ClientId;
@@ -87,10 +79,7 @@ namespace FishNet.Object
             if (NetworkObject != null) NetworkObject.Despawn(despawnType);
         }
 
-        public void Despawn(NetworkObject nob, DespawnType? despawnType = null) => ServerManager?.Despawn(nob, despawnType);
-        public void Despawn(GameObject go, DespawnType? despawnType = null) => ServerManager?.Despawn(go, despawnType);
         public void GiveOwnership(NetworkConnection newOwner) => NetworkObject?.GiveOwnership(newOwner);
-        public void RemoveOwnership() => NetworkObject?.RemoveOwnership();
 
         // The SyncVar/SyncList/SyncDictionary fields of this behaviour, bound to it when it spawns.
         internal void BindSyncTypes()

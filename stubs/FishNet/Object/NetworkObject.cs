@@ -6,9 +6,7 @@ using System;
 using System.Collections.Generic;
 using FishNet.Connection;
 using FishNet.Managing;
-using FishNet.Managing.Client;
 using FishNet.Managing.Server;
-using FishNet.Managing.Timing;
 using UnityEngine;
 
 namespace FishNet.Object
@@ -29,7 +27,6 @@ namespace FishNet.Object
 
         public bool IsServerInitialized { get; private set; }
         public bool IsClientInitialized { get; private set; }
-        public bool IsHostInitialized => IsServerInitialized && IsClientInitialized;
         public bool IsSpawned => IsServerInitialized || IsClientInitialized;
         public bool IsDeinitializing { get; private set; }
         internal bool OnStartServerCalled { get; private set; }
@@ -37,12 +34,8 @@ namespace FishNet.Object
 
         public NetworkManager NetworkManager => _manager != null ? _manager : InstanceFinder.NetworkManager;
         public ServerManager ServerManager => NetworkManager?.ServerManager;
-        public ClientManager ClientManager => NetworkManager?.ClientManager;
-        public TimeManager TimeManager => NetworkManager?.TimeManager;
         public bool IsServerStarted => NetworkManager?.IsServerStarted ?? false;
         public bool IsClientStarted => NetworkManager?.IsClientStarted ?? false;
-        public bool IsHostStarted => IsServerStarted && IsClientStarted;
-        public bool IsOffline => !IsServerStarted && !IsClientStarted;
         public bool IsOwner => IsClientInitialized && Owner.IsLocalClient;
         public NetworkConnection LocalConnection => NetworkManager?.ClientManager.Connection ?? NetworkConnection.Empty;
 
@@ -76,8 +69,6 @@ namespace FishNet.Object
             foreach (var nb in NetworkBehaviours) NetworkManager.Run(() => nb.OnOwnershipServer(previous));
             if (IsClientInitialized) foreach (var nb in NetworkBehaviours) NetworkManager.Run(() => nb.OnOwnershipClient(previous));
         }
-
-        public void RemoveOwnership() => GiveOwnership(NetworkConnection.Empty);
 
         internal void StartServer(NetworkManager manager, int objectId, NetworkConnection owner)
         {
@@ -116,11 +107,6 @@ namespace FishNet.Object
         internal void InvokeSpawnServer(NetworkConnection connection)
         {
             foreach (var nb in NetworkBehaviours) NetworkManager.Run(() => nb.OnSpawnServer(connection));
-        }
-
-        internal void InvokeDespawnServer(NetworkConnection connection)
-        {
-            foreach (var nb in NetworkBehaviours) NetworkManager.Run(() => nb.OnDespawnServer(connection));
         }
 
         internal void StopClient()

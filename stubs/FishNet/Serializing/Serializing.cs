@@ -18,11 +18,7 @@ namespace FishNet.Serializing
 
         public Writer() => _out = new BinaryWriter(_stream, Encoding.UTF8, true);
 
-        public int Length => (int)_stream.Length;
-        public byte[] GetBuffer() => _stream.GetBuffer();
-        public ArraySegment<byte> GetArraySegment() => new ArraySegment<byte>(_stream.GetBuffer(), 0, Length);
         public byte[] ToArray() => _stream.ToArray();
-        public void Reset() => _stream.SetLength(0);
 
         public void WriteBoolean(bool value) => _out.Write(value);
         public void WriteUInt8Unpacked(byte value) => _out.Write(value);
@@ -44,12 +40,9 @@ namespace FishNet.Serializing
             _out.Write(bytes);
         }
 
-        public void WriteUInt8Array(byte[] value, int offset, int count) => _out.Write(value, offset, count);
-
         public void WriteVector2(Vector2 value) { WriteSingle(value.x); WriteSingle(value.y); }
         public void WriteVector3(Vector3 value) { WriteSingle(value.x); WriteSingle(value.y); WriteSingle(value.z); }
         public void WriteQuaternion(Quaternion value) { WriteSingle(value.x); WriteSingle(value.y); WriteSingle(value.z); WriteSingle(value.w); }
-        public void WriteColor(Color value) { WriteSingle(value.r); WriteSingle(value.g); WriteSingle(value.b); WriteSingle(value.a); }
 
         public void WriteNetworkObject(NetworkObject nob) => WriteInt32(nob != null && nob.IsSpawned ? nob.ObjectId : -1);
 
@@ -64,13 +57,6 @@ namespace FishNet.Serializing
         {
             if (value == null) { WriteInt32(UNSET_COLLECTION_SIZE_VALUE); return; }
             WriteInt32(value.Length);
-            foreach (var item in value) Write(item);
-        }
-
-        public void WriteList<T>(List<T> value)
-        {
-            if (value == null) { WriteInt32(UNSET_COLLECTION_SIZE_VALUE); return; }
-            WriteInt32(value.Count);
             foreach (var item in value) Write(item);
         }
 
@@ -89,9 +75,6 @@ namespace FishNet.Serializing
         public Reader(byte[] bytes) : this(new ArraySegment<byte>(bytes)) { }
         public Reader(ArraySegment<byte> segment)
             => _in = new BinaryReader(new MemoryStream(segment.Array ?? Array.Empty<byte>(), segment.Offset, segment.Count, false), Encoding.UTF8);
-
-        public int Position => (int)_in.BaseStream.Position;
-        public int Remaining => (int)(_in.BaseStream.Length - _in.BaseStream.Position);
 
         public bool ReadBoolean() => _in.ReadBoolean();
         public byte ReadUInt8Unpacked() => _in.ReadByte();
@@ -112,12 +95,9 @@ namespace FishNet.Serializing
             return Encoding.UTF8.GetString(_in.ReadBytes(length));
         }
 
-        public byte[] ReadUInt8ArrayAllocated(int count) => _in.ReadBytes(count);
-
         public Vector2 ReadVector2() => new Vector2(ReadSingle(), ReadSingle());
         public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
         public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
-        public Color ReadColor() => new Color(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
 
         public NetworkObject ReadNetworkObject()
         {
@@ -141,15 +121,6 @@ namespace FishNet.Serializing
             var array = new T[count];
             for (int i = 0; i < count; i++) array[i] = Read<T>();
             return array;
-        }
-
-        public List<T> ReadListAllocated<T>()
-        {
-            int count = ReadInt32();
-            if (count == Writer.UNSET_COLLECTION_SIZE_VALUE) return null;
-            var list = new List<T>(count);
-            for (int i = 0; i < count; i++) list.Add(Read<T>());
-            return list;
         }
 
         public T Read<T>()
@@ -192,7 +163,6 @@ namespace FishNet.Serializing
             [typeof(Vector2)] = ((Action<Writer, Vector2>)((w, v) => w.WriteVector2(v)), (Func<Reader, Vector2>)(r => r.ReadVector2())),
             [typeof(Vector3)] = ((Action<Writer, Vector3>)((w, v) => w.WriteVector3(v)), (Func<Reader, Vector3>)(r => r.ReadVector3())),
             [typeof(Quaternion)] = ((Action<Writer, Quaternion>)((w, v) => w.WriteQuaternion(v)), (Func<Reader, Quaternion>)(r => r.ReadQuaternion())),
-            [typeof(Color)] = ((Action<Writer, Color>)((w, v) => w.WriteColor(v)), (Func<Reader, Color>)(r => r.ReadColor())),
             [typeof(NetworkObject)] = ((Action<Writer, NetworkObject>)((w, v) => w.WriteNetworkObject(v)), (Func<Reader, NetworkObject>)(r => r.ReadNetworkObject())),
         };
 

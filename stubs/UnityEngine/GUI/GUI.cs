@@ -4,8 +4,7 @@ namespace UnityEngine
 {
     public static partial class GUI
     {
-        static GUISkin _skin;
-        public static GUISkin skin { get => _skin ??= new GUISkin(); set => _skin = value; }
+        public static GUISkin skin { get; } = new GUISkin();
         public static Color color = Color.white;
         public static bool enabled = true;
         public static bool changed;
@@ -46,7 +45,6 @@ namespace UnityEngine
             return value;
         }
 
-
         internal static int Cells(string kind, Rect position, int selected, string[] texts, int xCount)
         {
             xCount = Mathf.Max(1, xCount);
@@ -61,8 +59,6 @@ namespace UnityEngine
             return chosen;
         }
 
-        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) =>
-            BeginScrollView(position, scrollPosition, viewRect, false, false, null, null);
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar) =>
             BeginScrollView(position, scrollPosition, viewRect, false, false, horizontalScrollbar, verticalScrollbar);
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical,

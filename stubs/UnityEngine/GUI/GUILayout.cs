@@ -122,23 +122,22 @@ namespace UnityEngine
 
         public static void Label(string text, params GUILayoutOption[] options) => Label(new GUIContent(text), GUI.skin.label, options);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => Label(new GUIContent(text), style, options);
-        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) =>
+        static void Label(GUIContent content, GUIStyle style, GUILayoutOption[] options) =>
             GUI.Label(Sized(content, style ?? GUI.skin.label, options, true), content);
 
         public static bool Button(string text, params GUILayoutOption[] options) => Button(new GUIContent(text), GUI.skin.button, options);
-        public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) =>
+        static bool Button(GUIContent content, GUIStyle style, GUILayoutOption[] options) =>
             GUI.Button(Sized(content, style ?? GUI.skin.button, options, true), content, style);
 
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => Toggle(value, text, GUI.skin.toggle, options);
         public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options)
         {
             var content = new GUIContent(text);
-            return GUI.Toggle(Sized(content, style ?? GUI.skin.toggle, options, false), value, content, style);
+            return GUI.Toggle(Sized(content, style ?? GUI.skin.button, options, false), value, content, style);
         }
 
         public static string TextField(string text, params GUILayoutOption[] options) => TextField(text, -1, GUI.skin.textField, options);
         public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => TextField(text, maxLength, GUI.skin.textField, options);
-        public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options) =>
+        static string TextField(string text, int maxLength, GUIStyle style, GUILayoutOption[] options) =>
             GUI.TextField(Sized(new GUIContent(text), style ?? GUI.skin.textField, options, true), text, maxLength, style);
 
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) =>

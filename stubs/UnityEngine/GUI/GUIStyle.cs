@@ -85,7 +85,6 @@ namespace UnityEngine
         public GUIStyle box = Style(4, 4, 4, 4, TextAnchor.UpperCenter, true);
         public GUIStyle textField = Style(3, 3, 2, 3, TextAnchor.UpperLeft, false);
         public GUIStyle verticalScrollbar = Style(0, 0, 0, 0, TextAnchor.UpperLeft, false);
-        internal GUIStyle toggle = Style(15, 0, 3, 0, TextAnchor.UpperLeft, false);
 
         static GUIStyle Style(int l, int r, int t, int b, TextAnchor anchor, bool wrap) =>
             new GUIStyle { padding = new RectOffset(l, r, t, b), margin = new RectOffset(4, 4, 2, 2), alignment = anchor, wordWrap = wrap };

@@ -23,8 +23,6 @@ namespace UnityEngine.StandIn
         static readonly List<Hold> _held = new List<Hold>();
         static Vector2 _delta, _scroll;
 
-        public static bool Pending => _next < _script.Count || _soon.Count > 0 || _held.Count > 0;
-
         public static void Load(TextReader reader)
         {
             int n = 0;
@@ -75,7 +73,7 @@ namespace UnityEngine.StandIn
         static float? Num(string s) => float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out float v) ? v : null;
         static void Warn(string message) => Console.Error.WriteLine("[StandIn.Input] " + message);
 
-        public static Key? KeyNamed(string name)
+        static Key? KeyNamed(string name)
         {
             if (name.Length == 1 && char.IsDigit(name[0])) return name[0] == '0' ? Key.Digit0 : Key.Digit1 + (name[0] - '1');
             switch (name.ToLowerInvariant())

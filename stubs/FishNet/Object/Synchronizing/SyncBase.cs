@@ -6,39 +6,13 @@ using System;
 
 namespace FishNet.Object.Synchronizing
 {
-    public enum ReadPermission : byte { Observers = 0, OwnerOnly = 1, ExcludeOwner = 2 }
-    public enum WritePermission : byte { ServerOnly = 0, ClientUnsynchronized = 1 }
-
-    public partial struct SyncTypeSettings
-    {
-        public WritePermission WritePermission;
-        public ReadPermission ReadPermission;
-        public float SendRate;
-        public Transporting.Channel Channel;
-
-        public SyncTypeSettings(float sendRate)
-        {
-            WritePermission = WritePermission.ServerOnly;
-            ReadPermission = ReadPermission.Observers;
-            SendRate = sendRate;
-            Channel = Transporting.Channel.Reliable;
-        }
-
-        public SyncTypeSettings(WritePermission writePermission, ReadPermission readPermission)
-        {
-            WritePermission = writePermission;
-            ReadPermission = readPermission;
-            SendRate = 0.1f;
-            Channel = Transporting.Channel.Reliable;
-        }
-    }
+    // Send rate, permissions and channel mean nothing in process.
+    public partial struct SyncTypeSettings { }
 
     public abstract partial class SyncBase
     {
         public SyncTypeSettings Settings;
         public NetworkBehaviour NetworkBehaviour { get; private set; }
-        public bool IsInitialized => NetworkBehaviour != null;
-        public bool IsNetworkInitialized => NetworkBehaviour != null && (NetworkBehaviour.IsServerInitialized || NetworkBehaviour.IsClientInitialized);
 
         protected SyncBase() { }
         protected SyncBase(SyncTypeSettings settings) => Settings = settings;
