@@ -48,6 +48,7 @@ namespace FishNet.Managing
         private void Awake()
         {
             if (!_instances.Contains(this)) _instances.Add(this);
+            Application.quitting += StopAll;
         }
 
         private void Update()
@@ -58,14 +59,15 @@ namespace FishNet.Managing
             TimeManager.Advance(Time.unscaledDeltaTime);
         }
 
-        private void OnApplicationQuit() => StopAll();
-
         private void OnDestroy()
         {
+            Application.quitting -= StopAll;
             StopAll();
             _instances.Remove(this);
         }
 
+        // When the application quits (after the game's quitting handlers, before anything is destroyed) or the
+        // manager goes: the local client leaves, then the server stops.
         void StopAll()
         {
             if (_client != null) _client.StopConnection();

@@ -25,6 +25,7 @@ namespace FishNet.Managing.Server
 
         readonly Dictionary<Type, List<Delegate>> _handlers = new Dictionary<Type, List<Delegate>>();
         readonly List<NetworkObject> _sceneObjects = new List<NetworkObject>();
+        bool _stopping;
         int _nextObjectId;
         int _nextClientId;
 
@@ -45,9 +46,11 @@ namespace FishNet.Managing.Server
 
         public bool StopConnection(bool sendDisconnectMessage)
         {
-            if (!Started) return false;
-            Started = false;
+            if (!Started || _stopping) return false;
+            // Still started while Stopping is heard (the game saves its world then); its objects stop after.
+            _stopping = true;
             Raise(LocalConnectionState.Stopping);
+            Started = _stopping = false;
             foreach (var connection in Clients.Values.ToArray()) Kick(connection);
             foreach (var nob in Spawned.Values.OrderByDescending(n => n.ObjectId).ToArray()) Despawn(nob, keepSceneObject: true);
             Spawned.Clear();

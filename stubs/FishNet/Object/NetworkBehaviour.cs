@@ -84,7 +84,6 @@ namespace FishNet.Object
         // The SyncVar/SyncList/SyncDictionary fields of this behaviour, bound to it when it spawns.
         internal void BindSyncTypes()
         {
-            if (_syncTypes != null) return;
             _syncTypes = new List<SyncBase>();
             foreach (var field in FieldsOf(GetType()))
                 if (field.GetValue(this) is SyncBase sync)

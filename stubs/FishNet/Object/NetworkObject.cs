@@ -70,6 +70,20 @@ namespace FishNet.Object
             if (IsClientInitialized) foreach (var nb in NetworkBehaviours) NetworkManager.Run(() => nb.OnOwnershipClient(previous));
         }
 
+        // A clone of a spawned object starts unspawned.
+        private void Awake()
+        {
+            _manager = null;
+            _behaviours = null;
+            _networkStarted = false;
+            ObjectId = -1;
+            IsSceneObject = false;
+            Owner = NetworkConnection.Empty;
+            Observers.Clear();
+            IsServerInitialized = IsClientInitialized = IsDeinitializing = false;
+            OnStartServerCalled = OnStartClientCalled = false;
+        }
+
         internal void StartServer(NetworkManager manager, int objectId, NetworkConnection owner)
         {
             _manager = manager;

@@ -186,7 +186,8 @@ namespace UnityEngine.StandIn
             MouseMovedTo(Gui.MousePosition + new Vector2(dx, -dy));
             int held = -1;
             for (int i = 4; i >= 0; i--) if (Mouse.current.Button(i).isPressed) held = i;
-            Gui.Events.Enqueue(new Event { type = held >= 0 ? EventType.MouseDrag : EventType.MouseMove, button = Math.Max(0, held), delta = new Vector2(dx, -dy), screenPosition = Gui.MousePosition, modifiers = Modifiers() });
+            Gui.Events.Enqueue(new Event { type = held >= 0 ? EventType.MouseDrag : EventType.MouseMove, button = Math.Max(0, held),
+                delta = new Vector2(dx, -dy), screenPosition = Gui.MousePosition, modifiers = Modifiers() });
         }
 
         static void DoScroll(float dy)

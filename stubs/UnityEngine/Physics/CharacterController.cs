@@ -30,8 +30,6 @@ namespace UnityEngine
         public float stepOffset { get; set; } = 0.3f;
         public float skinWidth { get; set; } = 0.08f;
         public float minMoveDistance { get; set; } = 0.001f;
-        public bool detectCollisions { get; set; } = true;
-        public bool enableOverlapRecovery { get; set; } = true;
         public bool isGrounded { get; private set; }
         public Vector3 velocity { get; private set; }
         public CollisionFlags collisionFlags { get; private set; }
@@ -51,6 +49,7 @@ namespace UnityEngine
         readonly List<Contact> _contacts = new List<Contact>();
         Vector3 _offset;   // capsule centre from the transform's position
         float _r, _half, _cosLimit;
+        Vector3 _sideDir;
         CollisionFlags _flags;
 
         public CollisionFlags Move(Vector3 motion)
@@ -73,6 +72,7 @@ namespace UnityEngine
                 Vector3 before = pos;
                 Pass(ref pos, Vector3.up * (up + step), 0);
                 float lifted = Math.Max(0f, pos.y - before.y - up);
+                _sideDir = side.normalized;
                 Pass(ref pos, side, 1);
                 Pass(ref pos, Vector3.down * (down + lifted), 2);
             }
@@ -153,7 +153,6 @@ namespace UnityEngine
         {
             if (depth < 1e-5f) return false;
             Vector3 push = n;
-            float bottom = pos.y + _offset.y - _half, top = pos.y + _offset.y + _half;
             if (pass == 2 && n.y >= _cosLimit)
             {
                 // walkable ground met on the way down stops the capsule where it is
@@ -171,10 +170,14 @@ namespace UnityEngine
             pos += push * (depth + 1e-4f);
             float into = Vector3.Dot(delta, push);
             if (into < 0f) delta -= push * into;
-            var kind = point.y <= bottom + 1e-3f && n.y > 0f ? CollisionFlags.Below : point.y >= top - 1e-3f && n.y < 0f ? CollisionFlags.Above : CollisionFlags.Sides;
+            // as Unity's controller: what the up leg meets is above, the side leg the sides, the down leg below;
+            // a touch that does not face the leg's motion is a leftover and not reported
+            var kind = pass == 0 ? CollisionFlags.Above : pass == 1 ? CollisionFlags.Sides : CollisionFlags.Below;
+            float facing = pass == 0 ? -n.y : pass == 1 ? -Vector3.Dot(n, _sideDir) : n.y;
+            if (facing < 0.05f) return true;
             _flags |= kind;
-            // one hit per collider, leg and side of the capsule: the latest
-            var contact = new Contact { Collider = c, Point = point, Normal = n, Kind = pass * 8 + (int)kind };
+            // one hit per collider and leg: the latest
+            var contact = new Contact { Collider = c, Point = point, Normal = n, Kind = pass };
             for (int i = 0; i < _contacts.Count; i++)
                 if (_contacts[i].Collider == c && _contacts[i].Kind == contact.Kind) { _contacts[i] = contact; return true; }
             _contacts.Add(contact);

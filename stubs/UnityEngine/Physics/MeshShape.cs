@@ -11,8 +11,8 @@ namespace UnityEngine
         public readonly Vector3[] V;
         public readonly int[] T;
         public readonly Bounds Local;
-        float[] _box = new float[96];
-        int[] _first = new int[16], _count = new int[16];
+        float[] _box;
+        int[] _first, _count;
         int _nodes;
         readonly int[] _order;
 
@@ -32,54 +32,53 @@ namespace UnityEngine
             int n = T.Length / 3;
             _order = new int[n];
             if (n == 0) return;
-            var min = new Vector3[n];
-            var max = new Vector3[n];
-            var mid = new Vector3[n];
+            // per triangle: min xyz, max xyz
+            var tb = new float[6 * n];
             for (int i = 0; i < n; i++)
             {
                 Vector3 a = V[T[3 * i]], b = V[T[3 * i + 1]], c = V[T[3 * i + 2]];
-                min[i] = Vector3.Min(a, Vector3.Min(b, c));
-                max[i] = Vector3.Max(a, Vector3.Max(b, c));
-                mid[i] = (min[i] + max[i]) * 0.5f;
+                int o = 6 * i;
+                tb[o] = Math.Min(a.x, Math.Min(b.x, c.x)); tb[o + 1] = Math.Min(a.y, Math.Min(b.y, c.y)); tb[o + 2] = Math.Min(a.z, Math.Min(b.z, c.z));
+                tb[o + 3] = Math.Max(a.x, Math.Max(b.x, c.x)); tb[o + 4] = Math.Max(a.y, Math.Max(b.y, c.y)); tb[o + 5] = Math.Max(a.z, Math.Max(b.z, c.z));
                 _order[i] = i;
             }
-            Build(0, n, min, max, mid, new float[n]);
+            _first = new int[2 * n + 1];
+            _count = new int[2 * n + 1];
+            _box = new float[6 * (2 * n + 1)];
+            Build(0, n, tb, new float[n]);
             Local = new Bounds(new Vector3((_box[0] + _box[3]) * 0.5f, (_box[1] + _box[4]) * 0.5f, (_box[2] + _box[5]) * 0.5f),
                 new Vector3(_box[3] - _box[0], _box[4] - _box[1], _box[5] - _box[2]));
         }
 
-        int Build(int start, int end, Vector3[] min, Vector3[] max, Vector3[] mid, float[] keys)
+        int Build(int start, int end, float[] tb, float[] keys)
         {
-            int node = _nodes++;
-            if (_nodes > _first.Length)
+            int node = _nodes++, b = node * 6;
+            float x0 = float.MaxValue, y0 = x0, z0 = x0, x1 = float.MinValue, y1 = x1, z1 = x1;
+            float cx0 = x0, cy0 = x0, cz0 = x0, cx1 = x1, cy1 = x1, cz1 = x1;
+            for (int i = start; i < end; i++)
             {
-                Array.Resize(ref _first, _first.Length * 2);
-                Array.Resize(ref _count, _count.Length * 2);
-                Array.Resize(ref _box, _first.Length * 6);
+                int o = 6 * _order[i];
+                float ax = tb[o], ay = tb[o + 1], az = tb[o + 2], bx = tb[o + 3], by = tb[o + 4], bz = tb[o + 5];
+                if (ax < x0) x0 = ax; if (ay < y0) y0 = ay; if (az < z0) z0 = az;
+                if (bx > x1) x1 = bx; if (by > y1) y1 = by; if (bz > z1) z1 = bz;
+                float mx = ax + bx, my = ay + by, mz = az + bz;
+                if (mx < cx0) cx0 = mx; if (mx > cx1) cx1 = mx;
+                if (my < cy0) cy0 = my; if (my > cy1) cy1 = my;
+                if (mz < cz0) cz0 = mz; if (mz > cz1) cz1 = mz;
             }
-            Vector3 lo = min[_order[start]], hi = max[_order[start]], clo = mid[_order[start]], chi = clo;
-            for (int i = start + 1; i < end; i++)
-            {
-                int t = _order[i];
-                lo = Vector3.Min(lo, min[t]); hi = Vector3.Max(hi, max[t]);
-                clo = Vector3.Min(clo, mid[t]); chi = Vector3.Max(chi, mid[t]);
-            }
-            int b = node * 6;
-            _box[b] = lo.x; _box[b + 1] = lo.y; _box[b + 2] = lo.z; _box[b + 3] = hi.x; _box[b + 4] = hi.y; _box[b + 5] = hi.z;
+            _box[b] = x0; _box[b + 1] = y0; _box[b + 2] = z0; _box[b + 3] = x1; _box[b + 4] = y1; _box[b + 5] = z1;
             if (end - start <= 4)
             {
                 _first[node] = start; _count[node] = end - start;
                 return node;
             }
-            Vector3 span = chi - clo;
-            int axis = span.x >= span.y && span.x >= span.z ? 0 : span.y >= span.z ? 1 : 2;
-            for (int i = start; i < end; i++) keys[i] = mid[_order[i]][axis];
+            float sx = cx1 - cx0, sy = cy1 - cy0, sz = cz1 - cz0;
+            int axis = sx >= sy && sx >= sz ? 0 : sy >= sz ? 1 : 2;
+            for (int i = start; i < end; i++) { int o = 6 * _order[i] + axis; keys[i] = tb[o] + tb[o + 3]; }
             int half = (start + end) / 2;
             Select(keys, start, end - 1, half);
-            _count[node] = 0;
-            Build(start, half, min, max, mid, keys);
-            int right = Build(half, end, min, max, mid, keys);
-            _first[node] = right;   // after the call: the arrays may have grown
+            Build(start, half, tb, keys);
+            _first[node] = Build(half, end, tb, keys);
             return node;
         }
 

@@ -31,6 +31,11 @@ namespace UnityEngine
         }
         public static void SyncTransforms() => s_epoch++;
 
+        static Physics()
+        {
+            StandIn.Player.Resetting += () => { queriesHitTriggers = true; queriesHitBackfaces = false; autoSyncTransforms = false; s_epoch++; };
+        }
+
         // The broad phase: every collider made, with its world bounds as of the last sync.
         struct Box { public float X0, Y0, Z0, X1, Y1, Z1; }
         static Collider[] s_cols = new Collider[256];

@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+
+namespace Prinodex.Tests
+{
+    using Player = UnityEngine.StandIn.Player;
+
+    /// <summary>
+    /// The game as host/ starts it, for the tests: boots the stand-in player with launch options,
+    /// builds PrinodexScene, steps its frames and resets it after. Tests that use it go in the
+    /// "Scene" collection (one scene at a time) and call Reset in a finally.
+    /// </summary>
+    public static class Scene
+    {
+        static readonly List<string> s_log = new List<string>();
+        static readonly List<string> s_errors = new List<string>();
+        static readonly List<string> s_folders = new List<string>();
+
+        /// <summary>Everything logged since Start, one message a line.</summary>
+        public static IReadOnlyList<string> Log => s_log;
+
+        /// <summary>The exceptions and errors logged since Start, caught ones included.</summary>
+        public static IReadOnlyList<string> Errors => s_errors;
+
+        /// <summary>A fresh, empty folder under the temp folder (for -datadir), deleted by Reset.</summary>
+        public static string Folder()
+        {
+            var path = Path.Combine(Path.GetTempPath(), "prinodex-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(path);
+            s_folders.Add(path);
+            return path;
+        }
+
+        /// <summary>Boots the player with these launch options and loads the scene, as host/ does.</summary>
+        public static PrinodexScene Start(params string[] args)
+        {
+            Environment.SetEnvironmentVariable("PRINODEX_OFFICIAL_HOST", "127.0.0.1");
+            s_log.Clear();
+            s_errors.Clear();
+            Player.PersistentDataPath = Folder();
+            Player.Boot(args);
+            Application.logMessageReceived += Record;
+            var scene = new GameObject("PrinodexScene").AddComponent<PrinodexScene>();
+            Player.SceneLoaded();
+            return scene;
+        }
+
+        /// <summary>Steps frames of dt until done says so or seconds of game time have passed; whether it was done.</summary>
+        public static bool RunUntil(Func<bool> done, float seconds, float dt = 0.05f)
+        {
+            for (float t = 0f; t < seconds && !Player.QuitRequested; t += dt)
+            {
+                if (done()) return true;
+                Player.Step(dt);
+            }
+            return done();
+        }
+
+        /// <summary>
+        /// Steps frames of 20 ms, each taking at least 20 ms of real time, until done says so or seconds
+        /// have passed: for what the game makes on worker threads in real time, like an island's ground.
+        /// </summary>
+        public static bool WaitUntil(Func<bool> done, float seconds)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            for (int frame = 1; clock.Elapsed.TotalSeconds < seconds && !Player.QuitRequested; frame++)
+            {
+                if (done()) return true;
+                Player.Step(0.02f);
+                var ahead = frame * 20 - (int)clock.ElapsedMilliseconds;
+                if (ahead > 0) System.Threading.Thread.Sleep(ahead);
+            }
+            return done();
+        }
+
+        /// <summary>Whether a logged line holds this text.</summary>
+        public static bool Logged(string text) => s_log.Exists(line => line.Contains(text));
+
+        /// <summary>Destroys the scene, clears the stand-ins' state and deletes the folders made.</summary>
+        public static void Reset()
+        {
+            Player.Reset();
+            foreach (var folder in s_folders)
+                try { Directory.Delete(folder, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+            s_folders.Clear();
+        }
+
+        static void Record(string message, string stackTrace, LogType type)
+        {
+            s_log.Add(message);
+            if (type is LogType.Exception or LogType.Error or LogType.Assert) s_errors.Add(message + "\n" + stackTrace);
+        }
+    }
+}
