@@ -34,12 +34,14 @@ namespace Prinodex.Tests
         }
 
         /// <summary>Boots the player with these launch options and loads the scene, as host/ does.</summary>
-        public static PrinodexScene Start(params string[] args)
+        public static PrinodexScene Start(params string[] args) => Launch(Folder(), args);
+
+        static PrinodexScene Launch(string prefs, string[] args)
         {
             Environment.SetEnvironmentVariable("PRINODEX_OFFICIAL_HOST", "127.0.0.1");
             s_log.Clear();
             s_errors.Clear();
-            Player.PersistentDataPath = Folder();
+            Player.PersistentDataPath = prefs;
             Player.Boot(args);
             Application.logMessageReceived += Record;
             var scene = new GameObject("PrinodexScene").AddComponent<PrinodexScene>();
@@ -82,6 +84,7 @@ namespace Prinodex.Tests
         public static void Reset()
         {
             Player.Reset();
+            FreshStatics();
             foreach (var folder in s_folders)
                 try { Directory.Delete(folder, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
             s_folders.Clear();
@@ -91,6 +94,32 @@ namespace Prinodex.Tests
         {
             s_log.Add(message);
             if (type is LogType.Exception or LogType.Error or LogType.Assert) s_errors.Add(message + "\n" + stackTrace);
+        }
+
+        /// <summary>
+        /// Quits and starts again with these options, as the same user on the same machine would: the scene and the stand-ins
+        /// are reset, persistentDataPath (PlayerPrefs) is kept, and the game's statics a new process starts without are cleared.
+        /// </summary>
+        public static PrinodexScene Restart(params string[] args)
+        {
+            var prefs = Player.PersistentDataPath;
+            Player.Reset();
+            FreshStatics();
+            return Launch(prefs, args);
+        }
+
+        /// <summary>
+        /// Clears the game's statics that outlive a scene here but not a process: the front end's showing flag and stage
+        /// (a -client scene leaves them set, and the Esc menu and chat stay shut while Showing), and the settings and key
+        /// bindings read once from PlayerPrefs (read again on next use).
+        /// </summary>
+        public static void FreshStatics()
+        {
+            Prinodex.Core.FrontEnd.Showing = false;
+            Prinodex.Core.FrontEnd.StageLook = null;
+            const System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+            typeof(Prinodex.Core.GameSettings).GetField("_loaded", flags).SetValue(null, false);
+            typeof(Prinodex.Core.Controls).GetField("_bound", flags).SetValue(null, null);
         }
     }
 }

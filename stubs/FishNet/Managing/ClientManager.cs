@@ -41,6 +41,7 @@ namespace FishNet.Managing.Client
         public bool StartConnection(string address, ushort port)
         {
             if (Started) return false;
+            NetworkManager.ServerManager.MarkSceneObjects();
             int attempt = ++_attempt;
             Raise(LocalConnectionState.Starting);
             bool local = IsThisMachine(address);

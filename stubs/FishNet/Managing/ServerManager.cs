@@ -65,6 +65,14 @@ namespace FishNet.Managing.Server
         // the registered prefab templates.
         void StartSceneObjects()
         {
+            MarkSceneObjects();
+            foreach (var nob in _sceneObjects.ToArray())
+                if (!nob.IsSpawned && nob.gameObject.activeInHierarchy) Spawn(nob, null);
+        }
+
+        // Marks them (IsSceneObject); a client starting marks the same ones, as FishNet's scene ids are the scene's.
+        internal void MarkSceneObjects()
+        {
             var templates = new HashSet<NetworkObject>(NetworkManager.SpawnablePrefabs.Objects);
             foreach (var nob in UnityEngine.Object.FindObjectsByType<NetworkObject>(FindObjectsSortMode.InstanceID))
             {
@@ -73,8 +81,6 @@ namespace FishNet.Managing.Server
                 _sceneObjects.Add(nob);
             }
             _sceneObjects.RemoveAll(n => n == null);
-            foreach (var nob in _sceneObjects.ToArray())
-                if (!nob.IsSpawned && nob.gameObject.activeInHierarchy) Spawn(nob, null);
         }
 
         // A client of this process joins: the remote connection starts, is authenticated, loads the start

@@ -1,6 +1,7 @@
 // Stand-in for Unity's engine (UnityEngine): the IMGUI record. Nothing is drawn: each OnGUI pass keeps a list of what it showed
 // (kind, text, screen rect), readable after the frame (Gui.Items, Gui.ScreenText()); a scripted click makes the matching button
-// return true on the next pass, typed text goes into the focused text field.
+// return true on the next pass (as does a mouse press and release over it), typed text goes into the focused text field (a press in a
+// field focuses it).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -42,6 +43,7 @@ namespace UnityEngine.StandIn
         static int _clickCount;
         static Rect _lastClickRect; static float _lastClickAt = -10f;
         static string _typed;                                      // pending typed text
+        static Vector2 _pressedAt = new Vector2(-1f, -1f);         // where the left mouse button last went down
         static bool _focusSet; static string _focusName; static Rect _focusRect;
         static bool _fieldDrawn;
         static string _nextName;
@@ -90,6 +92,7 @@ namespace UnityEngine.StandIn
             var e = Events.Count > 0 ? Events.Dequeue() : TypedEvents.Count > 0 ? TypedEvents.Dequeue()
                 : new Event { type = EventType.Repaint, modifiers = UnityEngine.StandIn.Input.Modifiers() };
             if (!e.isMouse && e.type != EventType.ScrollWheel) e.screenPosition = MousePosition;
+            if (e.type == EventType.MouseDown && e.button == 0) _pressedAt = e.screenPosition;
             if (_click != null) e.clickCount = _clickCount;
             Event.current = e;
         }
@@ -112,7 +115,7 @@ namespace UnityEngine.StandIn
         internal static void Reset()
         {
             _frame = new List<GuiItem>(); _last = new List<GuiItem>(); _origins.Clear(); Events.Clear(); TypedEvents.Clear(); _state.Clear();
-            MousePosition = Vector2.zero; _click = null; _typed = null; _focusSet = false; _focusName = null; _lastClickAt = -10f;
+            MousePosition = Vector2.zero; _pressedAt = new Vector2(-1f, -1f); _click = null; _typed = null; _focusSet = false; _focusName = null; _lastClickAt = -10f;
             Event.current = new Event { type = EventType.Repaint };
         }
 
@@ -154,6 +157,11 @@ namespace UnityEngine.StandIn
         // True once for the control a scripted click aimed at.
         internal static bool Clicked(GuiItem item)
         {
+            // The mouse: pressed and released over the same control clicks it, as in IMGUI (not under a locked cursor, which is the game's).
+            var e = Event.current;
+            if (e.type == EventType.MouseUp && e.button == 0 && item.Enabled && Cursor.lockState != CursorLockMode.Locked
+                && item.Rect.Contains(e.screenPosition) && item.Rect.Contains(_pressedAt))
+            { e.Use(); GUI.changed = true; return true; }
             if (_click == null || !item.Enabled || item.Kind != _click.Kind || item.Text != _click.Text) return false;
             bool here = Same(item.Rect, _click.Rect);
             if (!here && (!_clickRelaxed || item.Shown != _click.Shown)) return false;     // moved: by its shown text a pass later
@@ -166,6 +174,8 @@ namespace UnityEngine.StandIn
         {
             _fieldDrawn = true;
             value ??= "";
+            // A mouse press inside a field gives it the keyboard focus, as in IMGUI (an empty field has no text to click by).
+            if (Event.current.type == EventType.MouseDown && item.Enabled && item.Rect.Contains(Event.current.screenPosition)) Focus(item);
             if (_typed == null || !item.Enabled) return value;
             if (!_focusSet) Focus(item);
             if (!IsFocused(item)) return value;

@@ -172,7 +172,7 @@ namespace Prinodex.Player
             }
 
             // A campfire to place.
-            if (!using_ && keyboard != null && Controls.Pressed(Act.Fire)) placing?.Toggle("campfire");
+            if (!using_ && keyboard != null && Controls.Pressed(Act.PlaceCampfire)) placing?.Toggle("campfire");
 
             // A mooring post to place.
             if (!using_ && keyboard != null && Controls.Pressed(Act.PlacePost)) placing?.Toggle("mooring_post");

@@ -32,7 +32,7 @@ namespace Prinodex.World.Terrain
                     if (d > radius && !(c.HasCollider && d <= keep)) continue;
                     c.NeedsCollider = true;
                     var here = Mathf.Sqrt(c.Box.SqrDistance(owner));
-                    if (here < EmergencyDistance || (fast && d < EmergencyDistance))
+                    if (here < EmergencyDistance || d < EmergencyDistance)
                     {
                         c.Urgent = true;
                         c.UrgentDistance = Mathf.Min(c.UrgentDistance, here);
