@@ -160,8 +160,8 @@ namespace Prinodex
                 Child(body, "Arm Left", new Vector3(-0.3f, 0.45f, 0f)), Child(body, "Arm Right", new Vector3(0.3f, 0.45f, 0f)),
                 Child(body, "Head", new Vector3(0f, 0.75f, 0f)), Child(body, "Scarf Tail", new Vector3(0f, 0.5f, -0.15f)));
             var none = new Material[0];
-            body.gameObject.AddComponent<PlayerLook>().Configure(new PlayerLook.Body(), new PlayerLook.Body(), null, new Transform[0],
-                none, none, none, none, none);
+            body.gameObject.AddComponent<PlayerLook>().Configure(Body(body, "Male"), Body(body, "Female"),
+                Child(body, "Beard", new Vector3(0f, 0.7f, 0.1f)).gameObject, new Transform[0], none, none, none, none, none);
             body.gameObject.AddComponent<PlayerBodyShape>();
             body.gameObject.AddComponent<PlayerBlink>();
             body.gameObject.AddComponent<PlayerMouth>();
@@ -238,6 +238,18 @@ namespace Prinodex
             var go = new GameObject(name);
             go.SetActive(false);
             return go;
+        }
+
+        /// <summary>One sex's body on the figure, which the look shows or hides: its outfits and hair styles to switch between.</summary>
+        private static PlayerLook.Body Body(Transform figure, string name)
+        {
+            var root = Child(figure, name, Vector3.zero);
+            return new PlayerLook.Body
+            {
+                Root = root.gameObject,
+                Outfits = CharacterLook.OutfitNames.Select(o => Child(root, o, Vector3.zero).gameObject).ToArray(),
+                Hair = CharacterLook.HairStyleNames.Select(h => Child(root, h, new Vector3(0f, 0.85f, 0f)).gameObject).ToArray(),
+            };
         }
 
         private static Transform Child(Transform parent, string name, Vector3 at)

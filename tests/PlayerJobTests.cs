@@ -27,22 +27,22 @@ namespace Prinodex.Tests
                 bool Standing() => LocalPlayer.Transform != null && LocalPlayer.Transform.GetComponent<PlayerMover>().SimGrounded;
                 Assert.True(Scene.WaitUntil(Standing, 90f), "no player standing on the island");
                 var p = LocalPlayer.Transform; var c = p.position;
-                Scene.WaitUntil(() => IsleTree.Find(459124) != null, 60f);
-                var t = IsleTree.Find(459124);
-                _out.WriteLine($"bush {t.Label} {t.transform.position - c} {string.Join(",", t.GetComponents<Component>().Select(x => x.GetType().Name))}");
+                Scene.WaitUntil(() => RecyclingStation.All.Count > 0, 30f);
+                var r = RecyclingStation.All.OrderBy(r => Vector3.Distance(r.transform.position, c)).First();
+                var to = r.transform.position - c;
+                float yaw = Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg;
+                _out.WriteLine($"recycler {to} yaw {yaw} parent {r.transform.parent?.name} cols {string.Join(",", r.GetComponentsInChildren<Collider>().Select(x => x.GetType().Name + x.bounds.size))}");
                 UnityEngine.StandIn.Input.MouseButton(0, 0.05f);
                 Scene.RunUntil(() => false, 0.3f);
-                UnityEngine.StandIn.Input.Look(272, 0);
+                UnityEngine.StandIn.Input.Look(yaw / 0.12f, 0);
                 Scene.RunUntil(() => false, 0.3f);
-                UnityEngine.StandIn.Input.Press(Key.W, 18.5f);
-                Scene.WaitUntil(() => false, 19.5f);
-                _out.WriteLine($"player {p.position - c} grounded {p.GetComponent<PlayerMover>().SimGrounded} cam {Camera.main.transform.position - c} fwd {Camera.main.transform.forward}");
-                UnityEngine.StandIn.Input.Look(0, -100);
-                Scene.RunUntil(() => false, 1f);
-                _out.WriteLine(UnityEngine.StandIn.Gui.ScreenText());
-                UnityEngine.StandIn.Input.Press(Key.G, 2f);
-                Scene.RunUntil(() => false, 2.5f);
-                _out.WriteLine($"berries {p.GetComponent<PlayerInventory>().Count("berries")}");
+                UnityEngine.StandIn.Input.Press(Key.W, 28f);
+                UnityEngine.StandIn.Input.Press(Key.LeftShift, 28f);
+                for (int i = 0; i < 30; i++)
+                {
+                    Scene.WaitUntil(() => false, 1f);
+                    _out.WriteLine($"{i} {p.position - c} g={p.GetComponent<PlayerMover>().SimGrounded} d={Vector3.Distance(p.position, r.transform.position):F1} use '{p.GetComponent<PlayerUse>().Prompt}'");
+                }
             }
             finally { Scene.Reset(); }
         }

@@ -120,6 +120,10 @@ namespace Prinodex.Tests
             const System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
             typeof(Prinodex.Core.GameSettings).GetField("_loaded", flags).SetValue(null, false);
             typeof(Prinodex.Core.Controls).GetField("_bound", flags).SetValue(null, null);
+            // The chart looks for the world again at a time on the clock, which starts again at 0; a panel left open locks input.
+            typeof(Prinodex.Player.PlayerChart).GetField("_nextFind", flags).SetValue(null, 0f);
+            Prinodex.Core.LocalPlayer.InputLocked = false;
+            Prinodex.Core.Controls.Typing = false;
         }
     }
 }

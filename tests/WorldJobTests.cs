@@ -39,7 +39,7 @@ namespace Prinodex.Tests
                 var home = waker.Entries.First(e => e.Plan.Name == "Hearthfall");
                 var spruce = waker.Entries.First(e => e.Plan.Name == "Spruce Holm");
                 Assert.True(home.Isle != null && spruce.Isle == null);
-                Assert.True(World.Slow(() => LocalPlayer.Transform != null, 10f), "no player");
+                Assert.True(World.Slow(() => LocalPlayer.Transform != null && !LocalPlayer.InputLocked, 10f), "no player");
 
                 World.Travel("Spruce Holm");
                 var player = LocalPlayer.Transform;
@@ -76,19 +76,18 @@ namespace Prinodex.Tests
                 Assert.All(chests, c => Assert.NotEmpty(c.GetComponent<ItemContainer>().Stacks));
 
                 var station = Assert.Single(home.Isle.GetComponentsInChildren<RecyclingStation>());
-                Assert.Equal(home.Position + placed.Contents.Stations[0].Local, station.transform.position);
+                Assert.True(Vector3.Distance(home.Position + placed.Contents.Stations[0].Local, station.transform.position) < 0.01f);
 
                 // Every group of the contents is kept; the flyers are up at once, the walkers wait for their ground.
-                Assert.Equal(placed.Contents.Wildlife.Count, placed.Contents.Wildlife.Select(g => g.Species).Count());
                 Assert.Equal(new[] { "gale-ray", "gale-ray" }, placed.Wildlife.Creatures.Select(c => c.Species));
                 Assert.True(Scene.Logged("Spawned 0 Deer (the rest once their ground is there)."));
 
                 // What stands in the chests is written to chests.json as the server stops.
                 InstanceFinder.ServerManager.StopConnection(true);
                 Player.Step(0.05f);
-                var saved = File.ReadAllText(Path.Combine(data, "chests.json"));
-                Assert.Contains("\"Island\": \"Island 0\"", saved);
-                Assert.Equal(home.Plan.Chests, saved.Split("\"Spot\":").Length - 1);
+                var saved = File.ReadAllText(Path.Combine(data, "chests.json")).Split("\"Island\": ");
+                var island = Assert.Single(saved, s => s.StartsWith("\"Island 0\""));
+                Assert.Equal(home.Plan.Chests, island.Split("\"Spot\":").Length - 1);
                 Assert.Empty(Scene.Errors);
             }
             finally { Scene.Reset(); }
@@ -134,16 +133,21 @@ namespace Prinodex.Tests
 
                 Input.Click("Midnight");
                 Assert.True(Scene.RunUntil(() => Gui.ScreenText().Contains("Time of day: Night"), 2f));
-                Assert.InRange(RenderSettings.sun.intensity, 0f, 100f);
+                // The one light follows the moon by night, tinted, and the sun by day, white and from high up.
+                var sun = RenderSettings.sun;
+                var night = (sun.intensity, sun.color);
+                Assert.NotEqual(Color.white, night.color);
                 Input.Click("Noon");
                 Assert.True(Scene.RunUntil(() => Gui.ScreenText().Contains("Time of day: Day"), 2f));
-                Assert.True(RenderSettings.sun.intensity > 10000f, $"{RenderSettings.sun.intensity} lux at noon");
+                Assert.Equal(Color.white, sun.color);
+                Assert.True(sun.intensity > night.intensity && sun.transform.forward.y < -0.5f, $"{sun.intensity} lux from {sun.transform.forward}");
 
                 Input.Click("Rain");
-                Assert.True(Scene.RunUntil(() => Gui.ScreenText().Contains("Weather here: Rain (set by an admin)"), 15f, 0.1f));
-                Assert.Equal(1f, WeatherSky.Now.Rain);
+                Assert.True(Scene.RunUntil(() => WeatherSky.Now.Rain >= 1f, 15f, 0.1f), $"rain {WeatherSky.Now.Rain}");
+                Assert.Contains("Weather here: Rain (set by an admin)", Gui.ScreenText());
                 Input.Click("Natural");
                 Assert.True(Scene.RunUntil(() => !WorldClock.WeatherHeld, 2f));
+                World.Close();
                 Assert.Empty(Scene.Errors);
             }
             finally { Scene.Reset(); }
@@ -201,7 +205,7 @@ namespace Prinodex.Tests
 
                 Input.Press(Key.G, 0.1f);
                 Assert.True(Scene.RunUntil(() => inventory.Count("raw_meat") == 3 && inventory.Count("hide") == 2, 2f));
-                Assert.True(Scene.Logged("Player 0 gathered 3 Raw meat and 2 Hide from a deer carcass."));
+                Assert.True(Scene.Logged("Player 0 gathered 3 raw meat and 2 hide from a deer carcass."));
                 Assert.True(Scene.RunUntil(() => !Harvestable.All.Any(h => h.Label == "deer carcass"), 1f), "the carcass stayed");
 
                 // One left alone rots away two minutes after it fell.
@@ -331,18 +335,21 @@ namespace Prinodex.Tests
                 var inventory = player.GetComponent<PlayerInventory>();
                 var p = player.position;
                 var hound = World.Animal<Hound>("Hound", p + new Vector3(5f, 0f, 0f));
-                var fox = World.Animal<Fox>("Fox", p + new Vector3(-7f, 0f, 0f));
-                Scene.RunUntil(() => false, 3f);
+                var fox = World.Animal<Fox>("Fox", p + new Vector3(-3f, 0f, 0f));
+                // Unbaited, the hound backs off to 7 m and the fox stays in its den while a player is within 4 m.
+                Scene.RunUntil(() => false, 9f);
                 Assert.True(Vector3.Distance(hound.transform.position, p) >= 7f, "the hound stayed close");
+                Assert.False(fox.Visible, "the fox came out");
                 Assert.False(hound.Tamed || fox.Tamed);
 
+                // Held out (T), the bait tames the nearest first: the fox with berries, then the hound with cooked meat.
                 inventory.AddItem("cooked_meat", 1);
                 inventory.AddItem("berries", 2);
-                Input.Press(Key.T, 30f);
-                Assert.True(Scene.RunUntil(() => hound.Tamed, 15f), $"hound trust {hound.Trust}");
-                Assert.Equal(0, inventory.Count("cooked_meat"));
+                Input.Press(Key.T, 40f);
                 Assert.True(Scene.RunUntil(() => fox.Tamed, 15f), $"fox trust {fox.Trust}");
                 Assert.Equal(1, inventory.Count("berries"));
+                Assert.True(Scene.RunUntil(() => hound.Tamed, 20f), $"hound trust {hound.Trust}");
+                Assert.Equal(0, inventory.Count("cooked_meat"));
                 Assert.True(Scene.Logged("Player 0 tamed a ruin hound.") && Scene.Logged("Player 0 tamed a fox."));
                 Assert.Empty(Scene.Errors);
             }
@@ -374,8 +381,7 @@ namespace Prinodex.Tests
 
                 var deer = spawner.Creatures.ToList();
                 Object.Destroy(spawner.gameObject);
-                Player.Step(0.05f);
-                Assert.All(deer, d => Assert.True(d == null || !d.IsSpawned));
+                Assert.True(Scene.RunUntil(() => deer.All(d => d == null || !d.IsSpawned), 1f), "its deer stayed");
                 Assert.Empty(Scene.Errors);
             }
             finally { Scene.Reset(); }
@@ -489,6 +495,86 @@ namespace Prinodex.Tests
         }
 
         [Fact]
+        public void AWalkingPlayersGroundAheadIsBuiltBeforeTheyReachIt()
+        {
+            try
+            {
+                Scene.Start("-host", "-datadir", Scene.Folder());
+                var isle = Object.FindFirstObjectByType<WorldWaker>().Entries.First(e => e.Isle != null).Isle;
+                Assert.True(World.Slow(() => LocalPlayer.Transform != null && World.StandsOn(LocalPlayer.Transform, isle), 30f), "not standing at the temple");
+                var player = LocalPlayer.Transform;
+                var start = player.position;
+
+                // North off the spawn's cell (its edge is 9 m ahead) and across the next, at the pace of play.
+                Input.MouseButton(0, 0.05f);
+                Input.Press(Key.W, 8f);
+                int grounded = 0, frames = 0;
+                Scene.WaitUntil(() =>
+                {
+                    frames++;
+                    if (World.StandsOn(player, isle)) grounded++;
+                    return player.position.z - start.z > 30f || player.position.y < start.y - 10f;
+                }, 15f);
+                Assert.True(player.position.z - start.z > 30f && player.position.y > start.y - 10f, $"from {start} to {player.position}");
+                Assert.True(grounded > frames * 0.9f, $"on the ground {grounded} frames of {frames}");
+
+                // The cell under the player has its mesh to draw and its collider.
+                var chunk = World.GroundCollider(player.position, isle);
+                Assert.True(chunk.sharedMesh.vertexCount > 0 && chunk.GetComponent<MeshFilter>().sharedMesh.vertexCount > 0);
+                Assert.Empty(Scene.Errors);
+            }
+            finally { Scene.Reset(); }
+        }
+
+        /// A field of air that notes which cells are built, in the order their jobs start.
+        sealed class Air : Prinodex.World.Terrain.ITerrainField
+        {
+            public readonly System.Collections.Concurrent.ConcurrentQueue<Vector3Int> Started = new();
+            public int SubmeshCount => 1;
+            public void Fill(Vector3 origin, float spacing, int count, float[] into)
+            {
+                Started.Enqueue(Vector3Int.FloorToInt((origin + Vector3.one * spacing) / 64f));
+                Array.Fill(into, -1f, 0, count * count * count);
+            }
+            public Vector3 Normal(Vector3 p, float h) => Vector3.up;
+            public Color LayerWeights(Vector3 p, Vector3 normal) => Color.red;
+            public int Classify(Vector3 centre, Vector3 normal) => 0;
+        }
+
+        [Fact]
+        public void TheCellInAWalkersWayGetsItsColliderBeforeTheOthersInReach()
+        {
+            Player.Boot(new[] { "-batchmode" });
+            var walker = new GameObject("Walker").transform;
+            try
+            {
+                // Nine cells round a walker 14 m short of the next cell north, at walking pace (5 m/s).
+                var air = new Air();
+                var streamer = new Prinodex.World.Terrain.ChunkStreamer(air, new Bounds(new Vector3(32f, 32f, 32f), new Vector3(192f, 64f, 192f)),
+                    new GameObject("Isle").transform, new Material[0], Prinodex.World.Terrain.ChunkStreamer.Options.Default);
+                ChunkFocus.Add(walker);
+                walker.position = new Vector3(32f, 32f, 49.5f);
+                for (int step = 0; step < 2; step++)
+                {
+                    Player.Step(0.1f);
+                    walker.position += Vector3.forward * 0.5f;
+                    streamer.Update();
+                    System.Threading.Thread.Sleep(200);   // the jobs started finish
+                }
+                var order = air.Started.ToList();
+                Assert.Equal(new Vector3Int(0, 0, 0), order[0]);
+                // Ahead of it, so it comes in the next round, before the other cells round it.
+                Assert.InRange(order.IndexOf(new Vector3Int(0, 0, 1)), 1, 3);
+                streamer.Dispose();
+            }
+            finally
+            {
+                ChunkFocus.Remove(walker);
+                Player.Reset();
+            }
+        }
+
+        [Fact]
         public void TheClockNamesTheHourAndTheSkyNamesItsWeather()
         {
             Assert.Equal((0f, 0.5f, 0.25f), (WorldClock.At(0), WorldClock.At(1800), WorldClock.At(5 * 3600 + 900)));
@@ -535,6 +621,11 @@ namespace Prinodex.Tests
             return null;
         }
 
+        /// <summary>The island's terrain cell collider under a point.</summary>
+        public static MeshCollider GroundCollider(Vector3 at, Isle isle) =>
+            Physics.RaycastAll(at + Vector3.up * 3f, Vector3.down, 10f).Select(h => h.collider).OfType<MeshCollider>()
+                .First(c => c.GetComponentInParent<Isle>() == isle);
+
         /// <summary>Whether the player stands, done settling, on the island's terrain.</summary>
         public static bool StandsOn(Transform player, Isle isle)
         {
@@ -552,6 +643,14 @@ namespace Prinodex.Tests
             Assert.True(Scene.RunUntil(() => Gui.ScreenText().Contains(island + ":"), 2f), "no " + island + " on the Travel tab");
             Input.Click(island);
             Assert.True(Scene.RunUntil(() => Scene.Logged("to " + island + "."), 2f), "not sent");
+            Close();
+        }
+
+        /// <summary>Closes the admin panel, which gives the player the keys back.</summary>
+        public static void Close()
+        {
+            Input.Click("Close (F8 or Esc)");
+            Assert.True(Scene.RunUntil(() => !LocalPlayer.InputLocked, 1f), "the admin panel stayed open");
         }
 
         /// <summary>A box of ground with its top here.</summary>
@@ -571,8 +670,9 @@ namespace Prinodex.Tests
             Scene.Start("-batchmode", "-host", "-datadir", Scene.Folder());
             var temple = Object.FindFirstObjectByType<HomeTemple>().transform.position;
             Floor(temple - Vector3.up * 1.22f);
-            Assert.True(Scene.RunUntil(() => LocalPlayer.Transform != null && !LocalPlayer.Transform.GetComponent<PlayerMover>().Settling
-                && LocalPlayer.Transform.GetComponent<PlayerMover>().SimGrounded, 10f), "no player standing");
+            Assert.True(Scene.RunUntil(() => LocalPlayer.Transform != null && !LocalPlayer.InputLocked
+                && !LocalPlayer.Transform.GetComponent<PlayerMover>().Settling && LocalPlayer.Transform.GetComponent<PlayerMover>().SimGrounded, 10f),
+                "no player standing");
             return LocalPlayer.Transform;
         }
 

@@ -2,7 +2,8 @@
 // game assembly (Mono.Cecil). At the top of every [ServerRpc], [ObserversRpc] and [TargetRpc] method it puts a
 // call to FishNet.Object.RpcGate that returns early where FishNet would not deliver the call, and for a ServerRpc
 // whose last parameter is an optional NetworkConnection (`NetworkConnection caller = null`) it sets that
-// argument, when null, to the local client's connection, as FishNet fills in the caller. A marker type keeps an
+// argument, when null, to the local client's connection, as FishNet fills in the caller; a ServerRpc first hands RpcGate.Later
+// its arguments, which sends it for the next frame when it was asked during the OnGUI pass. A marker type keeps an
 // assembly from being patched twice. Usage: FishNet.CodeGen <assembly.dll> [reference folder ...]
 using System;
 using System.IO;
@@ -71,6 +72,8 @@ namespace FishNet.CodeGen
             var observersGate = Gate("ObserversRpc", module.TypeSystem.Boolean, module.TypeSystem.Object, module.TypeSystem.Boolean);
             var targetGate = Gate("TargetRpc", module.TypeSystem.Boolean, module.TypeSystem.Object, connection);
             var caller = Gate("Caller", connection);
+            var handle = new TypeReference("System", "RuntimeMethodHandle", module, module.TypeSystem.CoreLibrary, true);
+            var later = Gate("Later", module.TypeSystem.Boolean, module.TypeSystem.Object, handle, new ArrayType(module.TypeSystem.Object));
 
             int rpcs = 0, callers = 0;
             foreach (var type in module.GetTypes())
@@ -118,6 +121,27 @@ namespace FishNet.CodeGen
                         Before(il.Create(OpCodes.Call, caller));
                         Before(il.Create(OpCodes.Starg, last));
                         callers++;
+                    }
+                    // A ServerRpc first offers itself to be sent for the next frame, with its arguments.
+                    if (rpc.AttributeType.Name == "ServerRpcAttribute" && !type.HasGenericParameters && !method.HasGenericParameters)
+                    {
+                        var top = body.Instructions[0];
+                        void Preamble(Instruction i) => il.InsertBefore(top, i);
+                        Preamble(il.Create(OpCodes.Ldarg_0));
+                        Preamble(il.Create(OpCodes.Ldtoken, method));
+                        Preamble(il.Create(OpCodes.Ldc_I4, method.Parameters.Count));
+                        Preamble(il.Create(OpCodes.Newarr, module.TypeSystem.Object));
+                        foreach (var p in method.Parameters)
+                        {
+                            Preamble(il.Create(OpCodes.Dup));
+                            Preamble(il.Create(OpCodes.Ldc_I4, p.Index));
+                            Preamble(il.Create(OpCodes.Ldarg, p));
+                            if (p.ParameterType.IsValueType || p.ParameterType.Resolve()?.IsValueType == true) Preamble(il.Create(OpCodes.Box, p.ParameterType));
+                            Preamble(il.Create(OpCodes.Stelem_Ref));
+                        }
+                        Preamble(il.Create(OpCodes.Call, later));
+                        Preamble(il.Create(OpCodes.Brfalse, top));
+                        Preamble(il.Create(OpCodes.Ret));
                     }
                     body.OptimizeMacros();
                     rpcs++;

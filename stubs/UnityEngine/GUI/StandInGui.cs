@@ -52,6 +52,9 @@ namespace UnityEngine.StandIn
 
         public static IReadOnlyList<GuiItem> Items => _last;
 
+        /// <summary>True while the frame's OnGUI pass runs (the FishNet stand-in sends what a button asks the server after it).</summary>
+        public static bool Drawing { get; private set; }
+
         public static string ScreenText()
         {
             var sb = new StringBuilder();
@@ -84,6 +87,7 @@ namespace UnityEngine.StandIn
 
         internal static void BeginPass()
         {
+            Drawing = true;
             _frame = new List<GuiItem>();
             _origins.Clear();
             _nextName = null; _nextId = 1; _fieldDrawn = false;
@@ -99,6 +103,7 @@ namespace UnityEngine.StandIn
 
         internal static void EndPass()
         {
+            Drawing = false;
             for (int i = 0; i < _frame.Count; i++)
                 if (_frame[i].Clickable && _frame[i].Text.Length == 0 && _frame[i].Caption == null)
                     _frame[i].Caption = CaptionOf(_frame[i], i + 1, _frame.Count);
@@ -114,6 +119,7 @@ namespace UnityEngine.StandIn
 
         internal static void Reset()
         {
+            Drawing = false;
             _frame = new List<GuiItem>(); _last = new List<GuiItem>(); _origins.Clear(); Events.Clear(); TypedEvents.Clear(); _state.Clear();
             MousePosition = Vector2.zero; _pressedAt = new Vector2(-1f, -1f); _click = null; _typed = null; _focusSet = false; _focusName = null; _lastClickAt = -10f;
             Event.current = new Event { type = EventType.Repaint };

@@ -8,9 +8,8 @@ namespace Prinodex.World.Terrain
     {
         /// Which cells need a solid: those within ColliderRadius of a focus (`ChunkFocus.All`)
         /// or a warm point, or of the way a moving one goes in the next LookAheadSeconds.
-        /// A cell right by one, or in the way of one moving faster than EmergencySpeed, is
-        /// urgent and built before the rest. A cell nobody comes near again gives its
-        /// collider back.
+        /// A cell right by one, or in the way it goes (walking or faster), is urgent and
+        /// built before the rest. A cell nobody comes near again gives its collider back.
         void UpdateColliders()
         {
             _near.Clear();
@@ -23,7 +22,6 @@ namespace Prinodex.World.Terrain
             foreach (var c in _chunks) { c.NeedsCollider = false; c.Urgent = false; c.UrgentDistance = float.MaxValue; }
             foreach (var (owner, pos, radius) in _near)
             {
-                var fast = (pos - owner).magnitude > EmergencySpeed * LookAheadSeconds;
                 var keep = radius * 1.25f; // a cell keeps its collider a little past where it gets one
                 foreach (var c in Within(Vector3.Min(owner, pos) - Vector3.one * keep, Vector3.Max(owner, pos) + Vector3.one * keep))
                 {
