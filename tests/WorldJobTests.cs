@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -39,20 +38,20 @@ namespace Prinodex.Tests
                 var home = waker.Entries.First(e => e.Plan.Name == "Hearthfall");
                 var spruce = waker.Entries.First(e => e.Plan.Name == "Spruce Holm");
                 Assert.True(home.Isle != null && spruce.Isle == null);
-                Assert.True(World.Slow(() => LocalPlayer.Transform != null && !LocalPlayer.InputLocked, 10f), "no player");
+                Assert.True(WorldScene.Slow(() => LocalPlayer.Transform != null && !LocalPlayer.InputLocked, 10f), "no player");
 
-                World.Travel("Spruce Holm");
+                WorldScene.Travel("Spruce Holm");
                 var player = LocalPlayer.Transform;
-                Assert.True(World.Slow(() => World.StandsOn(player, spruce.Isle), 40f), $"not standing on Spruce Holm: {player.position}");
+                Assert.True(WorldScene.Slow(() => WorldScene.StandsOn(player, spruce.Isle), 40f), $"not standing on Spruce Holm: {player.position}");
                 Assert.True(Scene.RunUntil(() => home.Isle == null, 5f), "Hearthfall still awake");
                 Assert.Equal(1, waker.AwakeCount);
                 Assert.True(Scene.Logged("Loot: 3 chests on Island 9 "));
 
                 // A creature put down near the player stands on the island's ground too.
                 var at = player.position + new Vector3(5f, 0f, 0f);
-                Assert.True(World.Slow(() => World.GroundUnder(at, spruce.Isle) != null, 20f), "no ground beside the player");
-                var deer = World.Animal<Deer>("Deer", at);
-                Assert.Equal(World.GroundUnder(at, spruce.Isle).Value.y, deer.transform.position.y, 1);
+                Assert.True(WorldScene.Slow(() => WorldScene.GroundUnder(at, spruce.Isle) != null, 20f), "no ground beside the player");
+                var deer = WorldScene.Animal<Deer>("Deer", at);
+                Assert.Equal(WorldScene.GroundUnder(at, spruce.Isle).Value.y, deer.transform.position.y, 1);
                 Assert.Empty(Scene.Errors);
             }
             finally { Scene.Reset(); }
@@ -147,7 +146,7 @@ namespace Prinodex.Tests
                 Assert.Contains("Weather here: Rain (set by an admin)", Gui.ScreenText());
                 Input.Click("Natural");
                 Assert.True(Scene.RunUntil(() => !WorldClock.WeatherHeld, 2f));
-                World.Close();
+                WorldScene.Close();
                 Assert.Empty(Scene.Errors);
             }
             finally { Scene.Reset(); }
@@ -182,9 +181,9 @@ namespace Prinodex.Tests
         {
             try
             {
-                var player = World.HostOnFloor();
+                var player = WorldScene.HostOnFloor();
                 var vitals = player.GetComponent<PlayerVitals>();
-                World.Animal<Thornjaw>("Thornjaw", player.position + new Vector3(0f, 0f, 12f));
+                WorldScene.Animal<Thornjaw>("Thornjaw", player.position + new Vector3(0f, 0f, 12f));
                 Assert.True(Scene.RunUntil(() => vitals.Health < 100f, 20f), "never bitten");
                 Assert.True(Scene.Logged("A thornjaw pack is hunting player 0.") && Scene.Logged("A thornjaw bit player 0."));
                 Assert.Equal(89f, vitals.Health);
@@ -198,9 +197,9 @@ namespace Prinodex.Tests
         {
             try
             {
-                var player = World.HostOnFloor();
+                var player = WorldScene.HostOnFloor();
                 var inventory = player.GetComponent<PlayerInventory>();
-                World.Kill(World.Animal<Deer>("Deer", player.position + new Vector3(2.5f, 0f, 0f)));
+                WorldScene.Kill(WorldScene.Animal<Deer>("Deer", player.position + new Vector3(2.5f, 0f, 0f)));
                 Assert.True(Scene.RunUntil(() => Harvestable.All.Any(h => h.Label == "deer carcass"), 1f), "no carcass");
 
                 Input.Press(Key.G, 0.1f);
@@ -209,7 +208,7 @@ namespace Prinodex.Tests
                 Assert.True(Scene.RunUntil(() => !Harvestable.All.Any(h => h.Label == "deer carcass"), 1f), "the carcass stayed");
 
                 // One left alone rots away two minutes after it fell.
-                World.Kill(World.Animal<Deer>("Deer", player.position + new Vector3(20f, 0f, 0f)));
+                WorldScene.Kill(WorldScene.Animal<Deer>("Deer", player.position + new Vector3(20f, 0f, 0f)));
                 Assert.True(Scene.RunUntil(() => Harvestable.All.Any(h => h.Label == "deer carcass"), 1f));
                 float fell = Time.time;
                 Assert.True(Scene.RunUntil(() => !Harvestable.All.Any(h => h.Label == "deer carcass"), 125f, 0.1f), "it never rotted");
@@ -229,11 +228,11 @@ namespace Prinodex.Tests
         {
             try
             {
-                var player = World.HostOnFloor();
+                var player = WorldScene.HostOnFloor();
                 var p = player.position;
-                var deer = World.Animal<Deer>("Deer", p + new Vector3(8f, 0f, 0f));
-                var herd = World.Animal<Deer>("Deer", p + new Vector3(14f, 0f, 0f));
-                var strider = World.Animal<AshStrider>("AshStrider", p + new Vector3(-8f, 0f, 0f));
+                var deer = WorldScene.Animal<Deer>("Deer", p + new Vector3(8f, 0f, 0f));
+                var herd = WorldScene.Animal<Deer>("Deer", p + new Vector3(14f, 0f, 0f));
+                var strider = WorldScene.Animal<AshStrider>("AshStrider", p + new Vector3(-8f, 0f, 0f));
                 Scene.RunUntil(() => false, 0.5f);
                 // A strider is startled from 12 m, a deer from 6.
                 Assert.True(strider._startled.Value);
@@ -256,18 +255,18 @@ namespace Prinodex.Tests
         {
             try
             {
-                var player = World.HostOnFloor();
+                var player = WorldScene.HostOnFloor();
                 var vitals = player.GetComponent<PlayerVitals>();
                 var p = player.position;
-                var stag = World.Animal<Stag>("Stag", p + new Vector3(15f, 0f, 0f));
-                var ram = World.Animal<Ram>("Ram", p + new Vector3(-15f, 0f, 0f));
-                var weak = World.Animal<Stag>("Stag", p + new Vector3(0f, 0f, 18f));
+                var stag = WorldScene.Animal<Stag>("Stag", p + new Vector3(15f, 0f, 0f));
+                var ram = WorldScene.Animal<Ram>("Ram", p + new Vector3(-15f, 0f, 0f));
+                var weak = WorldScene.Animal<Stag>("Stag", p + new Vector3(0f, 0f, 18f));
                 Scene.RunUntil(() => false, 0.2f);
                 Assert.False(stag._startled.Value || ram._startled.Value || weak._startled.Value);
 
-                World.Hurt(stag, 5f, p);
-                World.Hurt(ram, 5f, p);
-                World.Hurt(weak, 20f, p);
+                WorldScene.Hurt(stag, 5f, p);
+                WorldScene.Hurt(ram, 5f, p);
+                WorldScene.Hurt(weak, 20f, p);
                 Assert.True(stag.Charging && ram.Charging);
                 Assert.False(weak.Charging);
                 Assert.True(weak._startled.Value);
@@ -284,10 +283,10 @@ namespace Prinodex.Tests
         {
             try
             {
-                var player = World.HostOnFloor();
+                var player = WorldScene.HostOnFloor();
                 var vitals = player.GetComponent<PlayerVitals>();
                 CampfireSpawner.Instance.Spawn(InstanceFinder.NetworkManager, player.position + new Vector3(1f, -1f, 0f), Quaternion.identity, 0);
-                var jaw = World.Animal<Thornjaw>("Thornjaw", player.position + new Vector3(0f, 0f, 12f));
+                var jaw = WorldScene.Animal<Thornjaw>("Thornjaw", player.position + new Vector3(0f, 0f, 12f));
                 Assert.True(Scene.RunUntil(() => jaw.Hunting, 2f));
                 float closest = float.MaxValue;
                 Assert.True(Scene.RunUntil(() =>
@@ -308,12 +307,12 @@ namespace Prinodex.Tests
         {
             try
             {
-                var player = World.HostOnFloor();
+                var player = WorldScene.HostOnFloor();
                 var vitals = player.GetComponent<PlayerVitals>();
                 var roof = new GameObject("Roof").AddComponent<BoxCollider>();
                 roof.size = new Vector3(8f, 0.3f, 8f);
                 roof.transform.position = player.position + Vector3.up * 3f;
-                World.Animal<GaleRay>("GaleRay", player.position + new Vector3(0f, 15f, 12f));
+                WorldScene.Animal<GaleRay>("GaleRay", player.position + new Vector3(0f, 15f, 12f));
                 Scene.RunUntil(() => false, 12f);
                 Assert.False(Scene.Logged("A gale-ray is diving"), "it dived under the roof");
 
@@ -331,11 +330,11 @@ namespace Prinodex.Tests
         {
             try
             {
-                var player = World.HostOnFloor();
+                var player = WorldScene.HostOnFloor();
                 var inventory = player.GetComponent<PlayerInventory>();
                 var p = player.position;
-                var hound = World.Animal<Hound>("Hound", p + new Vector3(5f, 0f, 0f));
-                var fox = World.Animal<Fox>("Fox", p + new Vector3(-3f, 0f, 0f));
+                var hound = WorldScene.Animal<Hound>("Hound", p + new Vector3(5f, 0f, 0f));
+                var fox = WorldScene.Animal<Fox>("Fox", p + new Vector3(-3f, 0f, 0f));
                 // Unbaited, the hound backs off to 7 m and the fox stays in its den while a player is within 4 m.
                 Scene.RunUntil(() => false, 9f);
                 Assert.True(Vector3.Distance(hound.transform.position, p) >= 7f, "the hound stayed close");
@@ -361,20 +360,20 @@ namespace Prinodex.Tests
         {
             try
             {
-                var player = World.HostOnFloor();
+                var player = WorldScene.HostOnFloor();
                 var centre = player.position + new Vector3(0f, 0f, 2000f);
                 var spawner = new GameObject("Spawner").AddComponent<CreatureSpawner>();
-                spawner.Configure(World.Prefab("Carcass"), new[]
+                spawner.Configure(WorldScene.Prefab("Carcass"), new[]
                 {
-                    new CreatureSpawner.Entry { Prefab = World.Prefab("Deer"), Count = 2, Centre = centre, Radius = 3f, RespawnSeconds = 5f },
+                    new CreatureSpawner.Entry { Prefab = WorldScene.Prefab("Deer"), Count = 2, Centre = centre, Radius = 3f, RespawnSeconds = 5f },
                 });
                 Scene.RunUntil(() => false, 1f);
                 Assert.Equal(0, spawner.Alive);
                 Assert.True(Scene.Logged("Spawned 0 Deer (the rest once their ground is there)."));
 
-                World.Floor(centre);
+                WorldScene.Floor(centre);
                 Assert.True(Scene.RunUntil(() => spawner.Alive == 2, 2.5f), "no deer once the ground came");
-                World.Kill(spawner.Creatures.First());
+                WorldScene.Kill(spawner.Creatures.First());
                 float gone = Time.time;
                 Assert.True(Scene.RunUntil(() => spawner.Alive == 2, 6f));
                 Assert.InRange(Time.time - gone, 5f, 5.1f);
@@ -392,7 +391,7 @@ namespace Prinodex.Tests
         {
             try
             {
-                var player = World.HostOnFloor();
+                var player = WorldScene.HostOnFloor();
                 var inventory = player.GetComponent<PlayerInventory>();
                 var skills = player.GetComponent<PlayerSkills>();
                 var caller = player.GetComponent<NetworkObject>().Owner;
@@ -409,7 +408,7 @@ namespace Prinodex.Tests
                 };
                 foreach (var (kind, label, items, third) in yields)
                 {
-                    var carcass = Object.Instantiate(World.Prefab("Carcass"), player.position + Vector3.right, Quaternion.identity);
+                    var carcass = Object.Instantiate(WorldScene.Prefab("Carcass"), player.position + Vector3.right, Quaternion.identity);
                     carcass.GetComponent<Carcass>().SetKind(kind);
                     InstanceFinder.ServerManager.Spawn(carcass);
                     var harvest = carcass.GetComponent<Harvestable>();
@@ -434,7 +433,7 @@ namespace Prinodex.Tests
         }
     }
 
-    /// The zone, clock and weather rules the world jobs read.
+    /// The rules the world jobs rest on: zones, the terrain cells a player walks onto, the clock and the weather.
     [Collection("Scene")]
     public class WorldRuleTests
     {
@@ -495,13 +494,13 @@ namespace Prinodex.Tests
         }
 
         [Fact]
-        public void AWalkingPlayersGroundAheadIsBuiltBeforeTheyReachIt()
+        public void TheIslandsCellsGetMeshesAndCollidersAndAWalkerStaysOnThem()
         {
             try
             {
                 Scene.Start("-host", "-datadir", Scene.Folder());
                 var isle = Object.FindFirstObjectByType<WorldWaker>().Entries.First(e => e.Isle != null).Isle;
-                Assert.True(World.Slow(() => LocalPlayer.Transform != null && World.StandsOn(LocalPlayer.Transform, isle), 30f), "not standing at the temple");
+                Assert.True(WorldScene.Slow(() => LocalPlayer.Transform != null && WorldScene.StandsOn(LocalPlayer.Transform, isle), 30f), "not standing at the temple");
                 var player = LocalPlayer.Transform;
                 var start = player.position;
 
@@ -512,14 +511,14 @@ namespace Prinodex.Tests
                 Scene.WaitUntil(() =>
                 {
                     frames++;
-                    if (World.StandsOn(player, isle)) grounded++;
+                    if (WorldScene.StandsOn(player, isle)) grounded++;
                     return player.position.z - start.z > 30f || player.position.y < start.y - 10f;
                 }, 15f);
                 Assert.True(player.position.z - start.z > 30f && player.position.y > start.y - 10f, $"from {start} to {player.position}");
                 Assert.True(grounded > frames * 0.9f, $"on the ground {grounded} frames of {frames}");
 
                 // The cell under the player has its mesh to draw and its collider.
-                var chunk = World.GroundCollider(player.position, isle);
+                var chunk = WorldScene.GroundCollider(player.position, isle);
                 Assert.True(chunk.sharedMesh.vertexCount > 0 && chunk.GetComponent<MeshFilter>().sharedMesh.vertexCount > 0);
                 Assert.Empty(Scene.Errors);
             }
@@ -594,7 +593,7 @@ namespace Prinodex.Tests
     }
 
     /// The scene's helpers for the world and creature tests.
-    static class World
+    static class WorldScene
     {
         /// <summary>
         /// Frames of 10 ms, each at least 20 ms of real time, for what waits on the ground the game builds on
