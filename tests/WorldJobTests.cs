@@ -557,8 +557,11 @@ namespace Prinodex.Tests
                 {
                     Player.Step(0.1f);
                     walker.position += Vector3.forward * 0.5f;
+                    int before = air.Started.Count;
                     streamer.Update();
-                    System.Threading.Thread.Sleep(200);   // the jobs started finish
+                    // the jobs started finish (a loaded machine may be slow to start them)
+                    System.Threading.SpinWait.SpinUntil(() => air.Started.Count > before, 5000);
+                    System.Threading.Thread.Sleep(200);
                 }
                 var order = air.Started.ToList();
                 Assert.Equal(new Vector3Int(0, 0, 0), order[0]);

@@ -107,7 +107,7 @@ namespace Prinodex.Player
 
             // The recipe list: what you can afford first, the gated ones last.
             float lx = cx, ly = cy;
-            foreach (var r in Prinodex.Combat.Recipes.All.Where(r => r.Kind == _kind)
+            foreach (var r in Prinodex.Combat.Recipes.All.Where(Lists)
                 .OrderBy(r => _crafting.Locked(r) != null ? 2 : _crafting.Affordable(r) > 0 ? 0 : 1).ToArray())
             {
                 var row = new Rect(lx, ly, 320 * s, 40 * s);
@@ -128,7 +128,7 @@ namespace Prinodex.Player
 
             float rx = cx + 350 * s, ry = cy;
             MenuStyle.Fill(new Rect(rx - 15 * s, cy, 1 * s, card.yMax - cy - 30 * s), new Color(1, 1, 1, 0.12f));
-            if (Prinodex.Combat.Recipes.Get(_chosen) is { } r2 && r2.Kind == _kind)
+            if (Prinodex.Combat.Recipes.Get(_chosen) is { } r2 && Lists(r2))
             {
                 MenuStyle.Shadowed(new Rect(rx, ry, 440 * s, 40 * s), r2.Name, MenuStyle.Label, 1f * s, MenuStyle.Warm); ry += 40 * s;
                 // The cooking pot's descriptions run longer, so its box is taller.
@@ -192,6 +192,9 @@ namespace Prinodex.Player
             if (making == null && _crafting.Queue.Count == 0)
                 MenuStyle.Shadowed(new Rect(qx, qy, 280 * s, 60 * s), "Nothing yet.", MenuStyle.Small, 1f * s, MenuStyle.Dim);
         }
+
+        /// <summary>Whether this menu lists the recipe: its own kind, and the meals in the cooking pot.</summary>
+        private bool Lists(Prinodex.Combat.Recipes.Recipe r) => r.Kind == _kind || _kind == Prinodex.Combat.Recipes.Kind.Cooking && r.Kind == Prinodex.Combat.Recipes.Kind.Meal;
 
         private void QueueRow(float x, float y, float s, string text, Color colour, int index)
         {

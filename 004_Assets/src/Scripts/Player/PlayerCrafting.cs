@@ -75,7 +75,7 @@ namespace Prinodex.Player
         {
             Kind.Crafting => true,
             Kind.PartCrafter => PartCrafterStation.Near(transform.position, 4f) != null,
-            Kind.Cooking => AtCookingPot(transform.position),
+            Kind.Cooking or Kind.Meal => AtCookingPot(transform.position),
             _ => false,
         };
 
@@ -132,7 +132,7 @@ namespace Prinodex.Player
                 why = recipe.Kind switch
                 {
                     Kind.PartCrafter => "Make it at a part crafter: stand next to one.",
-                    Kind.Cooking => "Cook it in the pot: stand at a lit campfire or a stove.",
+                    Kind.Cooking or Kind.Meal => "Cook it in the pot: stand at a lit campfire or a stove.",
                     _            => "That's made in a machine.",
                 };
             else if (Items.IsSlipway(recipe.Output)

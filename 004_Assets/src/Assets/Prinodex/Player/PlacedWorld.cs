@@ -298,6 +298,8 @@ namespace Prinodex.Player
                 SaveNow();
                 SaveShips();
             }
+            // Gone with the server: a host started again in this process loads the file again.
+            if (args.ConnectionState == FishNet.Transporting.LocalConnectionState.Stopped) _store = null;
         }
 
         public bool Places(string item) => Prefab(item) != null;

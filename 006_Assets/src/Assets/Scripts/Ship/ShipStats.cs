@@ -76,8 +76,10 @@ namespace Prinodex.Ship
                 float working = partShares != null && i < partShares.Count ? ShipDamage.Working(partShares[i]) : 1f;
                 stats.Lift += own.Lift * working;
                 liftAt += at * (own.Lift * working);
+                // Facings are whole quarter turns: a rotation's rounding would leave a sideways engine a crumb of thrust ahead.
+                var ahead = Quaternion.Euler(0f, part.Facing * 90f, 0f) * Vector3.forward;
                 if (own.Thrust > 0f)
-                    pushes.Add((at, Quaternion.Euler(0f, part.Facing * 90f, 0f) * Vector3.forward * (own.Thrust * working)));
+                    pushes.Add((at, new Vector3(Mathf.Round(ahead.x), 0f, Mathf.Round(ahead.z)) * (own.Thrust * working)));
             }
 
             var moment = Vector3.zero;

@@ -312,7 +312,7 @@ namespace Prinodex.Player
                     $"BERTHED at the slipway: open the throttle ({Controls.Name(Act.Forward)}) to cast off");
                 else if (whart != null) GUI.Label(new Rect(line.x, line.y - 44f, line.width, 22f), whart);
                 else if (own.Moored) GUI.Label(new Rect(line.x, line.y - 44f, line.width, 22f),
-                    $"MOORED: untie it at the post ({Controls.Name(Act.Grapple)}) to fly");
+                    $"MOORED: untie it at the post ({Controls.Name(Act.Interact)}) to fly");
                 HelmCompass(own.transform.eulerAngles.y);
                 string vertical = own.Lift > 0.01f ? "CLIMBING"
                     : own.Lift < -0.01f ? "SINKING" : "HOLDING HEIGHT";
@@ -322,7 +322,7 @@ namespace Prinodex.Player
                     + $"{Controls.Name(Act.AllStop)} all stop  "
                     + $"{Controls.Name(Act.Left)}/{Controls.Name(Act.Right)} wheel  {Controls.Name(Act.CentreWheel)} centre it  "
                     + $"hold {Controls.Name(Act.Sprint)}/{Controls.Name(Act.Crouch)} climb or sink  "
-                    + $"hold {Controls.Name(Act.Aim)} look around  {Controls.Name(Act.Grapple)} leave");
+                    + $"hold {Controls.Name(Act.Aim)} look around  {Controls.Name(Act.Interact)} leave");
             }
             else
             {
@@ -345,7 +345,7 @@ namespace Prinodex.Player
                                 ? (!_helmNearby.IsCrew(OwnerId)
                                     ? "Moored by someone else: only their crew can take the helm\n"
                                     : _helmNearby.PilotId < 0
-                                        ? $"{Controls.Name(Act.Grapple)}: take the helm\n"
+                                        ? $"{Controls.Name(Act.Interact)}: take the helm\n"
                                         : "Someone else has the helm\n")
                             : _postNearby != null ? PostPrompt(_postNearby)
                             : _slipNearby != null ? SlipPrompt(_slipNearby)
@@ -376,7 +376,7 @@ namespace Prinodex.Player
         {
             return slip.Berthed != null
                 ? $"Your crew's slipway (a ship's berthed: fly it out to pack the slipway up)   {K(Act.HullEditor)}: hull editor\n"
-                : $"Your crew's slipway   {K(Act.HullEditor)}: hull editor   hold {K(Act.Grapple)}: pack it up   (fly a ship in slowly, throttle at rest, to berth it)\n";
+                : $"Your crew's slipway   {K(Act.HullEditor)}: hull editor   hold {K(Act.Interact)}: pack it up   (fly a ship in slowly, throttle at rest, to berth it)\n";
         }
 
         // The prompt: that there is a wing, and what the keys do once it is open.
@@ -395,11 +395,11 @@ namespace Prinodex.Player
         {
             var tied = post.Tied;
             bool mine = Crews.SameCrew(post.Owner, OwnerId) && tied == null;
-            string pick = mine ? $"   hold {K(Act.Grapple)}: pick up the post" : "";
+            string pick = mine ? $"   hold {K(Act.Interact)}: pick up the post" : "";
             return tied != null
                 ? (!tied.IsCrew(OwnerId) ? $"A ship is tied here (not yours)\n"
-                    : $"{K(Act.Grapple)}: untie the ship\n")
-                : $"{K(Act.Grapple)}: tie up a ship within {30f:0} m{pick}\n";
+                    : $"{K(Act.Interact)}: untie the ship\n")
+                : $"{K(Act.Interact)}: tie up a ship within {30f:0} m{pick}\n";
         }
 
         void LogRemote()
