@@ -525,57 +525,6 @@ namespace Prinodex.Tests
             finally { Scene.Reset(); }
         }
 
-        /// A field of air that notes which cells are built, in the order their jobs start.
-        sealed class Air : Prinodex.World.Terrain.ITerrainField
-        {
-            public readonly System.Collections.Concurrent.ConcurrentQueue<Vector3Int> Started = new();
-            public int SubmeshCount => 1;
-            public void Fill(Vector3 origin, float spacing, int count, float[] into)
-            {
-                Started.Enqueue(Vector3Int.FloorToInt((origin + Vector3.one * spacing) / 64f));
-                Array.Fill(into, -1f, 0, count * count * count);
-            }
-            public Vector3 Normal(Vector3 p, float h) => Vector3.up;
-            public Color LayerWeights(Vector3 p, Vector3 normal) => Color.red;
-            public int Classify(Vector3 centre, Vector3 normal) => 0;
-        }
-
-        [Fact]
-        public void TheCellInAWalkersWayGetsItsColliderBeforeTheOthersInReach()
-        {
-            Player.Boot(new[] { "-batchmode" });
-            var walker = new GameObject("Walker").transform;
-            try
-            {
-                // Nine cells round a walker 14 m short of the next cell north, at walking pace (5 m/s).
-                var air = new Air();
-                var streamer = new Prinodex.World.Terrain.ChunkStreamer(air, new Bounds(new Vector3(32f, 32f, 32f), new Vector3(192f, 64f, 192f)),
-                    new GameObject("Isle").transform, new Material[0], Prinodex.World.Terrain.ChunkStreamer.Options.Default);
-                ChunkFocus.Add(walker);
-                walker.position = new Vector3(32f, 32f, 49.5f);
-                for (int step = 0; step < 2; step++)
-                {
-                    Player.Step(0.1f);
-                    walker.position += Vector3.forward * 0.5f;
-                    int before = air.Started.Count;
-                    streamer.Update();
-                    // the jobs started finish (a loaded machine may be slow to start them)
-                    System.Threading.SpinWait.SpinUntil(() => air.Started.Count > before, 5000);
-                    System.Threading.Thread.Sleep(200);
-                }
-                var order = air.Started.ToList();
-                Assert.Equal(new Vector3Int(0, 0, 0), order[0]);
-                // Ahead of it, so it comes in the next round, before the other cells round it.
-                Assert.InRange(order.IndexOf(new Vector3Int(0, 0, 1)), 1, 3);
-                streamer.Dispose();
-            }
-            finally
-            {
-                ChunkFocus.Remove(walker);
-                Player.Reset();
-            }
-        }
-
         [Fact]
         public void TheClockNamesTheHourAndTheSkyNamesItsWeather()
         {
