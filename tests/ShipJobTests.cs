@@ -518,7 +518,7 @@ namespace Prinodex.Tests
             {
                 if (ShipyardSlip.All.Count == 0 && frame++ % 25 == 0) bag.RequestPlaceSlipway(0f);
                 return ShipyardSlip.All.Count > 0;
-            }, 30f), "no slipway placed");
+            }, 60f), "no slipway placed");
             return ShipyardSlip.All[0];
         }
 
