@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using FishNet.Component.Transforming;
 using FishNet.Managing;
 using FishNet.Object;
+using FishNet.Observing;
 using Prinodex.Combat;
 using Prinodex.Core;
 using Prinodex.Creatures;
@@ -79,6 +81,7 @@ namespace Prinodex
             var sloop = Sloop();
             var ship = Prefab("Ship", typeof(ShipBuilder), typeof(ShipController), typeof(ShipHealth), typeof(ShipGuns),
                 typeof(ShipAudio), typeof(NetworkTransform));
+            Sight(ship, WithinSight.Far, true);
             var slipway = Prefab("Slipway", typeof(ShipyardSlip), typeof(ShipyardField), typeof(HullEditor), typeof(SlipwayLook));
             Set(Set(slipway.GetComponent<ShipyardSlip>(), "_shipPrefab", ship), "_preset", sloop);
             var carcass = Prefab("Carcass", typeof(Carcass));
@@ -148,6 +151,7 @@ namespace Prinodex
                 typeof(PlayerChat), typeof(AdminPanel), typeof(EscapeMenu), typeof(PlayerPlacing), typeof(PlayerUse), typeof(PlayerWeapon),
                 typeof(PlayerChart), typeof(PlayerAppearance), typeof(PlayerShimmer), typeof(LagTarget), typeof(ShipRepairing));
             player.gameObject.layer = Layers.Player;
+            Sight(player, WithinSight.Near, true);
             var controller = player.GetComponent<CharacterController>();
             controller.height = 2.1f;
             controller.radius = 0.4f;
@@ -170,7 +174,7 @@ namespace Prinodex
 
         private NetworkObject Creature<T>(float radius, float height) where T : Creature
         {
-            var creature = Prefab(typeof(T).Name, typeof(T), typeof(LagTarget));
+            var creature = Prefab(typeof(T).Name, typeof(T), typeof(LagTarget), typeof(NetworkTransform));
             creature.GetComponent<LagTarget>().Configure(radius, height, Vector3.up * (height * 0.5f));
             return creature;
         }
@@ -222,7 +226,18 @@ namespace Prinodex
             var nob = go.AddComponent<NetworkObject>();
             foreach (var type in components) go.AddComponent(type);
             _manager.SpawnablePrefabs.AddObject(nob);
+            Sight(nob, WithinSight.Near, false);
             return nob;
+        }
+
+        /// <summary>Shown to a client while one of its objects is within range, or, if allowed, to admins.</summary>
+        private static void Sight(NetworkObject prefab, float range, bool admins)
+        {
+            var sight = ScriptableObject.CreateInstance<WithinSight>();
+            sight.Configure(range, admins);
+            var observer = prefab.GetComponent<NetworkObserver>();
+            if (observer == null) observer = prefab.gameObject.AddComponent<NetworkObserver>();
+            Set(observer, "_observerConditions", new List<ObserverCondition> { sight });
         }
 
         /// <summary>A network object of the scene, spawned when the server starts.</summary>

@@ -1,10 +1,12 @@
-// Stand-in for FishNet's code generation: the one part of it this project needs, as a post-build IL step on the
+// Stand-in for FishNet's code generation: the part of it this project needs, as a post-build IL step on the
 // game assembly (Mono.Cecil). At the top of every [ServerRpc], [ObserversRpc] and [TargetRpc] method it puts a
 // call to FishNet.Object.RpcGate that returns early where FishNet would not deliver the call, and for a ServerRpc
 // whose last parameter is an optional NetworkConnection (`NetworkConnection caller = null`) it sets that
-// argument, when null, to the local client's connection, as FishNet fills in the caller; a ServerRpc first hands RpcGate.Later
-// its arguments, which sends it for the next frame when it was asked during the OnGUI pass. A marker type keeps an
-// assembly from being patched twice. Usage: FishNet.CodeGen <assembly.dll> [reference folder ...]
+// argument, when null, to the local client's connection, as FishNet fills in the caller. Before that, these and
+// every [Replicate] and [Reconcile] method first hand RpcGate.Route their arguments, which sends the call on (to the
+// server, to clients of other processes, or to the next frame when asked during the OnGUI pass) and returns when
+// it is not to run here. A marker type keeps an assembly from being patched twice.
+// Usage: FishNet.CodeGen <assembly.dll> [reference folder ...]
 using System;
 using System.IO;
 using System.Linq;
@@ -73,7 +75,7 @@ namespace FishNet.CodeGen
             var targetGate = Gate("TargetRpc", module.TypeSystem.Boolean, module.TypeSystem.Object, connection);
             var caller = Gate("Caller", connection);
             var handle = new TypeReference("System", "RuntimeMethodHandle", module, module.TypeSystem.CoreLibrary, true);
-            var later = Gate("Later", module.TypeSystem.Boolean, module.TypeSystem.Object, handle, new ArrayType(module.TypeSystem.Object));
+            var route = Gate("Route", module.TypeSystem.Boolean, module.TypeSystem.Object, handle, new ArrayType(module.TypeSystem.Object));
 
             int rpcs = 0, callers = 0;
             foreach (var type in module.GetTypes())
@@ -81,7 +83,7 @@ namespace FishNet.CodeGen
                 {
                     if (!method.HasBody || method.IsStatic) continue;
                     var rpc = method.CustomAttributes.FirstOrDefault(a => a.AttributeType.Namespace == "FishNet.Object"
-                        && (a.AttributeType.Name == "ServerRpcAttribute" || a.AttributeType.Name == "ObserversRpcAttribute" || a.AttributeType.Name == "TargetRpcAttribute"));
+                        && a.AttributeType.Name is "ServerRpcAttribute" or "ObserversRpcAttribute" or "TargetRpcAttribute" or "ReplicateAttribute" or "ReconcileAttribute");
                     if (rpc == null) continue;
 
                     var body = method.Body;
@@ -89,31 +91,37 @@ namespace FishNet.CodeGen
                     var il = body.GetILProcessor();
                     var first = body.Instructions[0];
                     void Before(Instruction i) => il.InsertBefore(first, i);
+                    bool gated = rpc.AttributeType.Name is not ("ReplicateAttribute" or "ReconcileAttribute");
 
                     var last = method.Parameters.LastOrDefault();
                     bool fillsCaller = rpc.AttributeType.Name == "ServerRpcAttribute" && last != null && last.IsOptional
                         && last.ParameterType.FullName == Connection;
                     var afterGate = fillsCaller ? il.Create(OpCodes.Ldarg, last) : first;
 
-                    Before(il.Create(OpCodes.Ldarg_0));
                     switch (rpc.AttributeType.Name)
                     {
                         case "ServerRpcAttribute":
+                            Before(il.Create(OpCodes.Ldarg_0));
                             Before(il.Create(OpCodes.Call, serverGate));
                             break;
                         case "ObserversRpcAttribute":
                             bool excludeOwner = rpc.Properties.Concat(rpc.Fields).Any(p => p.Name == "ExcludeOwner" && p.Argument.Value is true);
+                            Before(il.Create(OpCodes.Ldarg_0));
                             Before(il.Create(excludeOwner ? OpCodes.Ldc_I4_1 : OpCodes.Ldc_I4_0));
                             Before(il.Create(OpCodes.Call, observersGate));
                             break;
-                        default:
+                        case "TargetRpcAttribute":
                             var target = method.Parameters.FirstOrDefault();
+                            Before(il.Create(OpCodes.Ldarg_0));
                             Before(target != null && target.ParameterType.FullName == Connection ? il.Create(OpCodes.Ldarg, target) : il.Create(OpCodes.Ldnull));
                             Before(il.Create(OpCodes.Call, targetGate));
                             break;
                     }
-                    Before(il.Create(OpCodes.Brtrue, afterGate));
-                    Before(il.Create(OpCodes.Ret));
+                    if (gated)
+                    {
+                        Before(il.Create(OpCodes.Brtrue, afterGate));
+                        Before(il.Create(OpCodes.Ret));
+                    }
                     if (fillsCaller)
                     {
                         Before(afterGate);
@@ -122,8 +130,8 @@ namespace FishNet.CodeGen
                         Before(il.Create(OpCodes.Starg, last));
                         callers++;
                     }
-                    // A ServerRpc first offers itself to be sent for the next frame, with its arguments.
-                    if (rpc.AttributeType.Name == "ServerRpcAttribute" && !type.HasGenericParameters && !method.HasGenericParameters)
+                    // Each first offers itself to be sent on, with its arguments.
+                    if (!type.HasGenericParameters && !method.HasGenericParameters)
                     {
                         var top = body.Instructions[0];
                         void Preamble(Instruction i) => il.InsertBefore(top, i);
@@ -139,7 +147,7 @@ namespace FishNet.CodeGen
                             if (p.ParameterType.IsValueType || p.ParameterType.Resolve()?.IsValueType == true) Preamble(il.Create(OpCodes.Box, p.ParameterType));
                             Preamble(il.Create(OpCodes.Stelem_Ref));
                         }
-                        Preamble(il.Create(OpCodes.Call, later));
+                        Preamble(il.Create(OpCodes.Call, route));
                         Preamble(il.Create(OpCodes.Brfalse, top));
                         Preamble(il.Create(OpCodes.Ret));
                     }
@@ -151,7 +159,7 @@ namespace FishNet.CodeGen
             var write = new WriterParameters { WriteSymbols = symbols };
             if (symbols) write.SymbolWriterProvider = new PortablePdbWriterProvider();
             assembly.Write(path, write);
-            return $"{rpcs} RPCs gated, {callers} ServerRpc callers filled";
+            return $"{rpcs} RPCs routed, {callers} ServerRpc callers filled";
         }
     }
 }

@@ -1,5 +1,7 @@
 // Stand-in for FishNet: NetworkConnection. One object per connected client, shared by the server's view and
-// the local client's view (the only client is in this process); an owner-less object's Owner is Empty (id -1).
+// the local client's view when the client is in the server's process; a client of another process is reached
+// through its transport peer (Remote), and is known to itself by the id the server gave it. An owner-less
+// object's Owner is Empty (id -1).
 using System.Collections.Generic;
 using FishNet.Broadcast;
 using FishNet.Managing;
@@ -23,6 +25,8 @@ namespace FishNet.Connection
         public bool Disconnecting { get; internal set; }
         public bool IsLocalClient => IsValid && NetworkManager != null && ReferenceEquals(NetworkManager.ClientManager.Connection, this);
         internal bool Connected;
+        internal int Peer = -1;
+        internal bool Remote => Peer >= 0;
 
         internal NetworkConnection(NetworkManager manager, int clientId)
         {

@@ -1,7 +1,8 @@
 // Stand-in for FishNet: ClientManager. StartConnection(address, port) joins the server of this process when it
 // listens on that port and the address names this machine (on the next frame: Started, authenticated, start
-// scenes loaded, spawned objects start on the client); otherwise it reports Stopped on the next frame.
-// Broadcasts go to the server on the next frame.
+// scenes loaded, spawned objects start on the client); otherwise it joins the server at that address through
+// the transport (ClientManager.Remote.cs), and reports Stopped when none answers (at once when nothing on this
+// machine listens on the port). Broadcasts go to the server on the next frame.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -45,17 +46,18 @@ namespace FishNet.Managing.Client
             int attempt = ++_attempt;
             Raise(LocalConnectionState.Starting);
             bool local = IsThisMachine(address);
-            NetworkManager.Post(() => Connect(attempt, local, port));
+            NetworkManager.Post(() => Connect(attempt, local, address, port));
             return true;
         }
 
-        void Connect(int attempt, bool local, ushort port)
+        void Connect(int attempt, bool local, string address, ushort port)
         {
             if (attempt != _attempt || Started) return;
             var server = NetworkManager.ServerManager;
             if (!local || !server.Started || server.Port != port)
             {
-                Raise(LocalConnectionState.Stopped);
+                if (local && !Listened(port)) Raise(LocalConnectionState.Stopped);
+                else Join(address, port);
                 return;
             }
             var connection = server.Accept();
@@ -91,6 +93,8 @@ namespace FishNet.Managing.Client
             if (!Started)
             {
                 _attempt++;
+                _joining = false;
+                NetworkManager.TransportManager.Transport.StopClient();
                 return false;
             }
             var connection = Connection;
@@ -107,6 +111,11 @@ namespace FishNet.Managing.Client
             Raise(LocalConnectionState.Stopping);
             foreach (var nob in NetworkManager.ServerManager.Spawned.Values.OrderByDescending(n => n.ObjectId).ToArray())
                 if (nob != null && nob.IsClientInitialized) nob.StopClient();
+            foreach (var nob in Spawned.OrderByDescending(n => n.Key).Select(n => n.Value).ToArray()) Discard(nob);
+            Spawned.Clear();
+            _others.Clear();
+            if (Remote) NetworkManager.TransportManager.Transport.StopClient();
+            Remote = false;
             Connection = NetworkConnection.Empty;
             Raise(LocalConnectionState.Stopped);
         }
@@ -128,7 +137,8 @@ namespace FishNet.Managing.Client
         public void Broadcast<T>(T message, Channel channel = Channel.Reliable) where T : struct, IBroadcast
         {
             if (!Started) return;
-            NetworkManager.ServerManager.Receive(Connection, message, channel);
+            if (Remote) Send(Packet.Broadcast, w => { w.WriteString(typeof(T).FullName); w.Write(message); });
+            else NetworkManager.ServerManager.Receive(Connection, message, channel);
         }
 
         // From the server: heard by the client's handlers on the next frame.

@@ -1,6 +1,6 @@
 // Stand-in for FishNet: NetworkManager and InstanceFinder. The manager holds the server, client, time, transport,
 // scene and prediction managers and the spawnable prefabs; each frame (its own Update, first in the frame) it
-// delivers what was sent last frame and runs the ticks that are due. Quitting or destroying it stops the network.
+// takes what the transport received, delivers what was sent in process last frame and runs the ticks that are due. Quitting or destroying it stops the network.
 using System;
 using System.Collections.Generic;
 using FishNet.Managing.Client;
@@ -53,6 +53,7 @@ namespace FishNet.Managing
 
         private void Update()
         {
+            TransportManager.Transport.Poll();
             var due = _inbox;
             _inbox = new Queue<Action>();
             while (due.Count > 0) Run(due.Dequeue());

@@ -1,6 +1,6 @@
-// Stand-in for FishNet: SceneManager (start scenes count as loaded as soon as a client is authenticated; every
-// client observes everything, so AddOwnerToDefaultScene has nothing to do) and PredictionManager (no
-// reconciliation happens in process, so its events are never raised).
+// Stand-in for FishNet: SceneManager (start scenes count as loaded as soon as a client is authenticated; there is
+// one scene, so AddOwnerToDefaultScene has nothing to do) and PredictionManager (its events are raised around a
+// reconcile the owner's client of another process hears from the server; none happens in process).
 using System;
 using FishNet.Connection;
 using FishNet.Object;
@@ -30,6 +30,14 @@ namespace FishNet.Managing.Predicting
         public event Action<uint, uint> OnPostReconcile;
 
         internal PredictionManager(NetworkManager manager) => NetworkManager = manager;
+
+        internal void Reconcile(Action apply)
+        {
+            uint clientTick = NetworkManager.TimeManager.Tick, serverTick = NetworkManager.TimeManager.LastPacketTick.Value();
+            NetworkManager.Invoke(OnPreReconcile, clientTick, serverTick);
+            apply();
+            NetworkManager.Invoke(OnPostReconcile, clientTick, serverTick);
+        }
     }
 }
 

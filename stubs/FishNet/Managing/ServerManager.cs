@@ -1,6 +1,7 @@
-// Stand-in for FishNet: ServerManager. StartConnection(port) starts the in-process server (scene objects start
-// with it); it keeps the connected clients, spawns and despawns NetworkObjects with FishNet's callbacks, and
-// delivers broadcasts to and from the local client on the next frame.
+// Stand-in for FishNet: ServerManager. StartConnection(port) starts the server (scene objects start with it) and
+// listens on the port for clients of other processes (ServerManager.Remote.cs); it keeps the connected clients,
+// spawns and despawns NetworkObjects with FishNet's callbacks, and delivers broadcasts to and from the local
+// client on the next frame.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -38,6 +39,8 @@ namespace FishNet.Managing.Server
             if (Started) return false;
             Port = port;
             Raise(LocalConnectionState.Starting);
+            if (!NetworkManager.TransportManager.Transport.StartServer(port))
+                Debug.LogWarning($"Port {port} is taken: the server runs without clients from other processes.");
             Started = true;
             StartSceneObjects();
             Raise(LocalConnectionState.Started);
@@ -52,6 +55,7 @@ namespace FishNet.Managing.Server
             Raise(LocalConnectionState.Stopping);
             Started = _stopping = false;
             foreach (var connection in Clients.Values.ToArray()) Kick(connection);
+            NetworkManager.TransportManager.Transport.StopServer();
             foreach (var nob in Spawned.Values.OrderByDescending(n => n.ObjectId).ToArray()) Despawn(nob, keepSceneObject: true);
             Spawned.Clear();
             Raise(LocalConnectionState.Stopped);
@@ -83,6 +87,8 @@ namespace FishNet.Managing.Server
             _sceneObjects.RemoveAll(n => n == null);
         }
 
+        internal NetworkObject SceneObject(string sceneId) => _sceneObjects.FirstOrDefault(n => n != null && n.SceneId == sceneId);
+
         // A client of this process joins: the remote connection starts, is authenticated, loads the start
         // scenes and observes everything already spawned.
         internal NetworkConnection Accept()
@@ -111,7 +117,9 @@ namespace FishNet.Managing.Server
 
         void Observe(NetworkObject nob, NetworkConnection connection)
         {
+            if (connection.Remote && !nob.ConditionsMet(connection, false)) return;
             if (!nob.Observers.Add(connection)) return;
+            if (connection.Remote) SendSpawn(nob, connection);
             nob.InvokeSpawnServer(connection);
             if (connection.IsLocalClient) nob.StartClient();
         }
@@ -122,6 +130,7 @@ namespace FishNet.Managing.Server
             if (!Clients.ContainsKey(connection.ClientId)) return;
             connection.Disconnecting = true;
             if (connection.IsLocalClient) NetworkManager.ClientManager.Lose();
+            if (connection.Remote && _byPeer.Remove(connection.Peer)) NetworkManager.TransportManager.Transport.Disconnect(connection.Peer);
             foreach (var nob in connection.Objects.ToArray()) if (nob != null && nob.IsSpawned) Despawn(nob);
             foreach (var nob in Spawned.Values) nob.Observers.Remove(connection);
             Clients.Remove(connection.ClientId);
@@ -154,6 +163,7 @@ namespace FishNet.Managing.Server
         void Despawn(NetworkObject nob, bool keepSceneObject)
         {
             if (nob == null || !nob.IsServerInitialized) return;
+            ToObservers(nob, Packet.Despawn, w => w.WriteInt32(nob.ObjectId));
             nob.StopServer();
             Spawned.Remove(nob.ObjectId);
             if (nob.IsSceneObject)
@@ -197,6 +207,7 @@ namespace FishNet.Managing.Server
             if (!Started || connection == null || !connection.IsActive) return;
             if (requireAuthenticated && !connection.IsAuthenticated) return;
             if (connection.IsLocalClient) NetworkManager.ClientManager.Receive(message, channel);
+            else Send(connection, Packet.Broadcast, w => { w.WriteString(typeof(T).FullName); w.Write(message); });
         }
     }
 }

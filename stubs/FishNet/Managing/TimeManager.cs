@@ -1,5 +1,7 @@
 // Stand-in for FishNet: TimeManager. While the server or the client is started it ticks at TickRate from the
-// frame clock (NetworkManager.Update): OnPreTick, OnTick, OnPostTick, then Tick advances. No latency in process.
+// frame clock (NetworkManager.Update): OnPreTick, OnTick, OnPostTick, then Tick advances. A client of another
+// process keeps its tick at the server's (the tick it last heard, with half the round trip) and measures the
+// round trip with a ping a second; in process there is no latency.
 using System;
 using UnityEngine;
 
@@ -13,7 +15,7 @@ namespace FishNet.Managing.Timing
         public ushort TickRate { get; private set; } = 30;
         public double TickDelta => 1d / TickRate;
         public uint Tick { get; private set; }
-        public long RoundTripTime => 0;
+        public long RoundTripTime { get; private set; }
         public EstimatedTick LastPacketTick { get; }
 
         public event Action OnPreTick;
@@ -21,6 +23,8 @@ namespace FishNet.Managing.Timing
         public event Action OnPostTick;
 
         double _elapsed;
+        uint? _heard;
+        internal uint? HeardTick => NetworkManager.ClientManager.Remote ? _heard : null;
 
         internal TimeManager(NetworkManager manager)
         {
@@ -31,6 +35,16 @@ namespace FishNet.Managing.Timing
         public void SetTickRate(ushort value) => TickRate = value == 0 ? (ushort)1 : value;
 
         public double TicksToTime(uint ticks) => ticks * TickDelta;
+
+        // The server's tick, heard by a client of another process.
+        internal void Heard(uint serverTick)
+        {
+            _heard = serverTick;
+            uint expected = serverTick + (uint)Math.Round(RoundTripTime / 2000d / TickDelta);
+            if (Math.Abs((long)expected - Tick) > 2) Tick = expected;
+        }
+
+        internal void Measured(double roundTrip) => RoundTripTime = (long)Math.Round(roundTrip);
         public double GetTickPercentAsDouble() => Math.Clamp(_elapsed / TickDelta, 0d, 1d);
 
         internal void Advance(float deltaTime)
@@ -48,6 +62,8 @@ namespace FishNet.Managing.Timing
                 NetworkManager.Invoke(OnPreTick);
                 NetworkManager.Invoke(OnTick);
                 NetworkManager.Invoke(OnPostTick);
+                if (NetworkManager.IsServerStarted) NetworkManager.ServerManager.Ticked();
+                NetworkManager.ClientManager.Ticked();
                 Tick++;
                 if (++ticks >= MaxTicksPerFrame)
                 {
@@ -63,6 +79,6 @@ namespace FishNet.Managing.Timing
     {
         readonly TimeManager _time;
         internal EstimatedTick(TimeManager time) => _time = time;
-        public uint Value() => _time.Tick;
+        public uint Value() => _time.HeardTick ?? _time.Tick;
     }
 }

@@ -12,6 +12,7 @@ using FishNet.Managing.Scened;
 using FishNet.Managing.Server;
 using FishNet.Managing.Timing;
 using FishNet.Object.Synchronizing;
+using FishNet.Serializing;
 using UnityEngine;
 
 namespace FishNet.Object
@@ -21,6 +22,9 @@ namespace FishNet.Object
         static readonly Dictionary<Type, FieldInfo[]> SyncFields = new Dictionary<Type, FieldInfo[]>();
         NetworkObject _networkObject;
         List<SyncBase> _syncTypes;
+
+        // The replicate inputs a remote owner sent, taken one a tick on the server (RpcGate).
+        internal readonly Queue<object> Inputs = new Queue<object>();
 
         public virtual void Awake() { }
         public virtual void NetworkInitialize___Early() { }
@@ -88,10 +92,26 @@ namespace FishNet.Object
             foreach (var field in FieldsOf(GetType()))
                 if (field.GetValue(this) is SyncBase sync)
                 {
-                    sync.Bind(this);
+                    sync.Bind(this, _syncTypes.Count);
                     _syncTypes.Add(sync);
                 }
         }
+
+        internal byte Index => (byte)Array.IndexOf(NetworkObject.NetworkBehaviours, this);
+
+        // The SyncTypes' state, sent to a client of another process with the object; read there before it starts.
+        internal void WriteSyncTypes(Writer writer)
+        {
+            foreach (var sync in _syncTypes) sync.WriteState(writer);
+        }
+
+        internal void ReadSyncTypes(Reader reader)
+        {
+            foreach (var sync in _syncTypes) sync.ReadState(reader);
+        }
+
+        // A change the server sent, on a client of another process.
+        internal void ReadSync(int index, Reader reader) => _syncTypes[index].ReadChange(reader);
 
         internal void SyncTypesStarted(bool asServer)
         {

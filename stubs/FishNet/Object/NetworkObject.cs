@@ -1,12 +1,16 @@
-// Stand-in for FishNet: NetworkObject. Holds its id, owner and observers; the server manager starts and stops it
-// on the server side and, for the local client, on the client side, calling its NetworkBehaviours' callbacks in
-// FishNet's order (OnStartNetwork, OnStartServer, OnOwnershipServer, OnSpawnServer; OnStartClient,
-// OnOwnershipClient; SyncType callbacks after each side's start; OnStopServer, OnStopClient, OnStopNetwork).
+// Stand-in for FishNet: NetworkObject. Holds its id, owner, observers and observer conditions (its
+// NetworkObserver's, each a copy of its own); the server manager starts and stops it on the server side and, for
+// the local client, on the client side; a client of another process starts its copy from what the server sent.
+// Its NetworkBehaviours' callbacks come in FishNet's order (OnStartNetwork, OnStartServer, OnOwnershipServer,
+// OnSpawnServer; OnStartClient, OnOwnershipClient; SyncType callbacks after each side's start; OnStopServer,
+// OnStopClient, OnStopNetwork).
 using System;
 using System.Collections.Generic;
 using FishNet.Connection;
 using FishNet.Managing;
 using FishNet.Managing.Server;
+using FishNet.Observing;
+using FishNet.Serializing;
 using UnityEngine;
 
 namespace FishNet.Object
@@ -16,6 +20,7 @@ namespace FishNet.Object
     {
         NetworkManager _manager;
         NetworkBehaviour[] _behaviours;
+        ObserverCondition[] _conditions;
         bool _networkStarted;
 
         public int ObjectId { get; private set; } = -1;
@@ -52,6 +57,27 @@ namespace FishNet.Object
             }
         }
 
+        // Its path in the scene, the same in every process that built the scene.
+        internal string SceneId
+        {
+            get
+            {
+                string path = name;
+                for (var t = transform.parent; t != null; t = t.parent) path = t.name + "/" + path;
+                return path;
+            }
+        }
+
+        internal bool HasConditions => _conditions != null && _conditions.Length > 0;
+
+        internal bool ConditionsMet(NetworkConnection connection, bool currentlyAdded)
+        {
+            if (_conditions != null)
+                foreach (var condition in _conditions)
+                    if (!condition.ConditionMet(connection, currentlyAdded, out _)) return false;
+            return true;
+        }
+
         public void Despawn(DespawnType? despawnType = null)
         {
             if (IsServerInitialized) ServerManager.Despawn(this, despawnType);
@@ -68,6 +94,17 @@ namespace FishNet.Object
             if (newOwner.IsValid) newOwner.Objects.Add(this);
             foreach (var nb in NetworkBehaviours) NetworkManager.Run(() => nb.OnOwnershipServer(previous));
             if (IsClientInitialized) foreach (var nb in NetworkBehaviours) NetworkManager.Run(() => nb.OnOwnershipClient(previous));
+            ServerManager.ToObservers(this, Packet.Owner, w => { w.WriteInt32(ObjectId); w.WriteInt32(newOwner.ClientId); });
+        }
+
+        // On a client of another process, the owner the server gave it.
+        internal void SetOwner(NetworkConnection newOwner)
+        {
+            var previous = Owner;
+            previous.Objects.Remove(this);
+            Owner = newOwner;
+            if (newOwner.IsValid) newOwner.Objects.Add(this);
+            foreach (var nb in NetworkBehaviours) NetworkManager.Run(() => nb.OnOwnershipClient(previous));
         }
 
         // A clone of a spawned object starts unspawned.
@@ -75,6 +112,7 @@ namespace FishNet.Object
         {
             _manager = null;
             _behaviours = null;
+            _conditions = null;
             _networkStarted = false;
             ObjectId = -1;
             IsSceneObject = false;
@@ -92,6 +130,7 @@ namespace FishNet.Object
             Owner = owner;
             if (owner.IsValid) owner.Objects.Add(this);
             IsServerInitialized = true;
+            _conditions = GetComponent<NetworkObserver>()?.Conditions(this);
             foreach (var nb in NetworkBehaviours) nb.BindSyncTypes();
             StartNetwork();
             foreach (var nb in NetworkBehaviours) NetworkManager.Run(nb.OnStartServer);
@@ -100,9 +139,25 @@ namespace FishNet.Object
             foreach (var nb in NetworkBehaviours) nb.SyncTypesStarted(true);
         }
 
+        // A copy on a client of another process: its id and owner, then its SyncTypes' state, then it starts.
+        internal void StartRemoteClient(NetworkManager manager, int objectId, NetworkConnection owner, Reader state)
+        {
+            _manager = manager;
+            _behaviours = null;
+            ObjectId = objectId;
+            Owner = owner;
+            if (owner.IsValid) owner.Objects.Add(this);
+            foreach (var nb in NetworkBehaviours)
+            {
+                nb.BindSyncTypes();
+                nb.ReadSyncTypes(state);
+            }
+            StartClient();
+        }
+
         internal void StartClient()
         {
-            if (IsClientInitialized || !IsServerInitialized) return;
+            if (IsClientInitialized || ObjectId < 0) return;
             IsClientInitialized = true;
             StartNetwork();
             foreach (var nb in NetworkBehaviours) NetworkManager.Run(nb.OnStartClient);
@@ -132,7 +187,11 @@ namespace FishNet.Object
             IsClientInitialized = false;
             OnStartClientCalled = false;
             Observers.Remove(LocalConnection);
-            if (!IsServerInitialized) StopNetwork();
+            if (!IsServerInitialized)
+            {
+                StopNetwork();
+                Owner.Objects.Remove(this);
+            }
             IsDeinitializing = was;
         }
 
@@ -161,6 +220,11 @@ namespace FishNet.Object
 
         private void OnDestroy()
         {
+            if (IsClientInitialized && !IsServerInitialized)
+            {
+                NetworkManager.ClientManager.Spawned.Remove(ObjectId);
+                StopClient();
+            }
             if (!IsServerInitialized) return;
             var server = ServerManager;
             StopServer();

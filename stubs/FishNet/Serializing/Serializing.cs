@@ -1,10 +1,12 @@
 // Stand-in for FishNet: Writer and Reader (a little-endian binary buffer with the calls FishNet's generated
-// serializers make), the GenericWriter/GenericReader registries those serializers fill, and
-// PublicPropertyComparer. Nothing in process needs the bytes; they exist for the serializers and for tests.
+// serializers make), the GenericWriter/GenericReader registries those serializers fill (FishNet's own types,
+// enums, arrays and NetworkBehaviours are built in), and PublicPropertyComparer. The bytes go to clients and
+// servers of other processes.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using FishNet.Connection;
 using FishNet.Object;
 using UnityEngine;
 
@@ -99,11 +101,24 @@ namespace FishNet.Serializing
         public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
         public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
 
+        // The spawned object with that id: the server's, or on a client of another process its copy.
         public NetworkObject ReadNetworkObject()
         {
             int id = ReadInt32();
-            var server = InstanceFinder.ServerManager;
-            return id >= 0 && server != null && server.Spawned.TryGetValue(id, out var nob) ? nob : null;
+            var manager = InstanceFinder.NetworkManager;
+            if (id < 0 || manager == null) return null;
+            var spawned = manager.IsServerStarted ? manager.ServerManager.Spawned : manager.ClientManager.Spawned;
+            return spawned.TryGetValue(id, out var nob) ? nob : null;
+        }
+
+        // A connection, by its client id.
+        public NetworkConnection ReadNetworkConnection()
+        {
+            int id = ReadInt32();
+            var manager = InstanceFinder.NetworkManager;
+            if (id < 0 || manager == null) return NetworkConnection.Empty;
+            if (!manager.IsServerStarted) return manager.ClientManager.ConnectionOf(id);
+            return manager.ServerManager.Clients.TryGetValue(id, out var connection) ? connection : NetworkConnection.Empty;
         }
 
         public NetworkBehaviour ReadNetworkBehaviour()
@@ -164,24 +179,58 @@ namespace FishNet.Serializing
             [typeof(Vector3)] = ((Action<Writer, Vector3>)((w, v) => w.WriteVector3(v)), (Func<Reader, Vector3>)(r => r.ReadVector3())),
             [typeof(Quaternion)] = ((Action<Writer, Quaternion>)((w, v) => w.WriteQuaternion(v)), (Func<Reader, Quaternion>)(r => r.ReadQuaternion())),
             [typeof(NetworkObject)] = ((Action<Writer, NetworkObject>)((w, v) => w.WriteNetworkObject(v)), (Func<Reader, NetworkObject>)(r => r.ReadNetworkObject())),
+            [typeof(NetworkConnection)] = ((Action<Writer, NetworkConnection>)((w, v) => w.WriteInt32(v?.ClientId ?? -1)), (Func<Reader, NetworkConnection>)(r => r.ReadNetworkConnection())),
         };
 
         internal static Delegate Writer(Type type)
         {
             if (Known.TryGetValue(type, out var pair)) return pair.write;
-            if (type.IsEnum) return typeof(BuiltInSerializers).GetMethod(nameof(EnumWriter), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).MakeGenericMethod(type).Invoke(null, null) as Delegate;
+            if (type.IsEnum) return Made(nameof(EnumWriter), type);
+            if (type.IsArray) return Made(nameof(ArrayWriter), type.GetElementType());
+            if (typeof(NetworkBehaviour).IsAssignableFrom(type)) return Made(nameof(BehaviourWriter), type);
             return null;
         }
 
         internal static Delegate Reader(Type type)
         {
             if (Known.TryGetValue(type, out var pair)) return pair.read;
-            if (type.IsEnum) return typeof(BuiltInSerializers).GetMethod(nameof(EnumReader), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).MakeGenericMethod(type).Invoke(null, null) as Delegate;
+            if (type.IsEnum) return Made(nameof(EnumReader), type);
+            if (type.IsArray) return Made(nameof(ArrayReader), type.GetElementType());
+            if (typeof(NetworkBehaviour).IsAssignableFrom(type)) return Made(nameof(BehaviourReader), type);
             return null;
         }
 
+        static Delegate Made(string name, Type type)
+            => (Delegate)typeof(BuiltInSerializers).GetMethod(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).MakeGenericMethod(type).Invoke(null, null);
+
         static Action<Writer, E> EnumWriter<E>() where E : struct, Enum => (w, v) => w.WriteInt64(Convert.ToInt64(v));
         static Func<Reader, E> EnumReader<E>() where E : struct, Enum => r => (E)Enum.ToObject(typeof(E), r.ReadInt64());
+        static Action<Writer, T[]> ArrayWriter<T>() => (w, v) => w.WriteArray(v);
+        static Func<Reader, T[]> ArrayReader<T>() => r => r.ReadArrayAllocated<T>();
+        static Action<Writer, B> BehaviourWriter<B>() where B : NetworkBehaviour => (w, v) => w.WriteNetworkBehaviour(v);
+        static Func<Reader, B> BehaviourReader<B>() where B : NetworkBehaviour => r => r.ReadNetworkBehaviour() as B;
+    }
+
+    // A value of a type known only at run time (an RPC's arguments, a broadcast), through the registries.
+    internal static class Boxed
+    {
+        static readonly Dictionary<Type, (Action<Writer, object> write, Func<Reader, object> read)> Made = new Dictionary<Type, (Action<Writer, object>, Func<Reader, object>)>();
+
+        internal static Action<Writer, object> Writer(Type type) => Of(type).write;
+        internal static Func<Reader, object> Reader(Type type) => Of(type).read;
+
+        static (Action<Writer, object> write, Func<Reader, object> read) Of(Type type)
+        {
+            lock (Made)
+            {
+                if (!Made.TryGetValue(type, out var pair))
+                    Made[type] = pair = ((ValueTuple<Action<Writer, object>, Func<Reader, object>>)typeof(Boxed)
+                        .GetMethod(nameof(For), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).MakeGenericMethod(type).Invoke(null, null));
+                return pair;
+            }
+        }
+
+        static (Action<Writer, object>, Func<Reader, object>) For<T>() => ((w, v) => w.Write((T)v), r => r.Read<T>());
     }
 }
 

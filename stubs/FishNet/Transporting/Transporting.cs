@@ -1,5 +1,5 @@
-// Stand-in for FishNet: the transport-level types (connection states and their event args, channels) and a
-// Transport that moves nothing (everything is in process), with its LatencySimulator that only keeps its settings.
+// Stand-in for FishNet: the transport-level types (connection states and their event args, channels) and the
+// TransportManager with its Transport (Transport.cs) and its LatencySimulator, which only keeps its settings.
 using System;
 
 namespace FishNet.Transporting
@@ -59,13 +59,6 @@ namespace FishNet.Transporting
         public int ConnectionId;
         public int TransportIndex;
     }
-
-    // No bytes cross a wire here, so the data events are never raised.
-    public partial class Transport
-    {
-        public event Action<ClientReceivedDataArgs> OnClientReceivedData;
-        public event Action<ServerReceivedDataArgs> OnServerReceivedData;
-    }
 }
 
 namespace FishNet.Managing.Transporting
@@ -91,9 +84,13 @@ namespace FishNet.Managing.Transporting
     public partial class TransportManager
     {
         public Managing.NetworkManager NetworkManager { get; }
-        public Transport Transport { get; set; } = new Transport();
+        public Transport Transport { get; }
         public LatencySimulator LatencySimulator { get; } = new LatencySimulator();
 
-        internal TransportManager(Managing.NetworkManager manager) => NetworkManager = manager;
+        internal TransportManager(Managing.NetworkManager manager)
+        {
+            NetworkManager = manager;
+            Transport = new Transport(manager);
+        }
     }
 }

@@ -2,7 +2,10 @@
 // the object spawns. A change raises OnChange as FishNet does: for the server side (asServer true) and, when
 // the local client has the object, for the client side (asServer false). A change made before a side's
 // OnStart callbacks ran is raised right after them; a client starting late hears what differs from the start.
+// Clients of other processes get the whole state with the object and each change made on the server after.
 using System;
+using FishNet.Managing;
+using FishNet.Serializing;
 
 namespace FishNet.Object.Synchronizing
 {
@@ -17,7 +20,31 @@ namespace FishNet.Object.Synchronizing
         protected SyncBase() { }
         protected SyncBase(SyncTypeSettings settings) => Settings = settings;
 
-        internal void Bind(NetworkBehaviour behaviour) => NetworkBehaviour = behaviour;
+        int _index;
+
+        internal void Bind(NetworkBehaviour behaviour, int index)
+        {
+            NetworkBehaviour = behaviour;
+            _index = index;
+        }
+
+        // A change on the server, to the clients of other processes that observe the object.
+        protected void Send(Action<Writer> write)
+        {
+            var nob = NetworkBehaviour != null ? NetworkBehaviour.NetworkObject : null;
+            if (nob == null || !nob.IsServerInitialized) return;
+            nob.ServerManager.ToObservers(nob, Packet.Sync, w =>
+            {
+                w.WriteInt32(nob.ObjectId);
+                w.WriteUInt8Unpacked(NetworkBehaviour.Index);
+                w.WriteUInt8Unpacked((byte)_index);
+                write(w);
+            });
+        }
+
+        internal abstract void WriteState(Writer writer);
+        internal abstract void ReadState(Reader reader);
+        internal abstract void ReadChange(Reader reader);
 
         // Whether a change now is heard on the server side now, later (after OnStartServer), or not at all.
         protected bool ServerHearsNow => NetworkBehaviour != null && NetworkBehaviour.OnStartServerCalled;

@@ -3,6 +3,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using FishNet.Serializing;
 
 namespace FishNet.Object.Synchronizing
 {
@@ -74,6 +75,37 @@ namespace FishNet.Object.Synchronizing
             if (ServerHearsNow) Invoke(op, key, value, true);
             else if (ServerHearsLater) _serverPending.Add((op, key, value));
             if (ClientHearsNow) Invoke(op, key, value, false);
+            Send(w =>
+            {
+                w.WriteUInt8Unpacked((byte)op);
+                if (op == SyncDictionaryOperation.Clear) return;
+                w.Write(key);
+                if (op != SyncDictionaryOperation.Remove) w.Write(value);
+            });
+        }
+
+        internal override void WriteState(Writer writer)
+        {
+            writer.WriteInt32(_dictionary.Count);
+            foreach (var pair in _dictionary)
+            {
+                writer.Write(pair.Key);
+                writer.Write(pair.Value);
+            }
+        }
+
+        internal override void ReadState(Reader reader)
+        {
+            _dictionary.Clear();
+            for (int count = reader.ReadInt32(); count > 0; count--) _dictionary[reader.Read<TKey>()] = reader.Read<TValue>();
+        }
+
+        internal override void ReadChange(Reader reader)
+        {
+            var op = (SyncDictionaryOperation)reader.ReadUInt8Unpacked();
+            if (op == SyncDictionaryOperation.Clear) Clear();
+            else if (op == SyncDictionaryOperation.Remove) Remove(reader.Read<TKey>());
+            else this[reader.Read<TKey>()] = reader.Read<TValue>();
         }
 
         internal override void OnStartCallback(bool asServer)

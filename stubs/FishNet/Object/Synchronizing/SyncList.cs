@@ -3,6 +3,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using FishNet.Serializing;
 
 namespace FishNet.Object.Synchronizing
 {
@@ -87,6 +88,38 @@ namespace FishNet.Object.Synchronizing
             if (ServerHearsNow) Invoke(op, index, oldItem, newItem, true);
             else if (ServerHearsLater) _serverPending.Add((op, index, oldItem, newItem));
             if (ClientHearsNow) Invoke(op, index, oldItem, newItem, false);
+            Send(w =>
+            {
+                w.WriteUInt8Unpacked((byte)op);
+                w.WriteInt32(index);
+                if (op is SyncListOperation.Add or SyncListOperation.Insert or SyncListOperation.Set) w.Write(newItem);
+            });
+        }
+
+        internal override void WriteState(Writer writer)
+        {
+            writer.WriteInt32(_list.Count);
+            foreach (var item in _list) writer.Write(item);
+        }
+
+        internal override void ReadState(Reader reader)
+        {
+            _list.Clear();
+            for (int count = reader.ReadInt32(); count > 0; count--) _list.Add(reader.Read<T>());
+        }
+
+        internal override void ReadChange(Reader reader)
+        {
+            var op = (SyncListOperation)reader.ReadUInt8Unpacked();
+            int index = reader.ReadInt32();
+            switch (op)
+            {
+                case SyncListOperation.Add: Add(reader.Read<T>()); break;
+                case SyncListOperation.Insert: Insert(index, reader.Read<T>()); break;
+                case SyncListOperation.Set: Set(index, reader.Read<T>()); break;
+                case SyncListOperation.RemoveAt: RemoveAt(index); break;
+                case SyncListOperation.Clear: Clear(); break;
+            }
         }
 
         internal override void OnStartCallback(bool asServer)

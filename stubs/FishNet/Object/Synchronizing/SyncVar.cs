@@ -1,6 +1,7 @@
 // Stand-in for FishNet: SyncVar<T>. Holds its value; OnChange(prev, next, asServer) as described in SyncBase.
 using System;
 using System.Collections.Generic;
+using FishNet.Serializing;
 
 namespace FishNet.Object.Synchronizing
 {
@@ -42,7 +43,12 @@ namespace FishNet.Object.Synchronizing
                 _serverPrevious = prev;
             }
             if (ClientHearsNow) Invoke(prev, next, false);
+            Send(w => w.Write(next));
         }
+
+        internal override void WriteState(Writer writer) => writer.Write(_value);
+        internal override void ReadState(Reader reader) => _value = reader.Read<T>();
+        internal override void ReadChange(Reader reader) => SetValue(reader.Read<T>());
 
         internal override void OnStartCallback(bool asServer)
         {
