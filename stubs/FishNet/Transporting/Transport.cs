@@ -59,6 +59,7 @@ namespace FishNet.Transporting
 
         internal void StartClient(string address, ushort port)
         {
+            StopClient();
             var listener = new EventBasedNetListener();
             listener.PeerDisconnectedEvent += (peer, _) =>
             {

@@ -464,6 +464,13 @@ namespace Prinodex.Net
         private void OnCharactersDisconnected(ClientConnectionStateArgs args)
         {
             if (args.ConnectionState != LocalConnectionState.Stopped) return;
+            // Put out of the world (kicked, or the server gone): back to the title, saying so.
+            if (_screen == Screen.Hidden && FrontEnd.OpensHere && !FrontEnd.Showing)
+            {
+                _error = CharacterService.RefusedWith ?? "Lost the connection to the server.";
+                FrontEnd.ReturnToTitle();
+                return;
+            }
             if (_screen != Screen.Characters && !(_screen == Screen.Loading && _awaitingCharacter && _clientUp)) return;
             _awaitingCharacter = _creating = _confirming = false;
             FrontEnd.StageLook = null;

@@ -250,12 +250,12 @@ namespace Prinodex.Player
             LocalPlayer.InputLocked = false;
 
             var nm = NetworkManager;
+            if (!_quit) FrontEnd.ReturnToTitle();   // first: the stop that follows is this log-out, not a lost connection
             // A listen server with no one left on it goes back down the way it went up.
             if (IsServerStarted) nm.ServerManager.StopConnection(true);
             nm.ClientManager.StopConnection();
 
             if (_quit) Application.Quit();
-            else FrontEnd.ReturnToTitle();
         }
     }
 }
