@@ -357,7 +357,7 @@ namespace Prinodex.Player
                             + $"{Controls.Name(Act.Crouch)} crouch  {Controls.Name(Act.Jump)} jump  "
                             + $"{Controls.Name(Act.SwapShoulder)} swap shoulder  "
                             + $"{Controls.Name(Act.Talk)} talk (test)  "
-                            + $"{Controls.Name(Act.Aim)}: grapple (hold to aim, release to fire, again to let go)  "
+                            + $"{Controls.Name(Act.Grapple)}: grapple (hold to aim, release to fire, again to let go)  "
                             + $"On a rope: {Controls.Name(Act.Sprint)} reel in, {Controls.Name(Act.Crouch)} let out, "
                             + $"{Controls.Name(Act.Jump)} twice boost  "
                             + $"{Controls.Name(Act.PlacePost)} plant a mooring post  {Controls.Name(Act.PlaceSlipway)} place a slipway");
