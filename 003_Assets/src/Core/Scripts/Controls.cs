@@ -177,7 +177,7 @@ namespace Prinodex.Core
             ("Combat and grapple", new[]
             {
                 (Act.Fire, "Fire"), (Act.Aim, "Aim, grapple, look around"), (Act.Reload, "Reload"),
-                (Act.Pistol, "Draw or holster pistol"), (Act.Lantern, "Lantern"),
+                (Act.Pistol, "Draw or holster pistol"),
             }),
             ("Actions", new[]
             {

@@ -18,7 +18,6 @@ namespace Prinodex.Core
         public static float EffectsVolume { get; set; } = 1f;
         public static float AmbienceVolume { get; set; } = 0.8f;
         public static float MusicVolume { get; set; } = 0.6f;
-        public static float ShipVolume { get; set; } = 1f;
 
         public static bool InvertY { get; set; }
         public static bool Fullscreen { get; set; }
@@ -44,7 +43,6 @@ namespace Prinodex.Core
             EffectsVolume = PlayerPrefs.GetFloat(Prefix + "effects", 1f);
             AmbienceVolume = PlayerPrefs.GetFloat(Prefix + "ambience", 0.8f);
             MusicVolume = PlayerPrefs.GetFloat(Prefix + "music", 0.6f);
-            ShipVolume = PlayerPrefs.GetFloat(Prefix + "ship", 1f);
             AudioListener.volume = MasterVolume;
             QualitySettings.vSyncCount = VSync ? 1 : 0;
             GraphicsQuality.Apply(Quality);
@@ -65,7 +63,6 @@ namespace Prinodex.Core
             PlayerPrefs.SetFloat(Prefix + "effects", EffectsVolume);
             PlayerPrefs.SetFloat(Prefix + "ambience", AmbienceVolume);
             PlayerPrefs.SetFloat(Prefix + "music", MusicVolume);
-            PlayerPrefs.SetFloat(Prefix + "ship", ShipVolume);
             PlayerPrefs.Save();
         }
 

@@ -232,7 +232,6 @@ namespace Prinodex.Core
                     GameSettings.EffectsVolume = SliderRow("Effects", GameSettings.EffectsVolume, 0f, 1f, $"{GameSettings.EffectsVolume * 100:F0}%");
                     GameSettings.AmbienceVolume = SliderRow("Ambience", GameSettings.AmbienceVolume, 0f, 1f, $"{GameSettings.AmbienceVolume * 100:F0}%");
                     GameSettings.MusicVolume = SliderRow("Music", GameSettings.MusicVolume, 0f, 1f, $"{GameSettings.MusicVolume * 100:F0}%");
-                    GameSettings.ShipVolume = SliderRow("Ship", GameSettings.ShipVolume, 0f, 1f, $"{GameSettings.ShipVolume * 100:F0}%");
                 }  break;
             }
 

@@ -78,7 +78,6 @@ namespace Prinodex.Core
         {
             SoundBus.Ambience => GameSettings.AmbienceVolume,
             SoundBus.Music => GameSettings.MusicVolume,
-            SoundBus.Ship => GameSettings.ShipVolume,
             _ => GameSettings.EffectsVolume,
         };
 

@@ -31,7 +31,7 @@ namespace Prinodex.Player
             switch (kind)
             {
                 case Kind.PartCrafter:
-                    PartMeshes.Box(mesh, new Vector3(0f, 0.92f, 0f), new Vector3(1.9f, 0.12f, 0.95f), 0);      // bench top
+                    PartMeshes.Box(mesh, new Vector3(0f, 0.92f, 0f), new Vector3(1.9f, 0.12f, 0.95f));      // bench top
                     foreach (var ex in new[] { -0.82f, 0.82f })
                     foreach (var ez in new[] { -0.38f, 0.38f })
                         PartMeshes.Box(mesh, new Vector3(ex, 0.43f, ez), new Vector3(0.12f, 0.86f, 0.12f), 1); // legs
@@ -44,14 +44,14 @@ namespace Prinodex.Player
                     PartMeshes.Box(mesh, new Vector3(0.75f, 1f, 0.3f), new Vector3(0.06f, 0.06f, 0.36f), 2);    // arm
                     break;
                 case Kind.Crate:
-                    PartMeshes.Box(mesh, new Vector3(0f, 0.42f, 0f), new Vector3(1.2f, 0.84f, 0.8f), 0);
+                    PartMeshes.Box(mesh, new Vector3(0f, 0.42f, 0f), new Vector3(1.2f, 0.84f, 0.8f));
                     foreach (var ex in new[] { -0.45f, 0.45f })
                         PartMeshes.Box(mesh, new Vector3(ex, 0.42f, 0f), new Vector3(0.08f, 0.86f, 0.82f), 2); // straps
                     PartMeshes.Box(mesh, new Vector3(0f, 0.86f, 0f), new Vector3(1.24f, 0.06f, 0.84f), 1);    // lid
                     PartMeshes.Box(mesh, new Vector3(0f, 0.7f, 0.41f), new Vector3(0.16f, 0.14f, 0.04f), 2);  // latch
                     break;
                 case Kind.Locker:
-                    PartMeshes.Box(mesh, new Vector3(0f, 0.9f, 0f), new Vector3(0.95f, 1.8f, 0.6f), 0);          // body
+                    PartMeshes.Box(mesh, new Vector3(0f, 0.9f, 0f), new Vector3(0.95f, 1.8f, 0.6f));          // body
                     PartMeshes.Box(mesh, new Vector3(0f, 1.82f, 0f), new Vector3(1f, 0.06f, 0.64f), 1);       // top cap
                     PartMeshes.Box(mesh, new Vector3(0f, 0.04f, 0f), new Vector3(1f, 0.08f, 0.64f), 1);       // base
                     PartMeshes.Box(mesh, new Vector3(0f, 0.92f, 0.305f), new Vector3(0.03f, 1.66f, 0.02f), 1); // door seam
@@ -73,7 +73,7 @@ namespace Prinodex.Player
                     PartMeshes.Box(mesh, new Vector3(0f, 0.6f, 0.36f), new Vector3(0.18f, 0.2f, 0.05f), 4);
                     break;
                 case Kind.Cache:
-                    PartMeshes.Box(mesh, new Vector3(0f, 0.22f, 0f), new Vector3(0.7f, 0.44f, 0.5f), 0);
+                    PartMeshes.Box(mesh, new Vector3(0f, 0.22f, 0f), new Vector3(0.7f, 0.44f, 0.5f));
                     PartMeshes.Box(mesh, new Vector3(0f, 0.46f, 0f), new Vector3(0.74f, 0.06f, 0.54f), 2);
                     PartMeshes.Box(mesh, new Vector3(0f, 0.32f, 0.26f), new Vector3(0.12f, 0.1f, 0.03f), 4);
                     break;
