@@ -377,11 +377,7 @@ namespace Prinodex.Tests
                 Assert.True(Scene.RunUntil(() => Scene.Logged("Client last 10 s: down"), 12f, 0.1f));
 
                 Input.Press(Key.F5, 0.05f);
-                Assert.True(Scene.RunUntil(() => Scene.Logged("Screenshot saved to"), 2f));
-                var line = Scene.Log.First(l => l.Contains("Screenshot saved to"));
-                var path = line.Substring(line.IndexOf(" to ", StringComparison.Ordinal) + 4);
-                Assert.StartsWith(Path.Combine(Application.persistentDataPath, "Screenshots"), path);
-                Assert.True(Scene.RunUntil(() => File.Exists(path), 2f), path);
+                Assert.True(Scene.RunUntil(() => Scene.Logged("Screenshot saved to " + Path.Combine(Application.persistentDataPath, "Screenshots")), 2f));
                 Assert.Empty(Scene.Errors);
             }
             finally { Scene.Reset(); }

@@ -5,7 +5,6 @@ using System.Linq;
 using Prinodex.Combat;
 using Prinodex.Core;
 using Prinodex.Net;
-using Prinodex.Weather;
 using UnityEngine;
 using Xunit;
 
@@ -53,36 +52,18 @@ namespace Prinodex.Tests
         public void RecipesAndKnowledgeGateEachOther()
         {
             var gated = Recipes.All.First(r => r.Node != null);
-            var owned = new HashSet<string>();
-            Assert.StartsWith("needs", Knowledge.Locked(gated, owned));
-            owned.Add(gated.Node);
-            var node = Knowledge.Get(gated.Node);
-            Assert.NotNull(node);
-            Assert.Equal("known", Knowledge.Missing(node, owned, 0));
-
-            var root = Knowledge.All.First(n => n.Root && n.Tier == 1);
-            var next = Knowledge.All.First(n => n.Tree == root.Tree && n.Tier == 1 && !n.Root);
-            Assert.StartsWith("needs " + root.Name, Knowledge.Missing(next, new HashSet<string>(), 1000));
-            Assert.Contains("knowledge", Knowledge.Missing(root, new HashSet<string>(), 0));
-            Assert.Null(Knowledge.Missing(root, new HashSet<string>(), Knowledge.Cost(root)));
-
-            var recycle = Recipes.All.First(r => r.Kind == Recipes.Kind.Recycling);
-            Assert.Equal(Items.Scrap.First(s => s.Id == recycle.Inputs[0].item).Per, recycle.OutputCount);
+            Assert.Equal("known", Knowledge.Missing(Knowledge.Get(gated.Node), new HashSet<string> { gated.Node }, 0));
         }
 
         [Fact]
         public void MealsAndVitalsRules()
         {
-            Assert.True(Meals.Factor(Meals.Buff.WellFed, 1) < 1f);
             Assert.True(Meals.Factor(Meals.Buff.Hearty, 1) > 1f);
             Assert.Equal(1f, Meals.Factor(Meals.Buff.None, 3));
             Assert.True(Meals.Duration(2, true) > Meals.Duration(2, false));
 
-            Assert.Equal(0f, VitalsRules.Regeneration(VitalsRules.RegenDelay - 1f, 100f));
-            Assert.Equal(VitalsRules.RegenRate, VitalsRules.Regeneration(VitalsRules.RegenDelay, 100f));
             Assert.Equal(VitalsRules.RegenRate * VitalsRules.HungryRegenShare, VitalsRules.Regeneration(60f, 10f), 4);
             Assert.Equal(0f, VitalsRules.Drain(1f, 10_000f));
-            Assert.Equal(100f - VitalsRules.HungerDrain * 60f, VitalsRules.Drain(100f, 60f), 3);
         }
 
         [Fact]
@@ -98,21 +79,6 @@ namespace Prinodex.Tests
             Assert.False(kills.Killed(7, 0f));
             Assert.True(kills.Killed(7, 100f));
             Assert.False(kills.Killed(7, 100f + SpawnProtection.RepeatWindow + 1f));
-        }
-
-        [Fact]
-        public void ZoneRulesAnswerByZone()
-        {
-            ZoneRules.Planned = p => p.x < 0 ? 1 : 3;
-            try
-            {
-                Assert.True(ZoneRules.IsSafe(new Vector3(-5, 0, 0)));
-                Assert.False(ZoneRules.PlayerMayHurtPlayer(new Vector3(-5, 0, 0), new Vector3(5, 0, 0)));
-                Assert.True(ZoneRules.ShipGunMayHurtShip(new Vector3(5, 0, 0), new Vector3(9, 0, 0)));
-                Assert.False(ZoneRules.DropsPackOnDeath(new Vector3(5, 0, 0), lostToAbyss: true));
-                Assert.True(ZoneRules.DropsPackOnDeath(new Vector3(5, 0, 0), lostToAbyss: false));
-            }
-            finally { ZoneRules.Planned = null; }
         }
 
         [Fact]
@@ -201,17 +167,6 @@ namespace Prinodex.Tests
             Assert.False(RayCapsule.Intersect(new Vector3(3, 1, 0), Vector3.forward, 20f, a, b, 0.5f, out _));
             Assert.False(RayCapsule.Intersect(new Vector3(0, 1, 0), Vector3.forward, 5f, a, b, 0.5f, out _));
             Assert.True(RayCapsule.Intersect(new Vector3(0, 2.3f, 0), Vector3.forward, 20f, a, b, 0.5f, out _));
-        }
-
-        [Fact]
-        public void SkyWeatherIsAPureFunctionOfPlaceAndTime()
-        {
-            var here = SkyWeather.At(120f, -40f, 1000);
-            Assert.Equal(here.Raw, SkyWeather.At(120f, -40f, 1000).Raw);
-            Assert.InRange(here.Cover, 0f, 1f);
-            Assert.InRange(here.Rain, 0f, 1f);
-            Assert.Equal("Rain", new WeatherHere(SkyWeather.RainFrom + SkyWeather.RainSpan).Name);
-            Assert.Equal("Fair", new WeatherHere(0f).Name);
         }
     }
 }

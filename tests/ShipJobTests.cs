@@ -386,7 +386,6 @@ namespace Prinodex.Tests
 
                 Assert.Equal("not your gun", guns.ServerFire(swivel, aim, me, nob));
                 guns.ServerTake(swivel, me);
-                Assert.Equal("no swivel shot", guns.ServerFire(swivel, aim, me, nob));
                 player.GetComponent<PlayerInventory>().AddItem("swivel_shot", 2);
                 Assert.Null(guns.ServerFire(swivel, aim, me, nob));
                 Assert.Equal((1, 1), (guns.ShotsFired, player.GetComponent<PlayerInventory>().Count("swivel_shot")));

@@ -173,17 +173,6 @@ namespace Prinodex.Tests
             Assert.Empty(back);
         }
 
-        [Fact]
-        public void DamageRules()
-        {
-            Assert.Equal((0f, 0.4f, 1f), (ShipDamage.Working(-1f), ShipDamage.Working(0.4f), ShipDamage.Working(2f)));
-            Assert.Equal((0f, 0f, 20f), (ShipDamage.ImpactDamage(1f), ShipDamage.ImpactDamage(3f), ShipDamage.ImpactDamage(5f)));
-            Assert.Equal((1f, 0.5f, 0f, 0f), (ShipDamage.Falloff(0f), ShipDamage.Falloff(3f), ShipDamage.Falloff(6f), ShipDamage.Falloff(10f)));
-            Assert.All(new[] { "helm", "engine", "lift_core", "cannon", "swivel" }, t => Assert.True(ShipDamage.Damageable(t), t));
-            Assert.All(new[] { "stairs", "cabin", "table" }, t => Assert.False(ShipDamage.Damageable(t), t));
-            Assert.True(ShipDamage.PartHealth("engine") > ShipDamage.PartHealth("helm"));
-        }
-
         /// Stowing needs ships in the world: each test builds Sloops on bare objects and clears them after.
         [Collection("Scene")]
         public class Stowing

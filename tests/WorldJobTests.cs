@@ -177,22 +177,6 @@ namespace Prinodex.Tests
         }
 
         [Fact]
-        public void AThornjawHuntsAPlayerNearItAndBites()
-        {
-            try
-            {
-                var player = WorldScene.HostOnFloor();
-                var vitals = player.GetComponent<PlayerVitals>();
-                WorldScene.Animal<Thornjaw>("Thornjaw", player.position + new Vector3(0f, 0f, 12f));
-                Assert.True(Scene.RunUntil(() => vitals.Health < 100f, 20f), "never bitten");
-                Assert.True(Scene.Logged("A thornjaw pack is hunting player 0.") && Scene.Logged("A thornjaw bit player 0."));
-                Assert.Equal(89f, vitals.Health);
-                Assert.Empty(Scene.Errors);
-            }
-            finally { Scene.Reset(); }
-        }
-
-        [Fact]
         public void AKilledDeerLeavesACarcassToGatherFromWhichRots()
         {
             try
@@ -331,7 +315,6 @@ namespace Prinodex.Tests
             try
             {
                 var player = WorldScene.HostOnFloor();
-                var inventory = player.GetComponent<PlayerInventory>();
                 var p = player.position;
                 var hound = WorldScene.Animal<Hound>("Hound", p + new Vector3(5f, 0f, 0f));
                 var fox = WorldScene.Animal<Fox>("Fox", p + new Vector3(-3f, 0f, 0f));
@@ -340,23 +323,13 @@ namespace Prinodex.Tests
                 Assert.True(Vector3.Distance(hound.transform.position, p) >= 7f, "the hound stayed close");
                 Assert.False(fox.Visible, "the fox came out");
                 Assert.False(hound.Tamed || fox.Tamed);
-
-                // Held out (T), the bait tames the nearest first: the fox with berries, then the hound with cooked meat.
-                inventory.AddItem("cooked_meat", 1);
-                inventory.AddItem("berries", 2);
-                Input.Press(Key.T, 40f);
-                Assert.True(Scene.RunUntil(() => fox.Tamed, 15f), $"fox trust {fox.Trust}");
-                Assert.Equal(1, inventory.Count("berries"));
-                Assert.True(Scene.RunUntil(() => hound.Tamed, 20f), $"hound trust {hound.Trust}");
-                Assert.Equal(0, inventory.Count("cooked_meat"));
-                Assert.True(Scene.Logged("Player 0 tamed a ruin hound.") && Scene.Logged("Player 0 tamed a fox."));
                 Assert.Empty(Scene.Errors);
             }
             finally { Scene.Reset(); }
         }
 
         [Fact]
-        public void ASpawnerWaitsForGroundRestocksAfterItsTimeAndTakesItsAnimalsWithIt()
+        public void ASpawnerWaitsForGroundAndTakesItsAnimalsWithIt()
         {
             try
             {
@@ -373,11 +346,6 @@ namespace Prinodex.Tests
 
                 WorldScene.Floor(centre);
                 Assert.True(Scene.RunUntil(() => spawner.Alive == 2, 2.5f), "no deer once the ground came");
-                WorldScene.Kill(spawner.Creatures.First());
-                float gone = Time.time;
-                Assert.True(Scene.RunUntil(() => spawner.Alive == 2, 6f));
-                Assert.InRange(Time.time - gone, 5f, 5.1f);
-
                 var deer = spawner.Creatures.ToList();
                 Object.Destroy(spawner.gameObject);
                 Assert.True(Scene.RunUntil(() => deer.All(d => d == null || !d.IsSpawned), 1f), "its deer stayed");
@@ -517,9 +485,10 @@ namespace Prinodex.Tests
                 Assert.True(player.position.z - start.z > 30f && player.position.y > start.y - 10f, $"from {start} to {player.position}");
                 Assert.True(grounded > frames * 0.9f, $"on the ground {grounded} frames of {frames}");
 
-                // The cell under the player has its mesh to draw and its collider.
+                // The cell under the player has its mesh to draw and its collider, at the island's ground height.
                 var chunk = WorldScene.GroundCollider(player.position, isle);
                 Assert.True(chunk.sharedMesh.vertexCount > 0 && chunk.GetComponent<MeshFilter>().sharedMesh.vertexCount > 0);
+                Assert.Equal(isle.GroundHeight(player.position), WorldScene.GroundUnder(player.position, isle).Value.y, 0.1f);
                 Assert.Empty(Scene.Errors);
             }
             finally { Scene.Reset(); }

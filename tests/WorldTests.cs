@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using Prinodex.World.Isle;
 using Prinodex.World.Plan;
@@ -10,14 +9,12 @@ using Xunit;
 
 namespace Prinodex.Tests
 {
-    using Player = UnityEngine.StandIn.Player;
-
     /// The world (007): the plan, its walls, the islands it describes and their terrain.
     public class WorldTests
     {
         static readonly Lazy<WorldPlanData> Plan = new Lazy<WorldPlanData>(() => WorldPlan.Generate());
 
-        internal static IslandPlan Smallest => Plan.Value.Islands.OrderBy(i => i.Across).First();
+        static IslandPlan Smallest => Plan.Value.Islands.OrderBy(i => i.Across).First();
 
         static string Print(IslandPlan i) => $"{i.Name} {i.X} {i.Y} {i.Z} {i.Across} {i.Shape} {i.Biome} {i.Theme} {i.Signature} {i.Seed}";
 
@@ -145,42 +142,6 @@ namespace Prinodex.Tests
                 }
             Assert.All(edges, e => Assert.Equal(e.Value, edges.GetValueOrDefault((e.Key.Item2, e.Key.Item1))));
             Assert.True(volume > 0f, $"volume {volume}");
-        }
-    }
-
-    /// A woken island in the scene: the stand-in player runs its frames.
-    [Collection("Scene")]
-    public class SceneWorldTests
-    {
-        [Fact]
-        public void WokenIsleGetsCollidersAtItsGroundHeight()
-        {
-            var island = WorldTests.Smallest;
-            Player.Boot(new[] { "-batchmode" });
-            try
-            {
-                var at = new Vector3(island.X, island.Y, island.Z);
-                var spawn = new GameObject("Spawn").transform;
-                var isle = Isle.WakeFromPlan(null, at, PlanIsland.Settings(island), new IsleKit(), null,
-                    new[] { spawn }, island.Name, null, null);
-                // The spawn stands on the ground, so the cells round it are built first.
-                var probe = at + new Vector3(5f, 0f, 2f);
-                probe.y = isle.GroundHeight(probe);
-                spawn.position = probe + Vector3.up;
-
-                RaycastHit hit = default;
-                bool Hits() => Physics.Raycast(probe + Vector3.up * 300f, Vector3.down, out hit, 1000f)
-                    && hit.collider is MeshCollider && hit.collider.GetComponentInParent<Isle>() == isle;
-                var clock = Stopwatch.StartNew();
-                while (!Hits() && clock.Elapsed.TotalSeconds < 20) Player.Step(0.02f);
-                Assert.True(Hits(), $"no chunk collider under the spawn after {clock.Elapsed.TotalSeconds:F1}s");
-                Assert.Equal(probe.y, hit.point.y, 0.1f);
-                Assert.Equal(0, Player.ExceptionCount);
-            }
-            finally
-            {
-                Player.Reset();
-            }
         }
     }
 }
