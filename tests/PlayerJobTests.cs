@@ -14,6 +14,7 @@ using Xunit;
 
 namespace Prinodex.Tests
 {
+    using static Scene;
     using Gui = UnityEngine.StandIn.Gui;
     using Input = UnityEngine.StandIn.Input;
 
@@ -26,26 +27,8 @@ namespace Prinodex.Tests
         /// The greenalder tree 28 m behind the spawn (the island is the same every run).
         const int TreeBehind = 459076;
 
-        /// A host whose player stands on the island, the mouse captured; the data folder in `data`.
-        static Transform Host(out string data)
-        {
-            data = Scene.Folder();
-            Scene.Start("-batchmode", "-host", "-datadir", data);
-            // The ground comes from worker threads, so the frames keep to the real clock until it's there.
-            Assert.True(Scene.WaitUntil(() => LocalPlayer.Transform != null && Mover.SimGrounded, 90f), "no player standing on the island");
-            Input.MouseButton(0, 0.05f);
-            Step(0.2f);
-            Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
-            return LocalPlayer.Transform;
-        }
-
-        static Transform Host() => Host(out _);
-
         static PlayerMover Mover => LocalPlayer.Transform.GetComponent<PlayerMover>();
         static PlayerInventory Bag => LocalPlayer.Transform.GetComponent<PlayerInventory>();
-
-        /// Steps frames of game time.
-        static void Step(float seconds) => Scene.RunUntil(() => false, seconds);
 
         static bool Until(Func<bool> done, float seconds = 10f) => Scene.RunUntil(done, seconds);
 
@@ -56,7 +39,7 @@ namespace Prinodex.Tests
         {
             var from = LocalPlayer.Transform.position;
             foreach (var key in keys) Input.Press(key, seconds);
-            Step(seconds + 1f);
+            Frames(seconds + 1f);
             var to = LocalPlayer.Transform.position;
             return new Vector2(to.x - from.x, to.z - from.z).magnitude;
         }
@@ -66,9 +49,9 @@ namespace Prinodex.Tests
         {
             try
             {
-                var player = Host();
+                var player = Host(out _, captureMouse: true);
                 Input.Look(1500, 0);   // 180°: the spawn's own chunk lies behind
-                Step(0.2f);
+                Frames(0.2f);
 
                 // Speed × time: a run is 52/10 = 5.2 m/s, a walk 55/25 = 2.2, a crouch 52/20 = 2.6; a sprint builds up past the run.
                 float run = Moved(1f, Key.W);
@@ -97,7 +80,7 @@ namespace Prinodex.Tests
         {
             try
             {
-                var player = Host();
+                var player = Host(out _, captureMouse: true);
                 // The grapple (key 1: hold to aim, let go to fire) hooks the ground the crosshair is on; Shift reels in.
                 Assert.True(Mover.GrappleTarget(out var hook));
                 Input.Press(Key.Digit1, 0.2f);
@@ -105,7 +88,7 @@ namespace Prinodex.Tests
                 Assert.True(Scene.Logged("Player 0 grappled Chunk"));
                 float rope = Mover.SimRope, before = Vector3.Distance(player.position, hook);
                 Input.Press(Key.LeftShift, 1f);
-                Step(1.2f);
+                Frames(1.2f);
                 Assert.True(Mover.SimRope < rope - 3f, $"rope {rope} → {Mover.SimRope}");
                 Assert.True(Vector3.Distance(player.position, hook) < before - 1f);
                 Input.Press(Key.Digit1, 0.1f);   // again: let go
@@ -120,7 +103,7 @@ namespace Prinodex.Tests
                 Assert.True(Until(() => Mover.SimVelocity.y < -5f, 3f), "not falling");
                 Input.Press(Key.Space, 0.05f);
                 Assert.True(Until(() => Mover.SimGliding, 1f), "no glide");
-                Step(1.5f);
+                Frames(1.5f);
                 Assert.True(Mover.SimGliding && Mover.SimVelocity.y > -5f, $"falling at {Mover.SimVelocity.y}");
                 Assert.Contains("GLIDING", Screen);
                 Input.Press(Key.Space, 0.05f);   // Space again closes it
@@ -136,18 +119,18 @@ namespace Prinodex.Tests
         {
             try
             {
-                var player = Host();
+                var player = Host(out _, captureMouse: true);
                 Assert.True(Scene.WaitUntil(() => IsleTree.Find(TreeBehind) != null, 60f), "the island has no trees yet");
                 // Up to the tree behind the spawn, the crosshair on its trunk, and Gather (G) held.
                 Input.Look(1500, 0);
-                Step(0.2f);
+                Frames(0.2f);
                 Input.Press(Key.W, 4.8f);
-                Step(5.5f);
+                Frames(5.5f);
                 Input.Look(150, 0);
-                Step(0.5f);
+                Frames(0.5f);
                 Assert.Contains("hold G: salvage the greenalder tree for greenalder", Screen);
                 Input.Press(Key.G, 3.5f);
-                Step(4f);
+                Frames(4f);
                 Assert.True(IsleTree.Find(TreeBehind).Felled);
                 Assert.True(Bag.Count("wood") >= 8);
 
@@ -159,7 +142,7 @@ namespace Prinodex.Tests
                 var carcass = Harvestable.All.First(h => h.Ready);
                 Mover.ServerTeleport(carcass.transform.position + Vector3.right * 1.5f + Vector3.up);
                 Assert.True(Until(() => Vector3.Distance(player.position, carcass.transform.position) < 3f && Mover.SimGrounded, 5f));
-                Step(0.2f);
+                Frames(0.2f);
                 Assert.Contains("G: gather from the deer carcass", Screen);
                 Input.Press(Key.G, 0.1f);
                 Assert.True(Until(() => Bag.Count("raw_meat") > 0, 2f), "nothing gathered");
@@ -177,7 +160,7 @@ namespace Prinodex.Tests
         static void MouseTo(Vector2 from, Vector2 to)
         {
             Input.Look(to.x - from.x, from.y - to.y);
-            Step(0.1f);
+            Frames(0.1f);
         }
 
         static BagStack[] Of(string item) => Bag.Stacks.Where(s => s.Item == item).OrderBy(s => s.Y).ThenBy(s => s.X).ToArray();
@@ -187,16 +170,16 @@ namespace Prinodex.Tests
         {
             try
             {
-                Host();
+                Host(out _, captureMouse: true);
                 Bag.AddItem("berries", 10);   // (0,0)
                 Bag.AddItem("glider", 1);     // (1,0), 3×4
                 Input.Press(Key.Tab, 0.1f);
                 Assert.True(Until(() => InventoryPanel.IsOpen, 1f));
-                Step(0.1f);
+                Frames(0.1f);
 
                 // Move: a click picks the berries up (their "10"), a click on another cell puts them down there.
                 Assert.True(Input.Click("10"));
-                Step(0.1f);
+                Frames(0.1f);
                 MouseTo(Cell(0, 0), Cell(0, 2));
                 Input.MouseButton(0, 0.05f);
                 Assert.True(Until(() => Of("berries")[0].Y == 2, 1f), "not moved");
@@ -204,10 +187,10 @@ namespace Prinodex.Tests
                 // Split: Ctrl-click, Take 5 in the dialog, put them down.
                 Input.Press(Key.LeftCtrl, 0.3f);
                 Input.MouseButton(0, 0.05f);
-                Step(0.2f);
+                Frames(0.2f);
                 Assert.Contains("Splitting a stack of 10 berries", Screen);
                 Assert.True(Input.Click("Take"));
-                Step(0.2f);
+                Frames(0.2f);
                 MouseTo(new Vector2(824, 615), Cell(0, 4));
                 Input.MouseButton(0, 0.05f);
                 Assert.True(Until(() => Of("berries").Length == 2, 1f), "not split");
@@ -216,14 +199,14 @@ namespace Prinodex.Tests
                 // Dragged onto the back, the glider is worn.
                 MouseTo(Cell(0, 4), Cell(2, 1));
                 Input.MouseButton(0, 0.5f);
-                Step(0.2f);
+                Frames(0.2f);
                 MouseTo(Cell(2, 1), new Vector2(480, 440));
                 Assert.True(Until(() => Bag.Wearing("glider"), 1f), "not worn");
 
                 // Dragged onto the hotbar's first slot, the berries go on it and stay in the bag.
                 MouseTo(new Vector2(480, 440), Cell(0, 2));
                 Input.MouseButton(0, 0.5f);
-                Step(0.2f);
+                Frames(0.2f);
                 MouseTo(Cell(0, 2), new Vector2(428, 617));
                 Assert.True(Until(() => Bag.Hotbar(0) == "berries", 1f), "not on the hotbar");
                 Assert.Equal(10, Bag.Count("berries"));
@@ -231,9 +214,9 @@ namespace Prinodex.Tests
                 // Let go outside the panel, a stack is offered for destroying.
                 MouseTo(new Vector2(428, 617), Cell(0, 4));
                 Input.MouseButton(0, 0.5f);
-                Step(0.2f);
+                Frames(0.2f);
                 MouseTo(Cell(0, 4), new Vector2(100, 100));
-                Step(0.5f);
+                Frames(0.5f);
                 Assert.Contains("Destroy 5 berries? It's gone for good.", Screen);
                 Assert.True(Input.Click("Destroy"));
                 Assert.True(Until(() => Bag.Count("berries") == 5, 1f), "not destroyed");
@@ -252,7 +235,7 @@ namespace Prinodex.Tests
         {
             try
             {
-                var player = Host();
+                var player = Host(out _, captureMouse: true);
                 Bag.AddItem("berries", 10);
                 Bag.AddItem("hide", 2);
                 Bag.AddItem("disk_survival_1", 2);
@@ -264,7 +247,7 @@ namespace Prinodex.Tests
                 {
                     var before = Bag.Stacks.ToArray();
                     ask();
-                    Step(0.1f);
+                    Frames(0.1f);
                     Assert.Equal(said, PlayerInventory.LastSaid);
                     Assert.Equal(before.Select(s => (s.Item, s.Amount, s.X, s.Y)), Bag.Stacks.Select(s => (s.Item, s.Amount, s.X, s.Y)));
                 }
@@ -298,7 +281,7 @@ namespace Prinodex.Tests
                 Bag.AddItem("meal_pine_nut_cakes", 1);
                 Bag.RequestEat("meal_pine_nut_cakes");
                 Assert.Equal(Meals.Buff.WellFed, Assert.Single(vitals.Buffs).Buff);
-                Step(0.2f);
+                Frames(0.2f);
                 Assert.Contains("Well fed: 8 min", Screen);
                 Assert.Empty(Scene.Errors);
             }
@@ -310,23 +293,23 @@ namespace Prinodex.Tests
         {
             try
             {
-                var player = Host();
+                var player = Host(out _, captureMouse: true);
                 var crafting = player.GetComponent<PlayerCrafting>();
                 Bag.AddItem("wood", 45);
                 Input.Press(Key.C, 0.1f);
                 Assert.True(Until(() => CraftingPanel.IsOpen, 1f));
-                Step(0.1f);
+                Frames(0.1f);
                 Assert.True(Input.Click("Campfire"));
-                Step(0.1f);
+                Frames(0.1f);
                 Assert.True(Input.Click("+"));
-                Step(0.1f);
+                Frames(0.1f);
                 Assert.True(Input.Click("Craft 2"));
                 // The first is made now (its wood taken), the second waits for its turn.
                 Assert.True(Until(() => crafting.Making != null, 1f), "nothing started");
                 Assert.Equal("campfire", crafting.Making.Id);
                 Assert.Equal(("campfire", 1), (crafting.Queue.Single().Recipe, crafting.Queue.Single().Count));
                 Assert.Equal(25, Bag.Count("wood"));
-                Step(0.1f);
+                Frames(0.1f);
                 Assert.Contains("Label \"Your queue\"", Screen);
                 // The queue's own x takes the waiting one out; the one being made finishes into the bag.
                 Assert.True(Input.Click("x"));
@@ -335,7 +318,7 @@ namespace Prinodex.Tests
                 Assert.Null(crafting.Making);
                 Assert.Equal(25, Bag.Count("wood"));
                 Assert.True(Scene.Logged("Player 0 made 1 campfire."));
-                Step(0.1f);
+                Frames(0.1f);
                 Assert.Contains("Nothing yet.", Screen);
                 Assert.Empty(Scene.Errors);
             }
@@ -347,7 +330,7 @@ namespace Prinodex.Tests
         {
             try
             {
-                var player = Host();
+                var player = Host(out _, captureMouse: true);
                 var crafting = player.GetComponent<PlayerCrafting>();
                 var knowledge = player.GetComponent<PlayerKnowledge>();
                 Bag.AddItem("wood", 25);
@@ -410,10 +393,10 @@ namespace Prinodex.Tests
         /// Use (E), and the machine's panel opens on what's nearest.
         static void OpenWithUse(Func<bool> open)
         {
-            Step(0.2f);
+            Frames(0.2f);
             Input.Press(Key.E, 0.1f);
             Assert.True(Until(open, 1f), "nothing opened");
-            Step(0.2f);
+            Frames(0.2f);
         }
 
         [Fact]
@@ -421,7 +404,7 @@ namespace Prinodex.Tests
         {
             try
             {
-                Host();
+                Host(out _, captureMouse: true);
                 var world = MachineWorld.Instance;
                 Bag.AddItem("raw_meat", 2);
                 Bag.AddItem("copper_ore", 2);
@@ -432,10 +415,10 @@ namespace Prinodex.Tests
                 OpenWithUse(() => MachinePanel.IsOpen);
                 Assert.Contains("Raw food goes in, and it cooks by itself.", Screen);
                 Assert.True(Input.Click("Load all raw food"));
-                Step(0.2f);
+                Frames(0.2f);
                 Assert.Equal(0, Bag.Count("raw_meat"));
                 Assert.Contains("Cooking raw meat: 16 s left, 2 cooked meat to come.", Screen);
-                Step(16f);
+                Frames(16f);
                 Assert.True(Input.Click("Take all"));
                 Assert.True(Until(() => Bag.Count("cooked_meat") == 2, 1f), "no cooked meat");
                 Input.Press(Key.Tab, 0.1f);   // the bag key closes it
@@ -446,9 +429,9 @@ namespace Prinodex.Tests
                 PlacedWorld.Instance.Spawn("furnace", Ground(2f), 180f, Me);
                 OpenWithUse(() => MachinePanel.IsOpen);
                 Assert.True(Input.Click("Load all ore"));
-                Step(0.2f);
+                Frames(0.2f);
                 Assert.Contains("Smelting copper ore: 8 s left, 2 copper to come.", Screen);
-                Step(8f);
+                Frames(8f);
                 Assert.True(Input.Click("Take all"));
                 Assert.True(Until(() => Bag.Count("copper") == 2, 1f), "no copper");
                 Input.Press(Key.Tab, 0.1f);
@@ -459,11 +442,11 @@ namespace Prinodex.Tests
                 var template = (GameObject)typeof(WorldContents).GetField("_stationAlone", System.Reflection.BindingFlags.NonPublic
                     | System.Reflection.BindingFlags.Instance).GetValue(UnityEngine.Object.FindFirstObjectByType<WorldContents>());
                 var station = UnityEngine.Object.Instantiate(template, Ground(2f), Quaternion.identity);
-                Step(0.5f);   // the old furnace's books are cleared once it has been gone a while
+                Frames(0.5f);   // the old furnace's books are cleared once it has been gone a while
                 OpenWithUse(() => MachinePanel.IsOpen);
                 Assert.Contains("Label \"Recycling station\"", Screen);
                 Assert.True(Input.Click("Load all scrap"));
-                Step(0.2f);
+                Frames(0.2f);
                 Assert.Contains("Breaking down corroded gear", Screen);
                 Assert.True(Until(() => world.Load(MachineWorld.KeyOf(station.GetComponent<RecyclingStation>()), true).Any(), 15f));
                 Assert.True(Input.Click("Take all"));
@@ -478,7 +461,7 @@ namespace Prinodex.Tests
         {
             try
             {
-                var player = Host();
+                var player = Host(out _, captureMouse: true);
                 var world = MachineWorld.Instance;
                 var skills = player.GetComponent<PlayerSkills>();
                 var furnace = PlacedWorld.Instance.Spawn("furnace", Ground(2f), 180f, Me);
@@ -498,7 +481,7 @@ namespace Prinodex.Tests
                 // Ore goes in (practising metalwork) and back out while it waits.
                 world.RequestLoad(key, "copper_ore", 4);
                 Assert.Equal(0, Bag.Count("copper_ore"));
-                Step(0.1f);   // the next tick starts the first
+                Frames(0.1f);   // the next tick starts the first
                 Assert.True(world.Working(key, out _));
                 Assert.Equal(3, Loaded("copper_ore"));
                 Assert.Equal(4 * Skills.Practice(2), skills.PracticeIn("metalwork"));
@@ -515,7 +498,7 @@ namespace Prinodex.Tests
                 Mover.ServerTeleport(furnace.transform.position + Vector3.back * 2f + Vector3.up);
                 Assert.True(Until(() => Vector3.Distance(player.position, furnace.transform.position) < 3f, 2f));
                 world.RequestLoad(key, "copper_ore", 3);
-                Step(0.1f);
+                Frames(0.1f);
                 int inside = world.Load(key, false).Sum(l => l.Amount) + world.Load(key, true).Sum(l => l.Amount) + (world.Working(key, out _) ? 1 : 0);
                 var at = furnace.transform.position;
                 furnace.RequestPickUp();
@@ -535,7 +518,7 @@ namespace Prinodex.Tests
         {
             try
             {
-                var player = Host();
+                var player = Host(out _, captureMouse: true);
                 // The island's nearest cache (they stand on open ground): Use opens it beside the bag; Take all empties it into the bag.
                 var chest = UnityEngine.Object.FindObjectsByType<LootChest>(FindObjectsSortMode.None)
                     .Where(c => c.Kind == Loot.Chest.Cache && !c.GetComponent<ItemContainer>().Empty)
@@ -544,7 +527,7 @@ namespace Prinodex.Tests
                 var loot = box.Stacks.Select(s => (s.Item, s.Amount)).ToArray();
                 Mover.ServerTeleport(chest.transform.position + Vector3.back * 2f + Vector3.up);
                 Assert.True(Scene.WaitUntil(() => Vector3.Distance(player.position, chest.transform.position) < 3f && Mover.SimGrounded, 60f));
-                Step(0.2f);
+                Frames(0.2f);
                 Assert.Contains($"E: search the {box.Title.ToLowerInvariant()}", Screen);
                 OpenWithUse(() => InventoryPanel.IsOpen);
                 Assert.Contains($"Label \"{box.Title}\"", Screen);
@@ -565,13 +548,13 @@ namespace Prinodex.Tests
                 Assert.Contains("'s crate\"", Screen);
                 var hide = Bag.Stacks.First(s => s.Item == "hide");
                 Input.Click("Hotbar");
-                Step(0.1f);
+                Frames(0.1f);
                 MouseTo(new Vector2(504, 575), Cell(hide.X, hide.Y));
                 Input.Press(Key.LeftShift, 0.3f);
                 Input.MouseButton(0, 0.05f);
                 Assert.True(Until(() => crate.Stacks.Any(s => s.Item == "hide"), 1f), "not stored");
                 Assert.Equal(0, Bag.Count("hide"));
-                Step(0.2f);
+                Frames(0.2f);
                 Assert.True(Input.Click("Take all"));
                 Assert.True(Until(() => crate.Empty, 1f), "not taken");
                 Assert.Equal(2, Bag.Count("hide"));
@@ -599,7 +582,7 @@ namespace Prinodex.Tests
         {
             try
             {
-                var player = Host();
+                var player = Host(out _, captureMouse: true);
                 var use = player.GetComponent<PlayerUse>();
                 Bag.AddItem("hide", 2);
                 var hide = Bag.Stacks.First(s => s.Item == "hide");
@@ -608,7 +591,7 @@ namespace Prinodex.Tests
                 var theirs = PlacedWorld.Instance.Spawn("storage_crate", Ground(2f), 0f, new CharacterService.SaveKey("someone", 1))
                     .GetComponent<ItemContainer>();
                 theirs.ServerAdd("bone", 2);
-                Step(0.3f);
+                Frames(0.3f);
                 Assert.Equal("Someone's crate (locked)", use.Prompt);
                 Bag.RequestStore(theirs, hide.Uid, 0, 0, false);
                 Bag.RequestTake(theirs, theirs.Stacks[0].Uid, 5, 5, false);
@@ -643,7 +626,7 @@ namespace Prinodex.Tests
         {
             try
             {
-                var player = Host();
+                var player = Host(out _, captureMouse: true);
                 var knowledge = player.GetComponent<PlayerKnowledge>();
                 var crafting = player.GetComponent<PlayerCrafting>();
                 var furnace = Recipes.Get("furnace");
@@ -653,16 +636,16 @@ namespace Prinodex.Tests
                 // K: the tree, its root node, Learn; then the Furnace node, Learn.
                 Input.Press(Key.K, 0.1f);
                 Assert.True(Until(() => KnowledgePanel.IsOpen, 1f));
-                Step(0.1f);
+                Frames(0.1f);
                 Assert.True(Input.Click("Salvage & Engineering"));
-                Step(0.1f);
+                Frames(0.1f);
                 Assert.Contains("You have 30 knowledge here.", Screen);
                 Assert.True(Input.Click("Salvage Tool"));
-                Step(0.1f);
+                Frames(0.1f);
                 Assert.True(Input.Click("Learn"));
                 Assert.True(Until(() => knowledge.Owns("salvage.salvage_tool"), 1f), "root not learned");
                 Assert.True(Input.Click("Furnace"));
-                Step(0.1f);
+                Frames(0.1f);
                 Assert.Contains("Costs 20 knowledge (2 tier 1 disks) · needs Salvage Tool", Screen);
                 Assert.True(Input.Click("Learn"));
                 Assert.True(Until(() => knowledge.Owns(Knowledge.Furnace), 1f), "furnace not learned");
@@ -675,9 +658,9 @@ namespace Prinodex.Tests
                 Assert.Null(crafting.Locked(furnace));
                 Input.Press(Key.C, 0.1f);
                 Assert.True(Until(() => CraftingPanel.IsOpen, 1f));
-                Step(0.1f);
+                Frames(0.1f);
                 Assert.True(Input.Click("Furnace"));
-                Step(0.1f);
+                Frames(0.1f);
                 Assert.DoesNotContain("It needs Furnace", Screen);
                 Input.Press(Key.C, 0.1f);
                 Assert.True(Until(() => !CraftingPanel.IsOpen, 1f));
@@ -701,7 +684,7 @@ namespace Prinodex.Tests
         {
             try
             {
-                var player = Host();
+                var player = Host(out _, captureMouse: true);
                 var knowledge = player.GetComponent<PlayerKnowledge>();
                 void Refused(string node, string said)
                 {
@@ -747,7 +730,7 @@ namespace Prinodex.Tests
         {
             try
             {
-                var player = Host(out var data);
+                var player = Host(out var data, captureMouse: true);
                 var placing = player.GetComponent<PlayerPlacing>();
                 Bag.AddItem("campfire", 1);
                 Bag.AddItem("furnace", 1);
@@ -756,14 +739,14 @@ namespace Prinodex.Tests
                 Input.Press(Key.Digit4, 0.1f);
                 Input.Look(0, -150);
                 Assert.True(Until(() => placing.Holding == "campfire" && placing.Valid, 1f));
-                Step(0.1f);
+                Frames(0.1f);
                 Assert.Contains("hold Left mouse: place the campfire", Screen);
                 Input.MouseButton(0, 1f);
                 Assert.True(Until(() => Campfire.All.Count == 1, 2f), "no campfire");
                 Assert.Equal(0, Bag.Count("campfire"));
 
                 // The furnace from the hotbar (slot 6), a little to the side, a second on (placings are a second apart).
-                Step(1f);
+                Frames(1f);
                 Bag.RequestHotbar(0, "furnace");
                 Input.Look(375, 0);
                 Input.Press(Key.Digit6, 0.1f);
@@ -780,7 +763,7 @@ namespace Prinodex.Tests
                 Assert.Contains(Campfire.All[0].transform.position.x.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture), File.ReadAllText(world));
 
                 // Aimed at and held, Use (E) takes the furnace back into the bag.
-                Step(0.2f);
+                Frames(0.2f);
                 Assert.Contains("E: use the furnace    hold E: pick it up", Screen);
                 Input.Press(Key.E, 1.2f);
                 Assert.True(Until(() => Placed.All.Count == 0, 2f), "not picked up");
@@ -796,11 +779,11 @@ namespace Prinodex.Tests
         {
             try
             {
-                var player = Host();
+                var player = Host(out _, captureMouse: true);
                 var placing = player.GetComponent<PlayerPlacing>();
-                void Said(string text) { Step(0.1f); Assert.Equal(text, PlayerInventory.LastSaid); }
+                void Said(string text) { Frames(0.1f); Assert.Equal(text, PlayerInventory.LastSaid); }
                 Input.Look(1500, 0);   // over the spawn's own chunk
-                Step(0.1f);
+                Frames(0.1f);
 
                 // A crate ashore wants a slipway's shield: the ghost says so, the button does nothing, the server says the same.
                 Bag.AddItem("storage_crate", 1);
@@ -809,10 +792,10 @@ namespace Prinodex.Tests
                 Assert.True(Until(() => placing.Ghost != null, 1f));
                 const string shelter = "A crate goes on your ship's deck, or inside your slipway's shield (berth a ship in it).";
                 Assert.Equal(shelter, placing.Problem);
-                Step(0.1f);
+                Frames(0.1f);
                 Assert.Contains(shelter, Screen);
                 Input.MouseButton(0, 1f);
-                Step(1.2f);
+                Frames(1.2f);
                 Assert.Empty(Placed.All);
                 Bag.RequestPlace("storage_crate", Ground(3f));
                 Said(shelter);

@@ -15,6 +15,7 @@ using Xunit;
 
 namespace Prinodex.Tests
 {
+    using static Scene;
     using Gui = UnityEngine.StandIn.Gui;
     using Input = UnityEngine.StandIn.Input;
 
@@ -26,28 +27,7 @@ namespace Prinodex.Tests
     {
         // ---- the host run, its player and its screen ----
 
-        /// <summary>A host run with its character in the world, on a floor at the spawn: the island's own ground is
-        /// built on worker threads in real time, which a stepped test would wait seconds for.</summary>
-        static Transform Host(out string data, Action beforeTheFirstFrame = null)
-        {
-            data = Scene.Folder();
-            Scene.Start("-batchmode", "-host", "-datadir", data);
-            beforeTheFirstFrame?.Invoke();
-            var floor = new GameObject("Floor").AddComponent<BoxCollider>();
-            floor.size = new Vector3(80f, 1f, 80f);
-            floor.transform.position = GameObject.Find("Spawn").transform.position - new Vector3(0f, 1.7f, 0f);
-            Assert.True(Scene.RunUntil(() => LocalPlayer.Transform != null
-                && LocalPlayer.Transform.GetComponent<PlayerMover>().SimGrounded && !FrontEnd.Showing, 20f), "no player standing at the spawn");
-            return LocalPlayer.Transform;
-        }
-
-        static void Frames(float seconds = 0.15f) => Scene.RunUntil(() => false, seconds);
-
         static void Press(Key key, float hold = 0.05f) { Input.Press(key, hold); Frames(); }
-
-        static void Click(string text) { Assert.True(Input.Click(text), $"no \"{text}\" on screen:\n{Gui.ScreenText()}"); Frames(); }
-
-        static bool Shows(string text) => Gui.ScreenText().Contains(text);
 
         static string Read(string data, string file) => File.ReadAllText(Path.Combine(data, file));
 
@@ -58,7 +38,7 @@ namespace Prinodex.Tests
         {
             try
             {
-                var me = Host(out var data);
+                var me = Host(out var data, floor: true);
                 string tag = me.GetComponent<PlayerSaving>().Tag;
                 Press(Key.O);
                 Click("Start a crew");
@@ -105,7 +85,7 @@ namespace Prinodex.Tests
         {
             try
             {
-                var me = Host(out var data);
+                var me = Host(out var data, floor: true);
                 void Say(string text, bool tab = false)
                 {
                     Press(Key.Enter);
@@ -155,7 +135,7 @@ namespace Prinodex.Tests
         {
             try
             {
-                Host(out _);
+                Host(out _, floor: true);
                 Assert.True(Scene.RunUntil(() => PlayerChart.Known.Visited.Count == 1, 5f));
                 Press(Key.M);
                 Assert.True(Shows("Label \"Hearthfall\"") && Shows("Islands seen: 1\\nSet foot on: 1"), Gui.ScreenText());
@@ -178,7 +158,7 @@ namespace Prinodex.Tests
         {
             try
             {
-                var me = Host(out var data);
+                var me = Host(out var data, floor: true);
                 var vitals = me.GetComponent<PlayerVitals>();
                 vitals.ApplyDamage(new DamageInfo { Amount = 30f, AttackerId = -1 });
                 Press(Key.F8);
@@ -227,7 +207,7 @@ namespace Prinodex.Tests
         {
             try
             {
-                var me = Host(out var data);
+                var me = Host(out var data, floor: true);
                 var mine = me.GetComponent<AdminPanel>();
                 // A player the server has no admin record for: a body no connection of the host's owns.
                 var prefab = Prefab("Player");
@@ -272,7 +252,7 @@ namespace Prinodex.Tests
         {
             try
             {
-                var me = Host(out _);
+                var me = Host(out _, floor: true);
                 var inventory = me.GetComponent<PlayerInventory>();
                 inventory.AddItem("pistol", 1);
                 inventory.AddItem("pistol_ammo", 8);
@@ -317,7 +297,7 @@ namespace Prinodex.Tests
         {
             try
             {
-                var me = Host(out var data);
+                var me = Host(out var data, floor: true);
                 var inventory = me.GetComponent<PlayerInventory>();
                 inventory.AddItem("cooked_meat", 1);
                 var hound = Animal<Hound>("Hound", me.position + me.forward * 12f);
@@ -345,7 +325,7 @@ namespace Prinodex.Tests
         {
             try
             {
-                var me = Host(out _);
+                var me = Host(out _, floor: true);
                 ZoneRules.Planned = _ => 2;                         // past the safe zone, where a pack drops
                 var vitals = me.GetComponent<PlayerVitals>();
                 var inventory = me.GetComponent<PlayerInventory>();
@@ -389,7 +369,7 @@ namespace Prinodex.Tests
         {
             try
             {
-                var me = Host(out _);
+                var me = Host(out _, floor: true);
                 float east = me.position.x + 5f;
                 ZoneRules.Planned = p => p.x > east ? 2 : 1;        // safe skies at the spawn, a zone 2 east of it
                 var vitals = me.GetComponent<PlayerVitals>();
@@ -446,7 +426,7 @@ namespace Prinodex.Tests
         {
             try
             {
-                var me = Host(out var data);
+                var me = Host(out var data, floor: true);
                 var inventory = me.GetComponent<PlayerInventory>();
                 inventory.AddItem("antler", 3);
                 me.GetComponent<PlayerSkills>().ServerSetLevel("tailoring", 5);
@@ -504,7 +484,7 @@ namespace Prinodex.Tests
             try
             {
                 var chosen = new CharacterLook { Version = 1, Female = true, Skin = 9, HairStyle = 5, HairColour = 3, Outfit = 2, Colourway = 1, Name = "" };
-                var me = Host(out var data, () => PlayerPrefs.SetString("Prinodex.Look", chosen.Encode()));
+                var me = Host(out var data, floor: true, beforeTheFirstFrame: () => PlayerPrefs.SetString("Prinodex.Look", chosen.Encode()));
                 var look = me.GetComponentInChildren<PlayerLook>();
                 Assert.Equal(chosen.Clamped().ToString(), look.Look.ToString());
                 Assert.Equal(look.Look, me.GetComponent<PlayerAppearance>().Look);

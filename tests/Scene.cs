@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Prinodex.Core;
+using Prinodex.Player;
 using UnityEngine;
+using Xunit;
 
 namespace Prinodex.Tests
 {
@@ -35,6 +38,37 @@ namespace Prinodex.Tests
 
         /// <summary>Boots the player with these launch options and loads the scene, as host/ does.</summary>
         public static PrinodexScene Start(params string[] args) => Launch(Folder(), args);
+
+        /// <summary>
+        /// Starts a host as host/ does (in batch mode unless batchmode is false) with its data folder in data, and waits for
+        /// its player to stand. The island's ground is made on worker threads, so the frames keep to the real clock until it's
+        /// there; with floor the player stands at once on a floor laid at the spawn. beforeTheFirstFrame runs before the
+        /// first frame; captureMouse clicks to capture the mouse.
+        /// </summary>
+        public static Transform Host(out string data, bool floor = false, bool captureMouse = false, bool batchmode = true,
+            Action beforeTheFirstFrame = null)
+        {
+            data = Folder();
+            // The server's stow store is made once a process, in the data folder of its first host.
+            typeof(Prinodex.Ship.StowStore).GetField("_server", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+            Start(batchmode ? new[] { "-batchmode", "-host", "-datadir", data } : new[] { "-host", "-datadir", data });
+            beforeTheFirstFrame?.Invoke();
+            if (floor)
+            {
+                var box = new GameObject("Floor").AddComponent<BoxCollider>();
+                box.size = new Vector3(80f, 1f, 80f);
+                box.transform.position = GameObject.Find("Spawn").transform.position - new Vector3(0f, 1.7f, 0f);
+            }
+            bool Standing() => LocalPlayer.Transform != null && LocalPlayer.Transform.GetComponent<PlayerMover>().SimGrounded && !FrontEnd.Showing;
+            Assert.True(floor ? RunUntil(Standing, 20f) : WaitUntil(Standing, 90f), "no player standing on the island");
+            if (captureMouse)
+            {
+                UnityEngine.StandIn.Input.MouseButton(0, 0.05f);
+                Frames(0.2f);
+                Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
+            }
+            return LocalPlayer.Transform;
+        }
 
         static PrinodexScene Launch(string prefs, string[] args)
         {
@@ -75,6 +109,19 @@ namespace Prinodex.Tests
                 if (ahead > 0) System.Threading.Thread.Sleep(ahead);
             }
             return done();
+        }
+
+        /// <summary>Steps frames of game time.</summary>
+        public static void Frames(float seconds = 0.15f) => RunUntil(() => false, seconds);
+
+        /// <summary>Whether what OnGUI drew last frame holds this text.</summary>
+        public static bool Shows(string text) => UnityEngine.StandIn.Gui.ScreenText().Contains(text);
+
+        /// <summary>Clicks the GUI button with this text, then steps a few frames.</summary>
+        public static void Click(string text)
+        {
+            Assert.True(UnityEngine.StandIn.Input.Click(text), $"no \"{text}\" on screen:\n{UnityEngine.StandIn.Gui.ScreenText()}");
+            Frames();
         }
 
         /// <summary>Whether a logged line holds this text.</summary>

@@ -10,6 +10,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
 using Input = UnityEngine.StandIn.Input;
+using static Prinodex.Tests.Scene;
 using Stow = Prinodex.Ship.ShipStowing;
 
 namespace Prinodex.Tests
@@ -27,7 +28,7 @@ namespace Prinodex.Tests
         {
             try
             {
-                var player = Host(editor: true);
+                var player = Host(out _, batchmode: false);
                 var bag = player.GetComponent<PlayerInventory>();
                 bag.AddItem("wood", 100);
                 var slip = Slipway(player);
@@ -82,7 +83,7 @@ namespace Prinodex.Tests
         {
             try
             {
-                var player = Host();
+                var player = Host(out _);
                 var mover = player.GetComponent<PlayerMover>();
                 var slip = Slipway(player);
                 var ship = Launch(slip, slip.MakeDesign(0), player);
@@ -132,7 +133,7 @@ namespace Prinodex.Tests
         {
             try
             {
-                var player = Host();
+                var player = Host(out _);
                 var slip = Slipway(player);
                 var design = slip.MakeDesign(0);
                 Assert.True(BlueprintEdits.PlacePart(design, "cannon", 1, 0, 1, 0f, 0f, 0, out _));
@@ -174,7 +175,7 @@ namespace Prinodex.Tests
         {
             try
             {
-                var player = Host();
+                var player = Host(out _);
                 var slip = Slipway(player);
                 var ship = Launch(slip, slip.MakeDesign(0), player);
                 var health = ship.GetComponent<ShipHealth>();
@@ -211,7 +212,7 @@ namespace Prinodex.Tests
         {
             try
             {
-                var player = Host();
+                var player = Host(out _);
                 var slip = Slipway(player);
                 var design = slip.MakeDesign(0);
                 Assert.True(BlueprintEdits.ToggleRoof(design, 1, 0, 2, out _));
@@ -245,8 +246,7 @@ namespace Prinodex.Tests
         {
             try
             {
-                var data = Scene.Folder();
-                var player = Host(data: data);
+                var player = Host(out var data);
                 var slip = Slipway(player);
                 Launch(slip, slip.MakeDesign(0), player);
                 Input.Press(Key.Escape, 0.05f);
@@ -296,7 +296,7 @@ namespace Prinodex.Tests
         {
             try
             {
-                var player = Host();
+                var player = Host(out _);
                 var bag = player.GetComponent<PlayerInventory>();
                 var mind = player.GetComponent<PlayerKnowledge>();
                 var slip = Slipway(player);
@@ -338,7 +338,7 @@ namespace Prinodex.Tests
         {
             try
             {
-                var player = Host();
+                var player = Host(out _);
                 var spawner = Object.FindFirstObjectByType<ShipSpawner>();
                 var high = player.position + Vector3.up * 60f;
                 var whole = spawner.SpawnDesign(0, high, Quaternion.identity, out _);
@@ -371,7 +371,7 @@ namespace Prinodex.Tests
         {
             try
             {
-                var player = Host();
+                var player = Host(out _);
                 var nob = player.GetComponent<NetworkObject>();
                 int me = Id(player);
                 var design = ShipRulesTests.Sloop();
@@ -409,7 +409,7 @@ namespace Prinodex.Tests
         {
             try
             {
-                var player = Host();
+                var player = Host(out _);
                 var spawner = Object.FindFirstObjectByType<ShipSpawner>();
                 var ship = spawner.SpawnDesign(0, player.position + Vector3.up * 60f, Quaternion.identity, out _);
                 var health = ship.GetComponent<ShipHealth>();
@@ -460,7 +460,7 @@ namespace Prinodex.Tests
         {
             try
             {
-                var player = Host();
+                var player = Host(out _);
                 int me = Id(player);
                 var slip = Slipway(player);
                 var berthed = Launch(slip, slip.MakeDesign(0), player);
@@ -493,18 +493,6 @@ namespace Prinodex.Tests
 
         // ---- helpers ----
 
-        /// Starts the game as host/ does (in batch mode unless the hull editor is wanted) and waits for the player to stand.
-        static Transform Host(bool editor = false, string data = null)
-        {
-            data ??= Scene.Folder();
-            // The server's stow store is made once a process, in the data folder of its first host.
-            typeof(StowStore).GetField("_server", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
-            Scene.Start(editor ? new[] { "-host", "-datadir", data } : new[] { "-batchmode", "-host", "-datadir", data });
-            Assert.True(Scene.WaitUntil(() => LocalPlayer.Transform != null && LocalPlayer.Transform.GetComponent<PlayerMover>().SimGrounded, 60f),
-                "no player standing on the island");
-            return LocalPlayer.Transform;
-        }
-
         static int Id(Transform player) => player.GetComponent<NetworkObject>().OwnerId;
 
         /// A slipway placed 14 m ahead of the player, asked again until the ground under its footprint is there.
@@ -528,8 +516,6 @@ namespace Prinodex.Tests
             Scene.RunUntil(() => false, 0.2f);
             return slip.Berthed;
         }
-
-        static bool Shows(string text) => UnityEngine.StandIn.Gui.ScreenText().Contains(text);
 
         /// Moves the mouse over the middle of a cell of the slipway's main deck, as the editor's camera sees it.
         static void Point(ShipyardSlip slip, int x, int z)

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using FishNet;
 using Prinodex.Core;
 using Prinodex.Net;
-using Prinodex.Player;
 using Prinodex.World.Isle;
 using UnityEngine;
 using Xunit;
@@ -40,14 +39,9 @@ namespace Prinodex.Tests
         {
             try
             {
-                var data = Scene.Folder();
-                Scene.Start("-batchmode", "-host", "-datadir", data);
-                // The ground is made on worker threads, so the frames keep to the real clock until it's there.
-                bool Standing() => LocalPlayer.Transform != null && LocalPlayer.Transform.GetComponent<PlayerMover>().SimGrounded;
-                Assert.True(Scene.WaitUntil(Standing, 20f), "no player standing on the island");
+                var player = Scene.Host(out var data);
                 Assert.Contains("Traveller", File.ReadAllText(Path.Combine(data, "characters.json")));
 
-                var player = LocalPlayer.Transform;
                 var isle = Object.FindFirstObjectByType<WorldWaker>().Entries.First(e => e.Isle != null).Isle;
                 float feet = player.position.y - player.GetComponent<CharacterController>().height * 0.5f;
                 Assert.Equal(isle.GroundHeight(player.position), feet, 0.3f);
