@@ -1,12 +1,9 @@
 // Stand-in for Unity's engine (UnityEngine): Application — Quit hands the exit code to StandIn.Player (the host
 // ends the process with it), the log events, -batchmode, and the data folders on this machine.
 using System;
-using System.IO;
 
 namespace UnityEngine
 {
-    public enum RuntimePlatform { LinuxPlayer = 13, WindowsPlayer = 2, OSXPlayer = 1, LinuxServer = 43 }
-
     public static partial class Application
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
@@ -19,23 +16,17 @@ namespace UnityEngine
         public static bool isPlaying => true;
         public static bool isEditor => false;
         public static bool isFocused => true;
-        public static RuntimePlatform platform => isBatchMode ? RuntimePlatform.LinuxServer : RuntimePlatform.LinuxPlayer;
         public static string productName => "Prinodex";
         public static string companyName => "Prinodex";
         public static string version { get; internal set; } = "0.1";
-        public static string unityVersion => "6000.0.0f1";
-        public static string identifier => "com.Prinodex.Prinodex";
         public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; } = true;
 
         public static string dataPath => StandIn.Player.DataPath;
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
         public static string persistentDataPath => StandIn.Player.PersistentDataPath;
-        public static string temporaryCachePath => Path.Combine(Path.GetTempPath(), companyName, productName);
 
         public static void Quit() => Quit(0);
         public static void Quit(int exitCode) => StandIn.Player.RequestQuit(exitCode);
-        public static void OpenURL(string url) { }
 
         internal static void RaiseQuitting() => quitting?.Invoke();
 

@@ -37,7 +37,6 @@ namespace UnityEngine
 
         public void SendMessage(string methodName) => _gameObject.SendMessage(methodName);
         public void SendMessage(string methodName, object value) => _gameObject.SendMessage(methodName, value);
-        public void SendMessage(string methodName, object value, SendMessageOptions options) => _gameObject.SendMessage(methodName, value, options);
     }
 
     public partial class Behaviour : Component
@@ -55,26 +54,10 @@ namespace UnityEngine
 
     public partial class MonoBehaviour : Behaviour
     {
-        public bool useGUILayout { get; set; } = true;
-
         public Coroutine StartCoroutine(IEnumerator routine) => StandIn.Runtime.StartCoroutine(this, routine);
-        public Coroutine StartCoroutine(string methodName)
-        {
-            var m = GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
-            return StartCoroutine((IEnumerator)m.Invoke(this, null));
-        }
         public void StopCoroutine(Coroutine routine) => StandIn.Runtime.StopCoroutine(this, routine);
-        public void StopCoroutine(IEnumerator routine) => StandIn.Runtime.StopCoroutine(this, routine);
-        public void StopAllCoroutines() => StandIn.Runtime.StopAllCoroutines(this);
 
         public void Invoke(string methodName, float time) => StandIn.Runtime.Invoke(this, methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => StandIn.Runtime.Invoke(this, methodName, time, repeatRate);
-        public void CancelInvoke() => StandIn.Runtime.CancelInvoke(this, null);
-        public void CancelInvoke(string methodName) => StandIn.Runtime.CancelInvoke(this, methodName);
-        public bool IsInvoking() => StandIn.Runtime.IsInvoking(this, null);
-        public bool IsInvoking(string methodName) => StandIn.Runtime.IsInvoking(this, methodName);
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public partial class ScriptableObject : Object
@@ -91,13 +74,10 @@ namespace UnityEngine
     public partial class TextAsset : Object
     {
         readonly string _text;
-        readonly byte[] _bytes;
 
         public TextAsset() : this("") { }
-        public TextAsset(string text) { _text = text ?? ""; _bytes = System.Text.Encoding.UTF8.GetBytes(_text); }
+        public TextAsset(string text) { _text = text ?? ""; }
         public string text => _text;
-        public byte[] bytes => _bytes;
-        public long dataSize => _bytes.Length;
         public override string ToString() => _text;
     }
 }

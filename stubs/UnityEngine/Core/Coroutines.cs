@@ -1,6 +1,5 @@
 // Stand-in for Unity's engine (UnityEngine): Coroutine and the yield instructions; StandIn.Runtime runs them
 // on the frame clock (WaitForSeconds on scaled time, WaitForSecondsRealtime on real time).
-using System;
 using System.Collections;
 
 namespace UnityEngine
@@ -10,7 +9,6 @@ namespace UnityEngine
     public sealed partial class Coroutine : YieldInstruction
     {
         internal MonoBehaviour _owner;
-        internal IEnumerator _root;
         internal System.Collections.Generic.Stack<IEnumerator> _stack = new System.Collections.Generic.Stack<IEnumerator>();
         internal object _waiting;
         internal double _resumeAt;
@@ -57,25 +55,8 @@ namespace UnityEngine
         public override void Reset() { _until = -1; }
     }
 
-    public sealed partial class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> _predicate;
-        public WaitUntil(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => !_predicate();
-    }
-
-    public sealed partial class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> _predicate;
-        public WaitWhile(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => _predicate();
-    }
-
     public partial class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; } = true;
-        public float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
-        public event Action<AsyncOperation> completed { add => value?.Invoke(this); remove { } }
     }
 }

@@ -61,7 +61,6 @@ namespace UnityEngine
         public static void Destroy(Object obj) => StandIn.Runtime.Destroy(obj, 0f);
         public static void Destroy(Object obj, float t) => StandIn.Runtime.Destroy(obj, t);
         public static void DestroyImmediate(Object obj) => StandIn.Runtime.DestroyNow(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => StandIn.Runtime.DestroyNow(obj);
         public static void DontDestroyOnLoad(Object target) => StandIn.Runtime.DontDestroy(target);
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object

@@ -12,8 +12,6 @@ namespace UnityEngine.LowLevel
         public Type type;
         public PlayerLoopSystem[] subSystemList;
         public UpdateFunction updateDelegate;
-        public IntPtr updateFunction;
-        public IntPtr loopConditionFunction;
 
         public override string ToString() => type?.Name ?? "";
     }
@@ -35,7 +33,7 @@ namespace UnityEngine.PlayerLoop
     public partial struct TimeUpdate { }
     public partial struct Initialization { public partial struct PlayerUpdateTime { } }
     public partial struct EarlyUpdate { public partial struct UpdateInputManager { } }
-    public partial struct FixedUpdate { public partial struct ScriptRunBehaviourFixedUpdate { } public partial struct ScriptRunDelayedFixedFrameRate { } }
+    public partial struct FixedUpdate { public partial struct ScriptRunBehaviourFixedUpdate { } }
     public partial struct PreUpdate { }
     public partial struct Update { public partial struct ScriptRunBehaviourUpdate { } public partial struct ScriptRunDelayedDynamicFrameRate { } }
     public partial struct PreLateUpdate { public partial struct ScriptRunBehaviourLateUpdate { } }

@@ -38,9 +38,6 @@ namespace UnityEngine
         public static int GetInt(string key, int defaultValue = 0) => Data.Ints.TryGetValue(key, out var v) ? v : defaultValue;
         public static float GetFloat(string key, float defaultValue = 0f) => Data.Floats.TryGetValue(key, out var v) ? v : defaultValue;
         public static string GetString(string key, string defaultValue = "") => Data.Strings.TryGetValue(key, out var v) ? v : defaultValue;
-        public static bool HasKey(string key) => Data.Ints.ContainsKey(key) || Data.Floats.ContainsKey(key) || Data.Strings.ContainsKey(key);
-        public static void DeleteKey(string key) { Remove(key); s_dirty = true; }
-        public static void DeleteAll() { s_store = new Store(); s_dirty = true; }
 
         public static void Save()
         {

@@ -432,7 +432,7 @@ namespace UnityEngine.StandIn
                 Debug.LogError("Coroutine couldn't be started because the the game object '" + owner.name + "' is inactive!");
                 return null;
             }
-            var co = new Coroutine { _owner = owner, _root = routine };
+            var co = new Coroutine { _owner = owner };
             co._stack.Push(routine);
             s_coroutines.Add(co);
             Step(co);
@@ -498,11 +498,6 @@ namespace UnityEngine.StandIn
             if (!ReferenceEquals(routine, null) && ReferenceEquals(routine._owner, owner)) Finish(routine);
         }
 
-        internal static void StopCoroutine(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (var co in s_coroutines) if (ReferenceEquals(co._owner, owner) && ReferenceEquals(co._root, routine)) Finish(co);
-        }
-
         internal static void StopAllCoroutines(MonoBehaviour owner)
         {
             foreach (var co in s_coroutines) if (ReferenceEquals(co._owner, owner)) Finish(co);
@@ -525,9 +520,6 @@ namespace UnityEngine.StandIn
 
         internal static void CancelInvoke(MonoBehaviour owner, string name)
             => s_invokes.RemoveAll(i => ReferenceEquals(i.Owner, owner) && (name == null || i.Name == name));
-
-        internal static bool IsInvoking(MonoBehaviour owner, string name)
-            => s_invokes.Any(i => ReferenceEquals(i.Owner, owner) && (name == null || i.Name == name));
 
         static void RunInvokes()
         {

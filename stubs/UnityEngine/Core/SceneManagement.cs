@@ -10,12 +10,7 @@ namespace UnityEngine.SceneManagement
     {
         internal string _name;
         public string name => _name;
-        public string path => "Assets/Scenes/" + _name + ".unity";
-        public int buildIndex => 0;
-        public bool isLoaded => _name != null;
         public int handle => _name?.GetHashCode() ?? 0;
-        public bool IsValid() => _name != null;
-        public int rootCount => GetRootGameObjects().Length;
         public GameObject[] GetRootGameObjects() => StandIn.Runtime.Roots().ToArray();
         public static bool operator ==(Scene a, Scene b) => a._name == b._name;
         public static bool operator !=(Scene a, Scene b) => a._name != b._name;
@@ -27,9 +22,7 @@ namespace UnityEngine.SceneManagement
     {
         internal static string s_activeName = "Prinodex";
 
-        public static int sceneCount => 1;
         public static Scene GetActiveScene() => new Scene { _name = s_activeName };
-        public static Scene GetSceneAt(int index) => GetActiveScene();
 
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
         public static void LoadScene(string sceneName, LoadSceneMode mode)

@@ -7,8 +7,5 @@ namespace UnityEngine
         public static Rendering.GraphicsDeviceType graphicsDeviceType
             => Application.isBatchMode ? Rendering.GraphicsDeviceType.Null : Rendering.GraphicsDeviceType.Vulkan;
         public static int graphicsMemorySize => Application.isBatchMode ? 0 : 4096;
-        public static int processorCount => System.Environment.ProcessorCount;
-        public static string operatingSystem => System.Runtime.InteropServices.RuntimeInformation.OSDescription;
-        public static string deviceName => System.Environment.MachineName;
     }
 }

@@ -4,8 +4,8 @@ namespace UnityEngine
 {
     public static partial class Time
     {
-        internal static double s_time, s_unscaledTime, s_realtimeStart, s_fixedTime, s_fixedUnscaledTime;
-        internal static float s_deltaTime, s_unscaledDeltaTime, s_smoothDeltaTime;
+        internal static double s_time, s_unscaledTime, s_fixedTime;
+        internal static float s_deltaTime, s_unscaledDeltaTime;
         internal static bool s_inFixedStep;
 
         public static float time => (float)(s_inFixedStep ? s_fixedTime : s_time);
@@ -14,17 +14,12 @@ namespace UnityEngine
         public static float unscaledTime => (float)s_unscaledTime;
         public static double unscaledTimeAsDouble => s_unscaledTime;
         public static float unscaledDeltaTime => s_inFixedStep ? fixedDeltaTime : s_unscaledDeltaTime;
-        public static float smoothDeltaTime => s_smoothDeltaTime;
         public static float fixedTime => (float)s_fixedTime;
-        public static double fixedTimeAsDouble => s_fixedTime;
-        public static float fixedUnscaledTime => (float)s_fixedUnscaledTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static bool inFixedTimeStep => s_inFixedStep;
         public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
         public static double realtimeSinceStartupAsDouble => StandIn.Player.RealtimeNow();
-        public static float timeSinceLevelLoad => time;
     }
 }

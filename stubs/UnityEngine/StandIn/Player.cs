@@ -232,7 +232,6 @@ namespace UnityEngine.StandIn
             float scaled = Math.Min(dt, Time.maximumDeltaTime) * Time.timeScale;
             Time.s_deltaTime = scaled;
             Time.s_time += scaled;
-            Time.s_smoothDeltaTime = Time.frameCount <= 1 ? scaled : Time.s_smoothDeltaTime + (scaled - Time.s_smoothDeltaTime) * 0.2f;
             var loop = LowLevel.PlayerLoop.GetCurrentPlayerLoop();
             if (loop.subSystemList != null)
                 foreach (var system in loop.subSystemList)
@@ -250,7 +249,6 @@ namespace UnityEngine.StandIn
             while (Time.s_fixedTime + step <= Time.s_time + 1e-6)
             {
                 Time.s_fixedTime += step;
-                Time.s_fixedUnscaledTime += step;
                 Time.s_inFixedStep = true;
                 try { RunSystem(system); }
                 finally { Time.s_inFixedStep = false; }
@@ -333,8 +331,8 @@ namespace UnityEngine.StandIn
             Application.ClearEvents();
             LowLevel.PlayerLoop.ResetLoop();
             PlayerPrefs.Forget();
-            Time.s_time = Time.s_unscaledTime = Time.s_fixedTime = Time.s_fixedUnscaledTime = 0;
-            Time.s_deltaTime = Time.s_unscaledDeltaTime = Time.s_smoothDeltaTime = 0f;
+            Time.s_time = Time.s_unscaledTime = Time.s_fixedTime = 0;
+            Time.s_deltaTime = Time.s_unscaledDeltaTime = 0f;
             Time.frameCount = 0;
             Time.timeScale = 1f;
             Time.fixedDeltaTime = 0.02f;
