@@ -1,4 +1,4 @@
-// Stand-in for Unity's engine (UnityEngine): LayerMask, a bit mask of physics layers with the project's layer names (Unity's built-in ones plus Player 8, ShipBumper 9, Slipway 10).
+// Stand-in for Unity's engine (UnityEngine): LayerMask, a bit mask of physics layers with the layer names the game looks up (Unity's Ignore Raycast 2, the project's Player 8).
 using System;
 
 namespace UnityEngine
@@ -11,22 +11,13 @@ namespace UnityEngine
         private static string[] BuildNames()
         {
             var n = new string[32];
-            n[0] = "Default";
-            n[1] = "TransparentFX";
             n[2] = "Ignore Raycast";
-            n[4] = "Water";
-            n[5] = "UI";
             n[8] = "Player";
-            n[9] = "ShipBumper";
-            n[10] = "Slipway";
             return n;
         }
 
         private int m_Mask;
 
-        public int value { get => m_Mask; set => m_Mask = value; }
-
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
 
         public static int NameToLayer(string layerName)

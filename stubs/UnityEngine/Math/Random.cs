@@ -1,4 +1,4 @@
-// Stand-in for Unity's engine (UnityEngine): Random, a seedable xorshift128 generator (InitState, value in [0,1], Range, unit sphere/circle points, rotation).
+// Stand-in for Unity's engine (UnityEngine): Random, an xorshift128 generator (value in [0,1], Range, unit sphere points, rotation).
 using System;
 
 namespace UnityEngine
@@ -21,8 +21,6 @@ namespace UnityEngine
             s.s3 = s.s2 * 1812433253u + 1u;
             return s;
         }
-
-        public static void InitState(int seed) => _state = Seeded(seed);
 
         private static uint Next()
         {
@@ -61,16 +59,6 @@ namespace UnityEngine
         }
 
         public static Vector3 insideUnitSphere => onUnitSphere * (float)Math.Pow(value, 1.0 / 3.0);
-
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                float a = Range(0f, Mathf.PI * 2f);
-                float r = (float)Math.Sqrt(value);
-                return new Vector2(r * (float)Math.Cos(a), r * (float)Math.Sin(a));
-            }
-        }
 
         public static Quaternion rotation
         {

@@ -1,4 +1,4 @@
-// Stand-in for Unity's engine (UnityEngine): Rect and RectInt, axis-aligned rectangles (GUI layout, build areas) with Unity's Contains/Overlaps rules.
+// Stand-in for Unity's engine (UnityEngine): Rect and RectInt, axis-aligned rectangles (GUI layout, build areas) with Unity's Contains rule.
 using System;
 using System.Globalization;
 
@@ -14,30 +14,17 @@ namespace UnityEngine
         public float height;
 
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-        public Rect(Vector2 position, Vector2 size) { x = position.x; y = position.y; width = size.x; height = size.y; }
-        public Rect(Rect source) { x = source.x; y = source.y; width = source.width; height = source.height; }
-
-        public static Rect zero => new Rect(0f, 0f, 0f, 0f);
 
         public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
 
-        public Vector2 position { get => new Vector2(x, y); set { x = value.x; y = value.y; } }
-        public Vector2 size { get => new Vector2(width, height); set { width = value.x; height = value.y; } }
         public Vector2 center { get => new Vector2(x + width / 2f, y + height / 2f); set { x = value.x - width / 2f; y = value.y - height / 2f; } }
-        public Vector2 min { get => new Vector2(xMin, yMin); set { xMin = value.x; yMin = value.y; } }
-        public Vector2 max { get => new Vector2(xMax, yMax); set { xMax = value.x; yMax = value.y; } }
 
         public float xMin { get => Math.Min(x, x + width); set { float oldxmax = xMax; x = value; width = oldxmax - x; } }
         public float yMin { get => Math.Min(y, y + height); set { float oldymax = yMax; y = value; height = oldymax - y; } }
         public float xMax { get => Math.Max(x, x + width); set { width = value - x; } }
         public float yMax { get => Math.Max(y, y + height); set { height = value - y; } }
 
-        public void Set(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-
         public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-        public bool Contains(Vector3 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-
-        public bool Overlaps(Rect other) => other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
 
         public static bool operator ==(Rect lhs, Rect rhs) => lhs.x == rhs.x && lhs.y == rhs.y && lhs.width == rhs.width && lhs.height == rhs.height;
         public static bool operator !=(Rect lhs, Rect rhs) => !(lhs == rhs);
@@ -66,12 +53,7 @@ namespace UnityEngine
         public int yMin => Math.Min(y, y + height);
         public int xMax => Math.Max(x, x + width);
         public int yMax => Math.Max(y, y + height);
-        public Vector2Int position => new Vector2Int(x, y);
-        public Vector2Int size => new Vector2Int(width, height);
         public Vector2 center => new Vector2(x + width / 2f, y + height / 2f);
-
-        public bool Contains(Vector2Int position) => position.x >= xMin && position.y >= yMin && position.x < xMax && position.y < yMax;
-        public bool Overlaps(RectInt other) => other.xMin < xMax && other.xMax > xMin && other.yMin < yMax && other.yMax > yMin;
 
         public bool Equals(RectInt other) => x == other.x && y == other.y && width == other.width && height == other.height;
         public override bool Equals(object other) => other is RectInt r && Equals(r);
