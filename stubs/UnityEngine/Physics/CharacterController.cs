@@ -15,8 +15,6 @@ namespace UnityEngine
         public Vector3 normal { get; internal set; }
         public Vector3 moveDirection { get; internal set; }
         public float moveLength { get; internal set; }
-        public GameObject gameObject => collider != null ? collider.gameObject : null;
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public partial class CharacterController : Collider

@@ -18,7 +18,6 @@ namespace UnityEngine
         public float distance { get; set; }
         public int triangleIndex { get; internal set; }
         public Collider collider => m_Collider;
-        public Transform transform => m_Collider != null ? m_Collider.transform : null;
     }
 
     public partial class Collider : Component
@@ -86,8 +85,6 @@ namespace UnityEngine
     {
         Vector3 _center;
         float _radius = 0.5f;
-        public Vector3 center { get => _center; set { _center = value; Changed(); } }
-        public float radius { get => _radius; set { _radius = value; Changed(); } }
 
         internal override Shape ShapeAt(Vector3 position, Quaternion rotation, Vector3 scale)
             => Shape.Sphere(Point(position, rotation, scale, _center), _radius * Math.Max(Math.Abs(scale.x), MaxAbs(scale.y, scale.z)));
@@ -101,7 +98,6 @@ namespace UnityEngine
         public Vector3 center { get => _center; set { _center = value; Changed(); } }
         public float radius { get => _radius; set { _radius = value; Changed(); } }
         public float height { get => _height; set { _height = value; Changed(); } }
-        public int direction { get => _direction; set { _direction = value; Changed(); } }
 
         internal override Shape ShapeAt(Vector3 position, Quaternion rotation, Vector3 scale)
         {

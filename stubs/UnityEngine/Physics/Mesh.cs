@@ -33,22 +33,12 @@ namespace UnityEngine
 
         public Rendering.IndexFormat indexFormat { get; set; }
         public Bounds bounds { get; set; }
-        public bool isReadable => true;
         public int vertexCount => _vertices.Length;
 
         public Vector3[] vertices { get => Copy(_vertices); set { _vertices = Copy(value); Changed(); } }
         public Vector3[] normals { get => Copy(_normals); set => _normals = Copy(value); }
-        public Vector4[] tangents { get => Copy(_tangents); set => _tangents = Copy(value); }
         public Vector2[] uv { get => Copy(_uv); set => _uv = Copy(value); }
-        public Vector2[] uv2 { get => Copy(_uv2); set => _uv2 = Copy(value); }
-        public Vector2[] uv3 { get => Copy(_uv3); set => _uv3 = Copy(value); }
-        public Vector2[] uv4 { get => Copy(_uv4); set => _uv4 = Copy(value); }
         public Color[] colors { get => Copy(_colors); set => _colors = Copy(value); }
-        public Color32[] colors32
-        {
-            get => Array.ConvertAll(_colors, c => (Color32)c);
-            set => _colors = value == null ? Array.Empty<Color>() : Array.ConvertAll(value, c => (Color)c);
-        }
         public Matrix4x4[] bindposes { get => Copy(_bindposes); set => _bindposes = Copy(value); }
 
         public int[] triangles
@@ -87,35 +77,18 @@ namespace UnityEngine
         }
 
         public void SetVertices(List<Vector3> inVertices) => vertices = Copy(inVertices);
-        public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
         public void SetNormals(List<Vector3> inNormals) => _normals = Copy(inNormals);
-        public void SetNormals(Vector3[] inNormals) => _normals = Copy(inNormals);
-        public void SetTangents(List<Vector4> inTangents) => _tangents = Copy(inTangents);
-        public void SetTangents(Vector4[] inTangents) => _tangents = Copy(inTangents);
         public void SetColors(List<Color> inColors) => _colors = Copy(inColors);
-        public void SetColors(Color[] inColors) => _colors = Copy(inColors);
-        public void SetColors(List<Color32> inColors) => colors32 = Copy(inColors);
-        public void SetColors(Color32[] inColors) => colors32 = inColors;
         public void SetUVs(int channel, List<Vector2> uvs) => SetUVs(channel, Copy(uvs));
         public void SetUVs(int channel, Vector2[] uvs)
         {
             var copy = Copy(uvs);
             if (channel == 0) _uv = copy; else if (channel == 1) _uv2 = copy; else if (channel == 2) _uv3 = copy; else if (channel == 3) _uv4 = copy;
         }
-        public void GetVertices(List<Vector3> vertices) { vertices.Clear(); vertices.AddRange(_vertices); }
-        public void GetNormals(List<Vector3> normals) { normals.Clear(); normals.AddRange(_normals); }
-        public void GetUVs(int channel, List<Vector2> uvs)
-        {
-            uvs.Clear();
-            uvs.AddRange(channel == 0 ? _uv : channel == 1 ? _uv2 : channel == 2 ? _uv3 : channel == 3 ? _uv4 : Array.Empty<Vector2>());
-        }
 
-        public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true);
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(Copy(triangles), submesh, true);
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) => SetTriangles(Copy(triangles), submesh, calculateBounds);
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds) => SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds);
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetIndices(indices, topology, submesh, true);
-        public void SetIndices(List<int> indices, MeshTopology topology, int submesh) => SetIndices(Copy(indices), topology, submesh, true);
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds)
         {
             if (submesh >= _indices.Length) subMeshCount = submesh + 1;
@@ -127,9 +100,6 @@ namespace UnityEngine
             Changed();
             if (calculateBounds) RecalculateBounds();
         }
-        public int[] GetTriangles(int submesh) => _topology[submesh] == MeshTopology.Triangles ? Copy(_indices[submesh]) : Array.Empty<int>();
-        public int[] GetIndices(int submesh) => Copy(_indices[submesh]);
-        public MeshTopology GetTopology(int submesh) => _topology[submesh];
 
         public void Clear() => Clear(true);
         public void Clear(bool keepVertexLayout)
@@ -200,8 +170,6 @@ namespace UnityEngine
         }
 
         public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
-        public void Optimize() { }
 
         // The collision view of the mesh (all triangle submeshes), rebuilt when the mesh changes.
         internal MeshShape Shape()
@@ -215,6 +183,5 @@ namespace UnityEngine
     public sealed partial class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 }
