@@ -101,7 +101,6 @@ namespace UnityEngine.StandIn
         public static void Press(Key key, float seconds = 0f) => _soon.Add(now => DoPress(key, seconds, now));
         public static void MouseButton(int button, float seconds = 0f) => _soon.Add(now => DoMouse(button, seconds, now));
         public static void Look(float dx, float dy) => _soon.Add(now => DoLook(dx, dy));
-        public static void Scroll(float dy) => _soon.Add(now => DoScroll(dy));
         public static bool Click(string text) => Gui.Click(text, Time.time);
         public static void Type(string text) => DoType(text);
 

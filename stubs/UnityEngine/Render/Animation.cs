@@ -63,8 +63,6 @@ namespace UnityEngine
     {
         internal int hash;
 
-        public int shortNameHash => hash;
-        public float normalizedTime { get; internal set; }
         public bool IsName(string name) => hash != 0 && Animator.StringToHash(name) == hash;
     }
 
@@ -77,7 +75,6 @@ namespace UnityEngine
         internal readonly Dictionary<HumanBodyBones, string> Bones = new Dictionary<HumanBodyBones, string>();
 
         public bool isHuman { get; internal set; }
-        public bool isValid => true;
     }
 
     public partial struct HumanLimit
@@ -204,15 +201,12 @@ namespace UnityEngine
             Set(id, AnimatorControllerParameterType.Float, dampTime <= 0f ? value : now + (value - now) * System.Math.Min(1f, deltaTime / dampTime));
         }
 
-        public float GetFloat(string name) => GetFloat(StringToHash(name));
         public float GetFloat(int id) => Get(id);
         public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
         public void SetBool(int id, bool value) => Set(id, AnimatorControllerParameterType.Bool, value ? 1f : 0f);
         public bool GetBool(string name) => GetBool(StringToHash(name));
         public bool GetBool(int id) => Get(id) != 0f;
-        public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
         public void SetInteger(int id, int value) => Set(id, AnimatorControllerParameterType.Int, value);
-        public int GetInteger(string name) => GetInteger(StringToHash(name));
         public int GetInteger(int id) => (int)Get(id);
         public void SetTrigger(string name) => SetTrigger(StringToHash(name));
         public void SetTrigger(int id) => Set(id, AnimatorControllerParameterType.Trigger, 1f);

@@ -43,11 +43,6 @@ namespace UnityEngine.Rendering
         public override string ToString() => $"{value} ({(overrideState ? "overridden" : "default")})";
     }
 
-    public partial class BoolParameter : VolumeParameter<bool>
-    {
-        public BoolParameter(bool value, bool overrideState = false) : base(value, overrideState) { }
-    }
-
     public partial class FloatParameter : VolumeParameter<float>
     {
         public FloatParameter(float value, bool overrideState = false) : base(value, overrideState) { }
@@ -132,15 +127,8 @@ namespace UnityEngine.Rendering
     {
         public bool isGlobal = true;
         public float priority;
-        public float weight = 1f;
         public float blendDistance;
         public VolumeProfile sharedProfile;
-
-        public VolumeProfile profile
-        {
-            get => sharedProfile;
-            set => sharedProfile = value;
-        }
     }
 
     // What a camera sees of the volumes: the default of each component with the enabled global volumes' overrides on top, lowest priority first.
@@ -231,15 +219,11 @@ namespace UnityEngine.Rendering.HighDefinition
     {
         public partial class CloudMap
         {
-            public ClampedFloatParameter opacityR = new ClampedFloatParameter(1f, 0f, 1f);
-            public ClampedFloatParameter opacityG = new ClampedFloatParameter(0f, 0f, 1f);
             public ClampedFloatParameter opacityB = new ClampedFloatParameter(0f, 0f, 1f);
-            public ClampedFloatParameter opacityA = new ClampedFloatParameter(0f, 0f, 1f);
             public ColorParameter tint = new ColorParameter(Color.white);
         }
 
         public CloudMap layerA = new CloudMap();
-        public CloudMap layerB = new CloudMap();
     }
 
     public partial class HDShadowSettings : VolumeComponent
@@ -289,7 +273,6 @@ namespace UnityEngine.Rendering.HighDefinition
         public VolumeStack volumeStack => new VolumeStack();
 
         public int actualWidth => (int)Math.Round(camera.pixelWidth * (Dynamic ? DynamicResolutionHandler.Fraction() : 1f));
-        public int actualHeight => (int)Math.Round(camera.pixelHeight * (Dynamic ? DynamicResolutionHandler.Fraction() : 1f));
 
         private bool Dynamic => camera.TryGetComponent(out HDAdditionalCameraData data) && data.allowDynamicResolution;
     }

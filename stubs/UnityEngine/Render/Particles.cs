@@ -1,6 +1,6 @@
 // Stand-in for Unity's engine (UnityEngine): ParticleSystem with its modules, curves and renderer as data holders.
 // Nothing is simulated or drawn. The modules write through to their system's settings, as Unity's do; Emit keeps the
-// emitted particles (up to maxParticles, where they stay until Clear or a clearing Stop), so particleCount and
+// emitted particles (up to maxParticles, where they stay until a clearing Stop), so particleCount and
 // GetParticles see them. Adding a ParticleSystem adds its ParticleSystemRenderer, as in Unity.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -247,13 +247,12 @@ namespace UnityEngine
 
         private sealed class Live
         {
-            public bool Playing = true;
             public readonly List<Particle> Particles = new List<Particle>();
         }
 
         // Runtime state is per instance: a copied system starts with no particles, as in Unity.
         private static readonly ConditionalWeakTable<ParticleSystem, Live> Lives = new ConditionalWeakTable<ParticleSystem, Live>();
-        private Live L => Lives.GetValue(this, s => new Live { Playing = s._playOnAwake });
+        private Live L => Lives.GetValue(this, s => new Live());
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
@@ -263,25 +262,19 @@ namespace UnityEngine
         public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
         public CollisionModule collision => new CollisionModule(this);
 
-        public bool isPlaying => L.Playing;
         public int particleCount => L.Particles.Count;
 
-        public void Play(bool withChildren = true) => L.Playing = true;
+        public void Play(bool withChildren = true) { }
 
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
         {
-            L.Playing = false;
             if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) L.Particles.Clear();
         }
-
-        public void Clear(bool withChildren = true) => L.Particles.Clear();
 
         public void Simulate(float t, bool withChildren = true, bool restart = true, bool fixedTimeStep = true)
         {
             if (restart) L.Particles.Clear();
         }
-
-        public void Emit(int count) => Emit(new EmitParams(), count);
 
         public void Emit(EmitParams emitParams, int count)
         {

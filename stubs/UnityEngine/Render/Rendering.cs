@@ -101,7 +101,6 @@ namespace UnityEngine
         private Transform[] _bones = Array.Empty<Transform>();
 
         public Mesh sharedMesh { get; set; }
-        public Transform rootBone { get; set; }
 
         public Transform[] bones
         {
@@ -136,8 +135,6 @@ namespace UnityEngine
             next[index] = position;
             _positions = next;
         }
-
-        public Vector3 GetPosition(int index) => _positions[index];
     }
 
     public partial class Shader : Object
@@ -165,13 +162,10 @@ namespace UnityEngine
         }
 
         public static void SetGlobalFloat(int nameID, float value) => Globals[nameID] = value;
-        public static void SetGlobalFloat(string name, float value) => SetGlobalFloat(PropertyToID(name), value);
         public static float GetGlobalFloat(int nameID) => Globals.TryGetValue(nameID, out var v) && v is float f ? f : 0f;
         public static float GetGlobalFloat(string name) => GetGlobalFloat(PropertyToID(name));
         public static void SetGlobalVector(int nameID, Vector4 value) => Globals[nameID] = value;
-        public static void SetGlobalVector(string name, Vector4 value) => SetGlobalVector(PropertyToID(name), value);
         public static Vector4 GetGlobalVector(int nameID) => Globals.TryGetValue(nameID, out var v) && v is Vector4 f ? f : Vector4.zero;
-        public static Vector4 GetGlobalVector(string name) => GetGlobalVector(PropertyToID(name));
 
         internal static void ResetGlobals()
         {
@@ -220,8 +214,6 @@ namespace UnityEngine
 
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => _values[nameID] = value;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => _values.TryGetValue(nameID, out var v) && v is float f ? f : 0f;
 
         public void SetTextureOffset(string name, Vector2 value) => _values[Shader.PropertyToID(name + "_ST.offset")] = value;
         public Vector2 GetTextureOffset(string name) => _values.TryGetValue(Shader.PropertyToID(name + "_ST.offset"), out var v) && v is Vector2 o ? o : Vector2.zero;
@@ -231,15 +223,9 @@ namespace UnityEngine
     {
         private readonly Dictionary<int, object> _values = new Dictionary<int, object>();
 
-        public bool isEmpty => _values.Count == 0;
-
         public void Clear() => _values.Clear();
         public void SetColor(int nameID, Color value) => _values[nameID] = value;
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => _values[nameID] = value;
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public Color GetColor(int nameID) => _values.TryGetValue(nameID, out var v) && v is Color c ? c : default;
-        public float GetFloat(int nameID) => _values.TryGetValue(nameID, out var v) && v is float f ? f : 0f;
 
         internal MaterialPropertyBlock Copy()
         {
@@ -333,9 +319,6 @@ namespace UnityEngine
             if (x < 0 || y < 0 || x >= width || y >= height) return;
             Pixels[y * width + x] = color;
         }
-
-        public Color GetPixel(int x, int y) =>
-            _pixels == null ? default : _pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
 
         public void SetPixels(Color[] colors) => Array.Copy(colors, Pixels, Math.Min(colors.Length, width * height));
 
