@@ -183,6 +183,62 @@ namespace Prinodex.Tests
             finally { Scene.Reset(); }
         }
 
+        /// Through the browser into a -server process on this machine: the character is made there, the walk moves it
+        /// there, what it says is in the server's chat.log, a ping is measured, and logging out saves it there and
+        /// comes back to the title.
+        [Fact]
+        public void JoiningAServerInAnotherProcessPlaysThroughIt()
+        {
+            var server = new Scene.Process(null, "-batchmode", "-server", "-port", "27870", "-servername", "Yonder");
+            try
+            {
+                Assert.True(System.Threading.SpinWait.SpinUntil(() => server.Said("Server status: answering"), 60000), server.ToString());
+                Scene.Start("-client");
+                OpenServers();
+                Click("Community");
+                AddServer("Yonder", 27870);
+                Assert.True(Scene.WaitUntil(() => Button("Join"), 30f), "not joinable:\n" + Screen());
+                Click("Join");
+                Assert.True(Scene.WaitUntil(() => Screen().Contains("Label \"New character\""), 20f), "no creator:\n" + Screen());
+                Input.Type("Wren");
+                Click("Create");
+                Click("Make and play");
+                Assert.True(Scene.WaitUntil(() => LocalPlayer.Transform != null && !FrontEnd.Showing, 60f), "not in:\n" + Screen());
+                Assert.True(server.Said("Characters: client 0 came in as 'Wren'"));
+
+                var me = LocalPlayer.Transform;
+                var from = me.position;
+                Input.MouseButton(0, 0.05f);
+                Input.Press(Key.W, 1f);
+                Scene.WaitUntil(() => false, 1.5f);
+                var walked = me.position;
+                Assert.True(Vector3.Distance(from, walked) > 3f, $"walked {Vector3.Distance(from, walked)} m");
+                Assert.True(FishNet.InstanceFinder.TimeManager.RoundTripTime > 0);
+                Input.Press(Key.Enter, 0.05f);
+                Frames(10);
+                Input.Type("hello yonder");
+                Frames(3);
+                Input.Press(Key.Enter, 0.05f);
+                string Chat() => File.Exists(Path.Combine(server.Data, "chat.log")) ? File.ReadAllText(Path.Combine(server.Data, "chat.log")) : "";
+                Assert.True(Scene.WaitUntil(() => Chat().Contains(": hello yonder"), 3f), Screen());
+
+                Input.Press(Key.Escape, 0.05f);
+                Frames(3);
+                Click("Log out");
+                Assert.True(Scene.WaitUntil(() => Button("Play"), 15f), Screen());
+                Assert.DoesNotContain("Lost the connection", Screen());
+                Assert.True(Scene.WaitUntil(() => server.Said("Saved character #1"), 5f));
+                var saved = new CharacterStore(Path.Combine(server.Data, "characters.json")).For(CharacterStore.OwnerOf(PlayerKey.Local())).Single().State;
+                Assert.True(Vector3.Distance(walked, saved.Position) < 0.5f, $"saved at {saved.Position}, walked to {walked}");
+                Assert.Empty(Scene.Errors);
+            }
+            finally
+            {
+                server.Dispose();
+                Scene.Reset();
+            }
+        }
+
         // ---- A6: host on this PC, make a character, play ----
 
         [Fact]
@@ -237,6 +293,11 @@ namespace Prinodex.Tests
                 Assert.Contains("\"Wren\"", saved);
                 look.Name = "Wren";
                 Assert.Contains(look.Clamped().Encode(), saved);
+
+                // Put out of the world (here its own server stops under it), the player is back at the title, told why.
+                FishNet.InstanceFinder.ServerManager.StopConnection(true);
+                Assert.True(Shows("Lost the connection to the server."), Screen());
+                Assert.Contains("Button \"Play\"", Screen());
                 Assert.Empty(Scene.Errors);
             }
             finally { Scene.Reset(); }

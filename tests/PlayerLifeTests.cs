@@ -19,9 +19,9 @@ namespace Prinodex.Tests
     using Gui = UnityEngine.StandIn.Gui;
     using Input = UnityEngine.StandIn.Input;
 
-    /// The player's life in the world (B10–B18): crew, chat, chart, the admin panel, the pistol, taming,
-    /// vitals and death, logging out and back in, and the look; each through the player PrinodexScene spawns
-    /// in a host run, with the keys and buttons a player uses, then the rules those jobs rest on.
+    /// The player's life in the world (B10–B19): crew, chat, chart, the admin panel, the pistol, taming,
+    /// vitals and death, logging out and back in, the look, and a second player; each through the player
+    /// PrinodexScene spawns in a host run, with the keys and buttons a player uses, then the rules those jobs rest on.
     [Collection("Scene")]
     public class PlayerLifeTests
     {
@@ -499,6 +499,62 @@ namespace Prinodex.Tests
                 Assert.True(Scene.Logged("Dressed player 0 (you): female skin 9 hair 5/3 outfit 2/1."));
             }
             finally { Scene.Reset(); }
+        }
+
+        // ---- B19 two players ----
+
+        /// A second player joins the host from another process: each sees the other, outside the safe skies the host's
+        /// pistol hurts them, and a ban sends them away for good (bans.json; coming back, they are turned away).
+        [Fact]
+        public void ASecondPlayerFromAnotherProcessIsSeenShotAndBanned()
+        {
+            Process other = null;
+            try
+            {
+                var me = Host(out var data, captureMouse: true);
+                other = new Process(null, "-batchmode", "-client");                 // to the host's port, 7770
+                PlayerMover Theirs() => UnityEngine.Object.FindObjectsByType<PlayerMover>(FindObjectsSortMode.None).FirstOrDefault(m => m.transform != me);
+                Assert.True(WaitUntil(() => Theirs() != null && other.Said("Player 0 spawned (remote)"), 40f), other.ToString());
+                var them = Theirs().GetComponent<AdminPanel>();
+                var vitals = them.GetComponent<PlayerVitals>();
+
+                ZoneRules.Planned = _ => 2;
+                vitals.LabEndProtection();
+                me.GetComponent<PlayerInventory>().AddItem("pistol", 1);
+                me.GetComponent<PlayerInventory>().AddItem("pistol_ammo", 8);
+                void Admin(string button)
+                {
+                    Press(Key.F8);
+                    Click(them.CharacterName);
+                    Click("Character");
+                    Click(button);
+                    Press(Key.F8);
+                }
+                Admin("Bring them here");                                            // to the host's right
+                Assert.True(WaitUntil(() => Vector3.Distance(them.transform.position, me.position) < 2f, 5f));
+                Input.Look(750f, 0f);                                                // a quarter turn right
+                Press(Key.Q);
+                Input.MouseButton(1, 1f);
+                Frames(0.4f);
+                Input.MouseButton(0, 0.05f);
+                Assert.True(RunUntil(() => vitals.Health < 100f, 2f), $"missed: they're at {them.transform.position}");
+                Assert.True(Logged($"Player 0 shot player {them.OwnerId} at "));
+
+                string id = CharacterService.OwnerOf(them.Owner);
+                Admin("Ban");
+                Assert.True(WaitUntil(() => other.Said("Client connection Stopped"), 10f), other.ToString());
+                Assert.Contains(id, Read(data, "bans.json"));
+                other.Dispose();
+                other = new Process(other.Data, "-batchmode", "-client");
+                Assert.True(WaitUntil(() => Logged("is banned, and turned away") && other.Said("Client connection Stopped"), 30f), other.ToString());
+                Assert.Empty(Errors);
+            }
+            finally
+            {
+                ZoneRules.Planned = null;
+                other?.Dispose();
+                Reset();
+            }
         }
 
         static FishNet.Object.NetworkObject Prefab(string name)

@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Prinodex.Core;
 using Prinodex.Player;
 using UnityEngine;
@@ -122,6 +125,42 @@ namespace Prinodex.Tests
         {
             Assert.True(UnityEngine.StandIn.Input.Click(text), $"no \"{text}\" on screen:\n{UnityEngine.StandIn.Gui.ScreenText()}");
             Frames();
+        }
+
+        /// <summary>
+        /// The game in another process, as host/ runs it with these options, its data folder and XDG_CONFIG_HOME the folder
+        /// data (a fresh one if null); what it prints is kept. Killed on Dispose.
+        /// </summary>
+        public sealed class Process : IDisposable
+        {
+            readonly System.Diagnostics.Process _process;
+            readonly ConcurrentQueue<string> _lines = new ConcurrentQueue<string>();
+
+            public string Data { get; }
+
+            public Process(string data, params string[] args)
+            {
+                Data = data ?? Folder();
+                var bin = Path.GetDirectoryName(typeof(Process).Assembly.Location).Replace(Path.Combine("tests", "bin"), Path.Combine("host", "bin"));
+                var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+                foreach (var arg in new[] { Path.Combine(bin, "Prinodex.Host.dll"), "-datadir", Data }.Concat(args)) start.ArgumentList.Add(arg);
+                start.Environment["XDG_CONFIG_HOME"] = Data;
+                start.Environment["PRINODEX_OFFICIAL_HOST"] = "127.0.0.1";
+                _process = System.Diagnostics.Process.Start(start);
+                _process.OutputDataReceived += (_, line) => { if (line.Data != null) _lines.Enqueue(line.Data); };
+                _process.BeginOutputReadLine();
+            }
+
+            /// <summary>Whether it printed a line holding this text.</summary>
+            public bool Said(string text) => _lines.Any(line => line.Contains(text));
+
+            public override string ToString() => string.Join("\n", _lines);
+
+            public void Dispose()
+            {
+                if (!_process.HasExited) _process.Kill(true);
+                _process.WaitForExit();
+            }
         }
 
         /// <summary>Whether a logged line holds this text.</summary>
