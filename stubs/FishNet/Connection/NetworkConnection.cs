@@ -52,10 +52,6 @@ namespace FishNet.Connection
             NetworkManager.ServerManager.Kick(this);
         }
 
-        public void Broadcast<T>(T message, bool requireAuthenticated = true, Channel channel = Channel.Reliable) where T : struct, IBroadcast
-        {
-            if (NetworkManager != null) NetworkManager.ServerManager.Broadcast(this, message, requireAuthenticated, channel);
-        }
 
         public bool Equals(NetworkConnection other) => other is not null && ClientId == other.ClientId;
         public override bool Equals(object obj) => obj is NetworkConnection c && Equals(c);

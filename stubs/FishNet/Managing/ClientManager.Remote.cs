@@ -1,8 +1,8 @@
 // Stand-in for FishNet: the client's side of the wire, joined to a server in another process (Transport). The
 // server's Welcome gives this client its id and the tick: it is Started, authenticated and has its start scenes.
 // Then it is shown objects: a prefab's copy is made (a scene object is found by its place in the scene), given
-// its id, owner, pose and SyncType state, and started on the client; despawns, owner changes, SyncType changes,
-// RPCs, transforms, the tick and the pings' answers follow. Broadcasts, ServerRpcs and replicate inputs go back.
+// its id, owner, pose and SyncType state, and started on the client; despawns, SyncType changes, RPCs,
+// transforms, the tick and the pings' answers follow. Broadcasts, ServerRpcs and replicate inputs go back.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -101,9 +101,6 @@ namespace FishNet.Managing.Client
                     break;
                 case Packet.Despawn:
                     if (Spawned.Remove(reader.ReadInt32(), out nob)) Discard(nob);
-                    break;
-                case Packet.Owner:
-                    if (Spawned.TryGetValue(reader.ReadInt32(), out nob)) nob.SetOwner(ConnectionOf(reader.ReadInt32()));
                     break;
                 case Packet.Sync:
                     if (Spawned.TryGetValue(reader.ReadInt32(), out nob))

@@ -121,7 +121,7 @@ namespace FishNet.Managing.Client
         }
 
         void Raise(LocalConnectionState state)
-            => NetworkManager.Invoke(OnClientConnectionState, new ClientConnectionStateArgs(state, 0));
+            => NetworkManager.Invoke(OnClientConnectionState, new ClientConnectionStateArgs { ConnectionState = state });
 
         public void RegisterBroadcast<T>(Action<T, Channel> handler) where T : struct, IBroadcast
         {

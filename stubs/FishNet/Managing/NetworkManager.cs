@@ -42,7 +42,6 @@ namespace FishNet.Managing
 
         public bool IsServerStarted => ServerManager.Started;
         public bool IsClientStarted => ClientManager.Started;
-        public bool IsHostStarted => IsServerStarted && IsClientStarted;
         public bool IsOffline => !IsServerStarted && !IsClientStarted;
 
         private void Awake()

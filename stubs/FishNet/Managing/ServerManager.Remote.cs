@@ -1,8 +1,8 @@
 // Stand-in for FishNet: the server's side of the wire, for clients in other processes (Transport). A client that
 // connects gets its id and the tick (Welcome), is authenticated, loads the start scenes and is shown what it
 // observes: each spawned object whose observer conditions it meets (Timed ones are checked again twice a second),
-// with its owner, pose and SyncType state; then despawns, owner changes, SyncType changes, RPCs, transforms and
-// the tick as they happen. It hears broadcasts, ServerRpcs, replicate inputs and pings.
+// with its owner, pose and SyncType state; then despawns, SyncType changes, RPCs, transforms and the tick as
+// they happen. It hears broadcasts, ServerRpcs, replicate inputs and pings.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,7 +13,7 @@ using FishNet.Transporting;
 
 namespace FishNet.Managing
 {
-    internal enum Packet : byte { Welcome, Broadcast, Spawn, Despawn, Owner, Sync, Rpc, Transform, Tick, Ping, Pong }
+    internal enum Packet : byte { Welcome, Broadcast, Spawn, Despawn, Sync, Rpc, Transform, Tick, Ping, Pong }
 }
 
 namespace FishNet.Managing.Server

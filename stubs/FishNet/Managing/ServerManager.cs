@@ -63,7 +63,7 @@ namespace FishNet.Managing.Server
         }
 
         void Raise(LocalConnectionState state)
-            => NetworkManager.Invoke(OnServerConnectionState, new ServerConnectionStateArgs(state, 0));
+            => NetworkManager.Invoke(OnServerConnectionState, new ServerConnectionStateArgs { ConnectionState = state });
 
         // Scene objects: the NetworkObjects in the scene when the server starts that are neither spawned nor
         // the registered prefab templates.
@@ -99,7 +99,7 @@ namespace FishNet.Managing.Server
         }
 
         internal void AnnounceRemote(NetworkConnection connection)
-            => NetworkManager.Invoke(OnRemoteConnectionState, connection, new RemoteConnectionStateArgs(RemoteConnectionState.Started, connection.ClientId, 0));
+            => NetworkManager.Invoke(OnRemoteConnectionState, connection, new RemoteConnectionStateArgs { ConnectionState = RemoteConnectionState.Started, ConnectionId = connection.ClientId });
 
         internal void Authenticate(NetworkConnection connection)
         {
@@ -135,7 +135,7 @@ namespace FishNet.Managing.Server
             foreach (var nob in Spawned.Values) nob.Observers.Remove(connection);
             Clients.Remove(connection.ClientId);
             connection.Connected = false;
-            NetworkManager.Invoke(OnRemoteConnectionState, connection, new RemoteConnectionStateArgs(RemoteConnectionState.Stopped, connection.ClientId, 0));
+            NetworkManager.Invoke(OnRemoteConnectionState, connection, new RemoteConnectionStateArgs { ConnectionState = RemoteConnectionState.Stopped, ConnectionId = connection.ClientId });
         }
 
         public void Spawn(GameObject go, NetworkConnection ownerConnection = null)

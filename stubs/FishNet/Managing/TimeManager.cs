@@ -32,7 +32,6 @@ namespace FishNet.Managing.Timing
             LastPacketTick = new EstimatedTick(this);
         }
 
-        public void SetTickRate(ushort value) => TickRate = value == 0 ? (ushort)1 : value;
 
         public double TicksToTime(uint ticks) => ticks * TickDelta;
 

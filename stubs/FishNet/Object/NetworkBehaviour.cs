@@ -8,7 +8,6 @@ using FishNet.Connection;
 using FishNet.Managing;
 using FishNet.Managing.Client;
 using FishNet.Managing.Predicting;
-using FishNet.Managing.Scened;
 using FishNet.Managing.Server;
 using FishNet.Managing.Timing;
 using FishNet.Object.Synchronizing;
@@ -60,13 +59,10 @@ namespace FishNet.Object
         public ServerManager ServerManager => NetworkManager?.ServerManager;
         public ClientManager ClientManager => NetworkManager?.ClientManager;
         public TimeManager TimeManager => NetworkManager?.TimeManager;
-        public SceneManager SceneManager => NetworkManager?.SceneManager;
         public PredictionManager PredictionManager => NetworkManager?.PredictionManager;
 
         public bool IsServerStarted => NetworkManager?.IsServerStarted ?? false;
         public bool IsClientStarted => NetworkManager?.IsClientStarted ?? false;
-        public bool IsHostStarted => IsServerStarted && IsClientStarted;
-        public bool IsOffline => !IsServerStarted && !IsClientStarted;
         public bool IsServerInitialized => NetworkObject != null && NetworkObject.IsServerInitialized;
         public bool IsClientInitialized => NetworkObject != null && NetworkObject.IsClientInitialized;
         public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
@@ -82,8 +78,6 @@ namespace FishNet.Object
         {
             if (NetworkObject != null) NetworkObject.Despawn(despawnType);
         }
-
-        public void GiveOwnership(NetworkConnection newOwner) => NetworkObject?.GiveOwnership(newOwner);
 
         // The SyncVar/SyncList/SyncDictionary fields of this behaviour, bound to it when it spawns.
         internal void BindSyncTypes()

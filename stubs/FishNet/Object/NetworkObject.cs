@@ -39,8 +39,6 @@ namespace FishNet.Object
 
         public NetworkManager NetworkManager => _manager != null ? _manager : InstanceFinder.NetworkManager;
         public ServerManager ServerManager => NetworkManager?.ServerManager;
-        public bool IsServerStarted => NetworkManager?.IsServerStarted ?? false;
-        public bool IsClientStarted => NetworkManager?.IsClientStarted ?? false;
         public bool IsOwner => IsClientInitialized && Owner.IsLocalClient;
         public NetworkConnection LocalConnection => NetworkManager?.ClientManager.Connection ?? NetworkConnection.Empty;
 
@@ -81,30 +79,6 @@ namespace FishNet.Object
         public void Despawn(DespawnType? despawnType = null)
         {
             if (IsServerInitialized) ServerManager.Despawn(this, despawnType);
-        }
-
-        public void GiveOwnership(NetworkConnection newOwner)
-        {
-            if (!IsServerInitialized) return;
-            newOwner ??= NetworkConnection.Empty;
-            var previous = Owner;
-            if (ReferenceEquals(previous, newOwner)) return;
-            previous.Objects.Remove(this);
-            Owner = newOwner;
-            if (newOwner.IsValid) newOwner.Objects.Add(this);
-            foreach (var nb in NetworkBehaviours) NetworkManager.Run(() => nb.OnOwnershipServer(previous));
-            if (IsClientInitialized) foreach (var nb in NetworkBehaviours) NetworkManager.Run(() => nb.OnOwnershipClient(previous));
-            ServerManager.ToObservers(this, Packet.Owner, w => { w.WriteInt32(ObjectId); w.WriteInt32(newOwner.ClientId); });
-        }
-
-        // On a client of another process, the owner the server gave it.
-        internal void SetOwner(NetworkConnection newOwner)
-        {
-            var previous = Owner;
-            previous.Objects.Remove(this);
-            Owner = newOwner;
-            if (newOwner.IsValid) newOwner.Objects.Add(this);
-            foreach (var nb in NetworkBehaviours) NetworkManager.Run(() => nb.OnOwnershipClient(previous));
         }
 
         // A clone of a spawned object starts unspawned.

@@ -1,13 +1,10 @@
 // Stand-in for FishNet: what the post-build step (CodeGen/) puts at the top of each RPC, [Replicate] and
-// [Reconcile] method. Route comes first: a call that is not to run here and now is sent on, to the server or to
-// the clients of other processes that observe the object (a ServerRpc or an owner's input from such a client; an
-// ObserversRpc, a TargetRpc to such a client, or a Reconcile from the server), or, a ServerRpc asked during the
-// OnGUI pass (a button), run on the next frame, as the server hears it. The gates then let a body run here where
-// FishNet would deliver it in process: a ServerRpc when the local client is connected (its null trailing caller
-// becomes that client's connection), an ObserversRpc when the local client is connected (not to the owner with
-// ExcludeOwner), a TargetRpc when its target is the local client. Hear delivers what came over the wire: a
-// ServerRpc from the owner (unless RequireOwnership is false), its caller the sending connection; an input, kept
-// for the server's next tick; on a client, the server's RPCs and reconciles.
+// [Reconcile] method. Route first sends on what is not to run here and now: to the server (a ServerRpc, an owner's
+// input) or to the observing clients of other processes (ObserversRpc, TargetRpc, Reconcile); a ServerRpc asked
+// during the OnGUI pass runs on the next frame. The gates then let a body run where FishNet delivers it in process
+// (the local client connected; a null trailing caller becomes its connection). Hear delivers what came over the
+// wire: a ServerRpc from the owner (unless RequireOwnership is false) with the sender as caller, an input kept for
+// the server's next tick; at a client, the server's RPCs and reconciles.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -24,9 +24,7 @@ namespace FishNet.Serializing
 
         public void WriteBoolean(bool value) => _out.Write(value);
         public void WriteUInt8Unpacked(byte value) => _out.Write(value);
-        public void WriteInt8Unpacked(sbyte value) => _out.Write(value);
         public void WriteUInt16(ushort value) => _out.Write(value);
-        public void WriteInt16(short value) => _out.Write(value);
         public void WriteUInt32(uint value) => _out.Write(value);
         public void WriteInt32(int value) => _out.Write(value);
         public void WriteUInt64(ulong value) => _out.Write(value);
@@ -74,15 +72,12 @@ namespace FishNet.Serializing
     {
         readonly BinaryReader _in;
 
-        public Reader(byte[] bytes) : this(new ArraySegment<byte>(bytes)) { }
         public Reader(ArraySegment<byte> segment)
             => _in = new BinaryReader(new MemoryStream(segment.Array ?? Array.Empty<byte>(), segment.Offset, segment.Count, false), Encoding.UTF8);
 
         public bool ReadBoolean() => _in.ReadBoolean();
         public byte ReadUInt8Unpacked() => _in.ReadByte();
-        public sbyte ReadInt8Unpacked() => _in.ReadSByte();
         public ushort ReadUInt16() => _in.ReadUInt16();
-        public short ReadInt16() => _in.ReadInt16();
         public uint ReadUInt32() => _in.ReadUInt32();
         public int ReadInt32() => _in.ReadInt32();
         public ulong ReadUInt64() => _in.ReadUInt64();
@@ -165,9 +160,7 @@ namespace FishNet.Serializing
         {
             [typeof(bool)] = ((Action<Writer, bool>)((w, v) => w.WriteBoolean(v)), (Func<Reader, bool>)(r => r.ReadBoolean())),
             [typeof(byte)] = ((Action<Writer, byte>)((w, v) => w.WriteUInt8Unpacked(v)), (Func<Reader, byte>)(r => r.ReadUInt8Unpacked())),
-            [typeof(sbyte)] = ((Action<Writer, sbyte>)((w, v) => w.WriteInt8Unpacked(v)), (Func<Reader, sbyte>)(r => r.ReadInt8Unpacked())),
             [typeof(ushort)] = ((Action<Writer, ushort>)((w, v) => w.WriteUInt16(v)), (Func<Reader, ushort>)(r => r.ReadUInt16())),
-            [typeof(short)] = ((Action<Writer, short>)((w, v) => w.WriteInt16(v)), (Func<Reader, short>)(r => r.ReadInt16())),
             [typeof(uint)] = ((Action<Writer, uint>)((w, v) => w.WriteUInt32(v)), (Func<Reader, uint>)(r => r.ReadUInt32())),
             [typeof(int)] = ((Action<Writer, int>)((w, v) => w.WriteInt32(v)), (Func<Reader, int>)(r => r.ReadInt32())),
             [typeof(ulong)] = ((Action<Writer, ulong>)((w, v) => w.WriteUInt64(v)), (Func<Reader, ulong>)(r => r.ReadUInt64())),

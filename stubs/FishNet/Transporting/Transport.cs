@@ -38,10 +38,10 @@ namespace FishNet.Transporting
             {
                 if (_peers.Remove(peer.Id)) _manager.ServerManager.RemoteStopped(peer.Id);
             };
-            listener.NetworkReceiveEvent += (peer, reader, _, method) =>
+            listener.NetworkReceiveEvent += (peer, reader, _, _) =>
             {
                 var data = new ArraySegment<byte>(reader.GetRemainingBytes());
-                _manager.Invoke(OnServerReceivedData, new ServerReceivedDataArgs { Data = data, Channel = ChannelOf(method), ConnectionId = peer.Id });
+                _manager.Invoke(OnServerReceivedData, new ServerReceivedDataArgs { Data = data });
                 _manager.ServerManager.RemoteReceived(peer.Id, data);
             };
             _server = new NetManager(listener);
@@ -65,10 +65,10 @@ namespace FishNet.Transporting
             {
                 if (peer == _toServer) _lost = true;
             };
-            listener.NetworkReceiveEvent += (peer, reader, _, method) =>
+            listener.NetworkReceiveEvent += (peer, reader, _, _) =>
             {
                 var data = new ArraySegment<byte>(reader.GetRemainingBytes());
-                _manager.Invoke(OnClientReceivedData, new ClientReceivedDataArgs { Data = data, Channel = ChannelOf(method) });
+                _manager.Invoke(OnClientReceivedData, new ClientReceivedDataArgs { Data = data });
                 _manager.ClientManager.RemoteReceived(data);
             };
             _client = new NetManager(listener);
@@ -108,6 +108,5 @@ namespace FishNet.Transporting
         }
 
         static DeliveryMethod MethodOf(Channel channel) => channel == Channel.Reliable ? DeliveryMethod.ReliableOrdered : DeliveryMethod.Sequenced;
-        static Channel ChannelOf(DeliveryMethod method) => method == DeliveryMethod.ReliableOrdered ? Channel.Reliable : Channel.Unreliable;
     }
 }

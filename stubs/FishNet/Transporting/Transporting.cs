@@ -13,51 +13,27 @@ namespace FishNet.Transporting
     public partial struct ServerConnectionStateArgs
     {
         public LocalConnectionState ConnectionState;
-        public int TransportIndex;
-        public ServerConnectionStateArgs(LocalConnectionState connectionState, int transportIndex)
-        {
-            ConnectionState = connectionState;
-            TransportIndex = transportIndex;
-        }
     }
 
     public partial struct ClientConnectionStateArgs
     {
         public LocalConnectionState ConnectionState;
-        public int TransportIndex;
-        public ClientConnectionStateArgs(LocalConnectionState connectionState, int transportIndex)
-        {
-            ConnectionState = connectionState;
-            TransportIndex = transportIndex;
-        }
     }
 
     public partial struct RemoteConnectionStateArgs
     {
         public RemoteConnectionState ConnectionState;
         public int ConnectionId;
-        public int TransportIndex;
-        public RemoteConnectionStateArgs(RemoteConnectionState connectionState, int connectionId, int transportIndex)
-        {
-            ConnectionState = connectionState;
-            ConnectionId = connectionId;
-            TransportIndex = transportIndex;
-        }
     }
 
     public partial struct ClientReceivedDataArgs
     {
         public ArraySegment<byte> Data;
-        public Channel Channel;
-        public int TransportIndex;
     }
 
     public partial struct ServerReceivedDataArgs
     {
         public ArraySegment<byte> Data;
-        public Channel Channel;
-        public int ConnectionId;
-        public int TransportIndex;
     }
 }
 
@@ -75,22 +51,15 @@ namespace FishNet.Managing.Transporting
         public void SetEnabled(bool value) => _enabled = value;
         public long GetLatency() => _latency;
         public void SetLatency(long value) => _latency = value;
-        public double GetPacketLoss() => _packetLoss;
         public void SetPacketLoss(double value) => _packetLoss = value;
-        public double GetOutOfOrder() => _outOfOrder;
         public void SetOutOfOrder(double value) => _outOfOrder = value;
     }
 
     public partial class TransportManager
     {
-        public Managing.NetworkManager NetworkManager { get; }
         public Transport Transport { get; }
         public LatencySimulator LatencySimulator { get; } = new LatencySimulator();
 
-        internal TransportManager(Managing.NetworkManager manager)
-        {
-            NetworkManager = manager;
-            Transport = new Transport(manager);
-        }
+        internal TransportManager(Managing.NetworkManager manager) => Transport = new Transport(manager);
     }
 }

@@ -80,18 +80,6 @@ namespace UnityEngine
             }
             return default;
         }
-        public Component GetComponentInChildren(Type type, bool includeInactive = false)
-        {
-            if (!includeInactive && !activeInHierarchy) return null;
-            var own = GetComponent(type);
-            if (own) return own;
-            foreach (Transform child in _transform._children)
-            {
-                var found = child.gameObject.GetComponentInChildren(type, includeInactive);
-                if (found) return found;
-            }
-            return null;
-        }
 
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive)
@@ -107,7 +95,6 @@ namespace UnityEngine
             foreach (Transform child in _transform._children) child.gameObject.GetComponentsInChildren(includeInactive, results);
         }
 
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
         {
             for (Transform t = _transform; t != null; t = t.parent)

@@ -72,15 +72,9 @@ namespace UnityEngine
             return found.ToArray();
         }
 
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
-            => FindObjectsByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude, FindObjectsSortMode.None);
-        public static T FindObjectOfType<T>() where T : Object => StandIn.Runtime.Find<T>(false).FirstOrDefault();
         public static T FindFirstObjectByType<T>() where T : Object => StandIn.Runtime.Find<T>(false).FirstOrDefault();
         public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object
             => StandIn.Runtime.Find<T>(findObjectsInactive == FindObjectsInactive.Include).FirstOrDefault();
         public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object
-            => FindFirstObjectByType<T>(findObjectsInactive);
     }
 }

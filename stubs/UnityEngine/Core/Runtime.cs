@@ -52,7 +52,6 @@ namespace UnityEngine.StandIn
         static long s_seq;
         static int s_destroyedSinceCompact;
 
-        internal static int ExceptionCount;
 
         // ---------- objects ----------
 
@@ -197,7 +196,7 @@ namespace UnityEngine.StandIn
         {
             if (message == null) return;
             try { message(); }
-            catch (Exception e) { ExceptionCount++; Debug.LogException(e); }
+            catch (Exception e) { Debug.LogException(e); }
         }
 
         static bool Live(Messages m) => !m.Owner._destroyed && m.Owner._gameObject._activeInHierarchy
@@ -283,7 +282,7 @@ namespace UnityEngine.StandIn
                     {
                         IEnumerator routine = null;
                         try { routine = m.StartCoroutine(); }
-                        catch (Exception e) { ExceptionCount++; Debug.LogException(e); }
+                        catch (Exception e) { Debug.LogException(e); }
                         if (routine != null) StartCoroutine((MonoBehaviour)m.Owner, routine);
                     }
                     else Call(m.Start);
@@ -446,7 +445,7 @@ namespace UnityEngine.StandIn
                 var top = co._stack.Peek();
                 bool more;
                 try { more = top.MoveNext(); }
-                catch (Exception e) { ExceptionCount++; Debug.LogException(e); Finish(co); return; }
+                catch (Exception e) { Debug.LogException(e); Finish(co); return; }
                 if (!more)
                 {
                     co._stack.Pop();
@@ -531,7 +530,7 @@ namespace UnityEngine.StandIn
                 if (inv.Owner._destroyed) { s_invokes.Remove(inv); continue; }
                 if (inv.Repeat > 0f) inv.At += inv.Repeat; else s_invokes.Remove(inv);
                 try { inv.Method.Invoke(inv.Owner, null); }
-                catch (TargetInvocationException e) { ExceptionCount++; Debug.LogException(e.InnerException ?? e); }
+                catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
             }
         }
 
@@ -550,7 +549,6 @@ namespace UnityEngine.StandIn
             s_pendingDestroy.Clear();
             s_delayedDestroy.Clear();
             s_dontDestroy.Clear();
-            ExceptionCount = 0;
         }
     }
 }

@@ -12,7 +12,6 @@ namespace UnityEngine
         public static double timeAsDouble => s_inFixedStep ? s_fixedTime : s_time;
         public static float deltaTime => s_inFixedStep ? fixedDeltaTime : s_deltaTime;
         public static float unscaledTime => (float)s_unscaledTime;
-        public static double unscaledTimeAsDouble => s_unscaledTime;
         public static float unscaledDeltaTime => s_inFixedStep ? fixedDeltaTime : s_unscaledDeltaTime;
         public static float fixedTime => (float)s_fixedTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;

@@ -28,8 +28,6 @@ namespace UnityEngine.StandIn
         public static bool QuitRequested { get; private set; }
         public static int ExitCode { get; private set; }
 
-        /// Exceptions thrown by the game's messages, coroutines and invokes since the last Reset (each is logged too).
-        public static int ExceptionCount => Runtime.ExceptionCount;
 
         /// Raised by Reset, for the other stand-ins to clear their own statics.
         public static event Action Resetting;
@@ -111,7 +109,7 @@ namespace UnityEngine.StandIn
             {
                 if (type != loadType) continue;
                 try { method.Invoke(null, null); }
-                catch (TargetInvocationException e) { Runtime.ExceptionCount++; Debug.LogException(e.InnerException ?? e); }
+                catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
             }
         }
 
@@ -172,7 +170,6 @@ namespace UnityEngine.StandIn
             return go;
         }
 
-        public static bool IsPrefab(GameObject go) => go._isPrefab;
 
         // ---------- frames ----------
 
@@ -260,7 +257,7 @@ namespace UnityEngine.StandIn
             if (system.updateDelegate != null)
             {
                 try { system.updateDelegate(); }
-                catch (Exception e) { Runtime.ExceptionCount++; Debug.LogException(e); }
+                catch (Exception e) { Debug.LogException(e); }
             }
             if (system.subSystemList != null) foreach (var sub in system.subSystemList) RunSystem(sub);
         }
@@ -319,7 +316,7 @@ namespace UnityEngine.StandIn
             s_quitDone = true;
             Runtime.RunApplicationQuit();
             try { Application.RaiseQuitting(); }
-            catch (Exception e) { Runtime.ExceptionCount++; Debug.LogException(e); }
+            catch (Exception e) { Debug.LogException(e); }
             PlayerPrefs.Save();
             foreach (var root in Runtime.Roots(true).ToArray()) Runtime.DestroyNow(root);
         }

@@ -9,16 +9,12 @@ using FishNet.Serializing;
 
 namespace FishNet.Object.Synchronizing
 {
-    // Send rate, permissions and channel mean nothing in process.
+    // What the game passes is the default; nothing here reads send rates, permissions or channels.
     public partial struct SyncTypeSettings { }
 
     public abstract partial class SyncBase
     {
-        public SyncTypeSettings Settings;
         public NetworkBehaviour NetworkBehaviour { get; private set; }
-
-        protected SyncBase() { }
-        protected SyncBase(SyncTypeSettings settings) => Settings = settings;
 
         int _index;
 

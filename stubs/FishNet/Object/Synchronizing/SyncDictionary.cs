@@ -17,10 +17,6 @@ namespace FishNet.Object.Synchronizing
         readonly Dictionary<TKey, TValue> _dictionary = new Dictionary<TKey, TValue>();
         readonly List<(SyncDictionaryOperation op, TKey key, TValue value)> _serverPending = new List<(SyncDictionaryOperation, TKey, TValue)>();
 
-        public SyncDictionary() { }
-        public SyncDictionary(SyncTypeSettings settings) : base(settings) { }
-
-        public Dictionary<TKey, TValue> Collection => _dictionary;
         public int Count => _dictionary.Count;
         public bool IsReadOnly => false;
         public ICollection<TKey> Keys => _dictionary.Keys;

@@ -17,10 +17,6 @@ namespace FishNet.Object.Synchronizing
         readonly List<T> _list = new List<T>();
         readonly List<(SyncListOperation op, int index, T oldItem, T newItem)> _serverPending = new List<(SyncListOperation, int, T, T)>();
 
-        public SyncList() { }
-        public SyncList(SyncTypeSettings settings) : base(settings) { }
-
-        public List<T> Collection => _list;
         public int Count => _list.Count;
         public bool IsReadOnly => false;
 
@@ -34,11 +30,6 @@ namespace FishNet.Object.Synchronizing
         {
             _list.Add(item);
             Changed(SyncListOperation.Add, _list.Count - 1, default, item);
-        }
-
-        public void AddRange(IEnumerable<T> items)
-        {
-            foreach (var item in items) Add(item);
         }
 
         public void Insert(int index, T item)

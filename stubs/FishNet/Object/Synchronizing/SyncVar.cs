@@ -16,10 +16,9 @@ namespace FishNet.Object.Synchronizing
         T _serverPrevious;
 
         public SyncVar() : this(default(T), default(SyncTypeSettings)) { }
-        public SyncVar(SyncTypeSettings settings) : this(default(T), settings) { }
         public SyncVar(T initialValue) : this(initialValue, default(SyncTypeSettings)) { }
 
-        public SyncVar(T initialValue, SyncTypeSettings settings) : base(settings)
+        public SyncVar(T initialValue, SyncTypeSettings settings)
         {
             _value = initialValue;
             _initial = initialValue;
