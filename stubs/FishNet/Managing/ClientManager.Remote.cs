@@ -55,12 +55,7 @@ namespace FishNet.Managing.Client
         }
 
         internal void Send(Packet packet, Action<Writer> write, Channel channel = Channel.Reliable)
-        {
-            var writer = new Writer();
-            writer.WriteUInt8Unpacked((byte)packet);
-            write(writer);
-            NetworkManager.TransportManager.Transport.SendToServer(writer.ToArray(), channel);
-        }
+            => NetworkManager.TransportManager.Transport.SendToServer(Packets.Frame(packet, write), channel);
 
         // The client as the server knows it, by its id: this one, another one, or none.
         internal NetworkConnection ConnectionOf(int id)
@@ -89,12 +84,8 @@ namespace FishNet.Managing.Client
                     NetworkManager.SceneManager.RaiseLoadedStartScenes(Connection, false);
                     break;
                 case Packet.Broadcast:
-                    string name = reader.ReadStringAllocated();
-                    var type = _handlers.Keys.FirstOrDefault(t => t.FullName == name);
-                    if (type == null) return;
-                    var message = Boxed.Reader(type)(reader);
-                    NetworkManager.Run(() => typeof(ClientManager).GetMethod(nameof(Receive), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                        .MakeGenericMethod(type).Invoke(this, new[] { message, Channel.Reliable }));
+                    if (Packets.ReadBroadcast(reader, _handlers.Keys, out var type, out var message))
+                        NetworkManager.Run(() => Packets.Hear(this, type, message, Channel.Reliable));
                     break;
                 case Packet.Spawn:
                     NetworkManager.Run(() => Show(reader));

@@ -137,7 +137,7 @@ namespace FishNet.Managing.Client
         public void Broadcast<T>(T message, Channel channel = Channel.Reliable) where T : struct, IBroadcast
         {
             if (!Started) return;
-            if (Remote) Send(Packet.Broadcast, w => { w.WriteString(typeof(T).FullName); w.Write(message); });
+            if (Remote) Send(Packet.Broadcast, w => Packets.WriteBroadcast(w, message));
             else NetworkManager.ServerManager.Receive(Connection, message, channel);
         }
 

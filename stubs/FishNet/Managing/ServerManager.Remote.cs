@@ -14,6 +14,37 @@ using FishNet.Transporting;
 namespace FishNet.Managing
 {
     internal enum Packet : byte { Welcome, Broadcast, Spawn, Despawn, Sync, Rpc, Transform, Tick, Ping, Pong }
+
+    // The bytes of a packet, both ways: its kind, then what follows; a broadcast is its type's name and its value.
+    internal static class Packets
+    {
+        internal static byte[] Frame(Packet packet, Action<Writer> write)
+        {
+            var writer = new Writer();
+            writer.WriteUInt8Unpacked((byte)packet);
+            write(writer);
+            return writer.ToArray();
+        }
+
+        internal static void WriteBroadcast<T>(Writer writer, T message)
+        {
+            writer.WriteString(typeof(T).FullName);
+            writer.Write(message);
+        }
+
+        // The broadcast read, when its type is one of those registered; Receive<T> of the owner then hears it.
+        internal static bool ReadBroadcast(Reader reader, IEnumerable<Type> registered, out Type type, out object message)
+        {
+            string name = reader.ReadStringAllocated();
+            type = registered.FirstOrDefault(t => t.FullName == name);
+            message = type == null ? null : Boxed.Reader(type)(reader);
+            return type != null;
+        }
+
+        internal static void Hear(object manager, Type type, params object[] args)
+            => manager.GetType().GetMethod("Receive", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .MakeGenericMethod(type).Invoke(manager, args);
+    }
 }
 
 namespace FishNet.Managing.Server
@@ -48,12 +79,8 @@ namespace FishNet.Managing.Server
             switch ((Packet)reader.ReadUInt8Unpacked())
             {
                 case Packet.Broadcast:
-                    string name = reader.ReadStringAllocated();
-                    var type = _handlers.Keys.FirstOrDefault(t => t.FullName == name);
-                    if (type == null) return;
-                    var message = Boxed.Reader(type)(reader);
-                    NetworkManager.Run(() => typeof(ServerManager).GetMethod(nameof(Receive), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                        .MakeGenericMethod(type).Invoke(this, new[] { from, message, Channel.Reliable }));
+                    if (Packets.ReadBroadcast(reader, _handlers.Keys, out var type, out var message))
+                        NetworkManager.Run(() => Packets.Hear(this, type, from, message, Channel.Reliable));
                     break;
                 case Packet.Rpc:
                     NetworkManager.Run(() => RpcGate.Hear(NetworkManager, from, reader));
@@ -68,11 +95,7 @@ namespace FishNet.Managing.Server
         // Sends to one client of another process.
         internal void Send(NetworkConnection to, Packet packet, Action<Writer> write, Channel channel = Channel.Reliable)
         {
-            if (!to.Remote) return;
-            var writer = new Writer();
-            writer.WriteUInt8Unpacked((byte)packet);
-            write(writer);
-            NetworkManager.TransportManager.Transport.SendToClient(to.Peer, writer.ToArray(), channel);
+            if (to.Remote) NetworkManager.TransportManager.Transport.SendToClient(to.Peer, Packets.Frame(packet, write), channel);
         }
 
         // Sends to every client of another process that observes the object (but one).
@@ -83,13 +106,7 @@ namespace FishNet.Managing.Server
             foreach (var connection in nob.Observers)
             {
                 if (!connection.Remote || connection.Equals(except)) continue;
-                if (bytes == null)
-                {
-                    var writer = new Writer();
-                    writer.WriteUInt8Unpacked((byte)packet);
-                    write(writer);
-                    bytes = writer.ToArray();
-                }
+                bytes ??= Packets.Frame(packet, write);
                 NetworkManager.TransportManager.Transport.SendToClient(connection.Peer, bytes, channel);
             }
         }
@@ -111,7 +128,8 @@ namespace FishNet.Managing.Server
         {
             if (_byPeer.Count == 0) return;
             uint tick = NetworkManager.TimeManager.Tick;
-            foreach (var connection in _byPeer.Values.ToArray()) Send(connection, Packet.Tick, w => w.WriteUInt32(tick), Channel.Unreliable);
+            var ticked = Packets.Frame(Packet.Tick, w => w.WriteUInt32(tick));
+            foreach (var connection in _byPeer.Values) NetworkManager.TransportManager.Transport.SendToClient(connection.Peer, ticked, Channel.Unreliable);
             if (UnityEngine.Time.unscaledTime < _observersCheckedAt + 0.5f) return;
             _observersCheckedAt = UnityEngine.Time.unscaledTime;
             foreach (var nob in Spawned.Values.Where(n => n.HasConditions).ToArray())

@@ -207,7 +207,7 @@ namespace FishNet.Managing.Server
             if (!Started || connection == null || !connection.IsActive) return;
             if (requireAuthenticated && !connection.IsAuthenticated) return;
             if (connection.IsLocalClient) NetworkManager.ClientManager.Receive(message, channel);
-            else Send(connection, Packet.Broadcast, w => { w.WriteString(typeof(T).FullName); w.Write(message); });
+            else Send(connection, Packet.Broadcast, w => Packets.WriteBroadcast(w, message));
         }
     }
 }

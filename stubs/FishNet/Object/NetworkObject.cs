@@ -96,13 +96,19 @@ namespace FishNet.Object
             OnStartServerCalled = OnStartClientCalled = false;
         }
 
-        internal void StartServer(NetworkManager manager, int objectId, NetworkConnection owner)
+        // Its manager, id and owner, on whichever side starts it.
+        void Identify(NetworkManager manager, int objectId, NetworkConnection owner)
         {
             _manager = manager;
             _behaviours = null;
             ObjectId = objectId;
             Owner = owner;
             if (owner.IsValid) owner.Objects.Add(this);
+        }
+
+        internal void StartServer(NetworkManager manager, int objectId, NetworkConnection owner)
+        {
+            Identify(manager, objectId, owner);
             IsServerInitialized = true;
             _conditions = GetComponent<NetworkObserver>()?.Conditions(this);
             foreach (var nb in NetworkBehaviours) nb.BindSyncTypes();
@@ -116,11 +122,7 @@ namespace FishNet.Object
         // A copy on a client of another process: its id and owner, then its SyncTypes' state, then it starts.
         internal void StartRemoteClient(NetworkManager manager, int objectId, NetworkConnection owner, Reader state)
         {
-            _manager = manager;
-            _behaviours = null;
-            ObjectId = objectId;
-            Owner = owner;
-            if (owner.IsValid) owner.Objects.Add(this);
+            Identify(manager, objectId, owner);
             foreach (var nb in NetworkBehaviours)
             {
                 nb.BindSyncTypes();
