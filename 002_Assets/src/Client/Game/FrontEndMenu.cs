@@ -840,7 +840,7 @@ namespace Prinodex.Net
             {
                 if (_readyAt < 0f) _readyAt = Time.unscaledTime;
                 var left = ChunkFocus.PendingClose;
-                target = left > 0 ? Mathf.Lerp(0.7f, 0.95f, 1f / (1f + left * 0.15f)) : 1f;
+                target = left > 0 && Time.unscaledTime - _readyAt <= GroundTimeout ? Mathf.Lerp(0.7f, 0.95f, 1f / (1f + left * 0.15f)) : 1f;
             }
             _progress = Mathf.MoveTowards(_progress, target, Time.unscaledDeltaTime * 0.8f);
 
