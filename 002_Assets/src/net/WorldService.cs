@@ -64,7 +64,9 @@ namespace Prinodex.Net
         /// <summary>Ban a player id: added to the file so it holds after a restart.</summary>
         public static void Ban(string owner)
         {
-            var file = ReadBans();
+            BanFile file;
+            try { file = System.IO.File.Exists(BansPath) ? JsonUtility.FromJson<BanFile>(System.IO.File.ReadAllText(BansPath)) ?? new BanFile() : new BanFile(); }
+            catch (Exception e) { Debug.LogWarning("[Prinodex] Admins: couldn't read " + BansPath + " (" + e.Message + "); leaving it as it is."); return; }
             if (owner == null || file.Banned.Contains(owner)) return;
             file.Banned.Add(owner);
             Directory.CreateDirectory(Path.GetDirectoryName(BansPath) ?? ".");
