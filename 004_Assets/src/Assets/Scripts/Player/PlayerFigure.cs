@@ -77,8 +77,8 @@ namespace Prinodex.Player
             // Humanoids without the body IK get the grapple arm and helm grip helpers instead.
             if (_animator.isHuman && _ik == null)
             {
-                _grappleIk = _animator.GetComponent<GrappleArmIK>() ?? _animator.gameObject.AddComponent<GrappleArmIK>();
-                _helmIk = _animator.GetComponent<HelmGripIK>() ?? _animator.gameObject.AddComponent<HelmGripIK>();
+                _grappleIk = _animator.GetComponent<GrappleArmIK>() != null ? _animator.GetComponent<GrappleArmIK>() : _animator.gameObject.AddComponent<GrappleArmIK>();
+                _helmIk = _animator.GetComponent<HelmGripIK>() != null ? _animator.GetComponent<HelmGripIK>() : _animator.gameObject.AddComponent<HelmGripIK>();
             }
 
             _mouth = _animator.GetComponent<PlayerMouth>();

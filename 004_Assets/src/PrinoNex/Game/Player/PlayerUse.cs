@@ -232,7 +232,7 @@ namespace Prinodex.Player
             // A ghost over a container steps back aside, so a locker can be open while being moved.
             Collider primary = hit.collider;
             Component found = primary.GetComponentInParent<CargoStandIn>() is { Crate: { } } ghost
-                ? (Component)ghost.Crate.GetComponent<ItemContainer>() ?? ghost.Crate.GetComponent<PartCrafterStation>()
+                ? ghost.Crate.GetComponent<ItemContainer>() != null ? ghost.Crate.GetComponent<ItemContainer>() : ghost.Crate.GetComponent<PartCrafterStation>()
                 : (Component)primary.GetComponentInParent<ItemContainer>()
                   ?? primary.GetComponentInParent<PartCrafterStation>()
                   ?? primary.GetComponentInParent<ShipReviver>()
