@@ -1,4 +1,4 @@
-// Stand-in for Unity's engine (UnityEngine): Collider and the Box, Sphere, Capsule and Mesh colliders (their
+// Stand-in for Unity's engine (UnityEngine): Collider (Raycast, ClosestPoint) and the Box, Sphere, Capsule and Mesh colliders (their
 // shapes placed by the transform's world pose and scale), RaycastHit, QueryTriggerInteraction, CollisionFlags.
 using System;
 using System.Collections.Generic;
@@ -64,6 +64,24 @@ namespace UnityEngine
             if (!World.Raycast(ray.origin, ray.direction, maxDistance, Physics.queriesHitBackfaces, out hitInfo)) return false;
             hitInfo.m_Collider = this;
             return true;
+        }
+
+        // The point on the collider nearest the given one (that point itself when inside); a mesh answers with its bounds.
+        public Vector3 ClosestPoint(Vector3 position)
+        {
+            ref readonly var s = ref World;
+            switch (s.Kind)
+            {
+                case ShapeKind.Sphere:
+                case ShapeKind.Capsule:
+                    var core = Geo.ClosestOnSegment(position, s.P, s.Q);
+                    return Vector3.Distance(position, core) <= s.R ? position : core + (position - core).normalized * s.R;
+                case ShapeKind.Box:
+                    var d = position - s.P;
+                    return s.P + s.X * Mathf.Clamp(Vector3.Dot(d, s.X), -s.H.x, s.H.x) + s.Y * Mathf.Clamp(Vector3.Dot(d, s.Y), -s.H.y, s.H.y)
+                        + s.Z * Mathf.Clamp(Vector3.Dot(d, s.Z), -s.H.z, s.H.z);
+                default: return s.Bounds.ClosestPoint(position);
+            }
         }
 
         internal static float MaxAbs(float a, float b) => Math.Max(Math.Abs(a), Math.Abs(b));

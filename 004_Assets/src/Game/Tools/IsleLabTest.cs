@@ -206,8 +206,9 @@ namespace Prinodex.Player
                 var b = cabin.bounds;
                 var center = new Vector3(b.center.x, 0f, b.center.z);
                 // Onto the roof's edge on the collider's +X side, stepped just onto it.
-                var outward = (new Vector3(b.max.x, 0f, b.center.z) - center).normalized;
-                var roof = new Vector3(b.center.x, b.max.y, b.center.z) + outward * (b.extents.x - 0.15f);
+                var outward = Vector3.ProjectOnPlane(cabin.transform.right, Vector3.up).normalized;
+                var edge = cabin.ClosestPoint(center + Vector3.up * b.max.y + outward * 50f);
+                var roof = new Vector3(edge.x, b.max.y, edge.z) - outward * 0.15f;
                 if (Physics.Raycast(roof + Vector3.up * 2f, Vector3.down, out var rh, 3f, ~0, QueryTriggerInteraction.Ignore))
                     roof = rh.point;
                 ship.LabLevers(0f, 0.3f, 0f);          // into a turn
