@@ -43,6 +43,8 @@ namespace Prinodex.Player
         private readonly Dictionary<string, float> _goneSince = new Dictionary<string, float>();
         /// <summary>Extra outputs won by skill rolls on the way in (`Skills.ExtraChance`), paid out one per finished job. Not saved.</summary>
         private readonly Dictionary<string, int> _extra = new Dictionary<string, int>();
+        /// <summary>Waiting input taken back out of each machine, per "key|item", so putting it back in doesn't count as practice again. Not saved.</summary>
+        private readonly Dictionary<string, int> _unloaded = new Dictionary<string, int>();
         /// <summary>Bumped on every change to the books, so panels know to redraw.</summary>
         public int Version { get; private set; }
 
@@ -286,7 +288,10 @@ namespace Prinodex.Player
             if (moved > 0 && inventory.Take(item, moved))
             {
                 Add(key, false, item, moved);
-                Practise(inventory, key, item, moved);
+                string line = key + "|" + item;
+                int again = Mathf.Min(moved, _unloaded.TryGetValue(line, out int u) ? u : 0);
+                _unloaded[line] = u - again;
+                if (moved > again) { Practise(inventory, key, item, moved - again); }
             }
         }
 
@@ -339,6 +344,11 @@ namespace Prinodex.Player
             }
             if (moved <= 0) { return; }
             Add(key, done, item, -moved);
+            if (!done)
+            {
+                string line = key + "|" + item;
+                _unloaded[line] = (_unloaded.TryGetValue(line, out int u) ? u : 0) + moved;
+            }
             inventory.AddItem(item, moved);
         }
 
