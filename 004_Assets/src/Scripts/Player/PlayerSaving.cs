@@ -272,7 +272,11 @@ namespace Prinodex.Player
             }
             // While quitting the creatures may already be gone, so the last count taken in
             // Update is used instead.
-            if (_quitting)
+            if (Saved != null && _restoredPets == false)
+            {
+                if (Saved.Pets != null) state.Pets.AddRange(Saved.Pets);
+            }
+            else if (_quitting)
             {
                 state.Pets.AddRange(_pets);
             }
