@@ -121,8 +121,9 @@ namespace Prinodex.Player
             if (free && Controls.Pressed(Act.Fire))
             {
                 Vector3 point = CrosshairPoint();
+                float before = _nextShotClient;
                 FireAt(point);
-                Fired?.Invoke();
+                if (_nextShotClient != before) Fired?.Invoke();
             }
         }
         /// <summary>Whether the inventory holds a pistol.</summary>
