@@ -51,7 +51,7 @@ namespace Prinodex.Combat
             Theme.SkyYard => (0.80, 0.15, 0.05, 0.00), // cog country: parts for a home in the sky
             Theme.Wreck => (0.85, 0.10, 0.05, 0.00),   // the hull it fell to: heavier and steadier
             Theme.Wild => (0.10, 0.05, 0.00, 0.50),    // the Faunwild: hides and bones, berries for the rest
-            _ => (tier >= 2 ? 0.80 : 0.60, 0.15, 0.12, 0.00), // no theme, or the old temple
+            _ => (tier >= 2 ? 0.70 : 0.60, 0.15, 0.12, 0.00), // no theme, or the old temple
         };
 
         /// <summary>
