@@ -225,11 +225,13 @@ namespace Prinodex.Combat
             stacks[i] = from;
             stacks.Add(split);
             string error = Move(stacks, split.Uid, x, y, turned, width, height);
-            if (error != null)
+            int left = IndexOf(stacks, split.Uid);
+            if (left >= 0 && !stacks[left].InGrid)
             {
-                stacks.RemoveAt(IndexOf(stacks, split.Uid));
+                int back = stacks[left].Amount;
+                stacks.RemoveAt(left);
                 from = stacks[IndexOf(stacks, uid)];
-                from.Amount += amount;
+                from.Amount += back;
                 stacks[IndexOf(stacks, uid)] = from;
             }
             return error;
