@@ -604,7 +604,7 @@ namespace Prinodex.Ship
             }
 
             _velocity += thrust * dt;
-            Rotate(tuning, stats, power, relative, wind, (float)worldTime, dt);
+            Rotate(tuning, stats, power, relative, air, (float)worldTime, dt);
             TrackWalls();
             // The way it is leaning, not the direction it is travelling.
             var noted = _attitude;
