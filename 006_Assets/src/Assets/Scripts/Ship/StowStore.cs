@@ -122,7 +122,10 @@ namespace Prinodex.Ship
             }
             catch (System.Exception e)
             {
-                Debug.LogWarning($"[Prinodex] Stowed ships: couldn't read {_path} ({e.Message}); starting empty.");
+                string kept = _path + "." + System.DateTime.UtcNow.ToString("yyyyMMddHHmmss") + ".unreadable";
+                try { File.Copy(_path, kept, true); }
+                catch (System.Exception ce) { kept = $"nowhere ({ce.Message})"; }
+                Debug.LogWarning($"[Prinodex] Stowed ships: couldn't read {_path} ({e.Message}); kept a copy at {kept}; starting empty.");
                 _data = new FileData();
             }
         }
