@@ -54,8 +54,11 @@ namespace Prinodex.Ship
                 {
                     if (b == null) continue;
                     Vector3 worldPos = position + rotation * b.transform.localPosition;
-                    Vector3 halfExtents = b.size * 0.5f;
-                    int hits = Physics.OverlapBoxNonAlloc(worldPos, halfExtents, Overlaps,
+                    Vector3 scale = b.transform.lossyScale;
+                    Vector3 boxCentre = worldPos + rotation * Vector3.Scale(b.center, scale);
+                    Vector3 halfExtents = Vector3.Scale(b.size * 0.5f,
+                        new Vector3(Mathf.Abs(scale.x), Mathf.Abs(scale.y), Mathf.Abs(scale.z)));
+                    int hits = Physics.OverlapBoxNonAlloc(boxCentre, halfExtents, Overlaps,
                         rotation, SolidMask, QueryTriggerInteraction.Ignore);
                     for (int i = 0; i < hits; i++)
                     {
@@ -72,7 +75,7 @@ namespace Prinodex.Ship
                             {
                                 best = dist;
                                 bestNormal = dir;
-                                bestPoint = worldPos;
+                                bestPoint = boxCentre;
                             }
                         }
                     }
@@ -102,9 +105,11 @@ namespace Prinodex.Ship
             foreach (var b in bumpers)
             {
                 if (b == null) continue;
-                Vector3 worldPos = position + rotation * b.transform.localPosition;
-                Vector3 halfExtents = b.size * 0.5f;
-                int hits = Physics.OverlapBoxNonAlloc(worldPos, halfExtents, Overlaps,
+                Vector3 scale = b.transform.lossyScale;
+                Vector3 boxCentre = position + rotation * (b.transform.localPosition + Vector3.Scale(b.center, scale));
+                Vector3 halfExtents = Vector3.Scale(b.size * 0.5f,
+                    new Vector3(Mathf.Abs(scale.x), Mathf.Abs(scale.y), Mathf.Abs(scale.z)));
+                int hits = Physics.OverlapBoxNonAlloc(boxCentre, halfExtents, Overlaps,
                     rotation, SolidMask, QueryTriggerInteraction.Ignore);
                 for (int i = 0; i < hits; i++)
                 {
