@@ -181,8 +181,8 @@ public sealed class DayNight : MonoBehaviour
             uvs[o + 3] = new Vector2(0, 1);
 
             int t = i * 6;
-            triangles[t] = o;    triangles[t + 1] = o + 2; triangles[t + 2] = o + 1;
-            triangles[t + 3] = o; triangles[t + 4] = o + 3; triangles[t + 5] = o + 2;
+            triangles[t] = o;    triangles[t + 1] = o + 1; triangles[t + 2] = o + 2;
+            triangles[t + 3] = o; triangles[t + 4] = o + 2; triangles[t + 5] = o + 3;
         }
 
         Mesh mesh = new() { name = "Stars", indexFormat = UnityEngine.Rendering.IndexFormat.UInt32, vertices = vertices, uv = uvs, triangles = triangles };
