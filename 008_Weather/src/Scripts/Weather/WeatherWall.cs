@@ -127,6 +127,6 @@ namespace Prinodex.Weather
             return progress >= 0f && alongside ? 0 : -1;
         }
 
-        public int ZoneAt(Vector3 position) => Progress(position, out _) > 1f ? _zoneBeyond : _zoneBeyond - 1;
+        public int ZoneAt(Vector3 position) => Progress(position, out _) > 1f ? _zoneBeyond : _zoneBefore;
     }
 }
