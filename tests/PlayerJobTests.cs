@@ -498,6 +498,7 @@ namespace Prinodex.Tests
                 Mover.ServerTeleport(furnace.transform.position + Vector3.back * 2f + Vector3.up);
                 Assert.True(Until(() => Vector3.Distance(player.position, furnace.transform.position) < 3f, 2f));
                 world.RequestLoad(key, "copper_ore", 3);
+                Assert.Equal(4 * Skills.Practice(2), skills.PracticeIn("metalwork"));   // ore taken back out and put in again is no new practice
                 Frames(0.1f);
                 int inside = world.Load(key, false).Sum(l => l.Amount) + world.Load(key, true).Sum(l => l.Amount) + (world.Working(key, out _) ? 1 : 0);
                 var at = furnace.transform.position;

@@ -232,7 +232,11 @@ namespace Prinodex.Tests
                 Press(Key.F8);
                 Assert.False(File.Exists(Path.Combine(data, "admin.log")));
 
-                // A banned id is turned away at the door.
+                // A bans.json mistyped by hand is left as it is rather than written over; a banned id is turned away at the door.
+                File.WriteAllText(Path.Combine(data, "bans.json"), "{ \"Banned\": [ \"someone\", ");
+                Admins.Ban(CharacterService.OwnerOf(mine.Owner));
+                Assert.Equal("{ \"Banned\": [ \"someone\", ", Read(data, "bans.json"));
+                File.Delete(Path.Combine(data, "bans.json"));
                 Admins.Ban(CharacterService.OwnerOf(mine.Owner));
                 Assert.Contains(CharacterService.OwnerOf(mine.Owner), Read(data, "bans.json"));
                 var manager = FishNet.InstanceFinder.NetworkManager;
@@ -465,6 +469,8 @@ namespace Prinodex.Tests
                 UnityEngine.Object.FindFirstObjectByType<NetBootstrap>().Launch(LaunchMode.Host, "127.0.0.1", 7770);
                 Assert.True(Scene.RunUntil(() => LocalPlayer.Transform != null, 5f));
                 var back = LocalPlayer.Transform;
+                back.GetComponent<PlayerSaving>().LabSaveNow();     // saved before the pets are back: they stay in the save
+                Assert.Contains("\"Species\": \"fox\"", Read(data, "characters.json"));
                 Assert.True(Scene.RunUntil(() => Creature.All.OfType<Fox>().Any(f => f.Tamed && f.OwnerId == back.GetComponent<PlayerSaving>().OwnerId), 3f));
                 Assert.Equal(stood, back.position);
                 Assert.Equal(3, back.GetComponent<PlayerInventory>().Count("antler"));

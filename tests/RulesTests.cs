@@ -46,6 +46,15 @@ namespace Prinodex.Tests
             Assert.False(Bag.Take(bag, "wood", 4));
             Assert.NotNull(Bag.Move(bag, bag[0].Uid, 50, 50, false));
             Assert.True(Bag.Room(bag, "wood", 10_000) < 10_000);
+
+            // Split onto a stack with room for only part of it: the rest stays in the stack it came from.
+            int max = Items.ShapeOf("wood").StackMax;
+            var two = new List<BagStack> { new BagStack { Uid = 1, Item = "wood", Amount = max - 2 } };
+            Assert.True(Bag.FindRoom(two, "wood", out x, out y, out turned));
+            two.Add(new BagStack { Uid = 2, Item = "wood", Amount = 10, X = x, Y = y, Turned = turned });
+            Assert.Null(Bag.Split(two, 2, 5, 0, 0, false, ref uid));
+            Assert.Equal(new[] { max, 8 }, two.Select(s => s.Amount));
+            Assert.All(two, s => Assert.True(s.InGrid));
         }
 
         [Fact]

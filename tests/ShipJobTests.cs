@@ -475,7 +475,11 @@ namespace Prinodex.Tests
                 Assert.Empty(Stow.ShipsFor(me + 1, players));   // not among the players: nothing of theirs goes
 
                 // Stowed and brought back: to its berth while the slipway is free, else beside the player.
-                var store = new StowStore(Path.Combine(Scene.Folder(), "stowed.json"));
+                // A store file that can't be read is kept aside before anything is written over it.
+                var folder = Scene.Folder();
+                File.WriteAllText(Path.Combine(folder, "stowed.json"), "{ \"Ships\": [");
+                var store = new StowStore(Path.Combine(folder, "stowed.json"));
+                Assert.Equal("{ \"Ships\": [", File.ReadAllText(Directory.GetFiles(folder, "stowed.json.*.unreadable").Single()));
                 var manager = UnityEngine.Object.FindFirstObjectByType<FishNet.Managing.NetworkManager>();
                 Assert.Equal(2, Stow.Stow(new[] { berthed, faraway }, "me", store, manager));
                 Scene.RunUntil(() => false, 0.2f);
