@@ -9,13 +9,13 @@ using Stow = Prinodex.Ship.ShipStowing;
 
 namespace Prinodex.Tests
 {
-    /// The ships' rule classes (006): blueprints, their edits, stats, materials, damage and stowing.
+    /// The ships' rule classes: blueprints, their edits, stats, materials, damage and stowing.
     public class ShipRulesTests
     {
         /// The Sloop as the design room makes it, from its saved design file.
         internal static ShipBlueprint Sloop([CallerFilePath] string here = "")
         {
-            var file = Path.Combine(Path.GetDirectoryName(here), "..", "006_Assets", "src", "Assets", "Scripts", "Ships", "Sloop.json");
+            var file = Path.Combine(Path.GetDirectoryName(here), "..", "game", "Ship", "Sloop.json");
             return ShipPresets.Designs.First(d => d.Name == "Sloop").Make(File.ReadAllText(file));
         }
 

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Prinodex.Tests
 {
-    /// The world (007): the plan, its walls, the islands it describes and their terrain.
+    /// The world: the plan, its walls, the islands it describes and their terrain.
     public class WorldTests
     {
         static readonly Lazy<WorldPlanData> Plan = new Lazy<WorldPlanData>(() => WorldPlan.Generate());
