@@ -375,19 +375,19 @@ namespace Prinodex.World.Plan
             }
         }
 
-        /// Lowers islands that cannot be built out so they stay in glide reach of the islands that glide to them.
+        /// Raises islands that cannot be built out just out of glide reach of the islands that could glide to them.
         static void ClearGlides(WorldPlanData plan)
         {
             for (int pass = 0; pass < 8; pass++)
             {
                 bool moved = false;
-                foreach (var top in plan.Islands)
+                foreach (var target in plan.Islands)
                 {
-                    if (top.Locked || CanBuildOut(top)) continue;
-                    foreach (var low in plan.Islands)
+                    if (target.Locked || CanBuildOut(target)) continue;
+                    foreach (var source in plan.Islands)
                     {
-                        if (!plan.CanGlide(low, top)) continue;
-                        top.Y = Math.Min(HighestGround, low.Y - GlideMargin - WorldPlanData.Gap(low, top) / GlideFlared + 2f);
+                        if (!plan.CanGlide(source, target)) continue;
+                        target.Y = Math.Min(HighestGround, source.Y - GlideMargin - WorldPlanData.Gap(source, target) / GlideFlared + 2f);
                         moved = true;
                     }
                 }
