@@ -8,7 +8,7 @@ namespace Prinodex.Creatures
 {
     /// <summary>
     /// The dead, harvestable remains of a creature: kind set before spawn, configured on every peer from
-    /// that one SyncVar, rotting away after two minutes (design/phase-1.md step 9i).
+    /// that one SyncVar, rotting away after two minutes.
     /// </summary>
     [RequireComponent(typeof(Harvestable))]
     public sealed class Carcass : NetworkBehaviour

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace Prinodex.Creatures
 {
     /// <summary>
-    /// The realistic materials of the wild animals (design/phase-1.md step 9i), assigned per species in the
+    /// The realistic materials of the wild animals, assigned per species in the
     /// editor: body, belly and face materials for each species, and one eye material shared by all.
     /// </summary>
     [CreateAssetMenu(menuName = "Prinodex/Creature Look")]

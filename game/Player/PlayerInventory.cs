@@ -13,11 +13,11 @@ using UnityEngine;
 namespace Prinodex.Player
 {
     /// <summary>
-    /// A character's loose items (PLAN.md §10): a synced list the owner sees and drives by
+    /// A character's loose items: a synced list the owner sees and drives by
     /// request. Everything validates server-side: the client previews, the server decides,
     /// and a refusal comes back as a line in the log.
     ///
-    /// Since #21 a pack is a grid: moves come as "put this stack of mine at that cell, maybe
+    /// A pack is a grid: moves come as "put this stack of mine at that cell, maybe
     /// turned", "split off N at a cell", and clothes are worn from the grid onto a body slot
     /// (see <see cref="Bag"/>). The hotbar holds item ids; a placeable's slot is emptied once
     /// none of it is left.
@@ -54,7 +54,7 @@ namespace Prinodex.Player
             var saved = CharacterService.SavedState(CharacterService.KeyOf(Owner));
             if (saved is { Saved: true })
             {
-                Restore(saved); // a character who's been there before (#25)
+                Restore(saved); // a character who's been there before
                 return;
             }
 
@@ -63,7 +63,7 @@ namespace Prinodex.Player
             if (launch.CombatTest || launch.CreatureTest) AddItem("pistol_ammo", TestAmmo);
         }
 
-        /// <summary>New life (#25): the bag was emptied on the body it left behind; a revived
+        /// <summary>New life: the bag was emptied on the body it left behind; a revived
         /// character starts over like a fresh one.</summary>
         public void ServerEmpty()
         {
@@ -83,7 +83,7 @@ namespace Prinodex.Player
                 };
                 // The saved grid may no longer fit (a taken body slot, or a cell that's no
                 // longer free): falling back is the adding-items path, which puts it wherever
-                // there's room or says why it was lost (#21).
+                // there's room or says why it was lost.
                 if (stack.Worn != 0
                         ? _stacks.Any(o => o.Worn == stack.Worn)
                         : !Bag.Fits(_stacks, s.Item, s.X, s.Y, s.Turned))
@@ -98,7 +98,7 @@ namespace Prinodex.Player
             Debug.Log($"[Prinodex] Player {OwnerId} came back with {_stacks.Count} stacks.");
         }
 
-        /// <summary>A note to this character, wherever they're playing (#27): the log picks it
+        /// <summary>A note to this character, wherever they're playing: the log picks it
         /// up on the owner's client.</summary>
         public static event Action<string> Said;
         public static string LastSaid { get; private set; }
@@ -118,7 +118,7 @@ namespace Prinodex.Player
             Said?.Invoke(message);
         }
 
-        // --- Placing (#16): build slips into the water ----------
+        // --- Placing: build slips into the water ----------
 
         /// <summary>How far ahead of you a placed slipway goes (the request carries the yaw;
         /// the floor is sampled then).</summary>
@@ -131,10 +131,10 @@ namespace Prinodex.Player
         public const float SlipwaySpacing = 40f;
         public const float SlipwayPostSpacing = 12f;
 
-        /// <summary>How far above the footprint's highest ground a slipway's floor goes (#29).</summary>
+        /// <summary>How far above the footprint's highest ground a slipway's floor goes.</summary>
         public const float SlipwayClearance = 3.6f;
 
-        /// <summary>A large slipway (#30) goes further ahead of you and needs more room from
+        /// <summary>A large slipway goes further ahead of you and needs more room from
         /// other slipways.</summary>
         public const float LargeSlipwayAhead = 20f;
         public const float LargeSlipwaySpacing = 50f;
@@ -147,22 +147,22 @@ namespace Prinodex.Player
         public const float PlacedMaxSlope = 30f;
         private const float ReviverClearance = 1.4f;
 
-        /// <summary>You read the footprint off your own ground as you're about to place (#29):
+        /// <summary>You read the footprint off your own ground as you're about to place:
         /// white where it's buildable, red where it isn't and your click would refuse. Five
         /// across by five down, matching the server's checks in <see cref="ServerPlaceSlipway"/>.
-        /// A large slipway (#30) is wider and longer. The run length is named back to you too.</summary>
+        /// A large slipway is wider and longer. The run length is named back to you too.</summary>
         public static (float[] X, float[] Z, string Length) SlipwayFootprint(bool large) => large
             ? (new[] { -10f, -5f, 0f, 5f, 10f }, new[] { -17f, -9f, 0f, 8f, 15f }, "20 by 32 m")
             : (new[] { -8f, -4f, 0f, 4f, 8f }, new[] { -12f, -6f, 0f, 6f, 11f }, "16 by 24 m");
 
-        /// <summary>A slipway where you stand (#16): buildable ground, clear of boats, posts
+        /// <summary>A slipway where you stand: buildable ground, clear of boats, posts
         /// and other slipways, taken only when it's accepted. The request carries the aim's
         /// yaw; a refusal is answered.</summary>
         [ServerRpc]
         public void RequestPlaceSlipway(float yaw, bool large = false) => Answer(ServerPlaceSlipway(yaw, large));
 
-        /// <summary>Checked across the whole footprint at the same 5×5 grid the client shows
-        /// (#29), so a box the server accepts is one you drew in white: ground under every
+        /// <summary>Checked across the whole footprint at the same 5×5 grid the client shows,
+        /// so a box the server accepts is one you drew in white: ground under every
         /// point, nothing in the way, and no more rise and fall than the span limit.</summary>
         private string ServerPlaceSlipway(float yaw, bool large)
         {
@@ -210,7 +210,7 @@ namespace Prinodex.Player
 
         private void PlaceForEditTest() => RequestPlaceSlipway(0f); // -editTest: one boat
 
-        /// <summary>A mooring post where you stand (#16): it holds wherever it's put.</summary>
+        /// <summary>A mooring post where you stand: it holds wherever it's put.</summary>
         [ServerRpc]
         public void RequestPlacePost(Vector3 at)
         {
@@ -230,9 +230,9 @@ namespace Prinodex.Player
                 OwnerId, CharacterService.KeyOf(Owner));
         }
 
-        // --- Camp (#39): your first night needs somewhere safe ----------------
+        // --- Camp: your first night needs somewhere safe ----------------
 
-        /// <summary>A campfire (#39): where you stand, on ground, taken when it's accepted.</summary>
+        /// <summary>A campfire: where you stand, on ground, taken when it's accepted.</summary>
         [ServerRpc]
         public void RequestPlaceCampfire(Vector3 at) => ServerPlaceCampfire(at);
 
@@ -259,7 +259,7 @@ namespace Prinodex.Player
             spawner.Spawn(NetworkManager, hit.point, Quaternion.Euler(0, UnityEngine.Random.Range(0f, 360f), 0), OwnerId);
         }
 
-        // --- The bag (#21): counting, adding, taking, and the owner's grid requests ---
+        // --- The bag: counting, adding, taking, and the owner's grid requests ---
 
         public int Count(string id) => Bag.Count(_stacks, id, Materials.IsAny(id) ? Workable : null);
 
@@ -348,13 +348,13 @@ namespace Prinodex.Player
 
         public string Hotbar(int slot) => slot >= 0 && slot < _hotbar.Count ? _hotbar[slot] : null;
 
-        /// <summary>What the hotbar takes: food to eat, a placeable to set down (#21b).</summary>
+        /// <summary>What the hotbar takes: food to eat, a placeable to set down.</summary>
         public static bool Usable(string item)
             => Prinodex.Combat.Items.TryGetFood(item, out _) || Prinodex.Combat.Items.IsPlaceable(item);
 
-        // --- Island placements (#27): built where you stand ---
+        // --- Island placements: built where you stand ---
 
-        /// <summary>The ship part an item is set down as (#44); null for anything that isn't one.</summary>
+        /// <summary>The ship part an item is set down as; null for anything that isn't one.</summary>
         public static string PartFor(string item) => item switch
         {
             "personal_reviver" => "reviver",
@@ -375,7 +375,7 @@ namespace Prinodex.Player
             _ => null,
         };
 
-        /// <summary>Place the thing in hand where you're standing (#44, ship parts): a spot on
+        /// <summary>Place the thing in hand where you're standing (ship parts): a spot on
         /// your own ship's deck (the part rides her), otherwise buildable ground on the island.
         /// Placing one more reviver of yours is how you move it; your old reviver or bunk is
         /// taken back then.</summary>
@@ -388,7 +388,7 @@ namespace Prinodex.Player
                 Debug.Log($"[Prinodex] Player {OwnerId} can't place a {Items.Name(item)} (world {spawner != null}, places it {spawner != null && spawner.Places(item)}, has {Count(item)}).");
                 return;
             }
-            // Refused has to be *answered* at this end too (#44). AT is where your eyes were,
+            // Refused has to be *answered* at this end too. AT is where your eyes were,
             // so it's where the item goes.
             if (Vector3.Distance(at, transform.position) > 9f)
             {
@@ -405,14 +405,14 @@ namespace Prinodex.Player
             }
             if (PartFor(item) != null) { Answer(ServerPlaceOnShip(item, at, key)); return; }
 
-            // A crew's chest (#51, #52): it carries its crew so the whole crew opens the same one.
+            // A crew's chest: it carries its crew so the whole crew opens the same one.
             var crew = Prinodex.Net.Crews.Instance != null ? Prinodex.Net.Crews.Instance.CrewOf(OwnerId) : 0;
             if (item == "crew_chest" && crew == 0)
             {
                 TargetSay(Owner, "A crew chest is for a crew: start or join one first (O).");
                 return;
             }
-            // Crates (#60) go on a ship's deck as furniture or stand alone on the island.
+            // Crates go on a ship's deck as furniture or stand alone on the island.
             if ((Items.IsCrateLike(item) || item == "part_crafter")
                 && Physics.Raycast(at + Vector3.up, Vector3.down, out var cratecast, 3f, ~0, QueryTriggerInteraction.Ignore)
                 && cratecast.collider.GetComponentInParent<ShipController>() is { } onDeck)
@@ -433,7 +433,7 @@ namespace Prinodex.Player
                 TargetSay(Owner, $"Too steep for the {Items.Name(item)}.");
                 return;
             }
-            // An ashore crate needs the slipway's shield and nobody else's (#60).
+            // An ashore crate needs the slipway's shield and nobody else's.
             if (Items.IsCrateLike(item) || item == "part_crafter")
                 if (!Prinodex.Ship.ShipyardField.Shelters(hit.point, OwnerId))
                 {
@@ -458,7 +458,7 @@ namespace Prinodex.Player
         {
             var part = PartFor(item);
             var what = Items.Name(item);
-            // The thing goes on whichever ship's deck you're standing over (#44).
+            // The thing goes on whichever ship's deck you're standing over.
             if (!Physics.Raycast(at + Vector3.up, Vector3.down, out var deck, 3f, ~0, QueryTriggerInteraction.Ignore)
                 || deck.collider.GetComponentInParent<ShipController>() is not { } ship)
                 return $"The {what} goes on a ship: aim at a deck or floor of your ship.";
@@ -521,7 +521,7 @@ namespace Prinodex.Player
                         : $"Your {what} is set: you'll come back here." : null;
         }
 
-        /// <summary>What stops a crate going ashore where you placed it (#60):
+        /// <summary>What stops a crate going ashore where you placed it:
         /// nobody's shelter, or somebody else's, in words that name what you're allowed.</summary>
         public static string ShelterProblem(string item, bool anotherCrews)
             => Items.IsCrateLike(item)
@@ -532,7 +532,7 @@ namespace Prinodex.Player
                     ? "That shield is another crew's: a part crafter goes inside your own."
                     : "A part crafter goes inside your slipway's shield (berth a ship in it).");
 
-        /// <summary>#60: whether a crate, locker or part crafter has room at this spot and turn.</summary>
+        /// <summary>Whether a crate, locker or part crafter has room at this spot and turn.</summary>
         public static bool CrateFits(Vector3 at, Quaternion rotation, string item = "storage_crate")
             => item == "locker" ? Fits(at, rotation, new Vector3(.5f, .85f, .32f))
              : item == "part_crafter" ? Fits(at, rotation, new Vector3(.95f, .45f, .475f))
@@ -555,7 +555,7 @@ namespace Prinodex.Player
             return Mathf.Atan2(toward.x, toward.z) * Mathf.Rad2Deg;
         }
 
-        /// <summary>A crate on a ship's deck (#60): furniture of the crew like a part,
+        /// <summary>A crate on a ship's deck: furniture of the crew like a part,
         /// answered the same way; the preview named the same cell and turn.</summary>
         private string ServerPlaceCrateOnDeck(string item, RaycastHit deck, ShipController ship,
             CharacterService.SaveKey key, PlacedWorld world)
@@ -600,7 +600,7 @@ namespace Prinodex.Player
             return found;
         }
 
-        /// <summary>Take your reviver back as an item (#45): where you stand next to it.</summary>
+        /// <summary>Take your reviver back as an item: where you stand next to it.</summary>
         [ServerRpc]
         public void RequestPickUpReviver()
         {
@@ -619,7 +619,7 @@ namespace Prinodex.Player
             Debug.Log($"[Prinodex] Player {OwnerId} picked up their {Items.Name(item)}.");
         }
 
-        /// <summary>Take one of your deck pieces back off the boat (#45): what you aim at, where
+        /// <summary>Take one of your deck pieces back off the boat: what you aim at, where
         /// you stand, and into your bag. The client sends the placement's own key (ship, cell,
         /// offset, type) so the server isn't guessing which part you meant.</summary>
         [ServerRpc]
@@ -645,7 +645,7 @@ namespace Prinodex.Player
             Debug.Log($"[Prinodex] Player {OwnerId} took a {Items.Name(item)} off '{blueprint.Name}'.");
         }
 
-        /// <summary>Read a knowledge disk in the bag (#27): the disk is used up and its points
+        /// <summary>Read a knowledge disk in the bag: the disk is used up and its points
         /// go to its tree.</summary>
         [ServerRpc]
         public void RequestRead(int uid)

@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace Prinodex.Player
 {
-    /// <summary>Quit to menu (§10). 5 seconds, or 60 while your ship is in a fight, in which case
+    /// <summary>Quit to menu. 5 seconds, or 60 while your ship is in a fight, in which case
     /// it isn't stowed and stays in the world. Always yours to cancel.</summary>
     public sealed class PlayerLogout : NetworkBehaviour
     {
@@ -84,7 +84,7 @@ namespace Prinodex.Player
             if (reasons.Count > 0)
             {
                 // Left in a fight: it stays in the world, where the crew can board it and take
-                // what isn't down (§10).
+                // what isn't down.
                 Debug.Log($"[Prinodex] Player {OwnerId} left; their ship stays in the world " +
                           $"(engaged: {string.Join("; ", reasons)}).");
                 return 0;
@@ -114,7 +114,7 @@ namespace Prinodex.Player
         {
             base.OnStopServer();
             // Only when the client chose to leave. A stop the server did itself (a disabled
-            // host's clients) is a reset, and that must back everyone up (§10).
+            // host's clients) is a reset, and that must back everyone up.
             if (!_done && !ShipStowing.Quitting && ServerManager != null
                 && ServerManager.Started && !LaunchArgs.Current.ShipLab)
             {
@@ -215,7 +215,7 @@ namespace Prinodex.Player
             var ships   = ShipStowing.ShipsFor(OwnerId, players);
             var reasons = ShipStowing.Engagement(ships, OwnerId, players);
             bool engaged = reasons.Count > 0;
-            float seconds = engaged ? 60f : 5f;          // §10
+            float seconds = engaged ? 60f : 5f;
             _pending  = true;
             _deadline = Time.time + seconds;
 

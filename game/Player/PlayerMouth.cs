@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace Prinodex.Player
 {
-    /// <summary>A player's mouth opens as they talk, so chat isn't a row of closed lips (§17 spirit).
+    /// <summary>A player's mouth opens as they talk, so chat isn't a row of closed lips.
     /// Driven by voice level, or by the phonemes of the line (PhonemeLipSync) when those are set.</summary>
     [RequireComponent(typeof(Animator))]
     public sealed class PlayerMouth : MonoBehaviour

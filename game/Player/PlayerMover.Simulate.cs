@@ -229,7 +229,7 @@ namespace Prinodex.Player
 
         /// <summary>
         /// Reeling in, the rope's damping is deliberately allowed to add to the
-        /// haul, so the reel builds up rather than yanking (#71): the added speed
+        /// haul, so the reel builds up rather than yanking: the added speed
         /// is the most it may be, in m/s a second. Zero is the plain haul.
         /// </summary>
         [Tooltip("Reeling in: the most the rope's damping may add to the haul (m/s²), so it builds up instead of yanking.")]
@@ -237,8 +237,7 @@ namespace Prinodex.Player
 
         /// <summary>
         /// Reeled all the way in, the rope's set length may go this far below
-        /// zero, so the body holds off the anchor instead of standing under it
-        /// (#71).
+        /// zero, so the body holds off the anchor instead of standing under it.
         /// </summary>
         [Tooltip("Reeled all the way in, the rope's set length can go this far below zero, holding you up at the anchor.")]
         [SerializeField] private float _minRope = -1.2f;
@@ -253,9 +252,9 @@ namespace Prinodex.Player
         /// <summary>
         /// The reference's rope does not hold you: it is a motorised spring, a
         /// body pulled to the joint's own length as though it were reeled (the
-        /// constant follows how far you reeled in), over ordinary gravity (#99).
+        /// constant follows how far you reeled in), over ordinary gravity.
         /// The pull adds as an acceleration like gravity, against the very body
-        /// gravity it balances (18.1, #107), so hanging still the rope stretches
+        /// gravity it balances (18.1), so hanging still the rope stretches
         /// by the fall short of its length, about 0.9 m: the reference's own.
         /// </summary>
         [Tooltip("The rope's spring: m/s² of pull per metre it's stretched past its length (hanging still it stretches about 0.9 m).")]
@@ -263,7 +262,7 @@ namespace Prinodex.Player
 
         /// <summary>
         /// The damping on how fast that stretch changes while the rope is taut
-        /// (m/s² a second per m/s), so a pull builds up over the rope's length (#84)
+        /// (m/s² a second per m/s), so a pull builds up over the rope's length
         /// rather than yanking: the reference's own, critical for its stiffness.
         /// Released, the rope is slack and it lets go.
         /// </summary>
@@ -272,7 +271,7 @@ namespace Prinodex.Player
 
         /// <summary>
         /// Steering while swinging (m/s²) is added relative to the camera view
-        /// and only applies below the anchor (#99), so the keys move the swing
+        /// and only applies below the anchor, so the keys move the swing
         /// as on the reference rather than fighting the rope.
         /// </summary>
         [Tooltip("Steering while swinging (m/s²), relative to the camera, only below the anchor.")]
@@ -281,20 +280,20 @@ namespace Prinodex.Player
         [SerializeField] private float _swingSpeedCap = 70f;
 
         /// <summary>
-        /// Speed you let go with is what you keep, up to this (#99).
+        /// Speed you let go with is what you keep, up to this.
         /// </summary>
         [Tooltip("Letting go keeps your speed up to this (the normal air cap).")]
         [SerializeField] private float _releaseSpeedCap = 35f;
 
         /// <summary>
         /// After a release the hook is dead for this long, so a held hook key
-        /// does not fire again at once (#151).
+        /// does not fire again at once.
         /// </summary>
         [Tooltip("Seconds after letting go before the grapple fires again.")]
         [SerializeField] private float _grappleCooldownTime = 0.25f;
 
         /// <summary>
-        /// The rope snaps past this total length (#71): 75 m is the reference's
+        /// The rope snaps past this total length: 75 m is the reference's
         /// ceiling.
         /// </summary>
         [Header("Snapping, abseiling")]
@@ -303,7 +302,7 @@ namespace Prinodex.Player
 
         /// <summary>
         /// Above this pull, the reference's 400 newtons on its 3 kg body, the rope
-        /// wears and snaps after a second overloaded (#71) - reel hard, or run
+        /// wears and snaps after a second overloaded - reel hard, or run
         /// against a ship that is coming the other way.
         /// </summary>
         [Tooltip("The rope's strain limit: above this pull (on the reference's 3 kg body, 400 N) it wears, snapping after a second.")]
@@ -317,13 +316,13 @@ namespace Prinodex.Player
         [SerializeField] private float _knockdownTime = 1.2f;
 
         /// <summary>
-        /// And the grapple is dead for this long after it (#154).
+        /// And the grapple is dead for this long after it.
         /// </summary>
         [Tooltip("Seconds after a snap before the grapple fires again.")]
         [SerializeField] private float _snapLockout = 2f;
 
         /// <summary>
-        /// The walk-down's speed along the wall (m/s, #71).
+        /// The walk-down's speed along the wall (m/s).
         /// </summary>
         [Tooltip("Abseiling: walking speed along the wall.")]
         [SerializeField] private float _rappelSpeed = 3f;
@@ -453,7 +452,7 @@ namespace Prinodex.Player
                     Vector3 horizontal = new Vector3(_velocity.x, 0, _velocity.z);
                     _glideHeading = horizontal.sqrMagnitude > 1f ? Mathf.Atan2(horizontal.x, horizontal.z) * Mathf.Rad2Deg : input.Yaw;
                     _glidePitch = _glideBank = _glideFlare = 0f;
-                    // Every glide begins from level (#193).
+                    // Every glide begins from level.
                 }
                 _jumpBuffer = 0;
             }
@@ -464,7 +463,7 @@ namespace Prinodex.Player
                 _velocity += _wallNormal * (_jumpSpeed * 0.5f) + Vector3.up * (_jumpSpeed * 0.25f);
                 _rappelling = false; _boostArmed = _boostWindow;
             }
-            // Space while hooked is a boost (#151): the first press arms it, and
+            // Space while hooked is a boost: the first press arms it, and
             // a second one within the window pushes when the meter is charged
             // and the body swings free.
             else if (_grappling && input.JumpPressed)
@@ -518,7 +517,7 @@ namespace Prinodex.Player
                 _boostLeft = Mathf.Max(0f, _boostLeft - delta);
                 if (_boostLeft <= 0f) _airBonus = _boostAirBonus;
             }
-            // Abseiling the wall (#71): gravity down it, walking along it,
+            // Abseiling the wall: gravity down it, walking along it,
             // and the body pressed to the wall.
             else if (_grappling && _rappelling)
             {
@@ -526,11 +525,11 @@ namespace Prinodex.Player
                 Vector3 v = Vector3.ProjectOnPlane(_velocity, _wallNormal);
                 Vector3 heading = Vector3.ProjectOnPlane(intent, _wallNormal); heading.y = 0f;
                 Vector3 flat = new Vector3(v.x, 0f, v.z);
-                // Walking speed along the wall (#192), eased in.
+                // Walking speed along the wall, eased in.
                 flat = Vector3.Lerp(flat, heading * _rappelSpeed, 1f - Mathf.Exp(-8f * delta));
                 _velocity = new Vector3(flat.x, v.y, flat.z) - _wallNormal * (_rappelStick * delta);
             }
-            // Swinging: air drag always, steering only below the anchor (#99).
+            // Swinging: air drag always, steering only below the anchor.
             else if (_grappling && !_grounded)
             {
                 _velocity.y -= _gravity * delta;
@@ -621,7 +620,7 @@ namespace Prinodex.Player
             }
             if (_grappling && _anchorField != null && !_anchorField.Active)
             {
-                // The anchor's field went out (#17): let go.
+                // The anchor's field went out: let go.
                 LetGo();
             }
             if (_grappling)
@@ -633,7 +632,7 @@ namespace Prinodex.Player
             }
             if (_ship != null) KeepOutOfHull(IsServerStarted && !state.IsReplayed());
             UpdateShip(IsServerStarted && !state.IsReplayed());
-            // A fall past the world loses your body (#20); the loss itself is
+            // A fall past the world loses your body; the loss itself is
             // the server's to decide.
             if (transform.position.y < AbyssHeight)
             {

@@ -13,7 +13,7 @@ namespace Prinodex.Ship
         /// <summary>Cells a handmade ship's deck may carry (the slice area).</summary>
         public const int SliceMaxCells = 6;
 
-        /// <summary>Cells a shipyard ship's deck may carry (Phase 7 #11), both
+        /// <summary>Cells a shipyard ship's deck may carry, both
         /// yards. Shared by the frame editor, the strip's count and both loads.</summary>
         public const int LargeMaxCells = 24;
 
@@ -25,7 +25,7 @@ namespace Prinodex.Ship
         /// Adds a floor: a deck square (y = 0), a new level up, or a hold down
         /// (hull section, inside it). The frame must stay one connected piece.
         /// <paramref name="maxCells"/> is the deck cells the yard gives
-        /// (the yard's own count, Phase 7 #11 — 6 at the slice yard, more at the
+        /// (the yard's own count — 6 at the slice yard, more at the
         /// large one); levels go from two down to two up.
         /// </summary>
         public static bool AddCell(ShipBlueprint blueprint, int x, int y, int z, int maxCells, out string error, System.Nullable<UnityEngine.RectInt> area = null)
@@ -247,7 +247,7 @@ namespace Prinodex.Ship
         /// <summary>Cells on the slice-sized islands — the default build area.</summary>
         public static readonly RectInt BuildArea = new RectInt(-2, -2, 4, 5);
 
-        /// <summary>The big yard's build area (Phase 7 #11).</summary>
+        /// <summary>The big yard's build area.</summary>
         public static readonly RectInt LargeBuildArea = new RectInt(-3, -4, 5, 8);
 
         public static bool InBuildArea(int x, int z, System.Nullable<RectInt> area = null)
@@ -270,7 +270,7 @@ namespace Prinodex.Ship
     }
 
     /// <summary>
-    /// The movement tunables (Phase 8) — what the tuning workbench at a shipwright
+    /// The movement tunables — what the tuning workbench at a shipwright
     /// ring sets per world. A small serialisable object; the defaults are the old
     /// compile-time consts, so a world with no tuning file flies as before.
     /// </summary>
