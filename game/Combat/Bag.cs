@@ -36,14 +36,14 @@ namespace Prinodex.Combat
             int ignore = 0, int width = Width, int height = Height)
         {
             Items.Shape stackShape = Items.ShapeOf(item);
-            int width2 = turned ? stackShape.Height : stackShape.Width;
-            int height2 = turned ? stackShape.Width : stackShape.Height;
-            if (x < 0 || y < 0 || x + width2 > width || y + height2 > height) return false;
+            int itemWidth = turned ? stackShape.Height : stackShape.Width;
+            int itemHeight = turned ? stackShape.Width : stackShape.Height;
+            if (x < 0 || y < 0 || x + itemWidth > width || y + itemHeight > height) return false;
             foreach (BagStack other in stacks)
             {
                 if (!other.InGrid || other.Uid == ignore) continue;
-                if (x < other.X + other.Width && other.X < x + width2
-                    && y < other.Y + other.Height && other.Y < y + height2) return false;
+                if (x < other.X + other.Width && other.X < x + itemWidth
+                    && y < other.Y + other.Height && other.Y < y + itemHeight) return false;
             }
             return true;
         }

@@ -425,7 +425,7 @@ namespace Prinodex.Combat
         public static int WorkLevel(Materials.Kind kind, ICollection<string> owned) =>
             owned.Contains(kind == Materials.Kind.Wood ? Joinery4 : Smelting4) ? 10
                 : owned.Contains(kind == Materials.Kind.Wood ? Joinery3 : Smelting3) ? 8
-                : owned.Contains(kind == Materials.Kind.Wood ? Joinery2 : Smelting2) ? 6 : 3;
+                : owned.Contains(kind == Materials.Kind.Wood ? Joinery2 : Smelting2) ? 6 : WorkedFromStart;
 
         // can a crew shape this item: its material's working node (items with no
         // material, and everything through level 3, are never gated)
@@ -437,7 +437,7 @@ namespace Prinodex.Combat
 
         public static Node WorkingFor(Materials.Material m)
         {
-            if (m.Level <= 3) return null;
+            if (m.Level <= WorkedFromStart) return null;
             bool wood = m.Kind == Materials.Kind.Wood;
             return Get(m.Level <= 6 ? (wood ? Joinery2 : Smelting2)
                 : m.Level <= 8 ? (wood ? Joinery3 : Smelting3)
@@ -449,7 +449,7 @@ namespace Prinodex.Combat
         {
             if (recipe.Node != null && !owned.Contains(recipe.Node))
                 return "needs " + (Get(recipe.Node)?.Name ?? recipe.Node) + " (" + TreeOf(Get(recipe.Node)?.Tree)?.Name + ")";
-            foreach (var item in recipe.Inputs.Select(i => i.Item1).Append(recipe.Output))
+            foreach (var item in recipe.Inputs.Select(i => i.item).Append(recipe.Output))
                 if (!CanWork(item, owned))
                     return "needs " + WorkingFor(Materials.Of(item)).Name + " to work " + Materials.Of(item).Name;
             if (recipe.Kind == Recipes.Kind.Meal)
@@ -466,7 +466,7 @@ namespace Prinodex.Combat
         public static string DiskId(string tree, int tier) => DiskPrefix + tree + "_" + tier;
 
         public static readonly string[] DiskIds =
-            Trees.SelectMany(t => Enumerable.Range(1, 4).Select(tier => DiskId(t.Id, tier))).ToArray();
+            Trees.SelectMany(t => Enumerable.Range(1, Tiers).Select(tier => DiskId(t.Id, tier))).ToArray();
 
         public static bool IsDisk(string item) => TryDisk(item, out _, out _);
 

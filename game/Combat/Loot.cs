@@ -74,7 +74,7 @@ namespace Prinodex.Combat
             if (random.NextDouble() < diskChance)
             {
                 string tree = Knowledge.DiskTree(tier, random);
-                result.Add((Knowledge.DiskId(tree, Math.Clamp(tier, 1, 4)), 1));
+                result.Add((Knowledge.DiskId(tree, Math.Clamp(tier, 1, Knowledge.Tiers)), 1));
                 rolls--;
             }
 

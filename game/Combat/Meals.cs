@@ -117,7 +117,7 @@ namespace Prinodex.Combat
                 Items.TryGetFood(i.Ingredient, out var f) ? of(f) : 0f);
             float heal = Mathf.Max(30f + 8f * meal.Level, Best(f => f.Heal) + 15f);
             float hunger = Mathf.Max(50f + 5f * meal.Level, Best(f => f.Hunger) + 10f);
-            return new Items.Food(Mathf.Min(100f, heal), 12f + meal.Level, Mathf.Min(100f, hunger));
+            return new Items.Food(Mathf.Min(VitalsRules.MaxHealth, heal), 12f + meal.Level, Mathf.Min(VitalsRules.MaxHunger, hunger));
         }
 
         /// <summary>The buff's span in seconds ((5 + Level) min), a quarter longer when seasoned.</summary>

@@ -243,9 +243,9 @@ namespace Prinodex.Creatures
                 away.y = 0f;
                 float gap = away.magnitude;
                 if (gap >= 1.5f) continue;
-                float side2 = Vector3.Dot(away, side);
+                float sideways = Vector3.Dot(away, side);
                 float close = 1f - gap / 1.5f;
-                bias += (Mathf.Abs(side2) > 0.05f ? Mathf.Sign(side2) : (ObjectId < other.ObjectId ? -1f : 1f))
+                bias += (Mathf.Abs(sideways) > 0.05f ? Mathf.Sign(sideways) : (ObjectId < other.ObjectId ? -1f : 1f))
                     * Mathf.Max(close, 0.25f);
             }
             return side * Mathf.Clamp(bias, -1f, 1f);

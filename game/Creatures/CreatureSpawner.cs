@@ -111,8 +111,8 @@ namespace Prinodex.Creatures
             if (_manager == null || !_manager.IsServerStarted) return;
             for (var i = _respawns.Count - 1; i >= 0; i--)
             {
-                if (Time.time < _respawns[i].Item2) continue;
-                var entryIndex = _respawns[i].Item1;
+                if (Time.time < _respawns[i].at) continue;
+                var entryIndex = _respawns[i].entry;
                 _respawns.RemoveAt(i);
                 var creature = Spawn(entryIndex);
                 if (creature == null) _respawns.Add((entryIndex, Time.time + GroundRetrySeconds));

@@ -60,7 +60,7 @@ namespace Prinodex.Creatures
         protected virtual float Damage => 18f;
 
         public override string Species => "stag";
-        protected override byte CarcassKind => 4;
+        protected override byte CarcassKind => Carcass.StagKind;
         public bool Charging => _state == State.Charge;
 
         public override void OnStartServer()
@@ -77,9 +77,9 @@ namespace Prinodex.Creatures
         protected override void Think(float dt)
         {
             if (_state != State.Flee && _state != State.Charge
-                && NearestPlayer(transform.position, StartleDistance, out var _) is { } hound)
+                && NearestPlayer(transform.position, StartleDistance, out var _) is { } player)
             {
-                Startle(hound.transform.position);
+                Startle(player.transform.position);
             }
 
             switch (_state)
@@ -292,7 +292,7 @@ namespace Prinodex.Creatures
                     _idle = pick < 0.55f ? "Eating" : pick < 0.8f ? "Idle_Headlow" : "Idle";
                     _nextIdle = Time.time + UnityEngine.Random.Range(5f, 11f);
                 }
-                Play(_startled.Value ? "Idle" : _idle, 1f, FightLeft);
+                Play(_startled.Value ? "Idle" : _idle, 1f, 0.4f);
             }
         }
     }
@@ -397,7 +397,7 @@ namespace Prinodex.Creatures
         public readonly SyncVar<bool> _hunting = new();
 
         public override string Species => "thornjaw";
-        protected override byte CarcassKind => 5;
+        protected override byte CarcassKind => Carcass.ThornjawKind;
         public bool Hunting => _state == State.Stalk || _state == State.Lunge || _state == State.Fall;
         public LagTarget Prey => _prey;
 
@@ -580,12 +580,12 @@ namespace Prinodex.Creatures
                 {
                     continue;
                 }
-                var away2 = transform.position - t.transform.position;
-                away2.y = 0f;
-                var d = away2.magnitude;
+                var fromPlayer = transform.position - t.transform.position;
+                fromPlayer.y = 0f;
+                var d = fromPlayer.magnitude;
                 if (d < AvoidDistance && d > 0.01f)
                 {
-                    move += away2 / d * ((AvoidDistance - d) / AvoidDistance * 2f);
+                    move += fromPlayer / d * ((AvoidDistance - d) / AvoidDistance * 2f);
                 }
             }
             return move;
@@ -669,11 +669,11 @@ namespace Prinodex.Creatures
 
             if (toward.magnitude <= BiteDistance)
             {
-                var from = toward.normalized * Knock + Vector3.up * 1.5f;
+                var impulse = toward.normalized * Knock + Vector3.up * 1.5f;
                 _prey.Damageable.ApplyDamage(new DamageInfo
                 {
                     Amount = Damage,
-                    Impulse = from,
+                    Impulse = impulse,
                     Point = _prey.transform.position + Vector3.up * 0.8f, // a bite is not a head shot
                     AttackerId = -1,
                     AttackerPosition = transform.position
@@ -818,7 +818,7 @@ namespace Prinodex.Creatures
                 ? step.magnitude / Time.deltaTime : 0f, 1f - Mathf.Exp(-8f * Time.deltaTime));
             if (Time.time < _biteUntil)
             {
-                Play("Attack", WalkClipSpeed, 0.08f);
+                Play("Attack", 1.3f, 0.08f);
                 return;
             }
             if (_speed > 2.8f)

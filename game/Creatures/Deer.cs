@@ -21,7 +21,7 @@ namespace Prinodex.Creatures
         protected virtual float StartleDistance => 6;
         protected virtual float FleeSeconds => 4.5f;
         public override string Species => "deer";
-        protected override byte CarcassKind => 1;
+        protected override byte CarcassKind => Carcass.DeerKind;
 
         public override void OnStartServer()
         {

@@ -56,7 +56,7 @@ namespace Prinodex.Creatures
         private float _nextIdle;
 
         public override string Species => "fox";
-        protected override byte CarcassKind => 2;
+        protected override byte CarcassKind => Carcass.FoxKind;
         public float Trust => _trust.Value;
         public bool Tamed => _ownerId.Value >= 0;
         public int OwnerId => _ownerId.Value;
@@ -243,7 +243,7 @@ namespace Prinodex.Creatures
             {
                 Vector3 escort = CompanionRoom(owner.transform.position);
                 if (toOwner.magnitude > FollowGap)
-                    Step(toOwner.normalized + escort * WalkSpeed, Mathf.Min(FollowSpeed, toOwner.magnitude * 2f), dt);
+                    Step(toOwner.normalized + escort * 1.2f, Mathf.Min(FollowSpeed, toOwner.magnitude * 2f), dt);
                 else if (escort != Vector3.zero)
                     Step(escort, RunSpeed * 0.5f, dt);
                 else
@@ -258,7 +258,7 @@ namespace Prinodex.Creatures
             {
                 _nextDig = Time.time + DigSeconds;
                 string found = _random.NextDouble() < 0.6 ? "berries" : "bone";
-                (owner.GetComponent<IInventory>() as IItemReceiver)?.AddItem(found, 1);
+                owner.GetComponent<IInventory>()?.AddItem(found, 1);
                 Debug.Log($"[Prinodex] A tamed fox dug up {Items.Name(found)} for player {_ownerId.Value}.");
                 Dig();
             }

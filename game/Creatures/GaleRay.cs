@@ -38,7 +38,7 @@ namespace Prinodex.Creatures
 
         protected override bool Walks => false;
         public override string Species => "gale-ray";
-        protected override byte CarcassKind => 3;
+        protected override byte CarcassKind => Carcass.GaleRayKind;
 
         public override void OnStartServer()
         {
@@ -195,7 +195,7 @@ namespace Prinodex.Creatures
         {
             if (_state != State.Falling) return;
 
-            _velocity += Vector3.down * (Cooldown * dt);
+            _velocity += Vector3.down * (18f * dt);
             Vector3 step = _velocity * dt;
             if (Physics.Raycast(transform.position, step.normalized, out RaycastHit hit,
                                 step.magnitude + 0.5f, SolidMask, QueryTriggerInteraction.Ignore))

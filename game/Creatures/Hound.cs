@@ -77,7 +77,7 @@ namespace Prinodex.Creatures
         private float _nextIdle;
 
         public override string Species => "ruin hound";
-        protected override byte CarcassKind => 6;
+        protected override byte CarcassKind => Carcass.HoundKind;
         public float Trust => _trust.Value;
         public bool Tamed => _ownerId.Value >= 0;
         public int OwnerId => _ownerId.Value;
@@ -220,7 +220,7 @@ namespace Prinodex.Creatures
                     float speed = (position - last).magnitude / dt;
                     _playerSpeeds[target] = Mathf.Lerp(
                         _playerSpeeds.TryGetValue(target, out float s) ? s : 0f,
-                        speed, IdleHealPerSecond);
+                        speed, 0.3f);
                 }
                 _lastPlayerPositions[target] = position;
             }
@@ -423,7 +423,7 @@ namespace Prinodex.Creatures
             else if (toward.magnitude > FollowGap)
             {
                 Vector3 room = CompanionRoom(owner.transform.position);
-                Step(toward.normalized + room * BiteEvery,
+                Step(toward.normalized + room * 1.2f,
                     Mathf.Min(FollowSpeed, toward.magnitude * 2f), dt);
             }
             else
@@ -495,7 +495,7 @@ namespace Prinodex.Creatures
         [ObserversRpc]
         private void Bite()
         {
-            _biteUntil = Time.time + RecoverTo;
+            _biteUntil = Time.time + 0.6f;
         }
 
         /// <summary>
@@ -547,7 +547,7 @@ namespace Prinodex.Creatures
                     _idle = r < 0.5f ? "Idle" : r < 0.8f ? "Idle_2" : "Idle_2_HeadLow";
                     _nextIdle = Time.time + Random.Range(4f, 9f);
                 }
-                Play(_idle, 1f, IdleHealPerSecond);
+                Play(_idle, 1f, 0.3f);
             }
         }
 

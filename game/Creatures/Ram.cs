@@ -22,6 +22,6 @@ namespace Prinodex.Creatures
 
         public override string Species => "ram";
 
-        protected override byte CarcassKind => 7;
+        protected override byte CarcassKind => Carcass.RamKind;
     }
 }
