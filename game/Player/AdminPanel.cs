@@ -166,7 +166,7 @@ namespace Prinodex.Player
             if (!Allowed(target, out string who)) return;
 
             PlayerSkills skills = target.GetComponent<PlayerSkills>();
-            if (skills == null || Array.IndexOf(Skills.All, skill) < 0 || level < 1 || level > 10)
+            if (skills == null || Array.IndexOf(Skills.All, skill) < 0 || level < 1 || level > Skills.MaxLevel)
             {
                 Answer("There's no such skill or level (" + skill + " " + level + ").");
                 return;
@@ -230,7 +230,7 @@ namespace Prinodex.Player
                 return;
             }
 
-            vitals.ServerRestore(100f, 100f);
+            vitals.ServerRestore(VitalsRules.MaxHealth, VitalsRules.MaxHunger);
             Log("healed and fed " + who);
             Answer("Healed and fed " + who + ".");
         }
@@ -391,7 +391,7 @@ namespace Prinodex.Player
             target.GetComponent<PlayerKnowledge>()?.ServerStartAgain();
 
             PlayerVitals vitals = target.GetComponent<PlayerVitals>();
-            if (!vitals.IsDead) vitals.ServerRestore(100f, 100f);
+            if (!vitals.IsDead) vitals.ServerRestore(VitalsRules.MaxHealth, VitalsRules.MaxHunger);
 
             int placed = PlacedWorld.ClearFor(CharacterService.KeyOf(target.Owner));
 
@@ -805,10 +805,10 @@ namespace Prinodex.Player
             GUILayout.Space(8f);
             GUILayout.Label("Time of day: " + WorldClock.Name(WorldClock.Fraction));
             GUILayout.BeginHorizontal();
-            if (GUILayout.Button("Dawn")) RequestTimeOfDay(0f);
-            if (GUILayout.Button("Noon")) RequestTimeOfDay(0.33333334f);
-            if (GUILayout.Button("Dusk")) RequestTimeOfDay(0.6666667f);
-            if (GUILayout.Button("Midnight")) RequestTimeOfDay(0.8333334f);
+            if (GUILayout.Button("Dawn")) RequestTimeOfDay(WorldClock.Sunrise);
+            if (GUILayout.Button("Noon")) RequestTimeOfDay(WorldClock.Noon);
+            if (GUILayout.Button("Dusk")) RequestTimeOfDay(WorldClock.Sunset);
+            if (GUILayout.Button("Midnight")) RequestTimeOfDay(WorldClock.Midnight);
             GUILayout.EndHorizontal();
 
             GUILayout.Label("Weather here: " + WeatherSky.Now.Name + (WorldClock.WeatherHeld ? " (set by an admin)" : ""));
@@ -817,7 +817,7 @@ namespace Prinodex.Player
             if (GUILayout.Button("Cloudy")) RequestWeather(0.5f);
             if (GUILayout.Button("Overcast")) RequestWeather(1f);
             if (GUILayout.Button("Rain")) RequestWeather(1.75f);
-            if (GUILayout.Button("Natural")) RequestWeather(-99f);
+            if (GUILayout.Button("Natural")) RequestWeather(WorldClock.NaturalWeather);
             GUILayout.EndHorizontal();
         }
 

@@ -103,21 +103,21 @@ namespace Prinodex.Player
             // Three outer flames and two hearts inside them.
             for (var i = 0; i < 5; i++)
             {
-                var part = i < 3;
+                var outer = i < 3;
                 var m = new LowPolyMesh(1);
-                var size = part ? Range(0.42f, 0.6f) : Range(0.28f, 0.38f);
-                var flz = part ? Range(0.10f, 0.14f) : Range(0.06f, 0.08f);
-                PartMeshes.Prism(m, Vector3.zero, Vector3.up * size * 0.30f, flz * 0.7f, flz, 5, 0, caps: true);
-                PartMeshes.Prism(m, Vector3.up * size * 0.30f, Vector3.up * size, flz, 0f, 5, 0, caps: false);
+                var size = outer ? Range(0.42f, 0.6f) : Range(0.28f, 0.38f);
+                var radius = outer ? Range(0.10f, 0.14f) : Range(0.06f, 0.08f);
+                PartMeshes.Prism(m, Vector3.zero, Vector3.up * size * 0.30f, radius * 0.7f, radius, 5, 0, caps: true);
+                PartMeshes.Prism(m, Vector3.up * size * 0.30f, Vector3.up * size, radius, 0f, 5, 0, caps: false);
 
-                var go = new GameObject(part ? "Flame" : "Flame Heart");
+                var go = new GameObject(outer ? "Flame" : "Flame Heart");
                 go.transform.SetParent(transform, false);
-                var offset = part ? new Vector3(Range(-0.09f, 0.09f), 0.12f, Range(-0.09f, 0.09f))
+                var offset = outer ? new Vector3(Range(-0.09f, 0.09f), 0.12f, Range(-0.09f, 0.09f))
                     : new Vector3(Range(-0.04f, 0.04f), 0.12f, Range(-0.04f, 0.04f));
                 go.transform.SetLocalPositionAndRotation(offset, Quaternion.Euler(Range(-8f, 8f), Range(0f, 360f), Range(-8f, 8f)));
                 go.AddComponent<MeshFilter>().sharedMesh = m.ToMesh("Flame");
                 var renderer = go.AddComponent<MeshRenderer>();
-                renderer.sharedMaterial = part ? _flame : _flameHeart;
+                renderer.sharedMaterial = outer ? _flame : _flameHeart;
                 renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 _flames.Add((go.transform, Range(0f, 10f), Vector3.one));
             }

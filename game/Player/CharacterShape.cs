@@ -52,7 +52,7 @@ namespace Prinodex.Player
             var weight = 1f;
             foreach (var axis in name.Split('-'))
             {
-                var next = weight * axis switch
+                weight *= axis switch
                 {
                     "universal" => 1f,
                     "male" => Gender,
@@ -67,7 +67,6 @@ namespace Prinodex.Player
                     "minheight" => Low(Height), "maxheight" => High(Height),
                     _ => 0f,
                 };
-                weight = next;
                 if (weight == 0f) break;
             }
             return weight;

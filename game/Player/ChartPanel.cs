@@ -91,8 +91,8 @@ namespace Prinodex.Player
 
         static Rect MapRect()
         {
-            float here = Mathf.Min(Screen.width - SideWidth - 60f, Screen.height - 60f);
-            return new Rect(30f, (Screen.height - here) / 2f, here, here);
+            float side = Mathf.Min(Screen.width - SideWidth - 60f, Screen.height - 60f);
+            return new Rect(30f, (Screen.height - side) / 2f, side, side);
         }
 
         /// <summary>World position → screen (the map's own top-left is 0,0). North (+z) is up.</summary>
@@ -112,15 +112,15 @@ namespace Prinodex.Player
 
         static Color NoteColour(byte kind) => kind switch       // a chest reads as treasure, a cache as cargo, a station as industry
         {
-            0 => new Color(0.55f, 0.33f, 0.16f),
-            1 => new Color(0.86f, 0.72f, 0.45f),
+            ChartNote.Chest => new Color(0.55f, 0.33f, 0.16f),
+            ChartNote.Cache => new Color(0.86f, 0.72f, 0.45f),
             _ => new Color(0.30f, 0.62f, 0.86f),
         };
 
         static string NoteName(byte kind) => kind switch
         {
-            0 => "old chest",
-            1 => "cache",
+            ChartNote.Chest => "old chest",
+            ChartNote.Cache => "cache",
             _ => "recycling station",
         };
 
@@ -261,7 +261,7 @@ namespace Prinodex.Player
         {
             int chests = 0, stations = 0;
             foreach (var n in chart.Notes)
-                if (n.Island == island.Id) { if (n.Kind != 2) chests++; else stations++; }
+                if (n.Island == island.Id) { if (n.Kind != ChartNote.Station) chests++; else stations++; }
 
             string zone = island.Zone >= 0 && island.Zone < plan.Zones.Length ? plan.Zones[island.Zone].Name : "";
             string text = $"<b>{island.Name}</b>\nTier {island.Tier}{(zone.Length > 0 ? ", " + zone : "")}\n"
@@ -296,13 +296,13 @@ namespace Prinodex.Player
             GUILayout.Label("Chart", _title);
             GUILayout.Label($"Islands seen: {chart.Seen.Count}\nSet foot on: {chart.Visited.Count}", _wrap);
             int chests = 0, stations = 0;
-            foreach (var n in chart.Notes) { if (n.Kind != 2) chests++; else stations++; }
+            foreach (var n in chart.Notes) { if (n.Kind != ChartNote.Station) chests++; else stations++; }
             GUILayout.Label($"Chests found: {chests}\nRecycling stations found: {stations}", _wrap);
 
             GUILayout.Space(10);
             Legend(TierColour(1), "Tier 1"); Legend(TierColour(2), "Tier 2"); Legend(TierColour(3), "Tier 3"); Legend(TierColour(4), "Tier 4");
             GUILayout.Label("Ringed: you've set foot on it. Pale: seen from afar.", _small);
-            Legend(NoteColour(0), "Old chest"); Legend(NoteColour(1), "Cache"); Legend(NoteColour(2), "Recycling station");
+            Legend(NoteColour(ChartNote.Chest), "Old chest"); Legend(NoteColour(ChartNote.Cache), "Cache"); Legend(NoteColour(ChartNote.Station), "Recycling station");
             GUILayout.Label("Zoom in to see what you found.", _small);
 
             GUILayout.Space(10);

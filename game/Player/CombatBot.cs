@@ -51,8 +51,7 @@ namespace Prinodex.Player
                 Debug.Log($"[Prinodex] Combat bot reached the bush ({Vector3.Distance(bush.transform.position, transform.position):F1} m).");
 
                 // --- harvest it -------------------------------------------------------------------------------------
-                var target = hud.NearestHarvestable();
-                target?.RequestHarvest();
+                hud.NearestHarvestable()?.RequestHarvest();
             }
 
             // --- give it a moment to settle, then eat something -----------------------------------------------------

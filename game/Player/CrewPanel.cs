@@ -98,7 +98,7 @@ namespace Prinodex.Player
                 bool iAmCaptain = false;
                 foreach (var m in roster) iAmCaptain |= m.Me && m.Captain;
 
-                GUILayout.Label($"In the crew ({roster.Count}/{10}), still yours while they're away:");
+                GUILayout.Label($"In the crew ({roster.Count}/{CrewBook.MaxMembers}), still yours while they're away:");
                 _scroll = GUILayout.BeginScrollView(_scroll, GUILayout.Height(150f));
                 foreach (var m in roster)
                 {

@@ -53,18 +53,18 @@ namespace Prinodex.Player
                 }
 
                 float dist = p.magnitude;
-                float dot  = Mathf.Clamp01(1.6f - stroke);
-                float hole = Mathf.Clamp01(2.4f - dist);
+                float strokeCover  = Mathf.Clamp01(1.6f - stroke);
+                float centreDot = Mathf.Clamp01(2.4f - dist);
                 float rim  = ring ? Mathf.Clamp01(1.3f - Mathf.Abs(dist - 5.2f)) : 0f;
 
                 // The strongest shape drawn wins; then the dark outline stands off behind it.
-                float strokeA = Mathf.Max(dot, Mathf.Max(hole, rim));
-                float core    = Mathf.Max(dot, strokeA);
+                float strokeA = Mathf.Max(strokeCover, Mathf.Max(centreDot, rim));
+                float core    = Mathf.Max(strokeCover, strokeA);
                 float halo    = Mathf.Max(Mathf.Clamp01(2.9f - stroke), Mathf.Clamp01(3.6999998f - dist));
                 if (ring) halo = Mathf.Max(halo, Mathf.Clamp01(2.6f - Mathf.Abs(dist - 5.2f)));
                 halo *= 0.45f;
 
-                var   colour = dot >= Mathf.Max(hole, rim) ? strokes : Color.white;
+                var   colour = strokeCover >= Mathf.Max(centreDot, rim) ? strokes : Color.white;
                 float alpha  = core + halo * (1f - core);
                 var   mix    = alpha > 0f ? colour * core / alpha : Color.black;
                 pixels[x + y * Size] = new Color(mix.r, mix.g, mix.b, alpha * 0.92f);

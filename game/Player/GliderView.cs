@@ -57,8 +57,8 @@ namespace Prinodex.Player
                 new Vector3(-0.10f, 0.405f, PackZ), new Vector3(0.10f, 0.405f, PackZ),
                 0.032f, 0.032f, 8, 3);
             // seam ribs where the wings emerge
-            foreach (float ry in new[] { -0.08f, HingeX })
-                Ship.PartMeshes.Disc(packMesh, new Vector3(ry, 0.32f, -0.219f), Vector3.back, 0.028f, 8, 2);
+            foreach (float x in new[] { -HingeX, HingeX })
+                Ship.PartMeshes.Disc(packMesh, new Vector3(x, 0.32f, -0.219f), Vector3.back, 0.028f, 8, 2);
             Piece("Glider Pack", packMesh, mats, _root, Vector3.zero);
 
             // The wings, right and left, each handing back its grip.

@@ -70,14 +70,14 @@ namespace Prinodex.Player
         {
             if (_shoulder == null) return;
             Vector3 shoulder = _shoulder.position;
-            float rate = Hooked ? (Abseiling ? 2f : 4f) : (Aiming ? AimRate : 4f);
+            float rate = Hooked ? (Abseiling ? AbseilRate : RopeRate) : (Aiming ? AimRate : 4f);
             Vector3 target = AimPoint;
             if (Hooked)
             {
                 // Past the anchor along the rope, PastTheRope metres further on;
                 // at the anchor itself while abseiling.
                 Vector3 span = Anchor - shoulder;
-                target = Abseiling || span.sqrMagnitude < 1e-4f ? Anchor : Anchor + span.normalized * 5f;
+                target = Abseiling || span.sqrMagnitude < 1e-4f ? Anchor : Anchor + span.normalized * PastTheRope;
             }
             // With the weight low the target jumps straight there; once the arm
             // is in use it eases between aim point and anchor.

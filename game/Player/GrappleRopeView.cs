@@ -92,8 +92,8 @@ namespace Prinodex.Player
             if (!hooked) return;
 
             if (_tubeRenderer.sharedMaterial != _ropeMaterial) _tubeRenderer.sharedMaterial = _ropeMaterial;
-            var hookMat = _hook.GetComponent<MeshRenderer>();
-            if (hookMat.sharedMaterial != _hookMaterial) hookMat.sharedMaterial = _hookMaterial;
+            var hookRenderer = _hook.GetComponent<MeshRenderer>();
+            if (hookRenderer.sharedMaterial != _hookMaterial) hookRenderer.sharedMaterial = _hookMaterial;
 
             bool wasFlying = _since * FlightSpeed < Vector3.Distance(muzzle, anchor);
             _since += Time.deltaTime;
@@ -110,7 +110,7 @@ namespace Prinodex.Player
 
             // Once it has landed the coils settle out. Elastic out: a fast snap then a settle.
             float settle = Mathf.Clamp01((_since - flyTime) / SettleTime);
-            float handle = _since < flyTime ? 1f : 1f - ElasticOut(settle);
+            float coil = _since < flyTime ? 1f : 1f - ElasticOut(settle);
 
             _points.Clear();
             _points.Add(muzzle);
@@ -126,13 +126,13 @@ namespace Prinodex.Player
             }
 
             // Coil the rope along its flight, fading toward the tip and as it settles.
-            if (Mathf.Abs(handle) > 2e-3f && travelled > CoilSpacing)
+            if (Mathf.Abs(coil) > 2e-3f && travelled > CoilSpacing)
             {
                 var up = Vector3.Cross(dir, Mathf.Abs(dir.y) > 0.95f ? Vector3.right : Vector3.up).normalized;
                 var lateral = Vector3.Cross(up, dir);
                 for (float d = CoilSpacing; d < travelled; d += CoilSpacing)
                 {
-                    float radius = CoilRadius * handle * (1f - d / travelled);
+                    float radius = CoilRadius * coil * (1f - d / travelled);
                     float phase = CoilTwist * d;
                     var sway = up * (radius * (Mathf.Cos(phase) - 1f)) + lateral * (radius * Mathf.Sin(phase));
                     _points.Add(muzzle + dir * d + sway);

@@ -65,11 +65,11 @@ namespace Prinodex.Player
             Outline(bar, new Color(0, 0, 0, 0.6f), 1);
             GUI.DrawTexture(new Rect(bar.x + 3 * uiScale, bar.y + 1 * uiScale, 14 * uiScale, 14 * uiScale), Heart);
             GUI.Label(new Rect(bar.x, bar.y - 1, barW - 6 * uiScale, barH + 2), $"{health:F0}/{maxHealth:F0}", _barText);
-            float staminaTop = bar.yMax + 3 * uiScale;
-            Rect sbar = new Rect(left, staminaTop, barW, 4 * uiScale);
-            Fill(sbar, new Color(0.10f, 0.08f, 0.02f, 0.7f));
+            float hungerTop = bar.yMax + 3 * uiScale;
+            Rect hungerBar = new Rect(left, hungerTop, barW, 4 * uiScale);
+            Fill(hungerBar, new Color(0.10f, 0.08f, 0.02f, 0.7f));
             // Your hunger, on the thin bar — a warmer colour while you're hungry.
-            Fill(new Rect(sbar.x, sbar.y, sbar.width * Mathf.Clamp01(hunger / maxHunger), sbar.height),
+            Fill(new Rect(hungerBar.x, hungerBar.y, hungerBar.width * Mathf.Clamp01(hunger / maxHunger), hungerBar.height),
                 hungry ? new Color(0.95f, 0.45f, 0.15f, 0.95f) : new Color(0.92f, 0.72f, 0.25f, 0.95f));
 
             float x = left;
@@ -217,12 +217,12 @@ namespace Prinodex.Player
 
         static Dictionary<Icon, Texture2D> MakeIcons()
         {
-            var i = new Color(0.95f, 0.9f, 0.82f);
+            var ivory = new Color(0.95f, 0.9f, 0.82f);
             var st = new Color(0.78f, 0.78f, 0.80f);
             var wd = new Color(0.70f, 0.48f, 0.30f);
             var d = new Dictionary<Icon, Texture2D>();
             d[Icon.Grapple] = Paint(
-                Layer(p => Capsule(p, new Vector2(-0.55f, -0.55f), new Vector2(0.35f, 0.35f), 0.04f), i),
+                Layer(p => Capsule(p, new Vector2(-0.55f, -0.55f), new Vector2(0.35f, 0.35f), 0.04f), ivory),
                 Layer(p => Box(p, new Vector2(-0.55f, -0.55f), new Vector2(0.28f, 0.17f), 45), wd),
                 Layer(p => Mathf.Max(Ring(p, new Vector2(0.45f, 0.35f), 0.28f, 0.07f), -(p.y - 0.33f)), st),
                 Layer(p => Capsule(p, new Vector2(0.35f, 0.35f), new Vector2(0.45f, 0.75f), 0.07f), st));
@@ -237,8 +237,8 @@ namespace Prinodex.Player
                 Layer(p => Circle(p, new Vector2(0.28f, -0.22f), 0.30f), new Color(0.82f, 0.15f, 0.3f)),
                 Layer(p => Circle(p, new Vector2(0f, 0.22f), 0.30f), new Color(0.88f, 0.2f, 0.35f)));
             d[Icon.Meat] = Paint(
-                Layer(p => Capsule(p, new Vector2(0.15f, -0.15f), new Vector2(0.6f, -0.6f), 0.09f), i),
-                Layer(p => Mathf.Min(Circle(p, new Vector2(0.72f, -0.5f), 0.13f), Circle(p, new Vector2(0.5f, -0.72f), 0.13f)), i),
+                Layer(p => Capsule(p, new Vector2(0.15f, -0.15f), new Vector2(0.6f, -0.6f), 0.09f), ivory),
+                Layer(p => Mathf.Min(Circle(p, new Vector2(0.72f, -0.5f), 0.13f), Circle(p, new Vector2(0.5f, -0.72f), 0.13f)), ivory),
                 Layer(p => Circle(p, new Vector2(-0.15f, 0.15f), 0.48f), new Color(0.72f, 0.28f, 0.22f)),
                 Layer(p => Circle(p, new Vector2(-0.25f, 0.28f), 0.18f), new Color(0.85f, 0.45f, 0.38f)));
             d[Icon.Post] = Paint(
@@ -246,7 +246,7 @@ namespace Prinodex.Player
                 Layer(p => Box(p, new Vector2(0f, -0.05f), new Vector2(0.14f, 0.68f)), wd),
                 Layer(p => Box(p, new Vector2(0f, -0.45f), new Vector2(0.17f, 0.05f)), new Color(0.75f, 0.55f, 0.3f)),
                 Layer(p => Box(p, new Vector2(0f, 0.45f), new Vector2(0.17f, 0.05f)), new Color(0.75f, 0.55f, 0.3f)),
-                Layer(p => Ring(p, new Vector2(0.35f, 0.05f), 0.2f, 0.06f), i));
+                Layer(p => Ring(p, new Vector2(0.35f, 0.05f), 0.2f, 0.06f), ivory));
             d[Icon.Slipway] = Paint(
                 Layer(p => Box(p, new Vector2(-0.45f, -0.45f), new Vector2(0.06f, 0.35f)), new Color(0.5f, 0.32f, 0.2f)),
                 Layer(p => Box(p, new Vector2(0.45f, -0.45f), new Vector2(0.06f, 0.35f)), new Color(0.5f, 0.32f, 0.2f)),
@@ -267,8 +267,8 @@ namespace Prinodex.Player
                 Layer(p => Mathf.Min(Circle(p, new Vector2(-0.6f, -0.35f), 0.16f), Mathf.Min(Circle(p, new Vector2(-0.6f, 0.05f), 0.16f), Circle(p, new Vector2(-0.4f, 0.42f), 0.16f))), new Color(0.9f, 0.75f, 0.52f)),
                 Layer(p => Mathf.Min(Ring(p, new Vector2(-0.6f, -0.35f), 0.07f, 0.02f), Mathf.Min(Ring(p, new Vector2(-0.6f, 0.05f), 0.07f, 0.02f), Ring(p, new Vector2(-0.4f, 0.42f), 0.07f, 0.02f))), new Color(0.6f, 0.42f, 0.26f)));
             d[Icon.CookedMeat] = Paint( // the roast: the leg, its marbling seared in, the bone still in it
-                Layer(p => Capsule(p, new Vector2(0.15f, -0.15f), new Vector2(0.6f, -0.6f), 0.09f), i),
-                Layer(p => Mathf.Min(Circle(p, new Vector2(0.72f, -0.5f), 0.13f), Circle(p, new Vector2(0.5f, -0.72f), 0.13f)), i),
+                Layer(p => Capsule(p, new Vector2(0.15f, -0.15f), new Vector2(0.6f, -0.6f), 0.09f), ivory),
+                Layer(p => Mathf.Min(Circle(p, new Vector2(0.72f, -0.5f), 0.13f), Circle(p, new Vector2(0.5f, -0.72f), 0.13f)), ivory),
                 Layer(p => Circle(p, new Vector2(-0.15f, 0.15f), 0.48f), new Color(0.5f, 0.28f, 0.14f)),
                 Layer(p => Mathf.Min(Capsule(p, new Vector2(-0.45f, 0f), new Vector2(-0.05f, 0.4f), 0.04f), Capsule(p, new Vector2(-0.3f, -0.15f), new Vector2(0.1f, 0.25f), 0.04f)), new Color(0.3f, 0.16f, 0.08f)),
                 Layer(p => Circle(p, new Vector2(-0.3f, 0.32f), 0.12f), new Color(0.75f, 0.48f, 0.25f)));
@@ -282,8 +282,8 @@ namespace Prinodex.Player
                 Layer(p => Box(p, new Vector2(0f, 0f), new Vector2(0.5f, 0.6f), 8) - 0.12f, new Color(0.62f, 0.45f, 0.3f)),
                 Layer(p => Box(p, new Vector2(0.05f, 0.05f), new Vector2(0.28f, 0.36f), 8) - 0.08f, new Color(0.72f, 0.55f, 0.38f)));
             d[Icon.Bone] = Paint( // a long bone — shaft, knobs at the ends
-                Layer(p => Capsule(p, new Vector2(-0.45f, -0.45f), new Vector2(0.45f, 0.45f), 0.11f), i),
-                Layer(p => Mathf.Min(Mathf.Min(Circle(p, new Vector2(-0.62f, -0.4f), 0.15f), Circle(p, new Vector2(-0.4f, -0.62f), 0.15f)), Mathf.Min(Circle(p, new Vector2(0.62f, 0.4f), 0.15f), Circle(p, new Vector2(0.4f, 0.62f), 0.15f))), i));
+                Layer(p => Capsule(p, new Vector2(-0.45f, -0.45f), new Vector2(0.45f, 0.45f), 0.11f), ivory),
+                Layer(p => Mathf.Min(Mathf.Min(Circle(p, new Vector2(-0.62f, -0.4f), 0.15f), Circle(p, new Vector2(-0.4f, -0.62f), 0.15f)), Mathf.Min(Circle(p, new Vector2(0.62f, 0.4f), 0.15f), Circle(p, new Vector2(0.4f, 0.62f), 0.15f))), ivory));
             d[Icon.Ammo] = Paint( // two bundled casings, brass with a round tip
                 Layer(p => Box(p, new Vector2(-0.3f, -0.15f), new Vector2(0.12f, 0.4f)), new Color(0.78f, 0.6f, 0.3f)),
                 Layer(p => Circle(p, new Vector2(-0.3f, 0.27f), 0.12f), st),
@@ -344,10 +344,10 @@ namespace Prinodex.Player
                 Layer(p => Box(p, new Vector2(0f, 0.08f), new Vector2(0.58f, 0.18f)), new Color(0.55f, 0.36f, 0.22f)),
                 Layer(p => Circle(p, new Vector2(0f, -0.08f), 0.08f), st));
             d[Icon.Crew] = Paint( // two figures side by side: shoulders and heads
-                Layer(p => Mathf.Max(Circle(p, new Vector2(-0.32f, -0.55f), 0.42f), -(p.y + 0.5f) + 0f), i),
-                Layer(p => Circle(p, new Vector2(-0.32f, 0.2f), 0.22f), i),
-                Layer(p => Mathf.Max(Circle(p, new Vector2(0.32f, -0.55f), 0.42f), -(p.y + 0.5f) + 0f), i),
-                Layer(p => Circle(p, new Vector2(0.32f, 0.2f), 0.22f), i));
+                Layer(p => Mathf.Max(Circle(p, new Vector2(-0.32f, -0.55f), 0.42f), -(p.y + 0.5f) + 0f), ivory),
+                Layer(p => Circle(p, new Vector2(-0.32f, 0.2f), 0.22f), ivory),
+                Layer(p => Mathf.Max(Circle(p, new Vector2(0.32f, -0.55f), 0.42f), -(p.y + 0.5f) + 0f), ivory),
+                Layer(p => Circle(p, new Vector2(0.32f, 0.2f), 0.22f), ivory));
             return d;
         }
 
@@ -383,7 +383,7 @@ namespace Prinodex.Player
                 for (int x = 0; x < N; x++)
                 {
                     var p = new Vector2((x + 0.5f) / N * 2f - 1f, (y + 0.5f) / N * 2f - 1f);
-                    Color outline = new(0, 0, 0, 0);
+                    Color accumulated = new(0, 0, 0, 0);
                     float covered = 0f;
                     foreach (var (shape, colour) in layers)
                     {
@@ -393,10 +393,10 @@ namespace Prinodex.Player
                         // Composite as we go: each later layer sits over the last. Straight alpha, not premultiplied —
                         // UnityGUI draws it with the default alpha blend — so the accumulated colour is scaled
                         // back up by its own coverage below to keep the fills full-strength rather than faded out.
-                        outline = Color.Lerp(outline, new Color(colour.r, colour.g, colour.b, 1f), fill);
+                        accumulated = Color.Lerp(accumulated, new Color(colour.r, colour.g, colour.b, 1f), fill);
                     }
-                    float a = Mathf.Max(outline.a, covered * 0.55f);
-                    Color rgb = a > 0f ? new Color(outline.r / a, outline.g / a, outline.b / a) : Color.black;
+                    float a = Mathf.Max(accumulated.a, covered * 0.55f);
+                    Color rgb = a > 0f ? new Color(accumulated.r / a, accumulated.g / a, accumulated.b / a) : Color.black;
                     px[x + y * N] = new Color(rgb.r, rgb.g, rgb.b, a);
                 }
             tex.SetPixels(px);

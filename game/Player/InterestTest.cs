@@ -34,13 +34,13 @@ public sealed class InterestTest : MonoBehaviour
     {
         // a test harness wants an exception as a FAIL line in its log
         if (LaunchArgs.Current.InterestTest != null)
-            Application.logMessageReceived += QuitOnException;
+            Application.logMessageReceived += ReportException;
     }
 
     void OnDisable()
-        => Application.logMessageReceived -= QuitOnException;
+        => Application.logMessageReceived -= ReportException;
 
-    static void QuitOnException(string message, string stack, LogType type)
+    static void ReportException(string message, string stack, LogType type)
     {
         if (type == LogType.Exception) Debug.Log($"[Prinodex] INTEREST FAIL exception: {message}");
     }

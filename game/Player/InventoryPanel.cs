@@ -50,7 +50,7 @@ namespace Prinodex.Player
         private Rect _box, _grid, _back, _boxGrid;
         private ItemContainer _open;
         private List<BagStack> _openStacks = new List<BagStack>();
-        private readonly Rect[] _hotbarSlots = new Rect[3];
+        private readonly Rect[] _hotbarSlots = new Rect[PlayerInventory.HotbarSlots];
         private string _placeNext;
 
         public override void Awake()
@@ -83,8 +83,7 @@ namespace Prinodex.Player
                 if (_placeNext != null
                     && Cursor.lockState == CursorLockMode.Locked)
                 {
-                    var placing = GetComponent<PlayerPlacing>();
-                    placing?.Select(_placeNext);
+                    GetComponent<PlayerPlacing>()?.Select(_placeNext);
                     _placeNext = null;
                 }
                 if (Controls.Pressed(Act.Bag) && !LocalPlayer.InputLocked) Show();
@@ -250,9 +249,9 @@ namespace Prinodex.Player
             _cell = 52f * s;
             float width = 1180f * s, height = 640f * s;
             _box = new Rect((Screen.width - width) / 2f, (Screen.height - height) / 2f, width, height);
-            _grid = new Rect(_box.x + 230f * s, _box.y + 96f * s, 10f * _cell, 8f * _cell);
+            _grid = new Rect(_box.x + 230f * s, _box.y + 96f * s, Bag.Width * _cell, Bag.Height * _cell);
             _back = new Rect(_box.x + 40f * s, _grid.y + 30f * s, 3f * _cell * 0.9f, 4f * _cell * 0.9f);
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < PlayerInventory.HotbarSlots; i++)
                 _hotbarSlots[i] = new Rect(_box.x + 34f * s + i * 54f * s, _back.yMax + 60f * s, 48f * s, 48f * s);
             if (_open != null)
                 _boxGrid = new Rect(_grid.xMax + 40f * s, _grid.y + 40f * s, _open.Width * _cell, _open.Height * _cell);
@@ -360,8 +359,8 @@ namespace Prinodex.Player
         {
             MenuStyle.Fill(new Rect(_grid.x - 2f, _grid.y - 2f, _grid.width + 4f, _grid.height + 4f),
                 new Color(MenuStyle.Accent.r, MenuStyle.Accent.g, MenuStyle.Accent.b, 0.35f));
-            for (int y = 0; y < 8; y++)
-                for (int x = 0; x < 10; x++)
+            for (int y = 0; y < Bag.Height; y++)
+                for (int x = 0; x < Bag.Width; x++)
                 {
                     var r = CellRect(x, y, 1, 1);
                     MenuStyle.Fill(new Rect(r.x + 1f, r.y + 1f, r.width - 2f, r.height - 2f), new Color(1f, 1f, 1f, 0.05f));
@@ -376,7 +375,7 @@ namespace Prinodex.Player
                 var mine = held;
                 if (_carry < 0) mine.Uid = -1;
                 bool ok = Bag.Fits(stacks, held.Item, tx, ty, _carryTurned,
-                        _carrySplit > 0 || _carry < 0 ? 0 : _carry, 10, 8) || Bag.MergeTarget(stacks, mine, tx, ty, _carryTurned) >= 0;
+                        _carrySplit > 0 || _carry < 0 ? 0 : _carry, Bag.Width, Bag.Height) || Bag.MergeTarget(stacks, mine, tx, ty, _carryTurned) >= 0;
                 MenuStyle.Fill(CellRect(tx, ty, w, h),
                     ok ? new Color(0.5f, 1f, 0.5f, 0.18f) : new Color(1f, 0.4f, 0.3f, 0.22f));
             }
@@ -397,7 +396,7 @@ namespace Prinodex.Player
         {
             StackBody(stack, r, s, alpha, lit, amount);
             var inner = new Rect(r.x + 3f * s, r.y + 3f * s, r.width - 6f * s, r.height - 6f * s);
-            for (int slot = 0; slot < 3; slot++)
+            for (int slot = 0; slot < PlayerInventory.HotbarSlots; slot++)
                 if (_inventory.Hotbar(slot) == stack.Item)
                     MenuStyle.Shadowed(new Rect(inner.x + 4f * s, inner.y + 2f * s, 30f * s, 22f * s), SlotKey(slot),
                         new GUIStyle(MenuStyle.Small) { fontSize = Mathf.RoundToInt(14f * s), fontStyle = FontStyle.Bold }, 1f * s,
@@ -619,7 +618,7 @@ namespace Prinodex.Player
         {
             if (uid < 0)
             {
-                if (Bag.FindRoom(stacks, stack.Item, out int x, out int y, out bool t, 0, 10, 8))
+                if (Bag.FindRoom(stacks, stack.Item, out int x, out int y, out bool t, 0, Bag.Width, Bag.Height))
                     _inventory.RequestTake(_open, stack.Uid, x, y, t);
                 else
                     Note("There's no room in your bag for the " + Items.Name(stack.Item) + ".");
@@ -660,7 +659,7 @@ namespace Prinodex.Player
             // A piece in the open box can only be taken into the bag.
             if (_menuUid < 0)
             {
-                if (Bag.FindRoom(stacks, stack.Item, out int rx, out int ry, out bool rt, 0, 10, 8))
+                if (Bag.FindRoom(stacks, stack.Item, out int rx, out int ry, out bool rt, 0, Bag.Width, Bag.Height))
                     actions.Add(("Take", () => _inventory.RequestTake(_open, stack.Uid, rx, ry, rt)));
                 else
                     actions.Add(("No room in your bag", () => { }));
@@ -689,8 +688,8 @@ namespace Prinodex.Player
                 actions.Add(("Split", () => { _splitUid = stack.Uid; _splitAmount = stack.Amount / 2; }));
             if (PlayerInventory.Usable(stack.Item))
             {
-                int on = Enumerable.Range(0, 3).Where(n => _inventory.Hotbar(n) == stack.Item).DefaultIfEmpty(-1).First();
-                int free = Enumerable.Range(0, 3).Where(n => _inventory.Hotbar(n) == null).DefaultIfEmpty(2).First();
+                int on = Enumerable.Range(0, PlayerInventory.HotbarSlots).Where(n => _inventory.Hotbar(n) == stack.Item).DefaultIfEmpty(-1).First();
+                int free = Enumerable.Range(0, PlayerInventory.HotbarSlots).Where(n => _inventory.Hotbar(n) == null).DefaultIfEmpty(2).First();
                 if (on >= 0)
                     actions.Add(("Off the hotbar", () => _inventory.RequestHotbar(on, null)));
                 else

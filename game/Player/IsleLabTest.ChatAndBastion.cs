@@ -52,8 +52,8 @@ namespace Prinodex.Player
             heard = chat.ServerSay(PlayerChat.Channel.Near, new string('a', 400));
             yield return new WaitForSeconds(0.5f);
             Report(
-                $"chat: a long message is cut to {200} ({PlayerChat.Lines.LastOrDefault().Text?.Length})",
-                heard >= 1 && PlayerChat.Lines.LastOrDefault().Text?.Length == 200);
+                $"chat: a long message is cut to {PlayerChat.MaxLength} ({PlayerChat.Lines.LastOrDefault().Text?.Length})",
+                heard >= 1 && PlayerChat.Lines.LastOrDefault().Text?.Length == PlayerChat.MaxLength);
 
             int spoke = chat.ServerSay(PlayerChat.Channel.Near, "four")
                       + chat.ServerSay(PlayerChat.Channel.Near, "five");

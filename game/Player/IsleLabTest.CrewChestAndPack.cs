@@ -150,7 +150,7 @@ namespace Prinodex.Player
             Report($"pvp: the bag is empty ({inventory.Stacks.Count} stacks) but the worn glider stays on ({inventory.Wearing("glider")})",
                 inventory.Stacks.Count == 0 && inventory.Wearing("glider"));
             Report($"pvp: it lasts half an hour ({(pack != null ? pack.SecondsLeft / 60f : 0f):F1} min left)",
-                pack != null && Mathf.Abs(pack.SecondsLeft - 1800f) < 5f);
+                pack != null && Mathf.Abs(pack.SecondsLeft - LootChest.PackSeconds) < 5f);
 
             if (pack == null) { ZoneRules.Planned = planned; yield break; }
 

@@ -51,7 +51,7 @@ namespace Prinodex.Player
 
             // --- the hound: it keeps its distance while wild, and is tamed with cooked venison ---
             run.Here = _mover.transform.position;
-            var hound = Arrange<Hound>(_hound, Isle(3f, 0f, ref run), ref run);
+            var hound = Arrange<Hound>(_hound, GroundSpot(3f, 0f, ref run), ref run);
             yield return new WaitForSeconds(3f);
             float d = Vector3.Distance(hound.transform.position, _mover.transform.position);
             Report($"hound: a wild ruin hound backed off to {d:F1} m (keeps 7 m)", d > 5.5f);
@@ -66,7 +66,7 @@ namespace Prinodex.Player
             // --- the thornjaw pack: they hunt as one, bite players and their hound, and keep off a fire ---
             float healthBefore = run.Vitals.Health, houndBefore = hound.Health;
             var jaws = new List<Thornjaw>();
-            for (int i = 0; i < 3; i++) jaws.Add(Arrange<Thornjaw>(_thornjaw, Isle(17f, -30f + i * 30f, ref run), ref run));
+            for (int i = 0; i < 3; i++) jaws.Add(Arrange<Thornjaw>(_thornjaw, GroundSpot(17f, -30f + i * 30f, ref run), ref run));
 
             bool hunted = false, defended = false;
             float worstBite = 0f;
@@ -79,9 +79,9 @@ namespace Prinodex.Player
                 Keep(ref run);
                 if (waited > 5f && waited < 5.3f) yield return Picture("tier2-thornjaws");
             }
-            int chewing = jaws.FindAll(j => j == null || j.Health < 45f).Count;
+            int hurt = jaws.FindAll(j => j == null || j.Health < 45f).Count;
             Report($"thornjaws: the pack hunted ({hunted}) and bit the player or the hound ({worstBite:F0} health lost between them)", hunted && worstBite > 0f);
-            Report($"hound: guarded the player ({defended}); {chewing} thornjaws hurt", defended && chewing > 0);
+            Report($"hound: guarded the player ({defended}); {hurt} thornjaws hurt", defended && hurt > 0);
 
             if (hound != null && hound.IsSpawned) hound.Despawn();
 
@@ -91,7 +91,7 @@ namespace Prinodex.Player
             yield return new WaitForSeconds(1f);
             var fire = Campfire.NearestLit(_mover.transform.position, 4f);
             float closestJaw = float.MaxValue; bool kited = false;
-            float bitterBefore = run.Vitals.Health, worstFeed = 0f;
+            float healthBeforeFire = run.Vitals.Health, worstFeed = 0f;
             for (float waited = 0f; waited < 20f && fire != null; waited += 0.25f)
             {
                 yield return new WaitForSeconds(0.25f);
@@ -100,7 +100,7 @@ namespace Prinodex.Player
                     if (j != null && j.Alive && j.Health >= 13.500001f)
                         closestJaw = Mathf.Min(closestJaw, Vector3.Distance(j.transform.position, fire.transform.position));
                 }
-                worstFeed = Mathf.Max(worstFeed, bitterBefore - run.Vitals.Health);
+                worstFeed = Mathf.Max(worstFeed, healthBeforeFire - run.Vitals.Health);
                 if (waited > 2f && jaws.TrueForAll(j => j == null || !j.Alive || !j.Hunting)) { kited = true; break; }
             }
             Report($"thornjaws: kept off by the campfire (closest {closestJaw:F1} m from it, the player bitten {worstFeed:F0}), and gave up ({kited})", fire != null && closestJaw > 7f && kited);
@@ -115,9 +115,9 @@ namespace Prinodex.Player
             yield return new WaitForSeconds(1.5f);
             healthBefore = run.Vitals.Health;
             stag.ApplyDamage(new DamageInfo { Amount = 10f, Point = stag.transform.position, AttackerId = _mover.OwnerId, AttackerPosition = _mover.transform.position });
-            bool diverting = false;
-            for (float waited = 0f; waited < 5f; waited += 0.1f) { yield return new WaitForSeconds(0.1f); diverting |= stag.Charging; if (run.Vitals.Health < healthBefore) break; }
-            Report($"stag: hurt, it charged ({diverting}) and headbutted the player ({healthBefore - run.Vitals.Health:F0} health)", diverting && run.Vitals.Health < healthBefore);
+            bool charged = false;
+            for (float waited = 0f; waited < 5f; waited += 0.1f) { yield return new WaitForSeconds(0.1f); charged |= stag.Charging; if (run.Vitals.Health < healthBefore) break; }
+            Report($"stag: hurt, it charged ({charged}) and headbutted the player ({healthBefore - run.Vitals.Health:F0} health)", charged && run.Vitals.Health < healthBefore);
             yield return Picture("tier2-stag");
 
             Keep(ref run);

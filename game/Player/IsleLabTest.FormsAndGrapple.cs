@@ -26,10 +26,10 @@ namespace Prinodex.Player
             var g = isle.Layout;
             var centre = isle.transform.position;
             var dir = new Vector2(-0.6f, -0.8f);
-            var east = g.EdgeRadius(dir.x * 100f, dir.y * 100f);
-            var mid = dir * (east - 25f);
+            var edgeRadius = g.EdgeRadius(dir.x * 100f, dir.y * 100f);
+            var mid = dir * (edgeRadius - 25f);
             var y = centre.y + (shape.TopHeight(mid.x, mid.y) + shape.BottomHeight(mid.x, mid.y)) * 0.5f;
-            var start = dir * (east + 140f);
+            var start = dir * (edgeRadius + 140f);
             _mover.ServerTeleport(new Vector3(centre.x + start.x, y + 40f, centre.z + start.y));
             yield return new WaitForSeconds(0.3f);
             _mover.GetComponent<PlayerVitals>().ApplyDamage(new DamageInfo
@@ -240,18 +240,18 @@ namespace Prinodex.Player
                 _mover.Scripted = new PlayerMover.ScriptedControls { GrappleAt = hit2.point };
                 yield return new WaitForSeconds(0.4f);
                 var hookedTheHull = _mover.SimGrappling && _mover.SimAnchorShip == ship;
-                var ridingFromHandle = hookedTheHull
+                var anchorFromShot = hookedTheHull
                     ? Vector3.Distance(ship.transform.InverseTransformPoint(_mover.AnchorWorldPoint), shot) : -1f;
 
                 var driftFrom = ship.transform.position;
                 yield return new WaitForSeconds(2f);
                 var driftedDistance = Vector3.Distance(driftFrom, ship.transform.position);
                 var stillAttached = _mover.SimGrappling && _mover.SimAnchorShip == ship;
-                var reachesTheFarPoint = stillAttached
+                var anchorFromShotAfterDrift = stillAttached
                     ? Vector3.Distance(_mover.AnchorWorldPoint,
                         ship.transform.TransformPoint(shot)) : -1f;
-                Report($"grapple: from off the drifting ship ({off:F0} m), the hook caught it ({hookedTheHull}) {ridingFromHandle:F2} m from where the shot met the hull, and after it drifted {driftedDistance:F1} m was still {reachesTheFarPoint:F2} m from that spot",
-                    hookedTheHull && ridingFromHandle < 0.3f && stillAttached && reachesTheFarPoint < 0.3f);
+                Report($"grapple: from off the drifting ship ({off:F0} m), the hook caught it ({hookedTheHull}) {anchorFromShot:F2} m from where the shot met the hull, and after it drifted {driftedDistance:F1} m was still {anchorFromShotAfterDrift:F2} m from that spot",
+                    hookedTheHull && anchorFromShot < 0.3f && stillAttached && anchorFromShotAfterDrift < 0.3f);
                 _mover.Scripted = new PlayerMover.ScriptedControls { LetGo = true };
                 yield return new WaitForSeconds(0.3f);
             }
@@ -320,7 +320,7 @@ namespace Prinodex.Player
         private static int CountOf(MachineWorld machines, string key, string item)
             => machines.Load(key, true).Where(i => i.Item == item).Sum(i => i.Amount);
 
-        internal static LootChest[] CrewChests()
+        internal static LootChest[] DroppedPacks()
             => FindObjectsByType<LootChest>(FindObjectsSortMode.None).Where(c => c.Kind == Chest.Pack && c.IsSpawned).ToArray();
 
         // A spot ahead (or to either side) of the player, at chest height.
@@ -344,7 +344,7 @@ namespace Prinodex.Player
                 vitals.Eat("cooked_venison");
         }
 
-        private static int UnderStage(Component isle, string name)
+        private static int CountNamed(Component isle, string name)
             => isle.GetComponentsInChildren<Transform>(true).Count(t => t.name == name);
     }
 }

@@ -15,7 +15,7 @@ namespace Prinodex.Player
             => SpawnAt<T>(run.Manager, prefab, at);
 
         // A spot on the island, metres off where the run stands, a metre over the ground.
-        private Vector3 Isle(float x, float z, ref Run run)
+        private Vector3 GroundSpot(float x, float z, ref Run run)
         {
             var at = run.Here + new Vector3(x, 0f, z);
             at.y = isle.GroundHeight(at) + 1f;
@@ -26,7 +26,7 @@ namespace Prinodex.Player
         private void Keep(ref Run run) => FeedAPerson(run.Vitals);
 
         // How many pieces of the island's fill go by this name.
-        private int Has(string name) => UnderStage(isle, name);
+        private int Has(string name) => CountNamed(isle, name);
 
         // How many of an item a container holds; none when there's no container.
         private static int Have(ItemContainer container, string item)

@@ -226,8 +226,8 @@ namespace Prinodex.Player
             Report($"knowledge: the Furnace is refused before {root.Name} ({refused}), then both bought ({knowledge.Points("salvage")} knowledge left)",
                 refused && knowledge.Owns(root.Id) && knowledge.Owns("salvage.furnace")
                 && knowledge.Points("salvage") == 0);
-            Report($"knowledge: now the furnace can be made ({crafting.CanMake(furnace, out var ok)}{(ok != null ? $": {ok}" : "")})",
-                ok == null);
+            Report($"knowledge: now the furnace can be made ({crafting.CanMake(furnace, out var whyNot)}{(whyNot != null ? $": {whyNot}" : "")})",
+                whyNot == null);
 
             // Wood from outside the tree line pays for greenalder (10 exactly).
             inventory.Take("wood", inventory.Count("wood"));
@@ -276,7 +276,7 @@ namespace Prinodex.Player
             admin.RequestHeal(admin);
             yield return new WaitForSeconds(0.4f);
             Report($"admin: healed and fed ({hurt:F0} to {vitals.Health:F0} health, {vitals.Hunger:F0} hunger)",
-                hurt < 100 && vitals.Health >= 99f && vitals.Hunger >= 99f);
+                hurt < VitalsRules.MaxHealth && vitals.Health >= 99f && vitals.Hunger >= 99f);
 
             Report($"admin: no ship waits in the world ({ShipController.All.Count})", ShipController.All.Count == 0);
             var designs = ShipPresets.Designs.Length;
@@ -284,10 +284,10 @@ namespace Prinodex.Player
             admin.RequestSpawnShip(designs); // past the end: nothing
             yield return new WaitForSeconds(1f);
             var spawned = ShipController.All.Where(s => s != null && s.IsSpawned).ToList();
-            var here = spawned.Count > 0
+            var ahead = spawned.Count > 0
                 && spawned.All(s => Vector3.Dot(s.transform.position - _mover.transform.position, _mover.transform.forward) > 30f);
-            Report($"admin: spawned one of each design ({spawned.Count} of {designs}), ahead of them ({here})",
-                spawned.Count == designs && here);
+            Report($"admin: spawned one of each design ({spawned.Count} of {designs}), ahead of them ({ahead})",
+                spawned.Count == designs && ahead);
 
             // No more ships arrive on their own in the next half minute.
             yield return new WaitForSeconds(32f);

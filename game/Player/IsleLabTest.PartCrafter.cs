@@ -100,7 +100,7 @@ namespace Prinodex.Player
             Report($"shield: a shot's line stops at its surface going in " +
                    $"({along:F1} m along from 42 m out) and going out ({awayAt:F1} m)",
                 crossIn && Mathf.Abs(along - 12f) < 0.3f && crossOut
-                    && Mathf.Abs(awayAt - 30f) < 0.6f);
+                    && Mathf.Abs(awayAt - ShipyardField.Radius) < 0.6f);
 
             // The crafter again, now inside the shield.
             start = _mover.transform.position;
@@ -256,9 +256,9 @@ namespace Prinodex.Player
                 yield return new WaitForSeconds(0.5f);
                 int storedWood = Bag.Count(crate.Stacks.ToList(), "wood");
                 var woodInCrate = crate.Stacks.First(s => s.Item == "wood");
-                Bag.FindRoom(inv.Stacks.ToList(), "wood", out int take, out int hold,
-                    out bool join, 0, 10, 8);
-                inv.RequestTake(crate, woodInCrate.Uid, take, hold, join);
+                Bag.FindRoom(inv.Stacks.ToList(), "wood", out int x, out int y,
+                    out bool turned, 0, Bag.Width, Bag.Height);
+                inv.RequestTake(crate, woodInCrate.Uid, x, y, turned);
                 yield return new WaitForSeconds(0.5f);
                 Report($"crate: stored {storedWood} wood in it, and took it back " +
                        $"({Bag.Count(crate.Stacks.ToList(), "wood")} left in it)",
@@ -270,12 +270,12 @@ namespace Prinodex.Player
             var spawner = FindAnyObjectByType<LootChestSpawner>();
             var chest = spawner != null ? spawner.LabFillNear(_mover.transform.position) : null;
             var knowledge = _mover.GetComponent<PlayerKnowledge>();
-            const string matched = "weapons";
-            int pointsBefore = knowledge.Points(matched);
+            const string weaponsTree = "weapons";
+            int pointsBefore = knowledge.Points(weaponsTree);
             if (chest != null)
             {
                 var lootBag = chest.GetComponent<ItemContainer>();
-                string disk = Knowledge.DiskId(matched, 1);
+                string disk = Knowledge.DiskId(weaponsTree, 1);
                 lootBag.ServerAdd(disk, 1);
                 yield return Settle(chest.transform.position
                     + chest.transform.forward * 1.8f + Vector3.up * 1.6f);
@@ -288,10 +288,10 @@ namespace Prinodex.Player
             }
 
             Report("loot: a chest's things taken (a Weapons & Defence disk among " +
-                   $"them), and read ({pointsBefore} to {knowledge.Points(matched)} " +
+                   $"them), and read ({pointsBefore} to {knowledge.Points(weaponsTree)} " +
                    "knowledge)",
                 chest != null
-                    && knowledge.Points(matched) == pointsBefore + Knowledge.DiskValue(1));
+                    && knowledge.Points(weaponsTree) == pointsBefore + Knowledge.DiskValue(1));
 
             // The pistol, made from wood and metal now that Sidearm is known.
             inv.AddItem("metal", 15);
@@ -367,7 +367,7 @@ namespace Prinodex.Player
                 yield return new WaitForSeconds(0.6f);
                 var points = new Vector3[8];
                 float offSurface = Mathf.Abs(
-                    Vector3.Distance(points[_mover.RopePoints(points) - 1], field.Centre) - 30f);
+                    Vector3.Distance(points[_mover.RopePoints(points) - 1], field.Centre) - ShipyardField.Radius);
                 Report($"grapple: the hook caught on the shield " +
                        $"({_mover.SimGrappling}, {offSurface:F2} m off its surface)",
                     _mover.SimGrappling && offSurface < 0.5f);
@@ -381,7 +381,7 @@ namespace Prinodex.Player
                     { GrappleAt = field.Centre + outward2 * 45f + Vector3.up * 4f };
                 yield return new WaitForSeconds(0.6f);
                 offSurface = Mathf.Abs(
-                    Vector3.Distance(points[_mover.RopePoints(points) - 1], field.Centre) - 30f);
+                    Vector3.Distance(points[_mover.RopePoints(points) - 1], field.Centre) - ShipyardField.Radius);
                 Report($"grapple: from inside, the crew's hook caught on the shield too " +
                        $"({_mover.SimGrappling}, {offSurface:F2} m off its surface)",
                     _mover.SimGrappling && offSurface < 0.5f);
@@ -484,9 +484,9 @@ namespace Prinodex.Player
 
                     var carriedBag = carried.GetComponent<ItemContainer>();
                     var woodAboardHere = carriedBag.Stacks.First(s => s.Item == "wood");
-                    Bag.FindRoom(inv.Stacks.ToList(), "wood", out int take, out int hold,
-                        out bool join, 0, 10, 8);
-                    inv.RequestTake(carriedBag, woodAboardHere.Uid, take, hold, join);
+                    Bag.FindRoom(inv.Stacks.ToList(), "wood", out int x, out int y,
+                        out bool turned, 0, Bag.Width, Bag.Height);
+                    inv.RequestTake(carriedBag, woodAboardHere.Uid, x, y, turned);
                     yield return new WaitForSeconds(0.5f);
 
                     int cratesBefore = inv.Count("storage_crate");
