@@ -103,13 +103,13 @@ namespace Prinodex.Player
             }
 
             slip.LabSetWorking(ShipPresets.Meridian());
-            string error = null;
-            string launched = slip.ServerLaunch(_mover.OwnerId, out error);
+            string shipName = null;
+            string error = slip.ServerLaunch(_mover.OwnerId, out shipName);
             yield return new WaitForSeconds(2f);
 
             var ship = slip.Berthed;
             int aboard = ShipCargo.All.Count(c => c != null && ship != null && c.transform.IsChildOf(ship.transform));
-            Report(string.Format("slip remove: the Meridian berthed with its fittings ({0}{1}; {2} aboard)", ship != null, launched != null ? ": " + launched : "", aboard),
+            Report(string.Format("slip remove: the Meridian berthed with its fittings ({0}{1}; {2} aboard)", ship != null, error != null ? ": " + error : "", aboard),
                 ship != null && aboard >= 4);
             if (ship == null) yield break;
 
@@ -185,10 +185,10 @@ namespace Prinodex.Player
             }
 
             slip.LabUsePreset();
-            string error = null;
-            string launched = slip.ServerLaunch(_mover.OwnerId, out error);
+            string shipName = null;
+            string error = slip.ServerLaunch(_mover.OwnerId, out shipName);
             yield return new WaitForSeconds(2f);
-            Report(string.Format("slipway craft: a ship is berthed ({0}{1})", slip.Berthed != null, launched != null ? ": " + launched : ""), slip.Berthed != null);
+            Report(string.Format("slipway craft: a ship is berthed ({0}{1})", slip.Berthed != null, error != null ? ": " + error : ""), slip.Berthed != null);
 
             crafting.RequestCraft("slipway", 1);
             yield return new WaitForSeconds(12.6f);
@@ -232,10 +232,10 @@ namespace Prinodex.Player
             yield return new WaitForSeconds(0.5f);
 
             slip.LabUsePreset();
-            string error = null;
-            string launched = slip.ServerLaunch(_mover.OwnerId, out error);
+            string shipName = null;
+            string error = slip.ServerLaunch(_mover.OwnerId, out shipName);
             yield return new WaitForSeconds(2f);
-            Report(string.Format("slipway: a ship still launches into the berth ({0}{1})", slip.Berthed != null, launched != null ? ": " + launched : ""), slip.Berthed != null);
+            Report(string.Format("slipway: a ship still launches into the berth ({0}{1})", slip.Berthed != null, error != null ? ": " + error : ""), slip.Berthed != null);
         }
     }
 }

@@ -101,8 +101,8 @@ namespace Prinodex.Player
             {
                 IsleLayout.Cave c = layout.Caves[i];
                 Vector3 pad = isle.transform.TransformPoint(c.Pad), mouth = isle.transform.TransformPoint(c.Floor[0]);
-                Vector3 outward = isle.transform.TransformDirection(new Vector3(c.Inward.x, 0f, c.Inward.y));
-                Vector3 inward = outward.normalized;
+                Vector3 inwardWorld = isle.transform.TransformDirection(new Vector3(c.Inward.x, 0f, c.Inward.y));
+                Vector3 inward = inwardWorld.normalized;
 
                 yield return Settle(pad + Vector3.up * 1.5f);
                 float feet = Mathf.Abs(_mover.transform.position.y - 1.05f - pad.y); // the body's centre sits at 1.05 m, so minus that is the feet
@@ -134,10 +134,10 @@ namespace Prinodex.Player
                 // A sample of the faces: the first three peaks of each.
                 foreach (Vector4 peak in mountain.Peaks.Take(3))
                 {
-                    Vector2 r = mountain.Centre + new Vector2(peak.x, peak.y) * mountain.Radius;
+                    Vector2 peakCentre = mountain.Centre + new Vector2(peak.x, peak.y) * mountain.Radius;
                     float reach = peak.z * mountain.Radius;
                     float angle = (float)random.NextDouble() * Mathf.PI * 2f;
-                    Vector2 p = r + new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * reach * 0.75f;
+                    Vector2 p = peakCentre + new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * reach * 0.75f;
                     Vector3 high = isle.transform.TransformPoint(new Vector3(p.x, 0f, p.y));
                     high.y = isle.GroundHeight(high) + 2f;
                     float foot = isle.GroundHeight(isle.transform.TransformPoint(new Vector3(mountain.Centre.x + Mathf.Cos(angle) * mountain.Radius * 1.25f, 0f, mountain.Centre.y + Mathf.Sin(angle) * mountain.Radius * 1.25f)));
@@ -146,12 +146,12 @@ namespace Prinodex.Player
                     _mover.ServerTeleport(high);
                     yield return new WaitForSeconds(0.5f);
 
-                    float motion = 0f, stopAt = Time.time + 12f; Vector3 lastPosition = _mover.transform.position;
-                    while (Time.time < stopAt && motion < 1f)
+                    float stillFor = 0f, stopAt = Time.time + 12f; Vector3 lastPosition = _mover.transform.position;
+                    while (Time.time < stopAt && stillFor < 1f)
                     {
                         yield return null;
                         Vector3 now = _mover.transform.position;
-                        motion = _mover.SimGrounded && (now - lastPosition).magnitude < 0.3f * Time.deltaTime ? motion + Time.deltaTime : 0f;
+                        stillFor = _mover.SimGrounded && (now - lastPosition).magnitude < 0.3f * Time.deltaTime ? stillFor + Time.deltaTime : 0f;
                         lastPosition = now;
                     }
 
@@ -164,32 +164,32 @@ namespace Prinodex.Player
                     if (restHeight - foot > 12f) stoppedHigh++;
                     if (standingOn > 48.5f && _mover.SimGrounded && !_mover.SimWedged) onSteep++;
                     if (_mover.SimWedged) wedged++;
-                    lines.Add($"m{m + 1}: from {high.y - foot:F0} m up to {restHeight - foot:F0} m up, rest slope {slope:F0}° (the ground's mesh {standingOn:F0}°), slid {Vector3.Distance(high, rest):F0} m{(motion < 1f ? " (still moving)" : "")}");
+                    lines.Add($"m{m + 1}: from {high.y - foot:F0} m up to {restHeight - foot:F0} m up, rest slope {slope:F0}° (the ground's mesh {standingOn:F0}°), slid {Vector3.Distance(high, rest):F0} m{(stillFor < 1f ? " (still moving)" : "")}");
                 }
             }
 
             foreach (string line in lines) Debug.Log($"[Prinodex] ISLE info slide {line}");
-            Report($"mountains: {drops} drops on the faces, {stoppedHigh} came to rest over 12 m above the foot, {onSteep} standing on ground over {45.5f:0}° (besides {wedged} wedged in a gully)", onSteep == 0);
+            Report($"mountains: {drops} drops on the faces, {stoppedHigh} came to rest over 12 m above the foot, {onSteep} standing on ground over {PlayerMover.WalkableSlope:0}° (besides {wedged} wedged in a gully)", onSteep == 0);
 
             // The ruins: pieces standing on nothing (the height under their lowest corners).
             List<string> floating = new List<string>();
             foreach (Transform piece in isle.RuinPieces)
             {
                 if (piece == null) continue;
-                Collider their = piece.GetComponent<Collider>();
-                Bounds box = their != null ? their.bounds : new Bounds(piece.position, Vector3.one * 0.2f);
-                float mostest = float.MaxValue;
+                Collider pieceCollider = piece.GetComponent<Collider>();
+                Bounds box = pieceCollider != null ? pieceCollider.bounds : new Bounds(piece.position, Vector3.one * 0.2f);
+                float lowest = float.MaxValue;
                 Vector3 halves = box.extents * 0.8f;
                 foreach ((float across, float along) in new[] { (0f, 0f), (-1f, -1f), (1f, -1f), (-1f, 1f), (1f, 1f) })
                 {
                     Vector3 point = new Vector3(box.center.x + across * halves.x, box.min.y, box.center.z + along * halves.z);
                     float height = point.y - isle.GroundHeight(point);
                     // Something built can be the only thing under a piece.
-                    if (Physics.Raycast(point + Vector3.up * 0.2f, Vector3.down, out RaycastHit below, 3f, ~0, QueryTriggerInteraction.Ignore) && below.collider != their)
+                    if (Physics.Raycast(point + Vector3.up * 0.2f, Vector3.down, out RaycastHit below, 3f, ~0, QueryTriggerInteraction.Ignore) && below.collider != pieceCollider)
                         height = Mathf.Min(height, below.distance - 0.2f);
-                    mostest = Mathf.Min(mostest, height);
+                    lowest = Mathf.Min(lowest, height);
                 }
-                if (mostest > 0.45f) floating.Add($"{piece.name} {mostest:F2} m");
+                if (lowest > 0.45f) floating.Add($"{piece.name} {lowest:F2} m");
             }
             Report($"ruins: {isle.RuinPieces.Count} pieces, {floating.Count} not standing on anything{(floating.Count > 0 ? " (" + string.Join(", ", floating.Take(6)) + ")" : "")}", floating.Count == 0);
 
@@ -300,8 +300,8 @@ namespace Prinodex.Player
             }
 
             // A long fall: far above the start, far enough to flail, and survived.
-            Vector3 minus = start + Vector3.up * 200f;
-            _mover.ServerTeleport(minus);
+            Vector3 above = start + Vector3.up * 200f;
+            _mover.ServerTeleport(above);
             bool flailed = false;
             float t = 0f;
             while (t < 6f && !flailed) { yield return new WaitForSeconds(0.1f); flailed = _mover.Flailing; t += 0.1f; }

@@ -102,9 +102,9 @@ namespace Prinodex.Player
             // The tiers, one column apiece.
             float left = rail + 320 * s;
             MenuStyle.Fill(new Rect(left - 15 * s, top, 1f * s, panel.yMax - top - 30 * s), new Color(1, 1, 1, 0.12f));
-            var tree0 = Knowledge.TreeOf(_tree);
+            var shownTree = Knowledge.TreeOf(_tree);
             MenuStyle.Shadowed(new Rect(left, top - 4 * s, 900 * s, 30 * s),
-                $"{tree0.Name}: {tree0.About}  You have {_knowledge.Points(_tree)} knowledge here.",
+                $"{shownTree.Name}: {shownTree.About}  You have {_knowledge.Points(_tree)} knowledge here.",
                 MenuStyle.Small, 1f * s, new Color(1f, 1f, 1f, 0.7f));
             const float columnGap = 10f;
             float colW = 232f * s;

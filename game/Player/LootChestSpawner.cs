@@ -90,7 +90,7 @@ namespace Prinodex.Player
                 foreach (var saved in JsonUtility.FromJson<SavedChests>(System.IO.File.ReadAllText(SavePath)).Islands)
                 {
                     var memory = new Memory();
-                    foreach (var at in saved.BackAt) memory.Refills.Add((float)(at - _clock));
+                    foreach (var at in saved.BackAt) memory.Refills.Add(at - _clock);
                     if (saved.Kept != null) memory.Kept.AddRange(saved.Kept);
                     _memories[saved.Island] = memory;
                 }
@@ -128,13 +128,13 @@ namespace Prinodex.Player
             var saved = new SavedChests();
             foreach (var (island, memory) in _memories)
             {
-                var out_ = new SavedIsland { Island = island };
-                foreach (float at in memory.Refills) out_.BackAt.Add(_clock + (long)at);
-                for (int i = 0; i < standing.GetValueOrDefault(island); i++) out_.BackAt.Add(_clock + (long)(Time.time + 600f));
-                out_.Kept.AddRange(memory.Kept);
+                var savedIsland = new SavedIsland { Island = island };
+                foreach (float at in memory.Refills) savedIsland.BackAt.Add(_clock + (long)at);
+                for (int i = 0; i < standing.GetValueOrDefault(island); i++) savedIsland.BackAt.Add(_clock + (long)(Time.time + 600f));
+                savedIsland.Kept.AddRange(memory.Kept);
                 foreach (LootChestSpawner instance in Running)
-                    if (instance.name == island) out_.Kept.AddRange(instance.Untouched());
-                if (out_.BackAt.Count > 0 || out_.Kept.Count > 0) saved.Islands.Add(out_);
+                    if (instance.name == island) savedIsland.Kept.AddRange(instance.Untouched());
+                if (savedIsland.BackAt.Count > 0 || savedIsland.Kept.Count > 0) saved.Islands.Add(savedIsland);
             }
             try
             {

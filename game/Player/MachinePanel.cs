@@ -127,13 +127,13 @@ namespace Prinodex.Player
                 1 * s, MenuStyle.Dim);
 
             float cell = 52 * s;
-            Rect grid = new Rect(box.x + 30 * s, box.y + 120 * s, 10 * cell, 8 * cell);
+            Rect grid = new Rect(box.x + 30 * s, box.y + 120 * s, Bag.Width * cell, Bag.Height * cell);
             Vector2 cursor = Event.current.mousePosition;
 
             MenuStyle.Shadowed(new Rect(grid.x, grid.y - 36 * s, grid.width, 30 * s), "Your bag", MenuStyle.Label, 1 * s, MenuStyle.Accent);
             MenuStyle.Fill(new Rect(grid.x - 2, grid.y - 2, grid.width + 4, grid.height + 4), new Color(MenuStyle.Accent.r, MenuStyle.Accent.g, MenuStyle.Accent.b, 0.35f));
-            for (int y = 0; y < 8; y++)
-                for (int x = 0; x < 10; x++)
+            for (int y = 0; y < Bag.Height; y++)
+                for (int x = 0; x < Bag.Width; x++)
                     MenuStyle.Fill(new Rect(grid.x + x * cell + 1, grid.y + y * cell + 1, cell - 2, cell - 2), new Color(1, 1, 1, 0.05f));
 
             string hint = "";

@@ -25,7 +25,7 @@ namespace Prinodex.Player
             StationLooks.Build(StationLooks.Kind.PartCrafter, transform, _materials, seed: 0);
 
         /// The bench a player is at, or null.
-        public static PartCrafterStation Near(Vector3 at, float reach = 4f)
+        public static PartCrafterStation Near(Vector3 at, float reach = Prinodex.Combat.Recipes.StationReach)
         {
             PartCrafterStation nearest = null;
             var best = reach;

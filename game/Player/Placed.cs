@@ -53,8 +53,8 @@ namespace Prinodex.Player
         {
             if (!IsServerStarted || Time.time < _nextOwnerCheck) return;
             _nextOwnerCheck = Time.time + 2f;
-            var afloat = Crews.AwayOr(Owner, -1);
-            if (_ownerClient.Value != afloat) _ownerClient.Value = afloat;
+            var current = Crews.AwayOr(Owner, -1);
+            if (_ownerClient.Value != current) _ownerClient.Value = current;
         }
 
         /// Whether a connection may use it: its owner's character, or their crew. Built into

@@ -226,9 +226,9 @@ namespace Prinodex.Player
                     Crew = placed.GetComponent<CrewChest>()?.Crew ?? 0
                 };
 
-                var has = placed.GetComponent<ItemContainer>();
-                if (has != null)
-                    foreach (var stack in has.Stacks)
+                var container = placed.GetComponent<ItemContainer>();
+                if (container != null)
+                    foreach (var stack in container.Stacks)
                         data.Stacks.Add(new SavedStack { Item = stack.Item, Amount = stack.Amount, X = stack.X, Y = stack.Y, Turned = stack.Turned });
 
                 cargo.Add(new PartPlacement
@@ -340,8 +340,8 @@ namespace Prinodex.Player
                 var made = Spawn(saved.Item, saved.Position, saved.Yaw, new Character(saved.Owner, saved.Character), saved.Id);
                 if (made != null)
                 {
-                    var has = made.GetComponent<ItemContainer>();
-                    if (has != null) has.ServerRestore(saved.Stacks);
+                    var container = made.GetComponent<ItemContainer>();
+                    if (container != null) container.ServerRestore(saved.Stacks);
                 }
 
                 made?.GetComponent<CrewChest>()?.ServerSetCrew(saved.Crew);
@@ -377,7 +377,7 @@ namespace Prinodex.Player
                 float left = System.DateTime.TryParse(saved.GoneAt, null,
                     System.Globalization.DateTimeStyles.RoundtripKind, out var when)
                     ? (float)(when - System.DateTime.UtcNow).TotalSeconds : 0f;
-                var pack = LootChest.ServerRestorePack(saved.Position, saved.Yaw, saved.Stacks, Mathf.Min(left, 1800f));
+                var pack = LootChest.ServerRestorePack(saved.Position, saved.Yaw, saved.Stacks, Mathf.Min(left, LootChest.PackSeconds));
                 if (pack != null) packs++;
             }
 
@@ -430,8 +430,8 @@ namespace Prinodex.Player
             foreach (var p in Placed.All)
             {
                 s = s * 31 + p.WorldId;
-                var has = p.GetComponent<ItemContainer>();
-                if (has != null) s = s * 31 + has.Version;
+                var container = p.GetComponent<ItemContainer>();
+                if (container != null) s = s * 31 + container.Version;
             }
             foreach (var pack in LootChest.Packs)
                 if (pack != null) s = s * 31 + pack.GetComponent<ItemContainer>().Version + 1;

@@ -85,7 +85,7 @@ public sealed class PlayerBodyIK : MonoBehaviour {
 
     _look = Mathf.MoveTowards(_look, Look, dt * 3f);
     if (_look > 0.001f) {
-      _animator.SetLookAtWeight(_look, 0.25f, 0.85f, 1f, FootRay);
+      _animator.SetLookAtWeight(_look, 0.25f, 0.85f, 1f, 0.6f);
       _animator.SetLookAtPosition(LookPoint);
     }
 

@@ -154,8 +154,7 @@ namespace Prinodex.Player
                         b: p.type == AnimatorControllerParameterType.Bool && animator.GetBool(p.nameHash),
                         i: p.type == AnimatorControllerParameterType.Int ? animator.GetInteger(p.nameHash) : 0)).ToArray()
                 : System.Array.Empty<(AnimatorControllerParameter p, float f, bool b, int i)>();
-            var newAvatar = BuildAvatar();
-            animator.avatar = newAvatar;
+            animator.avatar = BuildAvatar();
             animator.Rebind();
             foreach (var (p, f, b, i) in saved)
             {

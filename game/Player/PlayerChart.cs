@@ -86,7 +86,7 @@ namespace Prinodex.Player
         private void Update()
         {
             if (!IsServerStarted || Time.time < _nextCheck) return;
-            _nextCheck = Time.time + 1f;
+            _nextCheck = Time.time + CheckEvery;
             ServerCheck();
         }
 

@@ -133,8 +133,8 @@ namespace Prinodex.Player
             text = Clean(text);
             if (text.Length == 0 || channel == Channel.Note) return 0;
 
-            string characterId = CharacterService.OwnerOf(Owner);
-            if (Admins.IsMuted(characterId))
+            string playerId = CharacterService.OwnerOf(Owner);
+            if (Admins.IsMuted(playerId))
             {
                 _muted.Value = true;
                 Note("You're muted on this server: nobody hears you.");
@@ -168,7 +168,7 @@ namespace Prinodex.Player
                 reached++;
             }
 
-            string entry = $"[{(channel == Channel.Crew ? "crew" : "near")}] {name} (player {OwnerId}, id {characterId}): {text}";
+            string entry = $"[{(channel == Channel.Crew ? "crew" : "near")}] {name} (player {OwnerId}, id {playerId}): {text}";
             Debug.Log($"[Prinodex] Chat: {entry}");
             Admins.Record(entry, "chat.log");
             return reached;
@@ -180,8 +180,8 @@ namespace Prinodex.Player
         /// and tells them.</summary>
         public void ServerSetMuted(bool muted)
         {
-            string characterId = CharacterService.OwnerOf(Owner);
-            if (muted) Admins.Mute(characterId); else Admins.Unmute(characterId);
+            string playerId = CharacterService.OwnerOf(Owner);
+            if (muted) Admins.Mute(playerId); else Admins.Unmute(playerId);
             _muted.Value = muted;
             Note(muted ? "An admin has muted you: nobody hears your chat."
                        : "An admin has unmuted you.");

@@ -74,7 +74,7 @@ namespace Prinodex.Player
         public bool AtStationFor(Kind kind) => kind switch
         {
             Kind.Crafting => true,
-            Kind.PartCrafter => PartCrafterStation.Near(transform.position, 4f) != null,
+            Kind.PartCrafter => PartCrafterStation.Near(transform.position, StationReach) != null,
             Kind.Cooking or Kind.Meal => AtCookingPot(transform.position),
             _ => false,
         };
@@ -82,8 +82,8 @@ namespace Prinodex.Player
         /// <summary>A lit campfire or a stove within reach of <paramref name="at"/>.</summary>
         public static bool AtCookingPot(Vector3 at)
         {
-            return Campfire.NearestLit(at, 4f) != null
-                   || ShipFurniture.All.Any(f => f.Part.Type == "stove" && Vector3.Distance(f.transform.position, at) <= 4f);
+            return Campfire.NearestLit(at, CookingReach) != null
+                   || ShipFurniture.All.Any(f => f.Part.Type == "stove" && Vector3.Distance(f.transform.position, at) <= CookingReach);
         }
 
         /// <summary>Client echo of _recipe for the UI and animation; null when idle.</summary>
@@ -110,10 +110,10 @@ namespace Prinodex.Player
                 int inQueue = 0;
                 foreach (var o in _queue)
                 {
-                    var r2 = Recipes.Get(o.Recipe);
-                    if (r2 == null) continue;
-                    foreach (var (i2, a2) in r2.Inputs)
-                        if (i2 == item) inQueue += a2 * o.Count;
+                    var queued = Recipes.Get(o.Recipe);
+                    if (queued == null) continue;
+                    foreach (var (queuedItem, queuedAmount) in queued.Inputs)
+                        if (queuedItem == item) inQueue += queuedAmount * o.Count;
                 }
                 most = Mathf.Min(most, Mathf.Max(0, _inventory.Count(item) - inQueue) / amount);
             }
@@ -126,8 +126,8 @@ namespace Prinodex.Player
         public bool CanMake(Recipe recipe, int count, out string why)
         {
             why = null;
-            string idea = Locked(recipe);
-            if (idea != null) why = $"It {idea}: read data disks from chests and spend the knowledge ({Controls.Name(Act.Knowledge)}).";
+            string locked = Locked(recipe);
+            if (locked != null) why = $"It {locked}: read data disks from chests and spend the knowledge ({Controls.Name(Act.Knowledge)}).";
             else if (!AtStationFor(recipe.Kind))
                 why = recipe.Kind switch
                 {
@@ -268,7 +268,7 @@ namespace Prinodex.Player
                     float seconds = Mathf.Clamp(saved.MakingLeft, 0f, recipe.Seconds);
                     _doneTick.Value = TimeManager.Tick + (uint) Mathf.CeilToInt(seconds / (float) TimeManager.TickDelta);
                     uint span = (uint) Mathf.CeilToInt(recipe.Seconds * Skills.Faster(LevelFor(recipe)) / (float) TimeManager.TickDelta);
-                    _startTick.Value = (uint) (_doneTick.Value > span ? _doneTick.Value - span : 0);
+                    _startTick.Value = _doneTick.Value > span ? _doneTick.Value - span : 0;
                     _recipe.Value = recipe.Id;
                 }
             }

@@ -24,9 +24,9 @@ namespace Prinodex.Player
         /// <summary>At work salvaging a tree: the shared bar shows it (hold the gather key, release to stop).</summary>
         public static bool Salvaging(out float progress, out string label)
         {
-            var ship = _salvageProgress < 0f;
-            progress = ship ? ShipRepairing.Progress : _salvageProgress;
-            label = ship ? "Mending the ship" : _salvageLabel;
+            var forShip = _salvageProgress < 0f;
+            progress = forShip ? ShipRepairing.Progress : _salvageProgress;
+            label = forShip ? "Mending the forShip" : _salvageLabel;
             return progress >= 0f;
         }
 
@@ -106,11 +106,11 @@ namespace Prinodex.Player
             if (Controls.Pressed(Act.Eat) && CanEat(out var food)) _inventory.RequestEat(food);
 
             // The hotbar keys: food eats what is held, anything else takes it out for placing.
-            var emotes = new[] { Act.HotbarSlot6, Act.HotbarSlot7, Act.HotbarSlot8 };
-            for (int slot = 0; slot < emotes.Length; slot++)
+            var hotbarKeys = new[] { Act.HotbarSlot6, Act.HotbarSlot7, Act.HotbarSlot8 };
+            for (int slot = 0; slot < hotbarKeys.Length; slot++)
             {
                 var id = _inventory.Hotbar(slot);
-                if (id == null || !Controls.Pressed(emotes[slot]) || _inventory.Count(id) == 0) continue;
+                if (id == null || !Controls.Pressed(hotbarKeys[slot]) || _inventory.Count(id) == 0) continue;
                 if (Items.TryGetFood(id, out var eats)) { if (CanEat(out var _)) _inventory.RequestEat(id); }
                 else GetComponent<PlayerPlacing>()?.Toggle(id);
             }
@@ -152,7 +152,7 @@ namespace Prinodex.Player
         public Harvestable NearestHarvestable()
         {
             Harvestable found = null;
-            float nearest = 3f;
+            float nearest = Harvestable.Reach;
             foreach (var h in Harvestable.All)
             {
                 if (h == null || !h.Ready) continue;
@@ -341,14 +341,14 @@ namespace Prinodex.Player
             };
             // The last row: the bag, and the crew, dim while you have none.
             bool bagOpen = InventoryPanel.IsOpen;
-            var mergeRow = new[]
+            var bagRow = new[]
             {
                 new HotbarView.Slot { Key = Short(Act.Bag), Icon = HotbarView.Icon.Bag, Selected = bagOpen },
                 new HotbarView.Slot { Key = Short(Act.Crew), Icon = HotbarView.Icon.Crew,
                     Dim = Crews.Instance == null || Crews.Instance.CrewOf(OwnerId) == 0 },
             };
-            HotbarView.Draw(_vitals.Health, 100f, _vitals.Hunger, 100f, _vitals.IsHungry,
-                new[] { placingRow, weaponRow, mergeRow });
+            HotbarView.Draw(_vitals.Health, VitalsRules.MaxHealth, _vitals.Hunger, VitalsRules.MaxHunger, _vitals.IsHungry,
+                new[] { placingRow, weaponRow, bagRow });
         }
 
         void Bar(Rect rect, float fill, Color colour, string label)

@@ -177,7 +177,7 @@ namespace Prinodex.Player
             foreach (var col in cols) foreach (var row in rows)
             {
                 var point = ground + rotation * new Vector3(col, 0, row);
-                if (!Physics.Raycast(point + Vector3.up * PlacedMaxSlope, Vector3.down, out var hit, 80f, ~0, QueryTriggerInteraction.Ignore))
+                if (!Physics.Raycast(point + Vector3.up * 30f, Vector3.down, out var hit, 80f, ~0, QueryTriggerInteraction.Ignore))
                     return $"There's no ground there for a slipway (it needs about {length}).";
                 if (hit.collider.GetComponentInParent<ShipController>() != null
                     || hit.collider.GetComponentInParent<PlayerMover>() != null
@@ -250,7 +250,7 @@ namespace Prinodex.Player
                 return;
             }
             foreach (var camp in Campfire.All) // a fire per place
-                if (Vector3.Distance(camp.transform.position, hit.point) < 3f)
+                if (Vector3.Distance(camp.transform.position, hit.point) < Campfire.Spacing)
                 {
                     TargetSay(Owner, "There's a campfire there already.");
                     return;
@@ -280,12 +280,12 @@ namespace Prinodex.Player
             return false;
         }
 
-        public int Room(string id, int count) => Bag.Room(_stacks, id, count, 10, 8);
+        public int Room(string id, int count) => Bag.Room(_stacks, id, count, Bag.Width, Bag.Height);
 
         public void AddItem(string id, int count)
         {
             if (!IsServerStarted || count <= 0) return;
-            var left = Bag.Add(_stacks, id, count, ref _nextUid, 10, 8);
+            var left = Bag.Add(_stacks, id, count, ref _nextUid, Bag.Width, Bag.Height);
             Debug.Log($"[Prinodex] Player {OwnerId} got {count - left} {Items.Name(id)} ({Count(id)} now{(left > 0 ? $", {left} didn't fit" : "")}).");
             if (left > 0 && Owner.IsValid)
                 TargetSay(Owner, $"Your bag is full: {left} {Items.Name(id)} left behind.");
@@ -300,11 +300,11 @@ namespace Prinodex.Player
         }
 
         [ServerRpc]
-        public void RequestMove(int uid, int x, int y, bool turned) => Answer(Bag.Move(_stacks, uid, x, y, turned, 10, 8));
+        public void RequestMove(int uid, int x, int y, bool turned) => Answer(Bag.Move(_stacks, uid, x, y, turned, Bag.Width, Bag.Height));
 
         [ServerRpc]
         public void RequestSplit(int uid, int amount, int x, int y, bool turned)
-            => Answer(Bag.Split(_stacks, uid, amount, x, y, turned, ref _nextUid, 10, 8));
+            => Answer(Bag.Split(_stacks, uid, amount, x, y, turned, ref _nextUid, Bag.Width, Bag.Height));
 
         [ServerRpc]
         public void RequestWear(int uid) => Answer(Bag.Wear(_stacks, uid));
@@ -322,7 +322,7 @@ namespace Prinodex.Player
         }
 
         [ServerRpc]
-        public void RequestTidy() => Bag.Tidy(_stacks, 10, 8);
+        public void RequestTidy() => Bag.Tidy(_stacks, Bag.Width, Bag.Height);
 
         /// <summary>Put an item on a hotbar slot (or clear it with null); an item already on
         /// another slot trades places with what was there.</summary>
@@ -675,7 +675,7 @@ namespace Prinodex.Player
         public void RequestTake(ItemContainer container, int uid, int x, int y, bool turned)
         {
             if (!MayReach(container)) return;
-            Answer(Bag.Transfer(container.ServerStacks, uid, _stacks, x, y, turned, ref _nextUid, 10, 8));
+            Answer(Bag.Transfer(container.ServerStacks, uid, _stacks, x, y, turned, ref _nextUid, Bag.Width, Bag.Height));
         }
 
         [ServerRpc]
@@ -694,7 +694,7 @@ namespace Prinodex.Player
                 container.ServerTransferAllIn(_stacks);
                 return;
             }
-            Bag.TransferAll(container.ServerStacks, _stacks, ref _nextUid, 10, 8);
+            Bag.TransferAll(container.ServerStacks, _stacks, ref _nextUid, Bag.Width, Bag.Height);
         }
 
         /// <summary>Everything in the bag's grid goes into the container; worn things stay.</summary>

@@ -391,7 +391,7 @@ namespace Prinodex.Player
                     yield return new WaitForSeconds(1f);   // the camera and the arm settle
                     yield return new WaitForEndOfFrame();
                     var lookCamera = Camera.main != null ? Camera.main.transform : null;
-                    var muzzled = figure != null ? figure.Muzzle : (Vector3?)null;
+                    var muzzled = figure != null ? figure.Muzzle : null;
                     if (lookCamera != null && muzzled != null)
                     {
                         var aim = lookCamera.position + lookCamera.forward * 25f - hand.position;
@@ -402,9 +402,9 @@ namespace Prinodex.Player
                         var eye = animator.GetBoneTransform(HumanBodyBones.Head);
                         if (eye != null)
                         {
-                            var flat = eye.position + body.up * 0.08f + body.forward * 0.09f;   // roughly between the eyes
+                            var betweenEyes = eye.position + body.up * 0.08f + body.forward * 0.09f;   // roughly between the eyes
                             var line = gun.normalized;
-                            var off = Vector3.ProjectOnPlane(flat - hand.position, line).magnitude;
+                            var off = Vector3.ProjectOnPlane(betweenEyes - hand.position, line).magnitude;
                             Report($"pistol at the eye at {pitch:F0}° down: the barrel's line from the eye", off, 0f, 0.2f, "m");
                         }
                         // What the gun does to the torso: the spine's lean, and the gun's pitch.

@@ -142,31 +142,31 @@ namespace Prinodex.Player
             foreach (var (rend, original) in _renderers)
             {
                 if (rend == null) continue;
-                Material[] worndMats = (Material[])original.Clone();
+                Material[] materials = (Material[])original.Clone();
                 bool dirty = false;
-                for (int m = 0; m < worndMats.Length; m++)
+                for (int m = 0; m < materials.Length; m++)
                 {
-                    var mat = worndMats[m];
+                    var mat = materials[m];
                     if (mat == null) continue;
                     if (System.Array.IndexOf(_skinMaterials, mat) >= 0)
-                    { worndMats[m] = Tinted(mat, skin); dirty = true; continue; }
+                    { materials[m] = Tinted(mat, skin); dirty = true; continue; }
                     // The lids take the skin tone, shaded.
                     if (_lidMaterials != null && System.Array.IndexOf(_lidMaterials, mat) >= 0)
-                    { worndMats[m] = Tinted(mat, skin * LidShade); dirty = true; continue; }
+                    { materials[m] = Tinted(mat, skin * LidShade); dirty = true; continue; }
                     if (System.Array.IndexOf(_hairMaterials, mat) >= 0)
-                    { worndMats[m] = Tinted(mat, hair); dirty = true; continue; }
+                    { materials[m] = Tinted(mat, hair); dirty = true; continue; }
                     if (_outfitMaterials != null && _outfitMaterials.Length > 0)
                     {
                         int slot = System.Array.IndexOf(_outfitSlots, mat);
                         if (slot >= 0)
                         {
-                            worndMats[m] = _outfitMaterials[Mathf.Min(slot * 2 + look.Colourway,
+                            materials[m] = _outfitMaterials[Mathf.Min(slot * 2 + look.Colourway,
                                 _outfitMaterials.Length - 1)];
                             dirty = true;
                         }
                     }
                 }
-                if (dirty) rend.sharedMaterials = worndMats;
+                if (dirty) rend.sharedMaterials = materials;
             }
         }
 

@@ -36,9 +36,9 @@ namespace Prinodex.Player
                 {
                     Vector3 moved = frame.position - _probeLastShip;
                     float shipSpeed = moved.magnitude / dt;
-                    if (_probeShip > 1.5f && (shipSpeed < GlidePitchLevel * _probeShip || shipSpeed > 1.8f * _probeShip))
+                    if (_probeShip > 1.5f && (shipSpeed < 0.4f * _probeShip || shipSpeed > 1.8f * _probeShip))
                         _probeJumps++;
-                    _probeShip = Mathf.Lerp(_probeShip, shipSpeed, ThrottleCreep);
+                    _probeShip = Mathf.Lerp(_probeShip, shipSpeed, 0.1f);
                     _probeShipSum += shipSpeed;
                 }
                 _probeLastBody = body;
@@ -127,11 +127,11 @@ namespace Prinodex.Player
             if (fired && Time.unscaledTime - _boostSoundAt > 0.25f && _graphics != null)
             {
                 _boostSoundAt = Time.unscaledTime;
-                Sound.Play("grapple_boost", _graphics.position + Vector3.up * SlipHoldSeconds, 1f, 1f);
+                Sound.Play("grapple_boost", _graphics.position + Vector3.up * 1.2f, 1f, 1f);
             }
 
             // A fired boost kicks harder.
-            if (IsOwner) Kick(fired ? WallPushShare : IndoorEaseIn);
+            if (IsOwner) Kick(fired ? 2.5f : 0.6f);
         }
 
         // A view kick; a weaker one never cuts a stronger one short.
@@ -148,11 +148,11 @@ namespace Prinodex.Player
         private float KickNow()
         {
             float t = Time.time - _kickStart;
-            if (t < 0f || t > 0.35000002f) return 0f;
+            if (t < 0f || t > KickRise + KickFall) return 0f;
 
-            if (t < 0.05f) return _kickStrength * Mathf.SmoothStep(0f, 1f, t / 0.05f);
+            if (t < KickRise) return _kickStrength * Mathf.SmoothStep(0f, 1f, t / KickRise);
 
-            float k = (t - 0.05f) / 0.3f;
+            float k = (t - KickRise) / KickFall;
             return _kickStrength * (1f - k) * (1f - k);
         }
 
@@ -166,7 +166,7 @@ namespace Prinodex.Player
                 Transform t = new GameObject(name).transform;
                 t.SetParent(_graphics, false);
                 t.localPosition = offset;
-                t.localRotation = Quaternion.LookRotation(new Vector3(0f, ZoomRange, 0f) - offset);
+                t.localRotation = Quaternion.LookRotation(new Vector3(0f, 0.2f, 0f) - offset);
             }
             base.OnStartClient();
             Boosted += OnBoosted;
@@ -218,7 +218,7 @@ namespace Prinodex.Player
             {
                 View("Viewpoint 44 Glider Pack Back", new Vector3(0.35f, 1.5f, -1.1f));
                 View("Viewpoint 45 Glider Pack Side", new Vector3(1.3f, 1.35f, -0.5f));
-                View("Viewpoint 43 Glider Pack Run Side Burst", new Vector3(2.2f, SlipHoldSeconds, ZoomRange));
+                View("Viewpoint 43 Glider Pack Run Side Burst", new Vector3(2.2f, 1.2f, 0.2f));
                 _playView = new GameObject("Play Camera (screenshot stand-in)").transform;
                 _glidePlayView = new GameObject("Viewpoint 46 Glide Play Camera").transform;
                 _glideSideView = new GameObject("Viewpoint 47 Glide Side").transform;
@@ -232,22 +232,22 @@ namespace Prinodex.Player
             else if (IsOwner && ScreenshotMode.Active && _graphics != null && !LaunchArgs.Current.IslandLab)
             {
                 View("Viewpoint 23 Player", new Vector3(0.8f, 0.5f, 2.6f));
-                View("Viewpoint 24 Player Side", new Vector3(2.6f, 0.3f, GlidePitchLevel));
+                View("Viewpoint 24 Player Side", new Vector3(2.6f, 0.3f, 0.4f));
                 // First-person views from the camera rig.
                 _playView = new GameObject("Viewpoint 32 Play Camera").transform;
                 _playAimView = new GameObject("Viewpoint 33 Play Camera Aim").transform;
                 _playHudView = new GameObject("Viewpoint 38 Play Camera HUD").transform;
                 if (LaunchArgs.Current.ShipLab)   // the ship lab only
                     _playHoldView = new GameObject("Viewpoint 38 Play Camera HUD Hold Burst").transform;
-                View("Viewpoint 34 Player Aim Side", new Vector3(2.4f, GlidePitchLevel, IndoorEaseIn));
+                View("Viewpoint 34 Player Aim Side", new Vector3(2.4f, 0.4f, 0.6f));
                 // Behind the head, through the neck.
                 Transform behind = new GameObject("Viewpoint 35 Player Neck Back").transform;
                 behind.SetParent(_graphics, false);
                 behind.localPosition = new Vector3(0.15f, GlideChest, -0.75f);
                 behind.localRotation = Quaternion.LookRotation(new Vector3(0f, 0.72f, 0f) - behind.localPosition);
-                View("Viewpoint 37 Player Draw Burst Long", new Vector3(1.9f, ThrottleCreep, 0.5f));
-                View("Viewpoint 39 Player Grapple Burst Long", new Vector3(3.2f, GlideUnfold, -2.2f));
-                View("Viewpoint 40 Player Grapple Behind Burst Long", new Vector3(-2.6f, SlipHoldSeconds, IndoorReach));
+                View("Viewpoint 37 Player Draw Burst Long", new Vector3(1.9f, 0.1f, 0.5f));
+                View("Viewpoint 39 Player Grapple Burst Long", new Vector3(3.2f, 1.1f, -2.2f));
+                View("Viewpoint 40 Player Grapple Behind Burst Long", new Vector3(-2.6f, 1.2f, 2.8f));
                 // Same pose as the neck view.
                 Transform behindNoHead = new GameObject("Viewpoint 36 Player Neck Back No Head").transform;
                 behindNoHead.SetParent(_graphics, false);
@@ -329,12 +329,12 @@ namespace Prinodex.Player
                 {
                     // The pilot's own look: free yaw, pitch within a limited reach.
                     _pilotLookYaw = Mathf.Repeat(_pilotLookYaw + pilot.x + 180f, 360f) - 180f;
-                    _pilotLookPitch = Mathf.Clamp(_pilotLookPitch - pilot.y, -50f, 50f);
+                    _pilotLookPitch = Mathf.Clamp(_pilotLookPitch - pilot.y, -PilotLookPitch, PilotLookPitch);
                 }
                 else
                 {
                     // Letting go, the view comes home: eased off the boat's settled forward, both ways.
-                    float back = 1f - Mathf.Exp(-3f * Time.deltaTime);
+                    float back = 1f - Mathf.Exp(-PilotLookReturn * Time.deltaTime);
                     _pilotLookYaw = Mathf.Lerp(_pilotLookYaw, 0f, back);
                     _pilotLookPitch = Mathf.Lerp(_pilotLookPitch, 0f, back);
                 }
@@ -344,7 +344,7 @@ namespace Prinodex.Player
             float scroll = mouse.scroll.ReadValue().y;
 
             if (Mathf.Abs(scroll) > 0.01f && PilotedShip() == null)            // the geared camera
-                _zoomTarget = Mathf.Clamp(_zoomTarget + Mathf.Sign(scroll) * 0.25f, -1f, 1f);
+                _zoomTarget = Mathf.Clamp(_zoomTarget + Mathf.Sign(scroll) * ZoomStep, -1f, 1f);
 
             Vector2 look = MouseLook(mouse);
             _cameraYawOffset = Mathf.Repeat(_cameraYawOffset + look.x + 180f, 360f) - 180f;   // infinite spin
@@ -385,7 +385,7 @@ namespace Prinodex.Player
             if (!_grappling || _figureGrounded || RopeNext().y < world.y + 0.8f) return false;
             Vector3 ropeDir = Vector3.ProjectOnPlane(RopeNext() - world, Vector3.up);
 
-            bool repeating = Time.time - _climbSeenAt < IndoorEaseIn;
+            bool repeating = Time.time - _climbSeenAt < 0.6f;
 
             foreach (Vector3 dir in new[]
             {
@@ -400,7 +400,7 @@ namespace Prinodex.Player
                 if (!Physics.Raycast(world, dir, out RaycastHit hit, 1.6f, _rayMask, QueryTriggerInteraction.Ignore)) continue;
 
                 // Verticals only.
-                if (Mathf.Abs(hit.normal.y) > IndoorEaseIn) continue;
+                if (Mathf.Abs(hit.normal.y) > 0.6f) continue;
 
                 normal = new Vector3(hit.normal.x, 0f, hit.normal.z).normalized;   // the push-back stays level
                 point = hit.point;
@@ -426,10 +426,10 @@ namespace Prinodex.Player
 
         private void UpdateFlailing(float dt)
         {
-            bool falling = !_figureGrounded && !_grappling && _glideBlend < 0.5f && _curVelocity.y < -15f
+            bool falling = !_figureGrounded && !_grappling && _glideBlend < 0.5f && _curVelocity.y < -FlailSpeed
                 && (_vitals == null || !_vitals.IsDead);   // a fall that killed lands aligned, not limp
             _fastFall = falling ? _fastFall + dt : (_figureGrounded || _grappling || _glideBlend >= 0.5f || _curVelocity.y > -4f ? 0f : _fastFall);
-            Flailing = _fastFall >= 1.5f
+            Flailing = _fastFall >= FlailAfter
                 && (Flailing || !Physics.Raycast(Graphics.position, Vector3.down, FlailClearance, _rayMask, QueryTriggerInteraction.Ignore));
         }
 
@@ -486,18 +486,18 @@ namespace Prinodex.Player
             if (state.Gliding && _graphics != null)
             {
                 Vector3 chest = _graphics.position + _graphics.up * 1.6f;
-                state.LookPoint = chest + FrameRotation * SimGlideNose * GlideFullSpeed + Vector3.up * 4f;
+                state.LookPoint = chest + FrameRotation * SimGlideNose * 25f + Vector3.up * 4f;
                 state.HasLookPoint = true;
             }
             else if (IsOwner && _camera != null)   // the owner looks where the camera aims
             {
-                state.LookPoint = _camera.position + _camera.forward * GlideFullSpeed;
+                state.LookPoint = _camera.position + _camera.forward * 25f;
                 state.HasLookPoint = true;
-                state.AimPitch = Mathf.Clamp((FlailSpeed - _cameraPitch) / GlideRollRate, -1f, 1f);
+                state.AimPitch = Mathf.Clamp((15f - _cameraPitch) / 90f, -1f, 1f);
             }
             else if (_graphics != null)
             {
-                state.LookPoint = _graphics.position + Vector3.up * RaisedAfterShot + _graphics.forward * FlailClearance;   // body-relative ahead
+                state.LookPoint = _graphics.position + Vector3.up * 0.7f + _graphics.forward * 10f;   // body-relative ahead
                 state.HasLookPoint = true;
             }
 
