@@ -48,7 +48,7 @@ namespace Prinodex.Core
         public static int Recommended()
         {
             int memory = SystemInfo.graphicsMemorySize;
-            return memory >= 6000 ? 2 : memory >= 3000 ? Default - 1 : 0;
+            return memory >= 6000 ? Default : memory >= 3000 ? Default - 1 : 0;
         }
 
         private static Preset _current = Presets[Default];

@@ -135,7 +135,7 @@ namespace Prinodex.Core
                     case "-interesttest": if (hasValue) { launch.InterestTest = value; i++; } break;
                     case "-worldtest": launch.WorldTest = true; break;
                     case "-worldonly": if (hasValue) { launch.WorldOnly = value; i++; } break;
-                    case "-spreadtest": if (hasValue && int.TryParse(value, out int sw)) { launch.SpreadTest = sw; i++; } break;
+                    case "-spreadtest": if (hasValue && int.TryParse(value, out int spread)) { launch.SpreadTest = spread; i++; } break;
                     case "-islandtest": launch.IslandLab = launch.IslandTest = true; break;
                     case "-islandonly": if (hasValue) { launch.IslandOnly = value; i++; } break;
                     case "-shiponly": if (hasValue) { launch.ShipOnly = value; i++; } break;

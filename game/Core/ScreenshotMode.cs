@@ -248,17 +248,17 @@ namespace Prinodex.Core
         {
             Controls.PollListen();
             float row = 40 * s;
-            int rows = Controls.Listed.Sum(g => g.Item2.Length + 1);
+            int rows = Controls.Listed.Sum(g => g.Line.Length + 1);
             float height = Mathf.Max(160 * s, Screen.height - y - 170 * s);
             var viewport = new Rect(left, y, 640 * s, height);
             MenuStyle.Fill(viewport, new Color(0, 0, 0, 0.18f));
             _keysScroll = GUI.BeginScrollView(viewport, _keysScroll, new Rect(0, 0, 610 * s, rows * row + 10 * s), false, true, GUIStyle.none, GUI.skin.verticalScrollbar);
             float r = 4 * s;
-            foreach (var (group, rows2) in Controls.Listed)
+            foreach (var (group, lines) in Controls.Listed)
             {
                 MenuStyle.Shadowed(new Rect(10 * s, r, 400 * s, row), group, new GUIStyle(MenuStyle.Small) { alignment = TextAnchor.MiddleLeft }, 1f * s, MenuStyle.Accent);
                 r += row;
-                foreach (var (a, label) in rows2)
+                foreach (var (a, label) in lines)
                 {
                     MenuStyle.Shadowed(new Rect(18 * s, r, 330 * s, row), label, new GUIStyle(MenuStyle.Small) { alignment = TextAnchor.MiddleLeft }, 1f * s);
                     var slot = new Rect(360 * s, r + 4 * s, 230 * s, row - 8 * s);

@@ -106,7 +106,7 @@ namespace Prinodex.Net
         {
             return _instance == null || _instance._store == null
                 ? null
-                : (bool?)(key.Valid && _instance._store.Get(key.Owner, key.Id) != null);
+                : key.Valid && _instance._store.Get(key.Owner, key.Id) != null;
         }
 
         /// <summary>A character has been deleted.</summary>
@@ -178,7 +178,7 @@ namespace Prinodex.Net
         }
 
         /// <summary>
-        /// Where characters.json lives: --data-dir if given; else the build's normal data folder for a
+        /// Where characters.json lives: -datadir if given; else the build's normal data folder for a
         /// server build, or a host-data folder for a host inside the game.
         /// </summary>
         public static string DataFolder()
@@ -317,7 +317,7 @@ namespace Prinodex.Net
             _manager.ServerManager.Broadcast(connection, new CharacterListBroadcast
             {
                 Characters = summaries,
-                Max = 3,
+                Max = CharacterStore.MaxPerPlayer,
                 ServerName = LaunchArgs.Current.ServerName,
                 Error = error,
                 Created = created,
@@ -350,7 +350,7 @@ namespace Prinodex.Net
                 if (at != null) { position = at.position; rotation = at.rotation; }
             }
             var state = record.State;
-            if (state != null && state.Saved && !state.Dead && state.Version >= 3)
+            if (state != null && state.Saved && !state.Dead && state.Version >= CharacterState.PlannedWorldVersion)
             {
                 position = state.Position;
                 rotation = Quaternion.Euler(0f, state.Yaw, 0f);
@@ -411,7 +411,7 @@ namespace Prinodex.Net
                 Play(message.Created != 0 ? message.Created : message.Characters[0].Id);
                 return;
             }
-            // The "-character" flag's name, else a made-up one. Tried a few times at most if the
+            // The "-name" flag's name, else a made-up one. Tried a few times at most if the
             // server refuses.
             if (++_autoTries > 5) return;
             var name = LaunchArgs.Current.CharacterName;

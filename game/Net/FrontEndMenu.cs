@@ -96,7 +96,7 @@ namespace Prinodex.Net
         private ServerEntry _chosen;
         private float _lastClickAt = -1f;   // a second click on the selected row joins, like every list ever
         private bool _adding;
-        private string _addName = "", _addAddress = "", _addPort = 7770.ToString(), _addError;
+        private string _addName = "", _addAddress = "", _addPort = LaunchArgs.DefaultPort.ToString(), _addError;
         private Vector2 _scroll;
 
         // Saved once, with every change: the community list, who is favourite, and who was joined last.
@@ -122,7 +122,7 @@ namespace Prinodex.Net
         {
             if (_screen != Screen.Characters && _screen != Screen.Loading) return null;
             var chosen = Characters().FirstOrDefault(c => c.Id == _selected);
-            return chosen.Id > 0 && chosen.HasPlace ? chosen.Place : (Nullable<Vector3>)null;
+            return chosen.Id > 0 && chosen.HasPlace ? chosen.Place : null;
         }
 
         // The server's answers about this account's characters.
@@ -234,7 +234,7 @@ namespace Prinodex.Net
         private void DrawCharacterList(float left, float y, float s, CharacterListBroadcast? list)
         {
             var characters = Characters();
-            var max = list?.Max ?? 3;
+            var max = list?.Max ?? CharacterStore.MaxPerPlayer;
             for (var i = 0; i < max; i++)
             {
                 var r = new Rect(left, y + i * 64 * s, 560 * s, 56 * s);
@@ -270,7 +270,7 @@ namespace Prinodex.Net
             if (MenuButton(new Rect(left, at, 240 * s, 56 * s), "Play", hasChosen && !_sent, s)) PlayCharacter(_selected);
             if (MenuButton(new Rect(left + 260 * s, at, 240 * s, 56 * s), "Create", characters.Length < max && !_sent, s)) StartCreating();
             if (MenuButton(new Rect(left, at + 62 * s, 240 * s, 56 * s), "Delete", hasChosen && !_sent, s))
-            { var id = _selected; _deleting = id; _deleteTyped = ""; _charactersError = null; }
+            { _deleting = _selected; _deleteTyped = ""; _charactersError = null; }
             if (MenuButton(new Rect(left + 260 * s, at + 62 * s, 240 * s, 56 * s), "Back", true, s)) LeaveServer();
         }
 
@@ -369,14 +369,14 @@ namespace Prinodex.Net
 
                 case CreatorTab.Outfit:
                     Caption(left, gridTop, s, "Outfit");
-                    for (var o = 0; o < 3; o++)
+                    for (var o = 0; o < CharacterLook.Outfits; o++)
                         if (Option(new Rect(left + o * 180 * s, gridTop + 30 * s, 170 * s, 46 * s),
                             CharacterLook.OutfitNames[o], look.Outfit == o, s))
                             look.Outfit = (byte)o;
                     Caption(left, gridTop + 100 * s, s, "Colors");
-                    var pair = new Color[2];
+                    var pair = new Color[CharacterLook.Colourways];
                     for (var i = 0; i < pair.Length; i++)
-                        pair[i] = ColourwaySwatches[Mathf.Min(look.Outfit * 2 + i, ColourwaySwatches.Length - 1)];
+                        pair[i] = ColourwaySwatches[Mathf.Min(look.Outfit * CharacterLook.Colourways + i, ColourwaySwatches.Length - 1)];
                     look.Colourway = (byte)Swatches(left, gridTop + 130 * s, s, look.Colourway, pair,
                         c => c, 64f);
                     if (look.Outfit == 0)
@@ -797,7 +797,7 @@ namespace Prinodex.Net
             // Host or client alike, the character pages follow once connected.
             _awaitingCharacter = true;
             _sent = false;
-            var port = ushort.TryParse(_port, out var p) ? p : (ushort)7770;
+            var port = ushort.TryParse(_port, out var p) ? p : LaunchArgs.DefaultPort;
             _bootstrap.Launch(mode, _address, port);
         }
 
@@ -815,7 +815,7 @@ namespace Prinodex.Net
 
             // Before there is a player, stream the ground where the highlighted character last was, else the spawn.
             ChunkFocus.ViewFrom = _screen == Screen.Hidden || LocalPlayer.Transform != null
-                ? (Vector3?)null
+                ? null
                 : ChosenPlace() ?? FallbackSpawn.Position;
 
             if (_screen == Screen.Title && _sceneAt < 0f)
@@ -918,8 +918,7 @@ namespace Prinodex.Net
 
             if (_screen == Screen.Title)
             {
-                var play = new Rect(left, buttonsTop, 520 * s, 56 * s);
-                if (MenuButton(play, "Play", true, s)) OpenServers();
+                if (MenuButton(new Rect(left, buttonsTop, 520 * s, 56 * s), "Play", true, s)) OpenServers();
                 if (MenuButton(new Rect(left, buttonsTop + 62 * s, 520 * s, 56 * s), "Settings", true, s)) _screen = Screen.Settings;
                 if (MenuButton(new Rect(left, buttonsTop + 124 * s, 520 * s, 56 * s), "Quit", true, s)) Application.Quit();
             }
@@ -961,7 +960,7 @@ namespace Prinodex.Net
             var w = UnityEngine.Screen.width;
             var h = UnityEngine.Screen.height;
 
-            var wash = GUI.color;
+            var was = GUI.color;
             GUI.color = new Color(1f, 1f, 1f, alpha);
             GUI.DrawTexture(new Rect(0, 0, w, h), _loadingSky);
 
@@ -1000,7 +999,7 @@ namespace Prinodex.Net
                 }
             }
 
-            GUI.color = wash;
+            GUI.color = was;
         }
 
         /// <summary>What we're currently waiting on, phrased for someone reading a progress line.</summary>
