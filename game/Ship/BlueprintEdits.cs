@@ -32,9 +32,9 @@ namespace Prinodex.Ship
         {
             error = null;
             if (!InBuildArea(x, z, area)) return Fail("That's outside the build area.", out error);
-            if (y < -2 || y > 2) return Fail($"Levels go from {-2} to {2}.", out error);
+            if (y < ShipBlueprint.MinLevel || y > ShipBlueprint.MaxLevel) return Fail($"Levels go from {ShipBlueprint.MinLevel} to {ShipBlueprint.MaxLevel}.", out error);
             if (blueprint.HasCell(x, y, z)) return Fail("There's already a cell there.", out error);
-            if (blueprint.Cells.Count >= 60) return Fail($"This frame is at its limit of {60} cells.", out error);
+            if (blueprint.Cells.Count >= ShipBlueprint.MaxTotalCells) return Fail($"This frame is at its limit of {ShipBlueprint.MaxTotalCells} cells.", out error);
             if (y == 0)
             {
                 if (blueprint.Cells.FindAll(c => c.Y == 0).Count >= maxCells) return Fail($"The main deck is at its limit of {maxCells} cells.", out error);
@@ -286,7 +286,7 @@ namespace Prinodex.Ship
         public float DragCoefficient = 0.007f;
         public float DragPower = 2.5f;
 
-        // ---- Turning (flight stage F4) ----
+        // ---- Turning ----
         [Header("Turning (flight stage F4)")]
         [Tooltip("The helm is a torque: at full wheel and speed it would hold a ship of the reference mass turning this fast, degrees per second (it builds up and dies away through the angular drag).")]
         public float MaxTurnRate = 12f;
@@ -326,7 +326,7 @@ namespace Prinodex.Ship
         [Tooltip("Ships that sink this low are lost.")]
         public float LostHeight = -150f;
 
-        // ---- Rotation (flight stage F3: a free body, it can capsize) ----
+        // ---- Rotation (a free body, it can capsize) ----
         [Header("Rotation (flight stage F3: a free body, it can capsize)")]
         [Tooltip("Self-righting: the hull's up swings back to the world's up at this × sin(tilt), rad/s², the same for every ship (so a push tips a light ship more but every ship rights alike); nothing exactly upside down. Works while the ship has lift.")]
         public float RightingStrength = 0.8f;
@@ -337,7 +337,7 @@ namespace Prinodex.Ship
         [Tooltip("Random rocking in rough air, degrees/s² per m/s of wind (less for heavier ships).")]
         public float Turbulence = 1.5f;
 
-        // ---- Wind and weight (flight stage F5) ----
+        // ---- Wind and weight ----
         [Header("Wind and weight (flight stage F5)")]
         [Tooltip("Heavy ships feel less wind (the reference's up to 75% less): full wind up to WindLightMass tonnes, the most taken off by WindHeavyMass (our ships weigh about three times the reference's).")]
         public float HeavyWindReduction = 0.75f;

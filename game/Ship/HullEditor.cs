@@ -179,7 +179,7 @@ namespace Prinodex.Ship
 
         private void SetLevel(int level)
         {
-            _level = Mathf.Clamp(level, -2, 2);
+            _level = Mathf.Clamp(level, ShipBlueprint.MinLevel, ShipBlueprint.MaxLevel);
             _slip.PreviewLevel = _level;
             if (_grid != null)
             {
@@ -389,7 +389,7 @@ namespace Prinodex.Ship
 
             _open = false;
             LocalPlayer.InputLocked = false;
-            _slip.PreviewLevel = int.MaxValue;
+            _slip.PreviewLevel = ShipyardSlip.AllLevels;
             _slip.PreviewVisible = false;
             if (toGame) Cursor.lockState = CursorLockMode.Locked;
             if (_grid != null) Destroy(_grid);
@@ -402,8 +402,8 @@ namespace Prinodex.Ship
             _grid.transform.SetParent(transform, false);
 
             var area = _slip.Area;
-            float lengthExtent = area.height * 4f;
-            float beamExtent = area.width * 4f;
+            float lengthExtent = area.height * ShipBlueprint.CellSize;
+            float beamExtent = area.width * ShipBlueprint.CellSize;
 
             void Line(Vector3 localPosition, Vector3 size)
             {
@@ -578,9 +578,9 @@ namespace Prinodex.Ship
                 GUILayout.Label("<b>This slipway is too small for the " + ShipPresets.Designs[_pick].Name.ToLowerInvariant() + ": it needs a large slipway.</b>", bold);
             }
 
-            bool originalCleared = _slip.Working.Cells.Count > 0;
+            bool hasWork = _slip.Working.Cells.Count > 0;
             var berthed = _slip.Berthed;
-            if (originalCleared)
+            if (hasWork)
             {
                 GUILayout.Label("Building this replaces what's on the slipway now.");
             }
@@ -596,11 +596,11 @@ namespace Prinodex.Ship
             }
             GUI.enabled = true;
 
-            if (originalCleared && GUILayout.Button("Keep what I was building"))
+            if (hasWork && GUILayout.Button("Keep what I was building"))
             {
                 ClosePicker();
             }
-            else if (!originalCleared && berthed != null && GUILayout.Button("Edit the berthed ship instead"))
+            else if (!hasWork && berthed != null && GUILayout.Button("Edit the berthed ship instead"))
             {
                 _slip.RequestLoadBerthed(null);
                 _pickWait = Time.unscaledTime + 2f;

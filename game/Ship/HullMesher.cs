@@ -81,7 +81,7 @@ namespace Prinodex.Ship
             LowPolyMesh blockers, LowPolyMesh glass, Result result, int cut)
         {
             var blueprint = shape.Blueprint;
-            float deckThickness = 0.2f;
+            float deckThickness = ShipBlueprint.FloorThickness;
 
             var holes = new Dictionary<(int, int, int), List<Rect>>();
             foreach (var part in blueprint.Parts)
@@ -96,7 +96,7 @@ namespace Prinodex.Ship
             {
                 if (cell.Y > cut) continue;
                 int x = cell.X, y = cell.Y, z = cell.Z;
-                float floor = (float)ShipBlueprint.FloorY(y);
+                float floor = ShipBlueprint.FloorY(y);
                 holes.TryGetValue((x, y, z), out var stairHoles);
                 var f = FloorCorners(shape, x, y, z, floor);
 
@@ -183,7 +183,7 @@ namespace Prinodex.Ship
                     switch (spot)
                     {
                         case FaceSpot.Hull:
-                            Lining(mesh, frame, shape, a, b, floor, floor + 3f - deckThickness,
+                            Lining(mesh, frame, shape, a, b, floor, floor + ShipBlueprint.LevelHeight - deckThickness,
                                 SideNormal(side), kind == FaceKind.Window || kind == FaceKind.Gunport);
                             break;
 
@@ -306,8 +306,8 @@ namespace Prinodex.Ship
                     BeamBetween(frame, outer, outer + rise, 0.1f, FrameWood);
                     BeamBetween(frame, inner + rise, outer + rise, 0.09f, FrameWood);
                     BeamBetween(frame, inner + rise * 0.5f, outer + rise * 0.5f, 0.06f, FrameWood);
-                    foreach (var post in new[] { n, -n })
-                        blockers.Quad(inner, outer, outer + rise, inner + rise, 0, post);
+                    foreach (var face in new[] { n, -n })
+                        blockers.Quad(inner, outer, outer + rise, inner + rise, 0, face);
                 }
             }
         }
@@ -349,7 +349,7 @@ namespace Prinodex.Ship
                 }
 
                 bool alongZ = z1 - z0 >= x1 - x0;
-                float top = (float)blueprint.CeilingOf(cell.X, cell.Y, cell.Z);
+                float top = blueprint.CeilingOf(cell.X, cell.Y, cell.Z);
                 if (region.Count == (x1 - x0 + 1) * (z1 - z0 + 1))
                     PitchedRoof(mesh, frame, shape, cell.Y, x0, z0, x1 + 1, z1 + 1, top, alongZ);
                 else
@@ -374,7 +374,7 @@ namespace Prinodex.Ship
             var c2 = (ridgeB + eave2) * 0.5f;
 
             var along = Mathf.Min(Vector3.Distance(ridgeA, eave1), Vector3.Distance(ridgeB, eave2));
-            float rise = Mathf.Min(along * (shape.Fine ? 0.26f : PortholeHalf), 2.2f);
+            float rise = Mathf.Min(along * (shape.Fine ? 0.26f : PortholeHalf), ShipBlueprint.MaxRidge);
             var ridge1 = c1 + Vector3.up * rise;
             var ridge2 = c2 + Vector3.up * rise;
 
@@ -445,7 +445,7 @@ namespace Prinodex.Ship
             foreach (var side in new[] { g.x == x ? HullSide.Port : HullSide.Starboard, g.z == z ? HullSide.Stern : HullSide.Bow })
             {
                 if (blueprint.IsInset(x, y, z, side))
-                    pos -= SideNormal(side) * 1.4f;
+                    pos -= SideNormal(side) * ShipBlueprint.Walkway;
             }
             return pos;
         }
@@ -515,9 +515,9 @@ namespace Prinodex.Ship
             var (dx, dz) = side.Step();
             var top = ShipBlueprint.FloorY(y + 1);
             if (blueprint.IsEnclosed(x, y, z))
-                top = Mathf.Max(top, (float)blueprint.CeilingOf(x, y, z));
+                top = Mathf.Max(top, blueprint.CeilingOf(x, y, z));
             if (blueprint.IsEnclosed(x + dx, y, z + dz))
-                top = Mathf.Max(top, (float)blueprint.CeilingOf(x + dx, y, z + dz));
+                top = Mathf.Max(top, blueprint.CeilingOf(x + dx, y, z + dz));
             return top;
         }
 
@@ -529,8 +529,8 @@ namespace Prinodex.Ship
             var top = WallTop(blueprint, x, y, z, side);
 
             bool UnderEaves(int cx, int cz) => blueprint.IsPitched(cx, y, cz)
-                && Mathf.Abs((float)blueprint.CeilingOf(cx, y, cz) - top) < 0.01f;
-            return UnderEaves(x, z) || UnderEaves(x + dx, z + dz) ? top : top - 0.2f;
+                && Mathf.Abs(blueprint.CeilingOf(cx, y, cz) - top) < 0.01f;
+            return UnderEaves(x, z) || UnderEaves(x + dx, z + dz) ? top : top - ShipBlueprint.FloorThickness;
         }
 
         // The four floor corners of a cell; on a fine hull's upper levels pulled in where the cabin is inset
@@ -553,7 +553,7 @@ namespace Prinodex.Ship
             bool top = true, bool plainCeiling = false, bool roomFloor = false, Func<int, int> paint = null)
         {
             // The underside hangs a deck's thickness below the top
-            var under = Vector3.down * 0.2f;
+            var under = Vector3.down * ShipBlueprint.FloorThickness;
             int deckBase = roomFloor ? WarmSubmesh : DeckSubmesh;
             if (paint != null) deckBase = paint(deckBase);
             int ceilBase = plainCeiling ? PlasterSubmesh : WarmSubmesh;
@@ -610,7 +610,7 @@ namespace Prinodex.Ship
         private static void SlabEdges(LowPolyMesh mesh, bool fine, Func<(int, int), float, Vector3> corner,
             int x, int z, float top, Func<HullSide, bool> exposed)
         {
-            var under = Vector3.down * 0.2f;
+            var under = Vector3.down * ShipBlueprint.FloorThickness;
             foreach (HullSide side in Enum.GetValues(typeof(HullSide)))
                 if (exposed(side))
                 {
@@ -645,14 +645,14 @@ namespace Prinodex.Ship
             // hull and wide panes on the fine one
             bool helm = kind == FaceKind.Window && wing && outside.z > 0.7f;
             bool hole = kind == FaceKind.Window && wing && !helm && !fine;
-            bool doth = kind == FaceKind.Window && wing && !helm && fine;
+            bool pane = kind == FaceKind.Window && wing && !helm && fine;
             float half = helm ? fine ? FineWheelhouseHalf : WheelhouseHalfWidth
                 : hole ? PortholeHalf
-                : doth ? FineWindowHalf
+                : pane ? FineWindowHalf
                 : OpeningHalfWidth;
-            float sill = helm ? WheelhouseSill : doth ? FineWindowSill : WindowSill;
+            float sill = helm ? WheelhouseSill : pane ? FineWindowSill : WindowSill;
             float head = helm ? fine ? FineWheelhouseTop : WheelhouseTop : hole ? WindowTop
-                : doth ? FineWindowTop : WindowTop;
+                : pane ? FineWindowTop : WindowTop;
             var panels = new List<(float, float, float, float)>();
             bool holeIsIn = kind == FaceKind.Window || kind == FaceKind.Door;
             float left = 0.5f - half / width, right = 0.5f + half / width;
@@ -765,10 +765,10 @@ namespace Prinodex.Ship
                 BeamBetween(frame, At(left, sillV), At(left, headV), 0.12f, FrameWood);
                 BeamBetween(frame, At(right, sillV), At(right, headV), 0.12f, FrameWood);
                 BeamBetween(frame, At(left, headV), At(right, headV), 0.12f, FrameWood);
-                var flook = At(left, 0);
+                var foot = At(left, 0);
                 // Where the door hangs: its foot, the way across it, the wall's normal, its width and height
-                result.Doors.Add((flook, (At(right, 0) - flook).normalized, normal,
-                    Vector3.Distance(flook, At(right, 0)), 2.56f));
+                result.Doors.Add((foot, (At(right, 0) - foot).normalized, normal,
+                    Vector3.Distance(foot, At(right, 0)), 2.56f));
                 return;
             }
 
@@ -1006,7 +1006,7 @@ namespace Prinodex.Ship
                 centre + (right * Mathf.Cos(angle) + up * Mathf.Sin(angle)) * radius;
 
             // The cut's four corners, by their angle from the centre
-            var crests = new[]
+            var corners = new[]
             {
                 (Mathf.Atan2(hh, hw), centre + right * hw + up * hh),
                 (Mathf.PI - Mathf.Atan2(hh, hw), centre - right * hw + up * hh),
@@ -1018,9 +1018,9 @@ namespace Prinodex.Ship
             {
                 float a0 = i * 2f * Mathf.PI / segments, a1 = (i + 1) * 2f * Mathf.PI / segments;
                 mesh.Quad(Circle(a0), Edge(a0), Edge(a1), Circle(a1), fill, outward);
-                foreach (var (angle, crest) in crests)
+                foreach (var (angle, corner) in corners)
                     if (angle > a0 && angle < a1)
-                        mesh.Triangle(Edge(a0), crest, Edge(a1), fill, outward);
+                        mesh.Triangle(Edge(a0), corner, Edge(a1), fill, outward);
             }
 
             PartMeshes.Ring(frame, centre + outward * (0.04f), outward, radius + 0.03f, 0.08f, segments, FrameIron);
@@ -1040,7 +1040,7 @@ namespace Prinodex.Ship
                 minX = Mathf.Min(minX, c.X); maxX = Mathf.Max(maxX, c.X + 1);
                 minZ = Mathf.Min(minZ, c.Z); maxZ = Mathf.Max(maxZ, c.Z + 1);
             }
-            return new Vector3((minX + maxX) * 0.5f, 0f, (minZ + maxZ) * 0.5f) * 4f;
+            return new Vector3((minX + maxX) * 0.5f, 0f, (minZ + maxZ) * 0.5f) * ShipBlueprint.CellSize;
         }
 
         // How deep the hull's bottom lies at a distance across from the centreline: deepest at the
@@ -1052,8 +1052,8 @@ namespace Prinodex.Ship
             foreach (var cell in blueprint.Cells)
             {
                 if (cell.Y != 0) continue;
-                halfAcross = Mathf.Max(halfAcross, Mathf.Abs(cell.X * 4f - origin.x));
-                halfAcross = Mathf.Max(halfAcross, Mathf.Abs((cell.X + 1) * 4f - origin.x));
+                halfAcross = Mathf.Max(halfAcross, Mathf.Abs(cell.X * ShipBlueprint.CellSize - origin.x));
+                halfAcross = Mathf.Max(halfAcross, Mathf.Abs((cell.X + 1) * ShipBlueprint.CellSize - origin.x));
             }
             float span = Mathf.Abs(across) / Mathf.Max(0.05f, 1f - blueprint.KeelInset);
             float t = halfAcross > 0.01f ? Mathf.Clamp01(span / halfAcross) : 0f;
@@ -1070,8 +1070,8 @@ namespace Prinodex.Ship
             foreach (var cell in blueprint.Cells)
             {
                 if (cell.Y != 0) continue;
-                minZ = Mathf.Min(minZ, cell.Z * 4f - origin.z);
-                maxZ = Mathf.Max(maxZ, (cell.Z + 1) * 4f - origin.z);
+                minZ = Mathf.Min(minZ, cell.Z * ShipBlueprint.CellSize - origin.z);
+                maxZ = Mathf.Max(maxZ, (cell.Z + 1) * ShipBlueprint.CellSize - origin.z);
             }
             float middle = (minZ + maxZ) * 0.5f;
             return blueprint.Sheer * EndShare(z, minZ, maxZ) * (z >= middle ? 1f : 0.65f);
@@ -1091,7 +1091,7 @@ namespace Prinodex.Ship
         // The centre of a cell on the main deck, warped along with a fine hull
         public static Vector3 CellCentre(ShipBlueprint blueprint, int x, int z)
         {
-            var at = new Vector3((x + 0.5f) * 4f, 0, (z + 0.5f) * 4f)
+            var at = new Vector3((x + 0.5f) * ShipBlueprint.CellSize, 0, (z + 0.5f) * ShipBlueprint.CellSize)
                 - GridOrigin(blueprint);
             if (!blueprint.Fine) return at;
 
@@ -1100,8 +1100,8 @@ namespace Prinodex.Ship
             foreach (var cell in blueprint.Cells)
             {
                 if (cell.Y != 0) continue;
-                minZ = Mathf.Min(minZ, cell.Z * 4f - origin.z);
-                maxZ = Mathf.Max(maxZ, (cell.Z + 1) * 4f - origin.z);
+                minZ = Mathf.Min(minZ, cell.Z * ShipBlueprint.CellSize - origin.z);
+                maxZ = Mathf.Max(maxZ, (cell.Z + 1) * ShipBlueprint.CellSize - origin.z);
             }
             return FineWarp(at, minZ, maxZ);
         }
@@ -1138,7 +1138,7 @@ namespace Prinodex.Ship
 
         public static FrameCell CellAt(ShipBlueprint blueprint, Vector3 local)
         {
-            int level = Mathf.FloorToInt((local.y + 0.5f) / 3f);
+            int level = Mathf.FloorToInt((local.y + 0.5f) / ShipBlueprint.LevelHeight);
             bool levelHasCells = blueprint.Cells.Exists(c => c.Y == level);
             FrameCell best = blueprint.Cells[0];
             var bestDistance = float.MaxValue;
@@ -1209,15 +1209,15 @@ namespace Prinodex.Ship
                 if (!shape.Has(x, z - 1)) Side((x, z), (x + 1, z), Vector3.back, cell, HullSide.Stern);
             }
 
-            foreach (var global in corners)
+            foreach (var corner in corners)
             {
                 // A post down each hull corner from deck to keel, with knuckles at its bends
-                var out_ = shape.Outward(global.Item1, global.Item2) * 0.12f;
+                var out_ = shape.Outward(corner.Item1, corner.Item2) * 0.12f;
                 for (int k = 0; k < 3; k++)
-                    BeamBetween(frame, shape.Ring(global.Item1, global.Item2, k) + out_,
-                        shape.Ring(global.Item1, global.Item2, k + 1) + out_, 0.27f, FrameWood);
+                    BeamBetween(frame, shape.Ring(corner.Item1, corner.Item2, k) + out_,
+                        shape.Ring(corner.Item1, corner.Item2, k + 1) + out_, 0.27f, FrameWood);
                 foreach (int k in new[] { 0, 1, 3 })
-                    Knuckle(frame, shape.Ring(global.Item1, global.Item2, k) + out_, 0.255f);
+                    Knuckle(frame, shape.Ring(corner.Item1, corner.Item2, k) + out_, 0.255f);
             }
 
             if (shape.Fine) FineStem(shape, frame);
@@ -1252,17 +1252,17 @@ namespace Prinodex.Ship
                 {
                     var a = shape.Ring(ga.Item1, ga.Item2, i);
                     var b = shape.Ring(gb.Item1, gb.Item2, i);
-                    var bowBelow = shape.Ring(gb.Item1, gb.Item2, i + 1);
-                    var bowAbove = shape.Ring(ga.Item1, ga.Item2, i + 1);
+                    var lowB = shape.Ring(gb.Item1, gb.Item2, i + 1);
+                    var lowA = shape.Ring(ga.Item1, ga.Item2, i + 1);
                     var normal = (outward + (i == 0 ? Vector3.up * Beam : Vector3.down * (Beam + 0.4f * i))).normalized;
 
                     bool copper = tarred && i == 2;
                     var plate = Hash(cell.X * 7 + i, cell.Z * 5 - i, (byte)side + HullSubmeshes);
                     int skin = shape.MaterialSubmesh(cell.X, 0, cell.Z,
                         plate < 0.55f ? HullSubmesh : plate < 0.8f ? WarmSubmesh : PaleSubmesh);
-                    mesh.Quad(a, b, bowBelow, bowAbove, copper ? MetalSubmesh : skin, normal);
-                    if (copper || plated) Rivets(detail, a, b, bowBelow, bowAbove, normal);
-                    else Boards(detail, a, b, bowBelow, bowAbove, normal, i == 0);
+                    mesh.Quad(a, b, lowB, lowA, copper ? MetalSubmesh : skin, normal);
+                    if (copper || plated) Rivets(detail, a, b, lowB, lowA, normal);
+                    else Boards(detail, a, b, lowB, lowA, normal, i == 0);
                 }
 
                 // Wales along the deck edge, the bilge and the keel, gapped around any opening
@@ -1333,7 +1333,7 @@ namespace Prinodex.Ship
 
             // A plain long side is cut into strips so it follows the curve
             int steps = openings.Count == 0 && (side == HullSide.Port || side == HullSide.Starboard) ? FineSteps : 1;
-            var keel = (shape.Top(a.Item1, a.Item2) + shape.Top(b.Item1, b.Item2)) * 0.5f;
+            var deckMiddle = (shape.Top(a.Item1, a.Item2) + shape.Top(b.Item1, b.Item2)) * 0.5f;
             for (int strip = 0; strip < steps; strip++)
             {
                 float lo = (float)strip / steps, hi = (strip + 1f) / steps;
@@ -1349,7 +1349,7 @@ namespace Prinodex.Ship
 
                 // And a fan of deck filling the curve out past the straight edge
                 if (steps > 1)
-                    mesh.Triangle(keel, shape.FineRing(a, b, lo, 0), shape.FineRing(a, b, hi, 0),
+                    mesh.Triangle(deckMiddle, shape.FineRing(a, b, lo, 0), shape.FineRing(a, b, hi, 0),
                         shape.MaterialSubmesh(cell.X, 0, cell.Z, DeckSubmesh), Vector3.up);
             }
             var (openLeft, openRight) = OpeningSpan(shape, a, b);
@@ -1386,9 +1386,9 @@ namespace Prinodex.Ship
                 return y;
             }
 
-            float x = shape.Origin.x / 4f;
-            int minR = Mathf.RoundToInt((shape.MinZ + shape.Origin.z) / 4f);
-            int maxR = Mathf.RoundToInt((shape.MaxZ + shape.Origin.z) / 4f);
+            float x = shape.Origin.x / ShipBlueprint.CellSize;
+            int minR = Mathf.RoundToInt((shape.MinZ + shape.Origin.z) / ShipBlueprint.CellSize);
+            int maxR = Mathf.RoundToInt((shape.MaxZ + shape.Origin.z) / ShipBlueprint.CellSize);
             var out_ = Vector3.down * 0.08f;
             for (int gz = minR; gz < maxR; gz++)
                 BeamBetween(frame, shape.FineKeel(x, gz, Lowest(gz)) + out_,
@@ -1604,9 +1604,9 @@ namespace Prinodex.Ship
                         _materials[(cell.X, cell.Y, cell.Z)] = HullMaterials.Of(cell);
                 }
 
-                const float size = 4f;
+                const float size = ShipBlueprint.CellSize;
                 Origin = GridOrigin(blueprint);
-                Holds = 3f * blueprint.HoldLevels;
+                Holds = ShipBlueprint.LevelHeight * blueprint.HoldLevels;
                 KeelDepth = blueprint.Depth;
                 Depth = Holds + KeelDepth;
                 foreach (var cell in blueprint.Cells)
@@ -1643,14 +1643,14 @@ namespace Prinodex.Ship
 
             // A fine hull's deck point at any grid position
             public Vector3 TopAt(float gx, float gz) =>
-                FineWarp(new Vector3(gx * 4f, 0f, gz * 4f) - Origin, MinZ, MaxZ);
+                FineWarp(new Vector3(gx * ShipBlueprint.CellSize, 0f, gz * ShipBlueprint.CellSize) - Origin, MinZ, MaxZ);
 
             // A fine hull's keel point: narrow, rising toward both ends, and always below the lowest
             // level built over it
             public Vector3 FineKeel(float gx, int gz, int lowest)
             {
                 var p = TopAt(gx, gz);
-                float along = (gz * 4f - Origin.z - MinZ) / Mathf.Max(0.01f, MaxZ - MinZ);
+                float along = (gz * ShipBlueprint.CellSize - Origin.z - MinZ) / Mathf.Max(0.01f, MaxZ - MinZ);
                 float across = HalfWidth > 0.01f ? Mathf.Clamp01(Mathf.Abs(p.x) / HalfWidth) : 0f;
                 float length = MaxZ - MinZ;
                 p.x *= 1f - Mathf.Max(Blueprint.KeelInset, 0.55f);
@@ -1693,7 +1693,7 @@ namespace Prinodex.Ship
             public Vector3 Top(int gx, int gz)
             {
                 if (Fine) return TopAt(gx, gz);
-                var p = new Vector3(gx * 4f, 0f, gz * 4f) - Origin;
+                var p = new Vector3(gx * ShipBlueprint.CellSize, 0f, gz * ShipBlueprint.CellSize) - Origin;
                 if (_bowCorners.Contains((gx, gz)))
                     p.x = Mathf.Lerp(p.x, 0f, Blueprint.BowTaper);
                 else if (_sternCorners.Contains((gx, gz)))

@@ -154,9 +154,9 @@ namespace Prinodex.Ship
                 Name = "Tern", Lines = 1, Depth = 1.8f,
                 BowTaper = 0f, SternTaper = 0f, KeelInset = 0.55f, Sheer = 0.7f, Rocker = 0,
             };
-            for (int y = 0; y < 3; y++)
+            for (int z = 0; z < 3; z++)
             for (int x = 0; x < 2; x++)
-                b.Cells.Add(new FrameCell(x, y, 0) { Roof = y == 1 });
+                b.Cells.Add(new FrameCell(x, z, 0) { Roof = z == 1 });
             b.SetFace(0, 0, 1, HullSide.Stern, FaceKind.Door);
             b.SetFace(1, 0, 1, HullSide.Stern, FaceKind.Window);
             b.SetFace(0, 0, 1, HullSide.Bow, FaceKind.Window);

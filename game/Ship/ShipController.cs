@@ -296,15 +296,15 @@ namespace Prinodex.Ship
         /// reading garbage once the hull leaned.</summary>
         private static float HeadingOf(Quaternion attitude)
         {
-            Vector3 noted = attitude * Vector3.forward;
-            noted.y = 0f;
-            if (noted.sqrMagnitude < 1e-6f)
+            Vector3 forward = attitude * Vector3.forward;
+            forward.y = 0f;
+            if (forward.sqrMagnitude < 1e-6f)
             {
-                noted = attitude * Vector3.down;
-                noted.y = 0f;
-                if (noted.sqrMagnitude < 1e-6f) return 0f;
+                forward = attitude * Vector3.down;
+                forward.y = 0f;
+                if (forward.sqrMagnitude < 1e-6f) return 0f;
             }
-            return Quaternion.LookRotation(noted).eulerAngles.y;
+            return Quaternion.LookRotation(forward).eulerAngles.y;
         }
 
         /// <summary>No-network levers for the test lab, which has no server's worth of authority.</summary>
@@ -552,8 +552,8 @@ namespace Prinodex.Ship
             var stats = _stats;
             float along = _throttle.Value;
             float power = along * (along < 0f ? tuning.ReverseShare : 1f);
-            float invMass = Mathf.Max(0.1f, stats.Mass);
-            var thrust = _attitude * new Vector3(stats.SideThrust, 0f, stats.Thrust) * (power / invMass);
+            float shipMass = Mathf.Max(0.1f, stats.Mass);
+            var thrust = _attitude * new Vector3(stats.SideThrust, 0f, stats.Thrust) * (power / shipMass);
             var relative = Quaternion.Inverse(headingRotation) * (_velocity - wind);
             var air = _velocity - wind;
             float moving = air.magnitude;
@@ -598,8 +598,8 @@ namespace Prinodex.Ship
 
             if (_ropeTorque != Vector3.zero)
             {
-                var paid = SpinWorld(stats, _ropeTorque / Mathf.Max(1f, tuning.RopeMassPerTonne));
-                _spin += Vector3.ClampMagnitude(paid, tuning.MaxRopeSpin) * dt;
+                var ropeSpin = SpinWorld(stats, _ropeTorque / Mathf.Max(1f, tuning.RopeMassPerTonne));
+                _spin += Vector3.ClampMagnitude(ropeSpin, tuning.MaxRopeSpin) * dt;
                 _ropeTorque = Vector3.zero;
             }
 
@@ -607,15 +607,15 @@ namespace Prinodex.Ship
             Rotate(tuning, stats, power, relative, air, (float)worldTime, dt);
             TrackWalls();
             // The way it is leaning, not the direction it is travelling.
-            var noted = _attitude;
+            var lean = _attitude;
 
             var position = transform.position + _velocity * dt;
-            Collide(tuning, ref position, noted);
+            Collide(tuning, ref position, lean);
             if (position.y < tuning.LostHeight) { position.y = tuning.LostHeight; _velocity = Vector3.zero; }
             // The ship goes where its own collider found room for it, along with the lean that
             // keeps its wings out of the water - both set before anything else moves it this
             // tick, so rigidbodies that were standing on the deck come along with it.
-            transform.SetPositionAndRotation(position, noted);
+            transform.SetPositionAndRotation(position, lean);
             // A rigidbody moved straight on the transform is not counted again until a physics
             // step, and ropes read those marks.
             Physics.SyncTransforms();
@@ -665,9 +665,9 @@ namespace Prinodex.Ship
             // And by how heavy the ship is, so the same wheel swing does not turn a river barge
             // and a sailing vessel alike, and by what is left of the steering gear.
             float inertia = Mathf.Clamp(Mathf.Sqrt(tuning.ReferenceMass / mass), 0.5f, 1.3f);
-            float helmLoss = _health != null ? _health.HelmShare : 1f;
+            float helmShare = _health != null ? _health.HelmShare : 1f;
             torque.y += _wheel.Value * tuning.MaxTurnRate * Mathf.Deg2Rad * tuning.AngularDrag
-                        * helm * inertia * Mathf.Max(0.1f, stats.YawInertia) * helmLoss;
+                        * helm * inertia * Mathf.Max(0.1f, stats.YawInertia) * helmShare;
 
             // Expressed in the ship's own frame before being applied, so the correction applies to
             // the world rotation rather than compounding on top of the yaw sequence.
@@ -675,12 +675,12 @@ namespace Prinodex.Ship
 
             // Turbulence rocks the ship in pitch and roll, more the faster the air and the lighter
             // the ship.
-            float ruddered = air.magnitude * WindCurrent.SampleTurbulence(transform.position);
-            if (ruddered > 0.01f)
+            float buffeting = air.magnitude * WindCurrent.SampleTurbulence(transform.position);
+            if (buffeting > 0.01f)
             {
                 float seed = ObjectId * 0.37f;
                 float amplitude = Mathf.Clamp(Mathf.Sqrt(tuning.ReferenceMass / mass), 0.5f, 1.5f)
-                                * ruddered * tuning.Turbulence * Mathf.Deg2Rad;
+                                * buffeting * tuning.Turbulence * Mathf.Deg2Rad;
                 spinChange += _attitude * new Vector3(
                     (Mathf.PerlinNoise(seed, time * 0.7f) * 2f - 1f) * amplitude * 0.6f,
                     0f,

@@ -106,10 +106,10 @@ namespace Prinodex.Ship
 
             var spawns = new List<Transform>();
             // Lowest-level cells first, then the upper levels.
-            foreach (bool wantLowered in new[] { true, false })
+            foreach (bool mainDeck in new[] { true, false })
                 foreach (var cell in blueprint.Cells)
                 {
-                    if ((cell.Y == 0) != wantLowered || cell.Y > cut || partDecks.Contains((cell.X, cell.Y, cell.Z))) continue;
+                    if ((cell.Y == 0) != mainDeck || cell.Y > cut || partDecks.Contains((cell.X, cell.Y, cell.Z))) continue;
                     var spawn = new GameObject($"Deck Spawn {cell.X},{cell.Y},{cell.Z}").transform;
                     spawn.SetParent(built.Root.transform, false);
                     spawn.localPosition = hull.CellCentres[(cell.X, cell.Z)] + Vector3.up * (ShipBlueprint.FloorY(cell.Y) + 1.2f);
@@ -130,7 +130,7 @@ namespace Prinodex.Ship
         {
             var root = new GameObject("Bumpers");
             root.transform.SetParent(parent, false);
-            const float size = 4f;
+            const float size = ShipBlueprint.CellSize;
             var cells = blueprint.Cells.FindAll(c => c.Y == 0);
             var bumpers = new BoxCollider[cells.Count];
             for (int i = 0; i < cells.Count; i++)
@@ -156,8 +156,8 @@ namespace Prinodex.Ship
                 var topY = 0f;
                 for (int level = 1; level <= 2; level++)
                     if (blueprint.HasCell(c.X, level, c.Z)) topY = ShipBlueprint.FloorY(level);
-                int topLevel = Mathf.RoundToInt(topY / 3f);
-                if (blueprint.IsRoofed(c.X, topLevel, c.Z)) topY = blueprint.CeilingOf(c.X, topLevel, c.Z) + (blueprint.IsPitched(c.X, topLevel, c.Z) ? 2.2f : 0f);
+                int topLevel = Mathf.RoundToInt(topY / ShipBlueprint.LevelHeight);
+                if (blueprint.IsRoofed(c.X, topLevel, c.Z)) topY = blueprint.CeilingOf(c.X, topLevel, c.Z) + (blueprint.IsPitched(c.X, topLevel, c.Z) ? ShipBlueprint.MaxRidge : 0f);
                 float bottom = -blueprint.HullDepth;
                 var go = new GameObject($"Bumper {c.X},{c.Z}") { layer = 9 };
                 go.transform.SetParent(root.transform, false);
@@ -189,7 +189,7 @@ namespace Prinodex.Ship
             var meshes = new Dictionary<(float, float), Mesh>();
             for (int i = 0; i < hull.Doors.Count; i++)
             {
-                var (local, outward, span, width, height) = hull.Doors[i];
+                var (local, across, normal, width, height) = hull.Doors[i];
                 var key = (Mathf.Round(width * 100f) / 100f, Mathf.Round(height * 100f) / 100f);
                 if (!meshes.TryGetValue(key, out var mesh))
                 {
@@ -205,13 +205,13 @@ namespace Prinodex.Ship
                 var go = new GameObject("Door");
                 go.transform.SetParent(root, false);
                 go.transform.localPosition = local;
-                go.transform.localRotation = Quaternion.LookRotation(Vector3.Cross(outward, Vector3.up), Vector3.up);
+                go.transform.localRotation = Quaternion.LookRotation(Vector3.Cross(across, Vector3.up), Vector3.up);
                 go.AddComponent<MeshFilter>().sharedMesh = mesh;
                 go.AddComponent<MeshRenderer>().sharedMaterials = materialsList;
                 var solid = go.AddComponent<BoxCollider>();
                 solid.center = new Vector3(width * 0.5f, height * 0.5f, 0f);
                 solid.size = new Vector3(width - 0.12f, height - 0.04f, 0.1f);
-                go.AddComponent<ShipDoor>().Configure(i, outward, span, width);
+                go.AddComponent<ShipDoor>().Configure(i, across, normal, width);
             }
         }
 
@@ -297,10 +297,10 @@ namespace Prinodex.Ship
                 // The collision box for the same edge, from the deck up to the top rail.
                 var staff = new GameObject("Rail").AddComponent<BoxCollider>();
                 staff.transform.SetParent(root.transform, false);
-                var ca = (p0 + p1) * 0.5f;
-                var cw = (postA + postB) * 0.5f;
-                staff.transform.SetLocalPositionAndRotation((ca + cw) * 0.5f - cross * 0.1f, Quaternion.LookRotation(b - a, Vector3.up));
-                staff.size = new Vector3(0.5f, cw.y - ca.y + 0.1f, Vector3.Distance(a, b) + 0.2f);
+                var deckMid = (p0 + p1) * 0.5f;
+                var railMid = (postA + postB) * 0.5f;
+                staff.transform.SetLocalPositionAndRotation((deckMid + railMid) * 0.5f - cross * 0.1f, Quaternion.LookRotation(b - a, Vector3.up));
+                staff.size = new Vector3(0.5f, railMid.y - deckMid.y + 0.1f, Vector3.Distance(a, b) + 0.2f);
             }
             var look = new GameObject("Rail Look");
             look.transform.SetParent(root.transform, false);

@@ -470,8 +470,8 @@ namespace Prinodex.Ship
                 : TimeManager.Tick + 2u < _ready[index] ? "still loading"
                 : MuzzleOf(index) == null ? "no muzzle"
                 : null;
-            IInventory ammo = player != null ? player.GetComponent<IInventory>() : null;
-            if (refusal == null && (ammo == null || !ammo.Take(spec.Ammo, 1)))
+            IInventory inventory = player != null ? player.GetComponent<IInventory>() : null;
+            if (refusal == null && (inventory == null || !inventory.Take(spec.Ammo, 1)))
                 refusal = "no " + Items.Name(spec.Ammo);
             LastRefusal = refusal ?? "";
             if (refusal != null) return refusal;
@@ -614,13 +614,13 @@ namespace Prinodex.Ship
         {
             Spec spec = shot.Spec;
             string what = landing == Landing.Shield ? "a slipway's shield" : collider != null ? collider.name : "nothing";
-            IDamageable body_damage = body != null ? body.Damageable : collider != null ? collider.GetComponentInParent<IDamageable>() : null;
-            if (body_damage != null)
+            IDamageable damageable = body != null ? body.Damageable : collider != null ? collider.GetComponentInParent<IDamageable>() : null;
+            if (damageable != null)
             {
                 // A body struck DIRECTLY by a shot: hurt with the shot's knockback.
                 landing = Landing.Body;
-                what = body_damage.DamageName;
-                body_damage.ApplyDamage(Hit(shot, spec.Direct, point));
+                what = damageable.DamageName;
+                damageable.ApplyDamage(Hit(shot, spec.Direct, point));
             }
             else if (collider != null)
             {

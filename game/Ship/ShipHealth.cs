@@ -394,7 +394,7 @@ namespace Prinodex.Ship
                     _scorch.transform.SetParent(_builder.Root.transform, false);
                 }
                 var hole = share <= 0f;
-                var size = 4f * (hole ? 0.62f : 0.48f);
+                var size = ShipBlueprint.CellSize * (hole ? 0.62f : 0.48f);
                 var random = new System.Random(i * 7919 + 13);
                 
                 for (var j = 0; j < (hole ? 4 : 3); j++)

@@ -1218,7 +1218,7 @@ namespace Prinodex.Ship
             {
                 slip.LabEditWorking(b => BlueprintEdits.PaintCell(b, b.Cells[i].X, b.Cells[i].Y, b.Cells[i].Z, "russet_oak", false, out _));
             }
-            int oakNeeded = oakCells.Length * 8;
+            int oakNeeded = oakCells.Length * HullMaterials.DeckCellCost;
             string shortOf = slip.ServerLaunchPaid(crew, bag, null, out _, out _);
             Report("materials: a rebuild in oak is refused without the oak", shortOf != null && shortOf.Contains("short") && slip.Berthed == berthed ? 1f : 0f, 1f, 1f, "");
             Info("materials: refused with: " + shortOf);

@@ -32,8 +32,8 @@ namespace Prinodex.Ship
             if (_ship == null) return;
             _spin = Mathf.Repeat(_spin + _ship.Throttle * PropellerTurns * 360f * Time.deltaTime, 360f);
             foreach (var propeller in _propellers) propeller.localRotation = Quaternion.Euler(0f, 0f, _spin);
-            // The wheel swings as far as the helm's own swing (ShipParts.ThrottleSwingDegrees).
-            foreach (var wheel in _wheels) wheel.localRotation = Quaternion.Euler(0f, 0f, -_ship.Wheel * ShipParts.ThrottleSwingDegrees);
+            // The wheel swings as far as the helm's own swing (ShipParts.WheelSwingDegrees).
+            foreach (var wheel in _wheels) wheel.localRotation = Quaternion.Euler(0f, 0f, -_ship.Wheel * ShipParts.WheelSwingDegrees);
         }
     }
 }

@@ -154,7 +154,7 @@ namespace Prinodex.Ship
         private static float ChimneyHeight(ShipBlueprint blueprint, PartPlacement part)
         {
             var ceiling = blueprint.CeilingOf(part.X, part.Y, part.Z) - ShipBlueprint.FloorY(part.Y);
-            if (part.Y >= 0 && blueprint.IsRoofed(part.X, part.Y, part.Z)) return ceiling + 2.2f + 0.6f;
+            if (part.Y >= 0 && blueprint.IsRoofed(part.X, part.Y, part.Z)) return ceiling + ShipBlueprint.MaxRidge + 0.6f;
             if (part.Y >= 0 && !blueprint.HasCell(part.X, part.Y + 1, part.Z)) return 2.6f;
             return ceiling;
         }
@@ -249,7 +249,7 @@ namespace Prinodex.Ship
         private const float BoardHeight = 1.14f;
 
         /// <summary>Peak degrees of helm swing to each side (negative east, positive west). Shared with the flight helm so the visual and the turn rate agree.</summary>
-        public const float ThrottleSwingDegrees = 40f;
+        public const float WheelSwingDegrees = 40f;
 
         private static Material[] ConsoleMaterials(Materials m) => new[]
         {
@@ -411,13 +411,13 @@ namespace Prinodex.Ship
             // --- The instruments ---
             // The compass stands above the mast with a rotating card; the four board dials are height,
             // climb, speed and the horizon.
-            var compass = Dial(root, "Compass", new Vector3(0f, 1.44f, .3f), Quaternion.Euler(ThrottleSwingDegrees, 0, 0) * Vector3.forward,
-                Quaternion.Euler(ThrottleSwingDegrees, 0, 0) * Vector3.up, 0.24f, mats, ticks: 0, sweep: 360f,
+            var compass = Dial(root, "Compass", new Vector3(0f, 1.44f, .3f), Quaternion.Euler(40f, 0, 0) * Vector3.forward,
+                Quaternion.Euler(40f, 0, 0) * Vector3.up, 0.24f, mats, ticks: 0, sweep: 360f,
                 extra: mesh => PartMeshes.Box(mesh, new Vector3(0f, 0.24f, -0.03f), new Vector3(0.024f, 0.07f, 0.01f), 4)); // top index
             var card = new LowPolyMesh(mats.Length);
-            void Stroke(float ax, float ahh, float bx, float bhh, int submesh)
-                => PartMeshes.Prism(card, new Vector3(ax, ahh, 0f), new Vector3(bx, bhh, 0f), 0.0085f, 0.0085f, 4, submesh);
-            Vector3 On(float inid, float across, float up) => new Vector3(inid, boardHeight, .2f) + new Vector3(across, 0f, 0f) + boardUp * up - into * 0.040f;
+            void Stroke(float ax, float ay, float bx, float by, int submesh)
+                => PartMeshes.Prism(card, new Vector3(ax, ay, 0f), new Vector3(bx, by, 0f), 0.0085f, 0.0085f, 4, submesh);
+            Vector3 On(float clusterX, float across, float up) => new Vector3(clusterX, boardHeight, .2f) + new Vector3(across, 0f, 0f) + boardUp * up - into * 0.040f;
             for (var i = 0; i < 36; i++)
             {
                 var a = i * 10f * Mathf.Deg2Rad;
@@ -469,17 +469,17 @@ namespace Prinodex.Ship
 
             instruments.HeadingDigits = Counter(compass, "Heading Digits", 3, new Vector3(0f, 0f, -0.02f), mats);
 
-            var gimbal = new LowPolyMesh(mats.Length); // the steering wheel: rim, hub, spokes and handles
-            PartMeshes.Ring(gimbal, Vector3.zero, Vector3.forward, 0.360f, 0.055f, 14, submesh: 0);
-            PartMeshes.Prism(gimbal, new Vector3(0f, 0f, 0.05f), new Vector3(0f, 0f, -0.08f), 0.09f, 0.09f, 8, 2);
+            var wheel = new LowPolyMesh(mats.Length); // the steering wheel: rim, hub, spokes and handles
+            PartMeshes.Ring(wheel, Vector3.zero, Vector3.forward, 0.360f, 0.055f, 14, submesh: 0);
+            PartMeshes.Prism(wheel, new Vector3(0f, 0f, 0.05f), new Vector3(0f, 0f, -0.08f), 0.09f, 0.09f, 8, 2);
             for (var i = 0; i < 8; i++)
             {
                 var a = i * Mathf.PI / 4f;
                 var dir = new Vector3(Mathf.Cos(a), Mathf.Sin(a), 0f);
-                PartMeshes.Prism(gimbal, dir * 0.080f, dir * 0.360f, 0.022f, 0.019f, 5, 1);
-                PartMeshes.Prism(gimbal, dir * 0.360f, dir * 0.460f, 0.027f, 0.033f, 6, 1);
+                PartMeshes.Prism(wheel, dir * 0.080f, dir * 0.360f, 0.022f, 0.019f, 5, 1);
+                PartMeshes.Prism(wheel, dir * 0.360f, dir * 0.460f, 0.027f, 0.033f, 6, 1);
             }
-            MeshPart(root, "Wheel", gimbal, mats, new Vector3(0f, 0.98f, -0.34f));
+            MeshPart(root, "Wheel", wheel, mats, new Vector3(0f, 0.98f, -0.34f));
 
             // Player stands behind the wheel.
             interactPoint = new GameObject("Helm Point").transform;
@@ -536,7 +536,7 @@ namespace Prinodex.Ship
             var offset = new Vector2(part.OffsetX, part.OffsetZ);
             var min = Vector2.Min(new Vector2(w0.x, w0.z), new Vector2(w1.x, w1.z)) + offset;
             var max = Vector2.Max(new Vector2(w0.x, w0.z), new Vector2(w1.x, w1.z)) + offset;
-            var deckSize = 4f;
+            var deckSize = ShipBlueprint.CellSize;
             return Rect.MinMaxRect(Mathf.Clamp01((min.x + half) / deckSize), Mathf.Clamp01((min.y + half) / deckSize), Mathf.Clamp01((max.x + half) / deckSize), Mathf.Clamp01((max.y + half) / deckSize));
         }
 
@@ -599,8 +599,7 @@ namespace Prinodex.Ship
             PartMeshes.Prism(mesh, new Vector3(-0.2f, 0.88f, -0.12f), new Vector3(-0.2f, chimney, -0.12f), 0.08f, 0.08f, 8, 0);
             if (chimney > 3.2f) PartMeshes.Prism(mesh, new Vector3(-0.2f, chimney, -0.12f), new Vector3(-0.2f, chimney + 0.15f, -0.12f), 0.15f, 0.12f, 8, 0); // flared lip at the top
             var go = MeshPart(root, "Stove", mesh, mats, Vector3.zero);
-            var centre = new Vector3(0f, 0.45f, 0f);
-            go.AddComponent<BoxCollider>().center = centre;
+            go.AddComponent<BoxCollider>().center = new Vector3(0f, 0.45f, 0f);
             go.GetComponent<BoxCollider>().size = new Vector3(0.72f, 0.9f, 0.56f);
             var glowGo = new GameObject("Stove Glow");
             glowGo.transform.SetParent(root.transform, false);
@@ -797,7 +796,7 @@ namespace Prinodex.Ship
             var mesh = new LowPolyMesh(3);
             var width = StairWidth(type);
             var run = StairRun(type);
-            const float rise = 3f;
+            const float rise = ShipBlueprint.LevelHeight;
             const float deckSurface = -2f;
             var bottom = new Vector3(0f, 0f, deckSurface);
             var top = new Vector3(0f, rise, deckSurface + run);

@@ -219,7 +219,7 @@ namespace Prinodex.Ship
                 puff.Body.localScale = Vector3.one * Mathf.Max(0.001f, size);
                 puff.Body.position += puff.Drift * Time.deltaTime;
                 puff.Drift *= 1f - Mathf.Min(1f, 2.5f * Time.deltaTime);
-                if (puff.Falls) puff.Drift += Vector3.down * (9.81f * Time.deltaTime);
+                if (puff.Falls) puff.Drift += Vector3.down * (ShipGuns.Gravity * Time.deltaTime);
             }
         }
 

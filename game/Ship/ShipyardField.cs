@@ -301,8 +301,8 @@ namespace Prinodex.Ship
                     var normal = (from + to).normalized;
                     var sideways = Vector3.Cross(to - from, normal).normalized * (LatticeWidth / 2f);
                     var u = from * Radius;
-                    var vUnit = to * Radius;
-                    mesh.Quad(u - sideways, vUnit - sideways, vUnit + sideways, u + sideways, 0, normal);
+                    var v = to * Radius;
+                    mesh.Quad(u - sideways, v - sideways, v + sideways, u + sideways, 0, normal);
                 }
             }
             return mesh.ToMesh("Shipyard Field Seams");

@@ -33,7 +33,7 @@ namespace Prinodex.Ship {
         public static readonly List<ShipyardSlip> All = new List<ShipyardSlip>();
 
         /// <summary>The preview level that shows every level.</summary>
-        public const int OwnerAway = int.MaxValue;
+        public const int AllLevels = int.MaxValue;
 
         [SerializeField] private NetworkObject _shipPrefab;
         [SerializeField] private TextAsset _preset;
@@ -61,14 +61,14 @@ namespace Prinodex.Ship {
         /// <summary>Fires when the slip's size changes.</summary>
         public event Action LargeChanged;
         private ShipBlueprint _working = new ShipBlueprint { Name = "New ship" };
-        private int _previewLevel = int.MaxValue;
+        private int _previewLevel = AllLevels;
         private bool _previewVisible;
 
         /// <summary>The build area in grid cells.</summary>
         public RectInt Area => Large ? BlueprintEdits.LargeBuildArea : BlueprintEdits.BuildArea;
 
         /// <summary>How many cells a design may have here.</summary>
-        public int MaxCells => Large ? 24 : 6;
+        public int MaxCells => Large ? BlueprintEdits.LargeMaxCells : BlueprintEdits.SliceMaxCells;
 
         /// <summary>Server only: makes this a large slip or a normal one.</summary>
         public void ServerSetLarge(bool large) {
@@ -176,7 +176,7 @@ namespace Prinodex.Ship {
         public Vector3 BerthPosition(ShipBlueprint blueprint) => BerthCentre + transform.up * HoldLift(blueprint);
 
         /// <summary>3 m per hold level: what a berthed ship is lifted by. 0 without a blueprint.</summary>
-        public static float HoldLift(ShipBlueprint blueprint) => blueprint == null ? 0 : 3f * blueprint.HoldLevels;
+        public static float HoldLift(ShipBlueprint blueprint) => blueprint == null ? 0 : ShipBlueprint.LevelHeight * blueprint.HoldLevels;
 
         /// <summary>The top level shown on the slip (int.MaxValue for all). Changing it rebuilds the preview.</summary>
         public int PreviewLevel {
@@ -279,7 +279,7 @@ namespace Prinodex.Ship {
         }
 
         /// <summary>Grid coordinates (cell units) to a point on the slipway's deck surface, local to the slipway.</summary>
-        public Vector3 GridToLocal(float x, float z) => new Vector3(x * 4f, 0, z * 4f) + GridOffset;
+        public Vector3 GridToLocal(float x, float z) => new Vector3(x * ShipBlueprint.CellSize, 0, z * ShipBlueprint.CellSize) + GridOffset;
 
         /// <summary>
         /// A point local to the slipway to grid coordinates plus the offset from the cell's
@@ -287,7 +287,7 @@ namespace Prinodex.Ship {
         /// </summary>
         public (int x, int z, Vector2 offset) LocalToGrid(Vector3 local) {
             var p = local - GridOffset;
-            int ix = Mathf.FloorToInt(p.x / 4f), iz = Mathf.FloorToInt(p.z / 4f);
+            int ix = Mathf.FloorToInt(p.x / ShipBlueprint.CellSize), iz = Mathf.FloorToInt(p.z / ShipBlueprint.CellSize);
             var cellCentre = GridToLocal(ix + 0.5f, iz + 0.5f);
             return (ix, iz, new Vector2(local.x - cellCentre.x, local.z - cellCentre.z));
         }
@@ -326,7 +326,7 @@ namespace Prinodex.Ship {
             var holder = new GameObject("Preview").transform;
             holder.SetParent(transform, false);
             holder.localPosition = ShipLocalPosition(shown);
-            ShipGeometry.Build(shown, holder, builder.Materials, builder.RailHeight, false, _candidate != null ? OwnerAway : _previewLevel);
+            ShipGeometry.Build(shown, holder, builder.Materials, builder.RailHeight, false, _candidate != null ? AllLevels : _previewLevel);
             _previewRoot = holder.gameObject;
             _previewRoot.SetActive(_previewVisible);
         }

@@ -64,8 +64,8 @@ namespace Prinodex.Ship
             float withTail = slip != null ? slip.GridToLocal(0, area.yMin).z : -10f;
             float withHead = slip != null ? slip.GridToLocal(0, area.yMax).z : 10f;
             const float BL = -CradleTop; // cradle top, local y
-            float tier = large ? 4.2f : 3f;     // angled bolster offset from the centre line
-            float top = large ? 4.9f : 3.55f;   // stilt offset from the centre line
+            float bolsterX = large ? 4.2f : 3f;     // angled bolster offset from the centre line
+            float stiltX = large ? 4.9f : 3.55f;   // stilt offset from the centre line
             float deckLen = large ? 10.3f : 7.6f;
 
             // Bearers under each keel line, end to end.
@@ -82,11 +82,11 @@ namespace Prinodex.Ship
                 Timber(new Vector3(0f, BL - 0.7f, center), new Vector3(deckLen, 0.45f, 0.5f), Dark);
                 foreach (float x in new[] { -1f, 1f })
                 {
-                    PartMeshes.Box(mesh, new Vector3(tier * x, BL + 0.05f, center),
+                    PartMeshes.Box(mesh, new Vector3(bolsterX * x, BL + 0.05f, center),
                         new Vector3(0.9f, 0.7f, 0.45f), Wood, Quaternion.Euler(0f, 0f, 28f * -x));
-                    PartMeshes.Box(solid, new Vector3(tier * x, BL + 0.05f, center),
+                    PartMeshes.Box(solid, new Vector3(bolsterX * x, BL + 0.05f, center),
                         new Vector3(0.9f, 0.7f, 0.45f), Wood, Quaternion.Euler(0f, 0f, 28f * -x));
-                    Vector3 bottom = new Vector3(top * x, 0f, center);
+                    Vector3 bottom = new Vector3(stiltX * x, 0f, center);
                     Timber(new Vector3(bottom.x, (BL - 0.9f - StiltReach) * 0.5f, center),
                         new Vector3(0.38f, StiltReach + BL - 0.9f, 0.38f), Dark); // long stilt
                     PartMeshes.Box(mesh, new Vector3(bottom.x, BL - 1.15f, center), new Vector3(0.46f, 0.12f, 0.46f), Metal); // iron bands
