@@ -15,8 +15,7 @@ namespace Prinodex.Weather
         private void Start()
         {
             if (Application.isBatchMode) { enabled = false; return; }
-            var renderer = GetComponent<Renderer>();
-            _material = renderer.material;
+            _material = GetComponent<Renderer>().material;
             _map = _material.HasProperty("_BaseColorMap") ? "_BaseColorMap" : "_EmissiveColorMap";
             _offset = _material.GetTextureOffset(_map);
         }

@@ -198,11 +198,11 @@ public sealed class DayNight : MonoBehaviour
             || ScreenshotMode.Active;
 
         // The small moon follows real time.
-        float morning = beginning ? Morning : WorldClock.Fraction;
+        float fraction = beginning ? Morning : WorldClock.Fraction;
         double elapsedSeconds = (DateTime.UtcNow - DateTime.UnixEpoch).TotalSeconds;
 
-        Vector3 sun = SkyPath.Sun(morning);
-        Vector3 moon = SkyPath.Moon(morning);
+        Vector3 sun = SkyPath.Sun(fraction);
+        Vector3 moon = SkyPath.Moon(fraction);
         Vector3 small = SkyPath.SmallMoon(beginning ? 0 : elapsedSeconds);
 
         // Day-ness: 1 in the middle of the day, 0 at night. That
@@ -236,10 +236,10 @@ public sealed class DayNight : MonoBehaviour
 
         // The sky is written at most once a second, unless the time or the cover
         // has moved noticeably since it was last written.
-        if (Time.unscaledTime >= _nextSky || Mathf.Abs(morning - _heldSky) > 0.01f || Mathf.Abs(cover - _heldCover) > 0.03f)
+        if (Time.unscaledTime >= _nextSky || Mathf.Abs(fraction - _heldSky) > 0.01f || Mathf.Abs(cover - _heldCover) > 0.03f)
         {
             _nextSky = Time.unscaledTime + 1f;
-            _heldSky = morning;
+            _heldSky = fraction;
             _heldCover = cover;
 
             // The gradient sky: zenith, horizon and floor, each for this hour and

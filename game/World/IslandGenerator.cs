@@ -722,7 +722,7 @@ public sealed class IslandGenerator :
 				Vector3.up * (dirtRing[index].y - lift);
 
 			builder.Blob(center, new Vector3(radius * 1.2f, radius * 0.5f, radius * 1.2f),
-				random, 0.18f, 3, 4);
+				random, 0.18f, RockLight, RockMid);
 		}
 
 		return builder.ToMesh($"Island {_seed}");
@@ -776,16 +776,16 @@ public sealed class IslandGenerator :
 	{
 		LowPolyMesh mesh = new LowPolyMesh(3);
 		float height = 1.6f + (float)random.NextDouble() * 1.4f;
-		float _width = 0.22f + (float)random.NextDouble() * 0.10f;
+		float width = 0.22f + (float)random.NextDouble() * 0.10f;
 
 		// Trunk: a slim six-sided prism, sinking into the dirt.
 		const int sides = 6;
 		for (int i = 0; i < sides; i++)
 		{
 			float a0 = i * Mathf.PI * 2f / sides, a1 = (i + 1) * Mathf.PI * 2f / sides;
-			Vector3 a = new Vector3(Mathf.Cos(a0), 0, Mathf.Sin(a0)) * _width +
+			Vector3 a = new Vector3(Mathf.Cos(a0), 0, Mathf.Sin(a0)) * width +
 				Vector3.down * 0.4f;
-			Vector3 b = new Vector3(Mathf.Cos(a1), 0, Mathf.Sin(a1)) * _width +
+			Vector3 b = new Vector3(Mathf.Cos(a1), 0, Mathf.Sin(a1)) * width +
 				Vector3.down * 0.4f;
 			Vector3 c = a * 0.75f + Vector3.up * (height + 0.3f);
 			Vector3 d = b * 0.75f + Vector3.up * (height + 0.3f);
@@ -809,7 +809,7 @@ public sealed class IslandGenerator :
 		tree.transform.localRotation =
 			Quaternion.Euler(0f, (float)random.NextDouble() * 360f, 0f);
 		CapsuleCollider capsule = tree.AddComponent<CapsuleCollider>();
-		capsule.radius = _width + 0.05f;
+		capsule.radius = width + 0.05f;
 		capsule.height = height + 0.4f;
 		capsule.center = new Vector3(0f, height * 0.5f - 0.2f, 0f);
 	}

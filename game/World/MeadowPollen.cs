@@ -40,7 +40,7 @@ emission.rateOverTime = _current;
 /// <summary>Over an isle's own ground, with nothing between it and the sky.</summary>
 private bool OverMeadow(Vector3 at)
 {
-int layers = ~((1 << 8) | (1 << 9));
+int layers = ~((1 << Prinodex.Core.Layers.Player) | (1 << Prinodex.Core.Layers.ShipBumper));
 Ray down = new Ray(at + Vector3.up * .5f, Vector3.down);
 if (!Physics.Raycast(down, out RaycastHit ground, _groundWithin, layers, QueryTriggerInteraction.Ignore) ||
 ground.normal.y < .7f || ground.collider.GetComponentInParent<Prinodex.World.Isle.Isle>() == null)

@@ -119,7 +119,7 @@ namespace Prinodex.World
             collision.lifetimeLoss = 1f;
             collision.bounce = 0f;
             // Every layer but 8.
-            collision.collidesWith = ~(1 << 8);
+            collision.collidesWith = ~(1 << Layers.Player);
             collision.enableDynamicColliders = true;
 
             var renderer = go.GetComponent<ParticleSystemRenderer>();
@@ -184,10 +184,10 @@ namespace Prinodex.World
 
             // The particles ride the camera, led ahead of its movement and upwind of the drift.
             float dt = Mathf.Max(Time.deltaTime, 1e-4f);
-            Vector3 wind = Vector3.ClampMagnitude((eye - _lastEye) / dt, 60f);
+            Vector3 eyeVelocity = Vector3.ClampMagnitude((eye - _lastEye) / dt, 60f);
             _lastEye = eye;
             _rain.transform.position = eye + Vector3.up * Above
-                + new Vector3(wind.x, 0f, wind.z) * 1.2f - new Vector3(SkyWeather.Drift.x, 0f, SkyWeather.Drift.y) * 0.6f;
+                + new Vector3(eyeVelocity.x, 0f, eyeVelocity.z) * 1.2f - new Vector3(SkyWeather.Drift.x, 0f, SkyWeather.Drift.y) * 0.6f;
 
             var emission = _rain.emission;
             emission.rateOverTime = MostDrops * here.Rain;

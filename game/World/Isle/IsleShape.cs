@@ -11,7 +11,7 @@ namespace Prinodex.World.Isle
     public sealed partial class IsleShape : ITerrainField
     {
         private readonly IsleLayout _layout;
-        private readonly IsleSettings _s;
+        private readonly IsleSettings _settings;
         private readonly Noise _cliff, _under, _patches;
         private readonly Noise _caveWall;
         // A box around each cave's rooms (cavern, arms, mouth): outside it CaveAir
@@ -26,11 +26,11 @@ namespace Prinodex.World.Isle
         public IsleShape(IsleLayout layout)
         {
             _layout = layout;
-            _s = layout.Settings;
-            _cliff = new Noise(_s.Seed * 53 + 11);
-            _under = new Noise(_s.Seed * 53 + 12);
-            _patches = new Noise(_s.Seed * 53 + 13);
-            _caveWall = new Noise(_s.Seed * 53 + 14);
+            _settings = layout.Settings;
+            _cliff = new Noise(_settings.Seed * 53 + 11);
+            _under = new Noise(_settings.Seed * 53 + 12);
+            _patches = new Noise(_settings.Seed * 53 + 13);
+            _caveWall = new Noise(_settings.Seed * 53 + 14);
             _hollow = layout.Hollow;
             if (_hollow != null)
             {
@@ -50,7 +50,7 @@ namespace Prinodex.World.Isle
                 var c = layout.Caves[n];
                 var b = new Bounds(c.Cavern, c.CavernSize * 2.2f);
                 foreach (var v in c.Floor) b.Encapsulate(v);
-                b.Expand(_s.TunnelRadius * 4f + 8f);
+                b.Expand(_settings.TunnelRadius * 4f + 8f);
                 _caveBoxes[n] = b;
             }
         }
@@ -63,8 +63,8 @@ namespace Prinodex.World.Isle
             get
             {
                 var reach = _layout.Reach;
-                var top = 40f + Mathf.Max(_s.MountainHeight * 1.15f, _layout.FormTop);
-                var bottom = -_s.Depth - _s.MountainHeight * 0.5f - 40f + _layout.FormBottom;
+                var top = 40f + Mathf.Max(_settings.MountainHeight * 1.15f, _layout.FormTop);
+                var bottom = -_settings.Depth - _settings.MountainHeight * 0.5f - 40f + _layout.FormBottom;
                 return new Bounds(new Vector3(0f, (top + bottom) * 0.5f, 0f),
                                   new Vector3(reach * 2f, top - bottom, reach * 2f));
             }
@@ -116,7 +116,7 @@ namespace Prinodex.World.Isle
             // keeps the rock rough rather than a plane.
             var m = _layout.MountainsAt(x, z, out _);
             var roots = Mathf.Abs(_under.Fractal(x / 60f, z / 60f, 3, 0.5f));
-            return cliffTop - (_s.CliffHeight + (_s.Depth * depthScale - _s.CliffHeight) * underside) - m * 0.5f - roots * 22f;
+            return cliffTop - (_settings.CliffHeight + (_settings.Depth * depthScale - _settings.CliffHeight) * underside) - m * 0.5f - roots * 22f;
         }
 
         public float Density(float x, float y, float z)
@@ -259,7 +259,7 @@ namespace Prinodex.World.Isle
                 var d = w - (a + ab * t);
                 // Flatter above the path than below it, and rougher underneath.
                 d.y *= d.y > 0f ? 1.7f : 0.8f;
-                best = Mathf.Max(best, (span.Radius > 0f ? span.Radius : 5.6f)
+                best = Mathf.Max(best, (span.Radius > 0f ? span.Radius : IsleLayout.SpanRadius)
                     + (d.y > 0f ? 0.4f : 2.2f) * _cliff.Fractal(x / 7f, y / 5f, z / 7f, 3, 0.5f) - d.magnitude);
             }
             return best;
@@ -272,17 +272,17 @@ namespace Prinodex.World.Isle
         {
             var best = -100f;
             var w = new Vector3(x, y, z);
-            float tunnel = _s.TunnelRadius;
+            float tunnel = _settings.TunnelRadius;
             for (var n = 0; n < _layout.Caves.Count; n++)
             {
                 if (!_caveBoxes[n].Contains(w)) continue;
                 var c = _layout.Caves[n];
                 // The tunnel arms: floor pedestal, noisy clearance.
                 var pts = c.Floor;
-                var inw3 = new Vector3(-c.Inward.x, 0f, -c.Inward.y);
+                var outward = new Vector3(-c.Inward.x, 0f, -c.Inward.y);
                 for (var i = 0; i < pts.Length - 1; i++)
                 {
-                    var a = i == 0 ? pts[0] + inw3 * 6f : pts[i];
+                    var a = i == 0 ? pts[0] + outward * 6f : pts[i];
                     var ab = pts[i + 1] - a;
                     var t = Mathf.Clamp01(Vector3.Dot(w - a, ab) / Mathf.Max(0.0001f, ab.sqrMagnitude));
                     var point = a + ab * t;
@@ -293,9 +293,9 @@ namespace Prinodex.World.Isle
                     var noise = (wallNoise + wobble) * IsleLayout.Smooth01((y - point.y) / 1.6f);
                     var dist = w - flat;
                     dist.y *= 1.15f;
-                    var a2 = radius + noise - dist.magnitude;
-                    var y2 = y - point.y;
-                    best = Mathf.Max(best, Mathf.Min(a2, y2));
+                    var armAir = radius + noise - dist.magnitude;
+                    var aboveFloor = y - point.y;
+                    best = Mathf.Max(best, Mathf.Min(armAir, aboveFloor));
                 }
                 // The cavern core (roof nudged down so it joins the tunnel top).
                 var last = pts[pts.Length - 1];
@@ -303,15 +303,15 @@ namespace Prinodex.World.Isle
                 var u = new Vector3((x - c.Cavern.x) / sz.x, (y - c.Cavern.y) / sz.y, (z - c.Cavern.z) / sz.z);
                 float cavern = (1f - u.magnitude) * Mathf.Min(sz.y, Mathf.Min(sz.x, sz.z))
                     + _caveWall.Fractal(x / 7f, y / 6f, z / 7f, 3, 0.5f) * 1.6f;
-                var y3 = y - (c.Cavern.y - sz.y * 0.6f);
-                best = Mathf.Max(best, Mathf.Min(cavern, y3));
+                var aboveCavernFloor = y - (c.Cavern.y - sz.y * 0.6f);
+                best = Mathf.Max(best, Mathf.Min(cavern, aboveCavernFloor));
                 // The dip up to the far end room (flat there by construction).
-                var y4 = c.Cavern.y - sz.y * 0.6f;
-                var ge = new Vector3(c.Cavern.x, y4, c.Cavern.z) - last;
-                var tb = Mathf.Clamp01(Vector3.Dot(w - last, ge) / Mathf.Max(0.0001f, ge.sqrMagnitude));
-                var quad = last + ge * tb;
-                var ad = tunnel - Vector3.Distance(w, quad + Vector3.up * (tunnel * 0.85f));
-                best = Mathf.Max(best, Mathf.Min(ad, y - quad.y));
+                var cavernFloor = c.Cavern.y - sz.y * 0.6f;
+                var dip = new Vector3(c.Cavern.x, cavernFloor, c.Cavern.z) - last;
+                var along = Mathf.Clamp01(Vector3.Dot(w - last, dip) / Mathf.Max(0.0001f, dip.sqrMagnitude));
+                var onDip = last + dip * along;
+                var dipAir = tunnel - Vector3.Distance(w, onDip + Vector3.up * (tunnel * 0.85f));
+                best = Mathf.Max(best, Mathf.Min(dipAir, y - onDip.y));
             }
             return best;
         }

@@ -452,8 +452,8 @@ namespace Prinodex.World.Isle
             while (along < 1f)
             {
                 var at = Mathf.Max(SpireRadiusAt(along), _summit);
-                var absorb = 5f / at;
-                angle += sign * absorb;
+                var stride = 5f / at;
+                angle += sign * stride;
                 along = Mathf.Min(1f, along + 1f / _ridge);
                 route.Add((Direction(angle) * SpireRadiusAt(along), along));
             }
@@ -555,22 +555,22 @@ namespace Prinodex.World.Isle
             FormTop = step * Tables.Count + 30f;
 
             // One spiral: each step's climb starts where the last one ended.
-            var left = new List<Vector3>();
+            var route = new List<Vector3>();
             var direction = random.Next(2) == 0 ? 1f : -1f;
             var angle = Next(random, 0f, 6.28f);
             foreach (var table in Tables)
             {
-                if (left.Count > 0)
+                if (route.Count > 0)
                 {
-                    var foot = left[^1];
+                    var foot = route[^1];
                     angle = Mathf.Atan2(foot.z - table.Centre.y, foot.x - table.Centre.x);
                 }
 
-                ClimbTable(left, table, angle, direction);
+                ClimbTable(route, table, angle, direction);
             }
 
-            Roads.Add(new Road(left));
-            Walk = left.ToArray();
+            Roads.Add(new Road(route));
+            Walk = route.ToArray();
 
             var last = Tables[^1];
 
@@ -581,10 +581,10 @@ namespace Prinodex.World.Isle
                 var between = Direction(_climbEnd + midway);
                 var shelf = last.Centre + between * (last.Radius * 1.35f);
                 var back = last.Centre - between * (last.Radius * 0.15f);
-                var along = BaseHeight(shelf.x, shelf.y);
+                var height = BaseHeight(shelf.x, shelf.y);
                 Roads.Add(new Road(new[]
                 {
-                    new Vector3(shelf.x, along, shelf.y), new Vector3(back.x, along, back.y),
+                    new Vector3(shelf.x, height, shelf.y), new Vector3(back.x, height, back.y),
                 }, 4.5f, 2.5f));
 
                 var across = new Vector2(-between.y, between.x);
@@ -673,15 +673,15 @@ namespace Prinodex.World.Isle
             // the land beyond it, or none where that land is too narrow.
             (Vector2 at, float along)? Spine(float off)
             {
-                var out_ = Direction(bearing + Mathf.PI + off);
-                var base_ = _bayCentre + out_ * _bayRadius;
-                while (BayDistance(base_.x, base_.y) < 0f) base_ += out_ * 2f;
+                var outward = Direction(bearing + Mathf.PI + off);
+                var shore = _bayCentre + outward * _bayRadius;
+                while (BayDistance(shore.x, shore.y) < 0f) shore += outward * 2f;
                 float inward = 0f;
-                while (EdgeRadius(base_.x + out_.x * inward, base_.y + out_.y * inward) -
-                       (base_ + out_ * inward).magnitude > 0f
+                while (EdgeRadius(shore.x + outward.x * inward, shore.y + outward.y * inward) -
+                       (shore + outward * inward).magnitude > 0f
                        && inward < r * 2f) inward += 3f;
                 if (inward < 36f) return null;
-                return (base_ + out_ * (inward * 0.66f), 0f);
+                return (shore + outward * (inward * 0.66f), 0f);
             }
 
             var bay = Direction(bearing);
@@ -729,8 +729,7 @@ namespace Prinodex.World.Isle
             Walk = points.ToArray();
 
             var centre = plan[plan.Count / 2];
-            var into = _bayCentre - centre;
-            var toward = into.normalized;
+            var toward = (_bayCentre - centre).normalized;
             Spots.Add(new FormSpot { Centre = centre + toward * (r * 0.26f), MaxRadius = r * RoadSlope });
         }
 
@@ -1258,10 +1257,10 @@ namespace Prinodex.World.Isle
             {
                 switch (kind)
                 {
-                    case RuinKind.Yard: return 38f;
-                    case RuinKind.FallenKeep: return 40f;
-                    case RuinKind.Village: return 36f;
-                    case RuinKind.Wreck: return 34f;
+                    case RuinKind.Yard: return ThemePlan.YardRadius;
+                    case RuinKind.FallenKeep: return ThemePlan.KeepRadius;
+                    case RuinKind.Village: return VillagePlan.VillageRadius;
+                    case RuinKind.Wreck: return ThemePlan.WreckRadius;
                     case RuinKind.Hall: return 32f;
                     case RuinKind.Temple:
                     case RuinKind.Plaza:
@@ -1570,11 +1569,11 @@ namespace Prinodex.World.Isle
             {
                 var direction = (float)random.NextDouble() * Mathf.PI * 2f;
                 var cast = new Vector2(Mathf.Cos(direction), Mathf.Sin(direction));
-                var base_ = Settings.Radius * 0.6f;
-                for (var step = 0; !TooNearEdge(cast.x * base_, cast.y * base_, -2) && step++ < 400; ) base_ += 4;
+                var rim = Settings.Radius * 0.6f;
+                for (var step = 0; !TooNearEdge(cast.x * rim, cast.y * rim, -2) && step++ < 400; ) rim += 4;
 
                 var size = (4f + (float)random.NextDouble() * 9f) * scale;
-                var distance = base_ + size + 20f + (float)random.NextDouble() * 90f * scale;
+                var distance = rim + size + 20f + (float)random.NextDouble() * 90f * scale;
                 Shards.Add(new Shard
                 {
                     Centre = new Vector3(cast.x * distance,

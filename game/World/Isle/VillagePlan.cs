@@ -57,29 +57,29 @@ namespace Prinodex.World.Isle
                 (Vector3.left, Vector3.forward, ranks, width * 0.5f, false)
             };
 
-            var doorways = new List<(Vector3 at, Vector3 readingDirection)>();
-            foreach (var wall_ in walls)
+            var wallTops = new List<(Vector3 at, Vector3 outward)>();
+            foreach (var face in walls)
             {
                 // leaning walls should be characteristic, not the norm.
                 float lean = decay > 0.55f && Chance(random, 0.35f) ? Range(random, 2f, 6f) : 0f;
-                Vector3 pivot = wall_.outward * wall_.offset;
-                Quaternion tilt = Quaternion.AngleAxis(lean, Vector3.Cross(Vector3.up, wall_.outward));
+                Vector3 pivot = face.outward * face.offset;
+                Quaternion tilt = Quaternion.AngleAxis(lean, Vector3.Cross(Vector3.up, face.outward));
                 Vector3 Tilted(Vector3 o) { return pivot + tilt * (o - pivot); }
-                var down = Quaternion.LookRotation(wall_.outward);
-                for (int cell = 0; cell < wall_.count; cell++)
+                var facing = Quaternion.LookRotation(face.outward);
+                for (int cell = 0; cell < face.count; cell++)
                 {
                     for (int storey = 0; storey < storeys; storey++)
                     {
-                        float along = -wall_.count + 1f + cell * 2f;
-                        Vector3 position = pivot + wall_.along * along + Vector3.up * (storey * Storey);
+                        float along = -face.count + 1f + cell * 2f;
+                        Vector3 position = pivot + face.along * along + Vector3.up * (storey * Storey);
                         // a crumbling house is loose stone here and there.
-                        bool isDoor = wall_.door && cell == doorCell && storey == 0;
+                        bool isDoor = face.door && cell == doorCell && storey == 0;
                         if (!isDoor && Chance(random, decay * (storey == 0 ? 0.3f : 0.55f)))
                         {
-                            Rubble(pieces, random, position + wall_.outward * Range(random, 0.5f, 1.8f), 5 + random.Next(8));
+                            Rubble(pieces, random, position + face.outward * Range(random, 0.5f, 1.8f), 5 + random.Next(8));
                             continue;
                         }
-                        Quaternion rotation = tilt * down;
+                        Quaternion rotation = tilt * facing;
                         if (isDoor)
                         {
                             bool round = Chance(random, 0.5f);
@@ -88,7 +88,7 @@ namespace Prinodex.World.Isle
                             if (open > decay * 0.8f)
                             {
                                 float heave = open > 0.6f ? 0f : Range(random, -105f, -35f);
-                                pieces.Add(Piece("Door_" + Pick(random, 1, 2) + (round ? "_Round" : "_Flat"), Tilted(position + Vector3.up * 0.02f + wall_.along * 0.56f), rotation * Quaternion.Euler(0f, heave, 0f), heave == 0f ? PieceHit.Box : PieceHit.None));
+                                pieces.Add(Piece("Door_" + Pick(random, 1, 2) + (round ? "_Round" : "_Flat"), Tilted(position + Vector3.up * 0.02f + face.along * 0.56f), rotation * Quaternion.Euler(0f, heave, 0f), heave == 0f ? PieceHit.Box : PieceHit.None));
                             }
                         }
                         else
@@ -104,7 +104,7 @@ namespace Prinodex.World.Isle
                             }
                             else piece = !brick && choice < 0.6f ? "Wall_Plaster_WoodGrid" : "Wall_" + wall + "_Straight";
                             pieces.Add(Piece(piece, Tilted(position), rotation, PieceHit.Box, storey == 0));
-                            if (storey == storeys - 1) doorways.Add((Tilted(position + Vector3.up * 3f), wall_.outward));
+                            if (storey == storeys - 1) wallTops.Add((Tilted(position + Vector3.up * 3f), face.outward));
                         }
                     }
                 }
@@ -122,10 +122,10 @@ namespace Prinodex.World.Isle
             Contents(pieces, random, width, depth, decay, doorCell);
 
             // ivy hangs from the tops of the upper walls, more of it the more the house has decayed.
-            int vines = Mathf.RoundToInt(decay * doorways.Count * 0.6f) + (Chance(random, 0.5f) ? 1 : 0);
-            for (int i = 0; i < vines && doorways.Count > 0; i++)
+            int vines = Mathf.RoundToInt(decay * wallTops.Count * 0.6f) + (Chance(random, 0.5f) ? 1 : 0);
+            for (int i = 0; i < vines && wallTops.Count > 0; i++)
             {
-                var (at, outward) = doorways[random.Next(doorways.Count)];
+                var (at, outward) = wallTops[random.Next(wallTops.Count)];
                 pieces.Add(Piece(Pick(random, "Prop_Vine1", "Prop_Vine2", "Prop_Vine4", "Prop_Vine5"), at + outward * 0.14f - Vector3.up * 0.1f, Quaternion.LookRotation(outward)));
             }
             return pieces;
@@ -173,14 +173,14 @@ namespace Prinodex.World.Isle
                 float from = Range(random, -depth * 0.5f, 0f);
                 float to = from + depth * Range(random, 0.35f, 0.55f);
                 Vector3 wornDown = new Vector3(-lean * runRise.x, runRise.y, 0f) / slope;
-                Vector3 along_ = new Vector3(lean * runRise.y, runRise.x, 0f) / slope;
+                Vector3 normal = new Vector3(lean * runRise.y, runRise.x, 0f) / slope;
                 int slopes = Mathf.FloorToInt(slope / 2f);
                 for (int row = 0; row < slopes; row++)
                     for (float run = from; run < to; run += 0.66f)
                         if (!Chance(random, 0.12f + row * 0.1f))
                         {
-                            var tile = at + new Vector3(lean * overhang, -0.3f, run) + wornDown * (1f + row * 2f) + along_ * 0.08f;
-                            pieces.Add(Piece("Roof_Modular_RoundTiles", tile, Quaternion.LookRotation(wornDown, along_)));
+                            var tile = at + new Vector3(lean * overhang, -0.3f, run) + wornDown * (1f + row * 2f) + normal * 0.08f;
+                            pieces.Add(Piece("Roof_Modular_RoundTiles", tile, Quaternion.LookRotation(wornDown, normal)));
                         }
             }
         }
@@ -196,7 +196,7 @@ namespace Prinodex.World.Isle
         {
             var junk = new[] { "Table_Large", "Bed_Twin1", "Bed_Twin2", "Bookcase_2", "Cabinet", "Workbench", "Barrel", "Barrel_Apples", "Crate_Wooden", "Nightstand_Shelf", "Cauldron", "Bench" };
             var clutter = new[] { "Chair_1", "Stool", "Bucket_Wooden_1", "Vase_Rubble_Medium", "Rope_2" };
-            float doorZ = -width * 0.5f + 1f + doorCell * 2f;
+            float doorX = -width * 0.5f + 1f + doorCell * 2f;
             var spots = new List<(Vector3 at, float yaw)>();
             for (float x = -width * 0.5f + 1.4f; x < width * 0.5f - 1f; x += 2.4f)
                 spots.Add((new Vector3(x, 0.14f, -depth * 0.5f + 0.9f), 0f));
@@ -208,7 +208,7 @@ namespace Prinodex.World.Isle
             foreach (var (at, yaw) in spots)
             {
                 if (Chance(random, 0.35f)) continue;
-                if (Mathf.Abs(at.x - doorZ) < 1.2f && at.z > depth * 0.5f - 2.5f) continue;
+                if (Mathf.Abs(at.x - doorX) < 1.2f && at.z > depth * 0.5f - 2.5f) continue;
                 string name = junk[random.Next(junk.Length)];
                 bool fallen = Chance(random, decay * 0.3f);
                 var rotation = Quaternion.Euler(0f, yaw + Range(random, -8f, 8f) + (fallen ? Range(random, -40f, 40f) : 0f), fallen ? 88f : 0f);
@@ -224,7 +224,7 @@ namespace Prinodex.World.Isle
             // the houses stand one after another around a ring.
             float arc = Range(random, 0f, 360f);
             float end = arc + 360f - 14f;
-            var houses = new List<(float bearing, float halfOfWidth)>();
+            var houses = new List<(float bearing, float reach)>();
             while (arc < end)
             {
                 var (width, depth) = HouseSizes[random.Next(HouseSizes.Length)];
@@ -261,15 +261,15 @@ namespace Prinodex.World.Isle
             for (int i = 0; i < houses.Count; i++)
             {
                 if (!Chance(random, 0.45f)) continue;
-                float from = houses[i].bearing + 57.29578f * (houses[i].halfOfWidth + 1f) / 23f;
-                float to = houses[(i + 1) % houses.Count].bearing - 57.29578f * (houses[(i + 1) % houses.Count].halfOfWidth + 1f) / 23f;
+                float from = houses[i].bearing + Mathf.Rad2Deg * (houses[i].reach + 1f) / 23f;
+                float to = houses[(i + 1) % houses.Count].bearing - Mathf.Rad2Deg * (houses[(i + 1) % houses.Count].reach + 1f) / 23f;
                 if (to < from) to += 360f;
                 const float pitch = 4.350235f;
                 for (float bearing = from; bearing < to && bearing < from + 40f; bearing += pitch)
                 {
                     if (Chance(random, 0.25f)) continue;
-                    Vector3 at2 = Quaternion.Euler(0f, bearing, 0f) * Vector3.forward * (VillageRadius - 9f);
-                    pieces.Add(Piece("Prop_WoodenFence_Single", at2, Quaternion.Euler(Range(random, -6f, 6f), bearing + 90f, Range(random, -5f, 5f)), PieceHit.Box));
+                    Vector3 at = Quaternion.Euler(0f, bearing, 0f) * Vector3.forward * (VillageRadius - 9f);
+                    pieces.Add(Piece("Prop_WoodenFence_Single", at, Quaternion.Euler(Range(random, -6f, 6f), bearing + 90f, Range(random, -5f, 5f)), PieceHit.Box));
                 }
             }
             return pieces;

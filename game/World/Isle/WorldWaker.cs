@@ -255,14 +255,14 @@ namespace Prinodex.World.Isle
         private Vector3 Ahead(Transform focus, float elapsed)
         {
             Vector3 position = focus.position;
-            Vector3 near = position;
+            Vector3 ahead = position;
 
             // Only a focus that says it is travelling gets one ahead of it, and, if it asks for
             // that, only where it is over open sky.
-            if (!_travelling.TryGetValue(focus, out ITravelling itravelling))
-                _travelling[focus] = itravelling = focus.GetComponent<ITravelling>();
-            bool going = itravelling is { Travelling: true };
-            if (going && (!itravelling.OnlyInOpenSky || InOpenSky(position))
+            if (!_travelling.TryGetValue(focus, out ITravelling traveller))
+                _travelling[focus] = traveller = focus.GetComponent<ITravelling>();
+            bool going = traveller is { Travelling: true };
+            if (going && (!traveller.OnlyInOpenSky || InOpenSky(position))
                 && _lastAt.TryGetValue(focus, out Vector3 last) && elapsed > 0.01f)
             {
                 Vector3 flight = (position - last) / elapsed;
@@ -270,11 +270,11 @@ namespace Prinodex.World.Isle
                 // A focus that has been teleported moves an impossible number of units between
                 // checks — a speed like that is no travel to be led.
                 if (flight.magnitude < FastestFlight)
-                    near = position + Vector3.ClampMagnitude(flight * LeadSeconds, LeadMost);
+                    ahead = position + Vector3.ClampMagnitude(flight * LeadSeconds, LeadMost);
             }
             // Kept even when it gave no lead, so the next check has a speed to go by.
             _lastAt[focus] = position;
-            return near;
+            return ahead;
         }
 
         private bool InOpenSky(Vector3 at)
@@ -291,8 +291,8 @@ namespace Prinodex.World.Isle
         private float DistanceTo(Entry entry)
         {
             float nearest = float.MaxValue;
-            foreach ((Vector3 point, Vector3 near) in _from)
-                nearest = Mathf.Min(nearest, DistanceToPath(entry.Position, point, near) - entry.Radius);
+            foreach ((Vector3 point, Vector3 ahead) in _from)
+                nearest = Mathf.Min(nearest, DistanceToPath(entry.Position, point, ahead) - entry.Radius);
             return nearest;
         }
 

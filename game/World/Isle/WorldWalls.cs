@@ -91,7 +91,7 @@ namespace Prinodex.World.Isle
             Vector3 through = Vector3.Dot(across, outward) >= 0 ? across : -across;
 
             const float Height = 5300;
-            Vector3 middle = (start + end) * 0.5f + Vector3.up * (-1300 + Height * 0.5f);
+            Vector3 middle = (start + end) * 0.5f + Vector3.up * (WallTuning.Bottom + Height * 0.5f);
             WorldKit.WallLook look = _kit.WallFor(line.Edge ? WallKind.Storm.ToString() : line.Kind.ToString());
 
             // The wall itself, at the line's middle, facing through it: its wind and its weather.
@@ -101,7 +101,7 @@ namespace Prinodex.World.Isle
             holder.AddComponent<WindCurrent>().Configure(
                 new Vector3(line.Length, Height, tuning.Depth),
                 -through * tuning.Wind, tuning.Gust, tuning.CrossGust, 0.6f, 8, tuning.Turbulence,
-                line.TwoWay, true, 1 + line.Id * 7.31f, new Vector3(600, 1200, 4), tuning.Deepen);
+                line.TwoWay, true, 1 + line.Id * 7.31f, new Vector3(WallTuning.RiseFrom, WallTuning.RiseTo, WallTuning.RiseTimes), tuning.Deepen);
             WeatherWall weather = holder.AddComponent<WeatherWall>();
             weather.ConfigurePlanned(tuning.Name, one.Tier, other != null ? other.Tier : one.Tier, look.FogDensity, look.FogColour,
                 line.Kind == WallKind.Storm || line.Kind == WallKind.Edge, line.Edge,
@@ -134,13 +134,13 @@ namespace Prinodex.World.Isle
             Vector3 at = camera.transform.position;
             at.y = 0;
 
-            int built = FarBuildsPerCheck;
+            int buildsLeft = FarBuildsPerCheck;
             foreach (Piece piece in _pieces)
             {
                 float gap = DistanceTo(piece, at);
-                if (piece.Far == null && gap < FarRange && built > 0)
+                if (piece.Far == null && gap < FarRange && buildsLeft > 0)
                 {
-                    built--;
+                    buildsLeft--;
                     BuildFar(piece);
                 }
                 if (piece.Near != null && gap > ForgetRange) { Destroy(piece.Near); piece.Near = null; NearPieces--; }
@@ -248,7 +248,7 @@ namespace Prinodex.World.Isle
             sheet.transform.localPosition = new Vector3(piece.Wall.Along * ((from + to) * 0.5f - piece.Wall.Line.Length * 0.5f), 0, z);
             sheet.transform.localScale = new Vector3(piece.Wall.Along, 1, 1);
             sheet.AddComponent<MeshFilter>().sharedMesh = WallMesh.Make(name, from, to - from, Height, bulge,
-                piece.Wall.Line.Id * 3 + seed, columns, rows, tile, -300, piece.Wall.Line.Length + EndOverlap);
+                piece.Wall.Line.Id * 3 + seed, columns, rows, tile, -EndOverlap, piece.Wall.Line.Length + EndOverlap);
             MeshRenderer renderer = sheet.AddComponent<MeshRenderer>();
             renderer.sharedMaterial = material;
             renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;

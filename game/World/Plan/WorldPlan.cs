@@ -273,10 +273,10 @@ namespace Prinodex.World.Plan
 
         static void RollHeights(WorldPlanData plan, System.Random random)
         {
-            float Fr(float a, float b) => a + (float)random.NextDouble() * (b - a);
+            float Between(float a, float b) => a + (float)random.NextDouble() * (b - a);
 
             (float a, float b, float wl)[] waves = Enumerable.Range(0, 5).Select(_ => (
-                Fr(0, 6.283f), Fr(0, 6.283f), 6000f * Fr(.8f, 1.4f))).ToArray();
+                Between(0, 6.283f), Between(0, 6.283f), 6000f * Between(.8f, 1.4f))).ToArray();
 
             foreach (var island in plan.Islands)
             {
@@ -285,8 +285,8 @@ namespace Prinodex.World.Plan
                     s += Math.Sin((island.X * Math.Cos(a) + island.Z * Math.Sin(a)) / wl * 6.283 + b);
                 s = Math.Max(-1, Math.Min(1, s / 5 * 1.9));
 
-                float raw = 25f + 425f * (float)s + Fr(-40f, 40f);
-                if (random.NextDouble() < .08) raw += (random.NextDouble() < .5 ? -1f : 1f) * Fr(180f, 320f);
+                float raw = 25f + 425f * (float)s + Between(-40f, 40f);
+                if (random.NextDouble() < .08) raw += (random.NextDouble() < .5 ? -1f : 1f) * Between(180f, 320f);
 
                 // Locked islands keep the heights they were given.
                 if (!island.Locked)
@@ -417,16 +417,16 @@ namespace Prinodex.World.Plan
                 var biomeWords = BiomeWords[island.Biome];
                 var sizeWords = SizeWords[island.Size];
 
-                string realm = null;
+                string name = null;
                 for (int attempt = 0; attempt < 200; attempt++)
                 {
                     var biome = biomeWords[random.Next(biomeWords.Length)];
                     var size = sizeWords[random.Next(sizeWords.Length)];
-                    realm = island.Size == Anchor ? $"{size} {biome}" : $"{biome} {size}";
-                    if (taken.Add(realm)) break;
-                    realm = null;
+                    name = island.Size == Anchor ? $"{size} {biome}" : $"{biome} {size}";
+                    if (taken.Add(name)) break;
+                    name = null;
                 }
-                island.Name = realm ?? $"{biomeWords[0]} {sizeWords[0]} {island.Id}";
+                island.Name = name ?? $"{biomeWords[0]} {sizeWords[0]} {island.Id}";
                 taken.Add(island.Name);
             }
         }

@@ -48,14 +48,14 @@ namespace Prinodex.World.Plan
                 if (plan.ZoneAt(i.X, i.Z) != i.Zone) Problem(Who(i) + " stands outside its zone.");
 
                 var wall = plan.WallDistance(i.X, i.Z) - i.Across * 0.5f;
-                if (wall < 800f) Problem($"{Who(i)} is {wall:F0} m from a wall (at least {800f:F0}).");
+                if (wall < WorldPlan.WallClear) Problem($"{Who(i)} is {wall:F0} m from a wall (at least {WorldPlan.WallClear:F0}).");
 
                 var storm = half - Math.Max(Math.Abs(i.X), Math.Abs(i.Z)) - i.Across * 0.5f;
-                if (storm < 400f) Problem($"{Who(i)} is {storm:F0} m from the edge storm (at least {400f:F0}).");
+                if (storm < WorldPlan.BorderClear) Problem($"{Who(i)} is {storm:F0} m from the edge storm (at least {WorldPlan.BorderClear:F0}).");
 
-                if (i.Y < -400f || i.Y > 450f) Problem($"{Who(i)}: ground at {i.Y:F0} m is outside the band.");
+                if (i.Y < WorldPlan.LowestGround || i.Y > WorldPlan.HighestGround) Problem($"{Who(i)}: ground at {i.Y:F0} m is outside the band.");
 
-                if (i.Y - i.Across * 0.35f < -1000f)
+                if (i.Y - i.Across * WorldPlan.UndersideShare < -1000f)
                     Problem(Who(i) + ": its underside comes within 200 m of the abyss.");
 
                 var (smallest, largest) = WorldPlan.SizeRange(i.Size, i.Tier);

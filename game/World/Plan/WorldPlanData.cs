@@ -96,7 +96,7 @@ namespace Prinodex.World.Plan
         /// </summary>
         public bool CanGlide(IslandPlan from, IslandPlan to)
         {
-            return from != to && NoWallBetween(from, to) && (from.Y - to.Y - 20f) * 8.8f >= Gap(from, to);
+            return from != to && NoWallBetween(from, to) && (from.Y - to.Y - WorldPlan.GlideMargin) * WorldPlan.GlideFlared >= Gap(from, to);
         }
 
         public System.Collections.Generic.IEnumerable<IslandPlan> Nearest(IslandPlan island, int count)

@@ -20,16 +20,16 @@ namespace Prinodex.World.Terrain
             if (_near.Count == 0 && !_anyCollider) return;
 
             foreach (var c in _chunks) { c.NeedsCollider = false; c.Urgent = false; c.UrgentDistance = float.MaxValue; }
-            foreach (var (owner, pos, radius) in _near)
+            foreach (var (at, ahead, radius) in _near)
             {
                 var keep = radius * 1.25f; // a cell keeps its collider a little past where it gets one
-                foreach (var c in Within(Vector3.Min(owner, pos) - Vector3.one * keep, Vector3.Max(owner, pos) + Vector3.one * keep))
+                foreach (var c in Within(Vector3.Min(at, ahead) - Vector3.one * keep, Vector3.Max(at, ahead) + Vector3.one * keep))
                 {
                     if (c.Empty) continue;
-                    var d = DistanceToSegment(c.Box, owner, pos);
+                    var d = DistanceToSegment(c.Box, at, ahead);
                     if (d > radius && !(c.HasCollider && d <= keep)) continue;
                     c.NeedsCollider = true;
-                    var here = Mathf.Sqrt(c.Box.SqrDistance(owner));
+                    var here = Mathf.Sqrt(c.Box.SqrDistance(at));
                     if (here < EmergencyDistance || d < EmergencyDistance)
                     {
                         c.Urgent = true;
@@ -59,11 +59,11 @@ namespace Prinodex.World.Terrain
             if (t == null) return;
             var at = _owner.InverseTransformPoint(t.position);
             var ahead = at;
-            if (_lastFocus.TryGetValue(t, out var last) && dt > 0f && (at - last).magnitude < _o.ColliderRadius)
+            if (_lastFocus.TryGetValue(t, out var last) && dt > 0f && (at - last).magnitude < _options.ColliderRadius)
                 ahead = at + (at - last) / dt * LookAheadSeconds;
             _lastFocus[t] = at;
-            if (DistanceToSegment(_bounds, at, ahead) > _o.ColliderRadius) return; // nowhere near this island
-            _near.Add((at, ahead, _o.ColliderRadius));
+            if (DistanceToSegment(_bounds, at, ahead) > _options.ColliderRadius) return; // nowhere near this island
+            _near.Add((at, ahead, _options.ColliderRadius));
         }
     }
 }

@@ -61,7 +61,7 @@ namespace Prinodex.World.Terrain
         readonly ITerrainField _field;
         readonly Transform _owner, _root;
         readonly Material[] _materials;
-        readonly Options _o;
+        readonly Options _options;
         readonly bool _headless;
         readonly Bounds _bounds;
         readonly Chunk[] _grid; readonly int _nx, _ny, _nz; readonly Vector3 _gridMin;
@@ -105,7 +105,7 @@ namespace Prinodex.World.Terrain
         readonly List<Transform> _warm = new List<Transform>();
 
         readonly List<Chunk> _found = new List<Chunk>();
-        readonly List<(Vector3 Owner, Vector3 Pos, float Radius)> _near = new List<(Vector3, Vector3, float)>();
+        readonly List<(Vector3 At, Vector3 Ahead, float Radius)> _near = new List<(Vector3, Vector3, float)>();
         bool _anyCollider = true;
 
         readonly List<Chunk> _queue = new List<Chunk>();
@@ -117,11 +117,11 @@ namespace Prinodex.World.Terrain
         public ChunkStreamer(ITerrainField field, Bounds bounds, Transform owner, Material[] materials, Options options,
             Func<Vector2, bool> inside = null)
         {
-            _field = field; _owner = owner; _materials = materials; _o = options;
+            _field = field; _owner = owner; _materials = materials; _options = options;
             _headless = SystemInfo.graphicsDeviceType == GraphicsDeviceType.Null;
             _bounds = bounds;
             _root = new GameObject("Chunks").transform; _root.SetParent(owner, false);
-            var s = _o.ChunkSize;
+            var s = _options.ChunkSize;
             _gridMin = new Vector3(Mathf.Floor(bounds.min.x / s) * s, Mathf.Floor(bounds.min.y / s) * s, Mathf.Floor(bounds.min.z / s) * s);
             for (float x = _gridMin.x; x < bounds.max.x; x += s) _nx++;
             for (float y = _gridMin.y; y < bounds.max.y; y += s) _ny++;
@@ -148,7 +148,7 @@ namespace Prinodex.World.Terrain
         /// Cells in [lo, hi], by index arithmetic over the grid.
         List<Chunk> Within(Vector3 lo, Vector3 hi)
         {
-            _found.Clear(); var s = _o.ChunkSize;
+            _found.Clear(); var s = _options.ChunkSize;
             int Cell(float v, float origin, int n) { return (int)Mathf.Clamp(Mathf.Floor((v - origin) / s), -1, n); }
             var x0 = Mathf.Max(0, Cell(lo.x, _gridMin.x, _nx)); var x1 = Mathf.Min(_nx - 1, Cell(hi.x, _gridMin.x, _nx));
             var y0 = Mathf.Max(0, Cell(lo.y, _gridMin.y, _ny)); var y1 = Mathf.Min(_ny - 1, Cell(hi.y, _gridMin.y, _ny));
@@ -188,14 +188,14 @@ namespace Prinodex.World.Terrain
                 if (c.Empty) continue;
                 var d = Mathf.Sqrt(c.Box.SqrDistance(viewer));
                 var lod = 3; // the coarsest, so nothing is hidden
-                for (var i = 0; i < _o.LodDistances.Length; i++)
-                    if (d < _o.LodDistances[i]) { lod = i; break; }
+                for (var i = 0; i < _options.LodDistances.Length; i++)
+                    if (d < _options.LodDistances[i]) { lod = i; break; }
                 c.Wanted = lod;
                 c.Priority = c.Distance = d;
             }
         }
 
-        int CellsAt(int lod) { return Mathf.RoundToInt(_o.ChunkSize / (1 << lod)); }
+        int CellsAt(int lod) { return Mathf.RoundToInt(_options.ChunkSize / (1 << lod)); }
 
         void Schedule()
         {
@@ -277,8 +277,8 @@ namespace Prinodex.World.Terrain
             }
             EnsureObject(c);
             var mesh = SurfaceNets.ToMesh(data, $"Chunk {c.Origin} lod {lod}");
-            var meshForCollider = false;
-            if (!_headless && (lod == c.Wanted || c.Shown < 0)) { SetVisual(c, mesh); c.Shown = lod; meshForCollider = true; }
+            var meshUsed = false;
+            if (!_headless && (lod == c.Wanted || c.Shown < 0)) { SetVisual(c, mesh); c.Shown = lod; meshUsed = true; }
             if (lod == 0 && c.NeedsCollider)
             {
                 if (HasArea(data))
@@ -286,11 +286,11 @@ namespace Prinodex.World.Terrain
                     if (c.Solid != null && c.Solid != c.Visual) Object.Destroy(c.Solid);
                     c.Solid = mesh;
                     c.Collider.sharedMesh = mesh;
-                    meshForCollider = true;
+                    meshUsed = true;
                 }
                 c.HasCollider = true;
             }
-            if (!meshForCollider) Object.Destroy(mesh);
+            if (!meshUsed) Object.Destroy(mesh);
         }
 
         void SetVisual(Chunk c, Mesh mesh)

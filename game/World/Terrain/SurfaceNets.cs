@@ -68,17 +68,17 @@ namespace Prinodex.World.Terrain
 
                         // The vertex sits at the average of the cell's edge crossings.
                         var centroid = Vector3.zero;
-                        var cn = 0;
+                        var crossings = 0;
                         for (var e = 0; e < 12; e++)
                         {
-                            int ca = EdgeCorners[e, 0], cbIdx = EdgeCorners[e, 1];
-                            var a = solid[ca]; var bd = solid[cbIdx];
-                            if ((a > 0) == (bd > 0)) continue;
-                            var param = a / (a - bd);
-                            centroid += Vector3.Lerp(CornerOffset(ca), CornerOffset(cbIdx), param);
-                            cn++;
+                            int ca = EdgeCorners[e, 0], cb = EdgeCorners[e, 1];
+                            var a = solid[ca]; var b = solid[cb];
+                            if ((a > 0) == (b > 0)) continue;
+                            var param = a / (a - b);
+                            centroid += Vector3.Lerp(CornerOffset(ca), CornerOffset(cb), param);
+                            crossings++;
                         }
-                        var vert = (new Vector3(i, j, k) + centroid / cn) * spacing;
+                        var vert = (new Vector3(i, j, k) + centroid / crossings) * spacing;
                         cellVertex[CellIndex(i, j, k)] = result.Vertices.Count;
                         result.Vertices.Add(vert);
                         var n = shape.Normal(origin + vert, spacing * 0.5f);
@@ -88,12 +88,12 @@ namespace Prinodex.World.Terrain
 
             // Quads from crossing edges between adjacent cells; the winding
             // follows the sign at the edge's start so the surface faces outward.
-            void Quad(int a, int b2, int c, int d, bool flip)
+            void Quad(int a, int b, int c, int d, bool flip)
             {
-                if (flip) { var t = b2; b2 = d; d = t; }
-                var p = (result.Vertices[a] + result.Vertices[b2] + result.Vertices[c] + result.Vertices[d]) * 0.25f;
+                if (flip) { var t = b; b = d; d = t; }
+                var p = (result.Vertices[a] + result.Vertices[b] + result.Vertices[c] + result.Vertices[d]) * 0.25f;
                 var list = result.Triangles[shape.Classify(origin + p, (result.Normals[a] + result.Normals[c]).normalized)];
-                list.Add(a); list.Add(b2); list.Add(c);
+                list.Add(a); list.Add(b); list.Add(c);
                 list.Add(a); list.Add(c); list.Add(d);
             }
 

@@ -84,14 +84,14 @@ namespace Prinodex.World.Trees
                     var forkBase = PointOn(limb, ft);
                     // Off to a random side of the branch.
                     var twist = Vector3.Cross(direction, Vector3.up).normalized * (Rand() < 0.5f ? 1f : -1f);
-                    var fd = (direction + twist * (0.6f + Rand() * 0.6f) + Vector3.up * 0.3f).normalized;
-                    float fl = length * (0.35f + Rand() * 0.25f);
-                    var twig = Limb(forkBase, fd, fl, random, segments: 3);
+                    var forkDirection = (direction + twist * (0.6f + Rand() * 0.6f) + Vector3.up * 0.3f).normalized;
+                    float forkLength = length * (0.35f + Rand() * 0.25f);
+                    var twig = Limb(forkBase, forkDirection, forkLength, random, segments: 3);
                     float twigRadius = radius * (1f - ft * 0.85f) * 0.6f;
                     float twigBase = baseSway + ft * 0.25f;
                     Tube(b, twig, s => twigRadius * (1f - s * 0.8f), sides: 4, barkTile: 0.8f,
                         sway: s => twigBase + s * 0.2f, uOffset: Rand());
-                    Leaves(b, twig[twig.Count - 1], fd, settings.LeafCardsPerBranch / 2 + 2,
+                    Leaves(b, twig[twig.Count - 1], forkDirection, settings.LeafCardsPerBranch / 2 + 2,
                         settings.LeafCardSize, twigBase + 0.3f, random);
                 }
 
@@ -110,8 +110,8 @@ namespace Prinodex.World.Trees
             mesh.SetUVs(0, b.Uvs);
             mesh.SetColors(b.Colors);
             mesh.subMeshCount = 2;
-            mesh.SetTriangles(b.Triangles[0], BarkSubmesh);
-            mesh.SetTriangles(b.Triangles[1], LeafSubmesh);
+            mesh.SetTriangles(b.Triangles[BarkSubmesh], BarkSubmesh);
+            mesh.SetTriangles(b.Triangles[LeafSubmesh], LeafSubmesh);
             mesh.RecalculateTangents();
             mesh.RecalculateBounds();
             return mesh;
@@ -142,8 +142,8 @@ namespace Prinodex.World.Trees
             mesh.SetUVs(0, b.Uvs);
             mesh.SetColors(b.Colors);
             mesh.subMeshCount = 2;
-            mesh.SetTriangles(b.Triangles[0], BarkSubmesh);
-            mesh.SetTriangles(b.Triangles[1], LeafSubmesh);
+            mesh.SetTriangles(b.Triangles[BarkSubmesh], BarkSubmesh);
+            mesh.SetTriangles(b.Triangles[LeafSubmesh], LeafSubmesh);
             mesh.RecalculateTangents();
             mesh.RecalculateBounds();
             return mesh;
