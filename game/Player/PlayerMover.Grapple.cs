@@ -47,8 +47,7 @@ namespace Prinodex.Player
 			{
 				return;
 			}
-			var here = FrameRotation * aim;
-			var direction = here.normalized;
+			var direction = (FrameRotation * aim).normalized;
 			//A hook the client says it aimed at, checked by the same rules as
 			//a cast: crew touching a collider, within reach of the body.
 			//Refusals are logged, so you can tell whether the server refused
@@ -128,7 +127,7 @@ namespace Prinodex.Player
 				return false;
 			}
 			point = ship.transform.TransformPoint(local);
-			if (Vector3.Distance(point, transform.position) > _grappleRange + 3f)
+			if (Vector3.Distance(point, transform.position) > _grappleRange + ClaimSlack)
 			{
 				return false;
 			}
@@ -219,7 +218,6 @@ namespace Prinodex.Player
 
 		private void RopePull(float dt, Vector3 tickStartVelocity, bool server, ReplicateState state)
 		{
-			const float Body = 3f; // the reference body's mass, kg
 			var ahead = ToFrame(RopeNext()) - FramePosition();
 			var now = ahead.magnitude;
 			var stretch = RopeLength() - _rope;
@@ -256,7 +254,7 @@ namespace Prinodex.Player
 				var worldAnchor = AnchorWorld();
 				var next = _bendCount > 0 ? _bends[_bendCount - 1] : transform.position;
 				var onShip = (next - worldAnchor).normalized;
-				_anchorShip.AddRopePull(onShip * Mathf.Min(pull * Body, 400f), worldAnchor);
+				_anchorShip.AddRopePull(onShip * Mathf.Min(pull * RopeBodyMass, 400f), worldAnchor);
 			}
 		}
 
@@ -451,7 +449,7 @@ namespace Prinodex.Player
 
 		private bool HoldBraced(Vector3 wish, bool jumpNow) =>
 			_braced && _grappling && !_gliding && _boostLeft <= 0f && _knockdown <= 0f &&
-			_reel == 0 && !jumpNow && wish.sqrMagnitude < .01f && RopeLength() - _rope < .5f && RopeAbove();
+			_reel == 0 && !jumpNow && wish.sqrMagnitude < .01f && RopeLength() - _rope < BraceStretch && RopeAbove();
 
 		public bool Settling => _settling > 0;
 
@@ -463,7 +461,7 @@ namespace Prinodex.Player
 			{
 				return false;
 			}
-			var limit = _sliding && _velocity.magnitude > 5f ? 30f : WalkableSlope;
+			var limit = _sliding && _velocity.magnitude > SlideKeepSpeed ? SlideCatchSlope : WalkableSlope;
 			return Vector3.Angle(_floorNormal, FrameRotation * Vector3.up) > limit;
 		}
 

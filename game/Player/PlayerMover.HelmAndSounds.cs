@@ -160,7 +160,7 @@ namespace Prinodex.Player
                     _postNearby.RequestTie(null);
                     _postPressedAt = -1f;
                 }
-                else if (Time.time - _postPressedAt >= 0.8f)
+                else if (Time.time - _postPressedAt >= PostHoldSeconds)
                 {
                     _postNearby.RequestPickUp(null);
                     _postPressedAt = -1f;
@@ -206,14 +206,14 @@ namespace Prinodex.Player
             var stepUp = Controls.Pressed(Act.Forward) ? 1 : Controls.Pressed(Act.Back) ? -1 : 0;
             var stepHeld = Controls.Held(Act.Forward) ? 1 : Controls.Held(Act.Back) ? -1 : 0;
             if (stepUp != 0)
-                _throttleHold = 0.35f;
+                _throttleHold = NotchRepeatDelay;
             else if (stepHeld != 0)
             {
                 _throttleHold -= dt;
                 if (_throttleHold <= 0f && ThrottleNotches[_notch] != 0f)
                 {
                     stepUp = stepHeld;
-                    _throttleHold = 0.25f;
+                    _throttleHold = NotchRepeat;
                 }
             }
             else
@@ -226,10 +226,10 @@ namespace Prinodex.Player
             if (Controls.Pressed(Act.AllStop))
                 _notch = System.Array.IndexOf(ThrottleNotches, 0f);
             var throttle = Mathf.MoveTowards(_throttle, ThrottleNotches[_notch], ThrottleRate * dt);
-            var wheel = _wheel + turn * 3f * dt;
-            if (turn == 0f && Mathf.Abs(wheel) < 0.15f)
+            var wheel = _wheel + turn * WheelRate * dt;
+            if (turn == 0f && Mathf.Abs(wheel) < WheelDeadZone)
                 wheel = Mathf.MoveTowards(wheel, 0f, ThrottleCreep * dt);
-            var lift = climb != 0f ? _lift + climb * 4f * dt : Mathf.MoveTowards(_lift, 0f, 4f * dt);
+            var lift = climb != 0f ? _lift + climb * LiftRate * dt : Mathf.MoveTowards(_lift, 0f, LiftRate * dt);
 
             // Centres the wheel.
             if (Controls.Pressed(Act.CentreWheel))
@@ -241,13 +241,13 @@ namespace Prinodex.Player
 
             // Sent only when they differ from the ship's, and at most every 50 ms. The
             // lift has a dead zone and the wheel is rescaled past its own.
-            var lift_ = Mathf.Abs(_lift) < 0.3f ? 0f : _lift;
+            var lift_ = Mathf.Abs(_lift) < LiftDeadZone ? 0f : _lift;
             var throttle_ = _throttle;
-            var wheel_ = PastDeadZone(_wheel, 0.15f);
+            var wheel_ = PastDeadZone(_wheel, WheelDeadZone);
             if ((piloted.Throttle != throttle_ || piloted.Wheel != wheel_ || piloted.Lift != lift_)
                 && Time.unscaledTime >= _nextLeverSend)
             {
-                _nextLeverSend = Time.unscaledTime + 0.05f;
+                _nextLeverSend = Time.unscaledTime + LeverSendInterval;
                 piloted.SetLevers(throttle_, wheel_, lift_);
             }
 
@@ -528,17 +528,17 @@ namespace Prinodex.Player
             _maxCorrection = Mathf.Max(_maxCorrection, correction);
             if (correction > CorrectionThreshold) _corrections++;
 
-            if (_beforeShip == _ship && correction > 0f && correction <= 1.5f)
+            if (_beforeShip == _ship && correction > 0f && correction <= CorrectionEaseMost)
             {
                 // A small correction within the same frame shifts the smoothed view by it
                 // and is eased back in rather than drawn as a jump.
                 var delta = _beforePos - afterPos;
                 _prevPos -= delta;
                 _curPos -= delta;
-                _ease = Vector3.ClampMagnitude(_ease + delta, 1.5f);
+                _ease = Vector3.ClampMagnitude(_ease + delta, CorrectionEaseMost);
                 _easeShip = _ship;
             }
-            else if (correction > 1.5f)
+            else if (correction > CorrectionEaseMost)
             {
                 // Too big to smooth over: any pending ease is dropped and the view jumps.
                 _ease = Vector3.zero;

@@ -23,9 +23,9 @@ namespace Prinodex.Player
             {
                 // The post pickup's hold.
                 bool tiePickup = _postNearby != null && _postPressedAt >= 0
-                    && Time.time - _postPressedAt >= 0.15f
+                    && Time.time - _postPressedAt >= HoldDialDelay
                     && Crews.SameCrew(_postNearby.Owner, OwnerId) && _postNearby.Tied == null;
-                float salvageT = tiePickup ? (Time.time - _postPressedAt) / 0.8f : 1f;
+                float salvageT = tiePickup ? (Time.time - _postPressedAt) / PostHoldSeconds : 1f;
                 string salvageChip = "Picking up the post";
                 if (!tiePickup && PlayerHud.Salvaging(out float holdT, out string holdChip))
                 {
@@ -33,7 +33,7 @@ namespace Prinodex.Player
                 }
                 // The slip's hold.
                 if (!tiePickup && _slipNearby != null && _slipPressedAt >= 0
-                    && Time.time - _slipPressedAt >= 0.15f
+                    && Time.time - _slipPressedAt >= HoldDialDelay
                     && _slipNearby.CanPickUp(OwnerId))
                 {
                     tiePickup = true;
@@ -434,9 +434,9 @@ namespace Prinodex.Player
                 _pilotLookYaw = _pilotLookPitch = 0f;
             }
             _pilotView = Quaternion.Slerp(_pilotView, want,
-                1f - Mathf.Exp(-2f * Time.deltaTime));
+                1f - Mathf.Exp(-PilotFollow * Time.deltaTime));
             // Above and just behind the helm.
-            Vector3 origin = helm.position + ship.transform.up * 0.75f - helm.forward * 0.35f;
+            Vector3 origin = helm.position + ship.transform.up * PilotEye - helm.forward * PilotEyeBack;
             if (_playView != null)
             {
                 _playView.SetPositionAndRotation(origin, _pilotView);

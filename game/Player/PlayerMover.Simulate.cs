@@ -356,7 +356,7 @@ namespace Prinodex.Player
         [Header("Ships")]
         [Tooltip("Leave a ship's frame after falling this far below its deck.")]
         [SerializeField] private float _shipDropDistance = 4f;
-        private readonly Vector3[] _bends = new Vector3[4];
+        private readonly Vector3[] _bends = new Vector3[MaxBends];
         private float _ropeHealth = 1f;
 
         /// <summary>
@@ -371,7 +371,7 @@ namespace Prinodex.Player
         /// How many ticks the body holds its drop until the world settles under
         /// it - the ticks themselves, not the fall they would have fallen.
         /// </summary>
-        private ushort _settling = 150;
+        private ushort _settling = SettleTicks;
         private Vector3 _floorNormal = Vector3.up;
         public PlayerMover() 
         {
@@ -411,7 +411,7 @@ namespace Prinodex.Player
             if (IsServerStarted && _serverTeleport is Vector3 teleport)
             {
                 _ship = null; _grappling = false; _gliding = false; _velocity = Vector3.zero;
-                Place(teleport); _serverTeleport = null; _settling = 150;
+                Place(teleport); _serverTeleport = null; _settling = SettleTicks;
             }
             // The under-the-world hold: while the ground under the spawn point
             // has nothing to stand on yet, the body is kept above the test
@@ -493,10 +493,10 @@ namespace Prinodex.Player
             Vector3 intent = Quaternion.Euler(0f, input.Yaw, 0f) * new Vector3(move.x, 0f, move.y);
             Vector3 horizontalVelocity = new Vector3(_velocity.x, 0f, _velocity.z);
             bool sprinting = input.Sprint && !_crouched && !input.Walk && move.y > 0.5f && !_grappling;
-            bool grounded = sprinting && _grounded;
+            bool sprintGrounded = sprinting && _grounded;
             if (!sprinting || _grounded)
             {
-                if (grounded)
+                if (sprintGrounded)
                 {
                     if (_sprintAcceleration < _runAcceleration) _sprintAcceleration = _runAcceleration;
                     float turn = horizontalVelocity.sqrMagnitude > 1f && intent.sqrMagnitude > 0.01f
@@ -542,11 +542,11 @@ namespace Prinodex.Player
             else if (_grounded && _velocity.y <= 0f)
             {
                 float acceleration = _crouched ? _crouchAcceleration : input.Walk ? _walkAcceleration
-                    : grounded ? _sprintAcceleration : _runAcceleration;
+                    : sprintGrounded ? _sprintAcceleration : _runAcceleration;
                 float braking = _crouched ? _crouchBraking : input.Walk ? _walkBraking : _runBraking;
                 Vector3 target = intent * (acceleration / braking);
-                float braking2 = braking + (intent.sqrMagnitude < 0.01f ? _standingBraking : 0f);
-                horizontalVelocity = target + (horizontalVelocity - target) * Mathf.Exp(-braking2 * delta);
+                float stopBraking = braking + (intent.sqrMagnitude < 0.01f ? _standingBraking : 0f);
+                horizontalVelocity = target + (horizontalVelocity - target) * Mathf.Exp(-stopBraking * delta);
                 _velocity = new Vector3(horizontalVelocity.x, -1f, horizontalVelocity.z);
             }
             // The air (and the jump): a little push to steer, almost no
@@ -576,7 +576,7 @@ namespace Prinodex.Player
             }
             WallPush(input, delta);
             _velocity = Vector3.ClampMagnitude(_velocity, _boostLeft > 0f ? _boostSpeedCap
-                : _grappling && !_grounded ? _swingSpeedCap : _gliding ? 50f : _maxSpeed);
+                : _grappling && !_grounded ? _swingSpeedCap : _gliding ? GlideMaxSpeed : _maxSpeed);
             Vector3 before = transform.position;
             _touchedWall = false; _floorShip = null;
             bool wasGrounded = _grounded;
@@ -607,7 +607,7 @@ namespace Prinodex.Player
             if (wasGrounded && !_grounded && _velocity.y <= 0f && !_grappling && !_gliding) SnapToGround(delta);
             _braced = braced || (_grappling && !_gliding && _boostLeft <= 0f && _knockdown <= 0f && _reel == 0 && !jump
                 && (flags & CollisionFlags.CollidedBelow) != 0 && intent.sqrMagnitude < 0.01f
-                && _velocity.sqrMagnitude < 4f && RopeLength() - _rope > -0.3f && RopeAbove());
+                && _velocity.sqrMagnitude < 4f && RopeLength() - _rope > -BraceSlack && RopeAbove());
             if (_braced) { _grounded = true; _sliding = false; _velocity = Vector3.zero; }
             // A ceiling cancels vertical speed only while actually rising.
             if ((flags & CollisionFlags.CollidedAbove) != 0 && _velocity.y > 0f) _velocity.y = 0f;

@@ -42,9 +42,9 @@ namespace Prinodex.Player
             // Gliding pulls the camera back and down and lifts it, so where you are
             // going is visible and the sky above fills in.
             _aimBlend = Mathf.MoveTowards(_aimBlend, AimingDownSights ? 1f : 0f, dt * 6f);
-            bool gliding = _grappling && !_figureGrounded;
+            bool swinging = _grappling && !_figureGrounded;
             bool gliderOpen = _glideBlend > 0.5f;
-            bool liftReel = _aimingGrapple && _figureGrounded;
+            bool groundAim = _aimingGrapple && _figureGrounded;
             float wantDistance;
             float wantSteep;
             float wantLift;
@@ -58,7 +58,7 @@ namespace Prinodex.Player
                 wantLift = Mathf.Lerp(GlidePitchLevel, ZoomRange, _glideTuck);
                 wantShoulder = 0f;
             }
-            else if (gliding)       // grapple-gliding keeps the falling zoom-out
+            else if (swinging)       // grapple-swinging keeps the falling zoom-out
             {
                 wantDistance = 8f;
                 wantSteep = 8f;
@@ -81,7 +81,7 @@ namespace Prinodex.Player
                 wantLift = 0f;
                 wantShoulder = IndoorEaseIn;
             }
-            else if (liftReel)
+            else if (groundAim)
             {
                 // Aiming the grapple from the ground: a little closer than the
                 // running chase, over the shoulder.
@@ -108,7 +108,7 @@ namespace Prinodex.Player
             }
             // Ease between the camera's modes: slowly for flight and falls, quickly
             // for the grapple aim, so a change reads as a decision.
-            float modeEase = 1f - Mathf.Exp(-(gliderOpen || gliding || Flailing ? 1.6f : liftReel ? 9f : 4f) * dt);
+            float modeEase = 1f - Mathf.Exp(-(gliderOpen || swinging || Flailing ? 1.6f : groundAim ? 9f : 4f) * dt);
             _modeDistance = Mathf.Lerp(_modeDistance, wantDistance, modeEase);
             _modeSteep = Mathf.Lerp(_modeSteep, wantSteep, modeEase);
             _modeLift = Mathf.Lerp(_modeLift, wantLift, modeEase);
@@ -159,7 +159,7 @@ namespace Prinodex.Player
 
             // Keep the camera outside ship hulls: a ray from the body toward the
             // camera's ideal spot, ending a little before a deck, mast or crate.
-            bool indoorsNow = Physics.Raycast(target, Vector3.up, out var roof, 3f, _rayMask,
+            bool indoorsNow = Physics.Raycast(target, Vector3.up, out var roof, IndoorRoofAbove, _rayMask,
                 QueryTriggerInteraction.Ignore)
                 && roof.collider.GetComponentInParent<ShipController>() != null;
             _indoors = Mathf.MoveTowards(_indoors, indoorsNow ? 1f : 0f, dt * SlipHoldSeconds);
@@ -179,13 +179,13 @@ namespace Prinodex.Player
                 wantReach = Mathf.Max(GlidePitchLevel, wall.distance - ThrottleCreep);
 
             if (_cameraReach < 0f || wantReach < _cameraReach - 0.01f) _reachHold = _indoors > 0.5f && _cameraReach >= 0f
-                ? 0.35f : 0f;
+                ? IndoorHold : 0f;
             _reachHold = Mathf.Max(0f, _reachHold - dt);
 
             bool easingIn = _indoors > 0.5f && _cameraReach - wantReach < IndoorEaseIn;
             _cameraReach = _cameraReach < 0f ? wantReach
                 : wantReach < _cameraReach
-                    ? easingIn ? Mathf.MoveTowards(_cameraReach, wantReach, 8f * dt)
+                    ? easingIn ? Mathf.MoveTowards(_cameraReach, wantReach, IndoorEaseSpeed * dt)
                                : wantReach                   // closing in: immediate
                 : _reachHold > 0f ? _cameraReach             // clear of the wall: hold
                 : Mathf.Lerp(_cameraReach, wantReach, 1f - Mathf.Exp(-Mathf.Lerp(
@@ -231,11 +231,11 @@ namespace Prinodex.Player
                 WeaponDrawn = AimingDownSights || (shot != null && shot.Contains("Draw")
                     && ScreenshotMode.ViewpointTime > 1.9f);
                 // A "No Head" viewpoint hides the body meshes; any other shows them.
-                bool head = ScreenshotMode.CurrentViewpoint != null
+                bool noHead = ScreenshotMode.CurrentViewpoint != null
                     && ScreenshotMode.CurrentViewpoint.Contains("No Head");
                 foreach (var smr in _graphics.GetComponentsInChildren<SkinnedMeshRenderer>(true))
-                    if (smr.name.StartsWith("BodyMesh") && smr.enabled == head)
-                        smr.enabled = !head;
+                    if (smr.name.StartsWith("BodyMesh") && smr.enabled == noHead)
+                        smr.enabled = !noHead;
             }
             else
             {
@@ -300,17 +300,17 @@ namespace Prinodex.Player
                     : $"OVERLOADED, FALLING: lift {stats.LiftRatio:P0}";
                 GUI.Label(new Rect(line.x, line.y - 22f, line.width, 22f),
                     $"{own.Speed:F1} m/s   {stats.Mass:F1} t   {lift}");
-                string whart = null;
+                string dockAdvice = null;
                 foreach (var slip in ShipyardSlip.All)
                 {
                     Vector3 flat = slip.BerthCentre - own.transform.position;
                     flat.y = 0f;
-                    if (flat.magnitude < 60f && !own.Moored) whart = slip.DockAdvice(own, own.Speed);
+                    if (flat.magnitude < 60f && !own.Moored) dockAdvice = slip.DockAdvice(own, own.Speed);
                 }
                 // The line every seafaring game owes you: where you are pointed.
                 if (own.Berthed) GUI.Label(new Rect(line.x, line.y - 44f, line.width, 22f),
                     $"BERTHED at the slipway: open the throttle ({Controls.Name(Act.Forward)}) to cast off");
-                else if (whart != null) GUI.Label(new Rect(line.x, line.y - 44f, line.width, 22f), whart);
+                else if (dockAdvice != null) GUI.Label(new Rect(line.x, line.y - 44f, line.width, 22f), dockAdvice);
                 else if (own.Moored) GUI.Label(new Rect(line.x, line.y - 44f, line.width, 22f),
                     $"MOORED: untie it at the post ({Controls.Name(Act.Interact)}) to fly");
                 HelmCompass(own.transform.eulerAngles.y);
@@ -326,10 +326,10 @@ namespace Prinodex.Player
             }
             else
             {
-                ShipGuns own2 = GunnedShip(out int myGun);
-                if (own2 != null)
+                ShipGuns gunned = GunnedShip(out int myGun);
+                if (gunned != null)
                 {
-                    GunHud(line, own2, myGun);
+                    GunHud(line, gunned, myGun);
                 }
                 else
                 {
@@ -428,7 +428,7 @@ namespace Prinodex.Player
 
         public void ServerTeleport(Vector3 position)
         {
-            // Dev only (the moored shots: TASK 1639): tick_placement takes this
+            // Dev only (the moored shots): tick_placement takes this
             // next replicate and discards the travelled state.
             if (IsServerStarted) _serverTeleport = position;
         }
@@ -461,7 +461,7 @@ namespace Prinodex.Player
             base.OnStopNetwork();
             ChunkFocus.Remove(transform);
             // Over loopback the client can stop before the server's copy does, so
-            // TimeManager may already be gone (TASK 1718). Unsubscribe what can
+            // TimeManager may already be gone. Unsubscribe what can
             // still be unsubscribed.
             if (TimeManager == null) return;
             TimeManager.OnTick     -= OnTick;
@@ -537,7 +537,7 @@ namespace Prinodex.Player
         }
 
         // The body's nose: the glide pitch scaled for the pose, plus the flare,
-        // both easing out as the dive tucks (TASK 1760).
+        // both easing out as the dive tucks.
         Vector3 GlideBodyNose(float tuck)
         {
             float pitch = _glidePitch * Mathf.Lerp(GlideBodyPitch, 1f, tuck)
@@ -579,7 +579,7 @@ namespace Prinodex.Player
             _gliding = false;   // a wind push closes the glider
             Vector3 alongground = new Vector3(_velocity.x, 0f, _velocity.z);
             Vector3 push = new Vector3(wind.x, 0f, wind.z) * WallPushShare;
-            float keep = Mathf.Exp(-3f * dt);   // push toward the push, keep some result
+            float keep = Mathf.Exp(-WallPushRate * dt);   // push toward the push, keep some result
             alongground = push + (alongground - push) * keep;
             _velocity = new Vector3(alongground.x, _velocity.y, alongground.z);
         }
@@ -588,7 +588,7 @@ namespace Prinodex.Player
         {
             _glideOpen = Mathf.Min(1f, _glideOpen + dt / GlideUnfold);
             float speed = _velocity.magnitude;
-            float swing = Mathf.Clamp01(speed / 8f);                 // none at standstill
+            float swing = Mathf.Clamp01(speed / GlideControlSpeed);                 // none at standstill
 
             // Forward input (input.Move.y = 1) pushes the nose down, back input
             // pulls it up; with no input the nose eases back to level. Pitching
@@ -599,25 +599,25 @@ namespace Prinodex.Player
                                                        : -_glidePitch * GlidePitchLevel;
             float wantRoll   = Mathf.Abs(wantSideways) > ThrottleCreep
                                    ? wantSideways * GlideRollRate * swing
-                                   : -_glideBank * 0.8f;            // wings level the same easy way
-            _glideBank = Mathf.Clamp(_glideBank + wantRoll * dt, -45f, 45f);
+                                   : -_glideBank * GlideBankLevel;            // wings level the same easy way
+            _glideBank = Mathf.Clamp(_glideBank + wantRoll * dt, -GlideMaxBank, GlideMaxBank);
             // Pulling up opens the flare, pushing down closes it; with no input
             // it stays set.
             if (Mathf.Abs(target) > ThrottleCreep) _glideFlare = Mathf.MoveTowards(
-                _glideFlare, target < 0f ? 1f : 0f, 2f * dt);   // ~half a second to rig
+                _glideFlare, target < 0f ? 1f : 0f, GlideFlareRate * dt);   // ~half a second to rig
             // Stall root: the steepest climb grows with speed (from the stall climb
             // at 8 m/s to 45 degrees at 25), plus the flare's extra lift.
-            float maxPitch = Mathf.Lerp(GlideStallClimb, 45f,
-                Mathf.SmoothStep(0f, 1f, (speed - 8f) / 17f))
+            float maxPitch = Mathf.Lerp(GlideStallClimb, GlideMaxClimb,
+                Mathf.SmoothStep(0f, 1f, (speed - GlideStallSpeed) / 17f))
                 + _glideFlare * GlideFlareLift;
             // Above the allowed climb the nose eases down at 30 degrees a
             // second until it is back under it.
             float wantedPitch = Mathf.Max(GlideSteepestDive, _glidePitch + wantPitch * dt);
             _glidePitch = wantedPitch > maxPitch ? Mathf.Max(maxPitch,
-                Mathf.Min(wantedPitch, _glidePitch) - 30f * dt) : wantedPitch;
+                Mathf.Min(wantedPitch, _glidePitch) - GlideSag * dt) : wantedPitch;
             // Banking turns the glide; no bank, no turn.
             _glideHeading = Mathf.Repeat(_glideHeading
-                + Mathf.Sin(_glideBank * Mathf.Deg2Rad) * 50f * swing * dt + 180f,
+                + Mathf.Sin(_glideBank * Mathf.Deg2Rad) * GlideTurnRate * swing * dt + 180f,
                 360f) - 180f;
 
             // Where the glider is pointed.
@@ -630,7 +630,7 @@ namespace Prinodex.Player
             _velocity.y -= GlideGravity * dt;
             _velocity    = Vector3.Lerp(_velocity, projected, _glideOpen);
             _velocity   /= 1f + (GlideDrag + GlideDragPerSpeed * speed) * Mathf.Lerp(1f, GlideFlareDrag, _glideFlare)
-                              * Mathf.Lerp(1f, 0.5f, GlideDiveTuck(_glidePitch)) * dt;
+                              * Mathf.Lerp(1f, GlideTuckDrag, GlideDiveTuck(_glidePitch)) * dt;
         }
 
         // The ship this player is at the helm of, if any.

@@ -145,7 +145,7 @@ namespace Prinodex.Player
         void TryPlace()
         {
             if (Holding == null || !Valid || _steady < SteadyFrames || Time.time < _nextPlace) return;
-            _nextPlace = Time.time + 1f;     // stops a held button spamming it
+            _nextPlace = Time.time + Cooldown;     // stops a held button spamming it
             if (Holding == "slipway" || Holding == "large_slipway") _inventory.RequestPlaceSlipway(_yaw, Holding == "large_slipway");
             else if (Holding == "campfire") _inventory.RequestPlaceCampfire(_target);
             else if (Holding == "mooring_post") _inventory.RequestPlacePost(_target);

@@ -102,7 +102,7 @@ namespace Prinodex.Player
         private void Update()
         {
             if (IsServerStarted == false) return;
-            var saver = GetComponent<PlayerMover>();
+            var mover = GetComponent<PlayerMover>();
             if (Saved != null && _reportedArrival == false)
             {
                 _lowestY = Mathf.Min(_lowestY, transform.position.y);
@@ -115,19 +115,19 @@ namespace Prinodex.Player
 
             // Where they were standing, for the next save to remember instead of this
             // moment: a fall or a rescue ends with them over water.
-            if (saver != null && saver.SimGrounded && saver.SimShip == null
+            if (mover != null && mover.SimGrounded && mover.SimShip == null
                 && GetComponent<PlayerVitals>()?.IsDead != true)
                 _lastGround = transform.position;
 
             // Someone restored over empty air would just fall, so put them on the ground
             // below or back at the temple.
-            if (_checkedGround == false && Saved != null && saver != null
-                && saver.Settling == false
+            if (_checkedGround == false && Saved != null && mover != null
+                && mover.Settling == false
                 && Time.time > _nextSave - SaveEvery + 1f)
             {
                 _checkedGround = true;
                 int solid = ~LayerMask.GetMask("Player");
-                if (saver != null && saver.SimGrounded == false && saver.SimShip == null
+                if (mover != null && mover.SimGrounded == false && mover.SimShip == null
                     && Physics.Raycast(transform.position + Vector3.up, Vector3.down, 8f, solid,
                         QueryTriggerInteraction.Ignore) == false)
                 {
@@ -138,7 +138,7 @@ namespace Prinodex.Player
                     Vector3 spot = sinking ? floor.point + Vector3.up * 1.6f
                         : HomeTemple.RespawnNear(transform.position, _ownerId);
                     Debug.Log($"[Prinodex] Player {_ownerId} came back over empty air at {transform.position}: moved {(sinking ? $"down {floor.distance - 2f:F1} m onto the ground" : "to the home temple")}.");
-                    saver.ServerTeleport(spot);
+                    mover.ServerTeleport(spot);
                 }
             }
 
@@ -216,15 +216,15 @@ namespace Prinodex.Player
         {
             if (key.Valid == false) return;
             int away = Crews.AwayId(key.Tag);
-            var here = Crews.InCrew(key) ? away : int.MaxValue;
+            var newOwner = Crews.InCrew(key) ? away : int.MaxValue;
             foreach (var slip in ShipyardSlip.All)
                 if (slip != null && slip.Owner == clientId
                     && slip.OwnerCharacter.Valid && slip.OwnerCharacter.Owner == key.Owner && slip.OwnerCharacter.Id == key.Id)
-                    slip.ServerSetOwner(here, default);
+                    slip.ServerSetOwner(newOwner, default);
             foreach (var post in MooringPost.All)
                 if (post != null && post.Owner == clientId
                     && post.OwnerCharacter.Valid && post.OwnerCharacter.Owner == key.Owner && post.OwnerCharacter.Id == key.Id)
-                    post.ServerSetOwner(here, default);
+                    post.ServerSetOwner(newOwner, default);
             foreach (var ship in ShipController.All)
             {
                 if (ship != null && ship.Moored && ship.MooredBy == clientId)
@@ -267,7 +267,7 @@ namespace Prinodex.Player
                 foreach (var stack in inventory.Stacks)
                     state.Stacks.Add(
                         new SavedStack { Item = stack.Item, Amount = stack.Amount, X = stack.X, Y = stack.Y, Turned = stack.Turned, Worn = (int)stack.Worn });
-                for (int i = 0; i < 3; i++)
+                for (int i = 0; i < PlayerInventory.HotbarSlots; i++)
                     state.Hotbar.Add(inventory.Hotbar(i) ?? "");
             }
             // While quitting the creatures may already be gone, so the last count taken in
@@ -303,7 +303,7 @@ namespace Prinodex.Player
                 state.Skills = skills.ToSave();
             GetComponent<PlayerChart>()?.SaveInto(state);
 
-            state.Version = 3;
+            state.Version = CharacterState.CurrentVersion;
             CharacterService.Store(_key, state);
         }
 

@@ -89,9 +89,9 @@ namespace Prinodex.Player
             {
                 mine = placed.IsMine(OwnerId);
             }
-            else if (_target is ShipReviver revived)
+            else if (_target is ShipReviver reviver)
             {
-                mine = character.Length > 0 && revived.Owner == character;
+                mine = character.Length > 0 && reviver.Owner == character;
             }
             else if (_target is ShipFurniture piece)
             {
@@ -245,7 +245,7 @@ namespace Prinodex.Player
 
             float limit = found is PartCrafterStation or RecyclingStation or Campfire or FurnaceStation
                         ? 4f : found is ShipDoor ? 2.5f : 3.5f;
-            Vector3 where = found is ShipDoor onboard ? onboard.Middle : found.transform.position;
+            Vector3 where = found is ShipDoor door ? door.Middle : found.transform.position;
             return Vector3.Distance(where, transform.position) <= limit ? found : null;
         }
 

@@ -19,13 +19,13 @@ namespace Prinodex.Player
     [RequireComponent(typeof(PlayerMover))]
     public sealed class PlayerVitals : NetworkBehaviour, IDamageable, IProtectable
     {
-        public readonly SyncVar<float> _health = new(100f);
+        public readonly SyncVar<float> _health = new(VitalsRules.MaxHealth);
         public readonly SyncVar<float> _hunger = new(80f);
         public readonly SyncVar<bool> _dead = new();
         /// <summary>Active meal buffs, synchronised so the owner sees them.
         /// Written by the server.</summary>
         public readonly SyncList<BuffState> _buffs = new();
-        float _healthExact = 100, _hungerExact = 80;
+        float _healthExact = VitalsRules.MaxHealth, _hungerExact = 80;
         float _lastDamageTime = -999;
         /// <summary>When this client last saw this player's health drop.</summary>
         public float LastHurtTime { get; private set; } = -999;
@@ -33,7 +33,7 @@ namespace Prinodex.Player
         float _testDamageAt = -1;
         /// <summary>Whether the player was lost to the abyss (cleared on respawn).</summary>
         public bool LostToAbyss { get; private set; }
-        /// <summary>Spawn protection (checkpoint five): until this time you can't be hurt
+        /// <summary>Spawn protection: until this time you can't be hurt
         /// by another player. Synchronised so the HUD reads it.</summary>
         public readonly SyncVar<float> _protectedUntil = new(-1f);
         readonly SpawnProtection.Kills _kills = new();
@@ -66,7 +66,7 @@ namespace Prinodex.Player
         /// <summary>How much protection's left (0 if none); −1 means none.</summary>
         public float ProtectionLeft => _protectedUntil.Value >= 0f ? UnityEngine.Mathf.Max(0f, _protectedUntil.Value - Now) : 0f;
         public bool IsProtected => ProtectionLeft > 0f;
-        /// <summary>Whether the shimmer's showing, for the HUD (checkpoint six).</summary>
+        /// <summary>Whether the shimmer's showing, for the HUD.</summary>
         public bool Shimmering { get { var s = GetComponent<PlayerShimmer>(); return s != null && s.Showing; } }
 
         /// <summary>The factor of a buff while it's active; 1 otherwise.</summary>
@@ -134,7 +134,7 @@ namespace Prinodex.Player
             if (inv != null) inv.ServerSay("Your protection has ended.");
         }
 
-        /// <summary>The labs' door: drop a player's spawn protection by hand (C.8).
+        /// <summary>The labs' door: drop a player's spawn protection by hand.
         /// Call on the server.</summary>
         public void LabEndProtection() => _protectedUntil.Value = -1f;
 
@@ -143,7 +143,7 @@ namespace Prinodex.Player
             float t = (float)TimeManager.TickDelta;
             _hungerExact = VitalsRules.Drain(_hungerExact, t * Factor(Meals.Buff.WellFed));
 
-            // A buff that's run out is gone (checkpoint six).
+            // A buff that's run out is gone.
             for (int i = _buffs.Count - 1; i >= 0; i--)
             {
                 if (_buffs[i].Ends > Now)
@@ -170,7 +170,7 @@ namespace Prinodex.Player
                 * Factor(Meals.Buff.Hearty) * t;
             float heal = 0f;
             if (_mealLeft > 0f) { heal = UnityEngine.Mathf.Min(_mealLeft, _mealRate * t); _mealLeft -= heal; }
-            _healthExact = UnityEngine.Mathf.Min(100f, _healthExact + regen + heal);
+            _healthExact = UnityEngine.Mathf.Min(VitalsRules.MaxHealth, _healthExact + regen + heal);
             Share();
         }
 
@@ -185,7 +185,7 @@ namespace Prinodex.Player
         public bool ApplyDamage(DamageInfo info)
         {
             if (!IsServerStarted || _dead.Value || info.Amount <= 0f) return false;
-            // Player-on-player damage only where the zone allows it (C.13).
+            // Player-on-player damage only where the zone allows it.
             if (info.FromPlayer && !ZoneRules.PlayerMayHurtPlayer(info.AttackerPosition, transform.position))
                 return false;
             // A shipyard's shelter keeps other players from hurting its owner.
@@ -211,12 +211,12 @@ namespace Prinodex.Player
         /// saved and gives 60.</summary>
         public void ServerRestore(float health, float hunger)
         {
-            _healthExact = health < 0 ? 60f : UnityEngine.Mathf.Clamp(health, 1f, 100f);
-            _hungerExact = UnityEngine.Mathf.Clamp(hunger, 0f, 100f);
+            _healthExact = health < 0 ? VitalsRules.RespawnHealth : UnityEngine.Mathf.Clamp(health, 1f, VitalsRules.MaxHealth);
+            _hungerExact = UnityEngine.Mathf.Clamp(hunger, 0f, VitalsRules.MaxHunger);
             Share();
         }
 
-        /// <summary>The deep (C.13): health to nothing, unless the player is already
+        /// <summary>The deep: health to nothing, unless the player is already
         /// dead, in which case this does nothing.</summary>
         public void ServerLostToAbyss()
         {
@@ -242,14 +242,14 @@ namespace Prinodex.Player
             if (killer >= 0)
                 UnityEngine.Debug.Log($"[Prinodex] Player {OwnerId} was killed by player {killer}{(_repeatKill ? ", again within ten minutes" : "")}.");
 
-            // Checkpoint seven (B.2): where the zone says so, the pack is dropped where you fell.
+            // Where the zone says so, the pack is dropped where you fell.
             if (ZoneRules.DropsPackOnDeath(transform.position, LostToAbyss))
             {
                 var inv = GetComponent<PlayerInventory>();
                 if (inv != null && LootChest.ServerDropPack(inv, transform.position) != null)
                     inv.ServerSay($"Your pack is where you fell. Anyone can take from it for {30f:0} minutes.");
             }
-            _respawnAt = UnityEngine.Time.time + 4f;
+            _respawnAt = UnityEngine.Time.time + VitalsRules.RespawnDelay;
             UnityEngine.Debug.Log($"[Prinodex] Player {OwnerId} died.");
         }
 
@@ -257,11 +257,11 @@ namespace Prinodex.Player
         {
             _dead.Value = false;
             LostToAbyss = false;
-            _healthExact = 60;
+            _healthExact = VitalsRules.RespawnHealth;
             _lastDamageTime = UnityEngine.Time.time;
-            // At the reviver if they set one (B.3), else near the home temple.
-            var saving0 = GetComponent<PlayerSaving>();
-            var reviver = saving0 != null ? ShipReviver.For(saving0.Tag) : null;
+            // At the reviver if they set one, else near the home temple.
+            var saving = GetComponent<PlayerSaving>();
+            var reviver = saving != null ? ShipReviver.For(saving.Tag) : null;
             var spot = reviver != null ? reviver.RevivePoint : HomeTemple.RespawnNear(transform.position, OwnerId);
             _mover.ServerTeleport(spot);
             UnityEngine.Debug.Log($"[Prinodex] Player {OwnerId} respawned at {(reviver != null ? "their reviver" : "the home temple")} ({spot}).");
@@ -283,7 +283,7 @@ namespace Prinodex.Player
                 return false;
             _mealLeft += food.Heal;
             _mealRate = UnityEngine.Mathf.Max(_mealRate, _mealLeft / food.Seconds);
-            _hungerExact = UnityEngine.Mathf.Min(100f, _hungerExact + food.Hunger);
+            _hungerExact = UnityEngine.Mathf.Min(VitalsRules.MaxHunger, _hungerExact + food.Hunger);
             UnityEngine.Debug.Log($"[Prinodex] Player {OwnerId} ate {Items.Name(item)}: health {_healthExact:F0} (+{food.Heal:F0} over {food.Seconds:F0} s), hunger {_hungerExact:F0}.");
             if (Meals.Of(item) is { } meal && meal.Buff != Meals.Buff.None)
                 GainBuff(meal);
@@ -291,7 +291,7 @@ namespace Prinodex.Player
             return true;
         }
 
-        /// <summary>Gain a meal's buff (checkpoint six): its duration depends on the level
+        /// <summary>Gain a meal's buff: its duration depends on the level
         /// and known recipes, and the meals rules pick whether it takes a slot or is added.</summary>
         void GainBuff(Meals.Meal meal)
         {
@@ -323,7 +323,7 @@ namespace Prinodex.Player
                     _buffs.Add(new BuffState { Buff = buff, Level = UnityEngine.Mathf.Max(1, b.Level), Ends = Now + b.SecondsLeft });
         }
 
-        /// <summary>Labs' door (C.8): end every buff now — the expiry check removes them
+        /// <summary>Labs' door: end every buff now — the expiry check removes them
         /// on the next server tick. Server-side.</summary>
         public void LabEndBuffs()
         {

@@ -242,7 +242,7 @@ namespace Prinodex.Player
             {
                 end = origin + direction * hitDistance;
                 // Would the same target have been hit where it stands now, without the rewind?
-                bool lag = LagCompensation.Raycast(shotRay, limit, now, _lagTarget, out var atNow, out _) && atNow == atJudge;
+                bool hitWithoutRewind = LagCompensation.Raycast(shotRay, limit, now, _lagTarget, out var atNow, out _) && atNow == atJudge;
                 bool scored = atJudge.Damageable != null && atJudge.Damageable.ApplyDamage(new DamageInfo
                 {
                     Amount = Damage,
@@ -252,7 +252,7 @@ namespace Prinodex.Player
                     AttackerPosition = transform.position
                 });
                 Debug.Log($"[Prinodex] Player {OwnerId} shot {atJudge.Damageable?.DamageName ?? atJudge.name} at {hitDistance:F1} m, "
-                    + $"judged {now - judge} ticks back{(lag ? "" : " (would have missed without rewind)")}"
+                    + $"judged {now - judge} ticks back{(hitWithoutRewind ? "" : " (would have missed without rewind)")}"
                     + (scored ? "" : ", no damage (safe zone)") + ".");
                 // The shooter learns whether it landed and whether it did damage.
                 ConfirmHit(Owner, scored ? (byte)1 : (byte)2);

@@ -102,11 +102,11 @@ namespace Prinodex.Player
             {
                 _standIn = new GameObject("Cargo Crate");
                 _standIn.AddComponent<CargoStandIn>().Crate = this;
-                if (_ownCollider is BoxCollider small)
+                if (_ownCollider is BoxCollider ownBox)
                 {
                     var box = _standIn.AddComponent<BoxCollider>();
-                    box.center = small.center;
-                    box.size = small.size;
+                    box.center = ownBox.center;
+                    box.size = ownBox.size;
                 }
                 if (_ownCollider != null) _ownCollider.enabled = false;
                 _hadStandIn = true;

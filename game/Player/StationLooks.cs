@@ -179,18 +179,18 @@ namespace Prinodex.Player
             }
 
             // === crane: stone pier bracing the steel mast, fixed rungs on its faces, lamp cradle ===
-            var W = new Vector3(0f, 0f, -0.15f);                                                        // base: prism so the mast stands true
-            PartMeshes.Prism(mesh, W + Vector3.up * 0.04f, W + Vector3.up * 0.34f, 1.22f, 1.14f, 8, 1, true);
-            PartMeshes.Prism(mesh, W + Vector3.up * 0.34f, W + Vector3.up * 1.72f, 1.04f, 0.94f, 8, 2, true); // footing
-            PartMeshes.Prism(mesh, W + Vector3.up * 1.72f, W + Vector3.up * 2.2f, 0.94f, 0.38f, 8, 2, true); // braced shoulder
+            var craneBase = new Vector3(0f, 0f, -0.15f);                                                        // base: prism so the mast stands true
+            PartMeshes.Prism(mesh, craneBase + Vector3.up * 0.04f, craneBase + Vector3.up * 0.34f, 1.22f, 1.14f, 8, 1, true);
+            PartMeshes.Prism(mesh, craneBase + Vector3.up * 0.34f, craneBase + Vector3.up * 1.72f, 1.04f, 0.94f, 8, 2, true); // footing
+            PartMeshes.Prism(mesh, craneBase + Vector3.up * 1.72f, craneBase + Vector3.up * 2.2f, 0.94f, 0.38f, 8, 2, true); // braced shoulder
             foreach (var dy in new[] { 0.72f, 1.36f })
-                PartMeshes.Ring(mesh, W + Vector3.up * dy, Vector3.up, 1.04f - dy * 0.06f, 0.07f, 8, 1); // banding-ropes
-            PartMeshes.Ring(mesh, W + Vector3.up * 1.72f, Vector3.up, 0.95f, 0.05f, 8, 0);              // iron collar
+                PartMeshes.Ring(mesh, craneBase + Vector3.up * dy, Vector3.up, 1.04f - dy * 0.06f, 0.07f, 8, 1); // banding-ropes
+            PartMeshes.Ring(mesh, craneBase + Vector3.up * 1.72f, Vector3.up, 0.95f, 0.05f, 8, 0);              // iron collar
             for (var k = 0; k < 9; k++)                                                                 // anchor teeth: vertical ridges around the base
             {
                 var spin = Range(0f, 360f);
                 var out_ = Quaternion.Euler(0f, spin, 0f);
-                PartMeshes.Box(mesh, W + out_ * Vector3.forward * 0.98f + Vector3.up * Range(0.75f, 1.35f),
+                PartMeshes.Box(mesh, craneBase + out_ * Vector3.forward * 0.98f + Vector3.up * Range(0.75f, 1.35f),
                     new Vector3(Range(0.1f, 0.26f), Range(0.3f, 0.8f), 0.04f), 0, out_);
             }
 
@@ -202,7 +202,7 @@ namespace Prinodex.Player
             PartMeshes.Box(mesh, new Vector3(0f, 0.5f, 1.06f), new Vector3(1.34f, 0.1f, 0.38f), 2);     // counter crossbar
 
             // mast trunk: a prism handling the lean so no edge kinks
-            PartMeshes.Prism(mesh, W + Vector3.up * 2.14f, new Vector3(0f, 3.05f, -0.9f),
+            PartMeshes.Prism(mesh, craneBase + Vector3.up * 2.14f, new Vector3(0f, 3.05f, -0.9f),
                 0.34f, 0.38f, 6, 2, true);
             PartMeshes.Prism(mesh, new Vector3(0f, 3.05f, -0.9f), new Vector3(0f, 3.5f, -1.8f),
                 0.38f, 0.38f, 6, 3, true);
@@ -268,8 +268,8 @@ namespace Prinodex.Player
                                                     (new Vector3(-2.82f, 0f, 1.28f), 0.42f) })
                 PartMeshes.Gem(mesh, where, new Vector3(Range(-0.25f, 0.25f), 1f, Range(-0.2f, 0.25f)).normalized,
                     domeFt, domeFt * 0.22f, 5, 5);
-            foreach (var (deckX, letX, len) in new[] { (1f, 3.46f, 0.72f), (-0.55f, 3.76f, 0.46f) })    // dead iron strays
-                PartMeshes.Prism(mesh, new Vector3(deckX, letX, 0.3f), new Vector3(deckX + 0.02f, letX - len, 0.3f),
+            foreach (var (deckX, topY, len) in new[] { (1f, 3.46f, 0.72f), (-0.55f, 3.76f, 0.46f) })    // dead iron strays
+                PartMeshes.Prism(mesh, new Vector3(deckX, topY, 0.3f), new Vector3(deckX + 0.02f, topY - len, 0.3f),
                     0.13f, 0f, 5, 3, false);
         }
     }

@@ -153,9 +153,9 @@ namespace Prinodex.Player
 
             // The higher-level it is, the more it trains: materials and foods
             // carry their own level.
-            var became = Materials.Of(tree.Item)?.Level ?? Foods.Of(tree.Item)?.Level ?? 1;
+            var level = Materials.Of(tree.Item)?.Level ?? Foods.Of(tree.Item)?.Level ?? 1;
             practice?.Practise(skill, UnityEngine.Mathf.RoundToInt(
-                Skills.Practice(became) * UnityEngine.Mathf.Clamp(tree.Amount / 8f, .5f, 3f)));
+                Skills.Practice(level) * UnityEngine.Mathf.Clamp(tree.Amount / 8f, .5f, 3f)));
 
             _felled.Add(id);
             _regrowAt[id] = UnityEngine.Time.time + RegrowFor(tree);

@@ -110,7 +110,7 @@ namespace Prinodex.Player
 
             if (contents.Chests.Count > 0 && plan.Chests > 0)
             {
-                var arena = LootChestSpawner.MemoryOf(root.name);
+                var memory = LootChestSpawner.MemoryOf(root.name);
                 var spots = contents.Chests.Select(c => new LootChestSpawner.Spot
                 {
                     Position = entry.Position + c.Local,
@@ -119,7 +119,7 @@ namespace Prinodex.Player
                 }).ToArray();
                 placed.Chests = root.AddComponent<LootChestSpawner>();
                 placed.Chests.Configure(_oldChestPrefab, _cachePrefab, spots,
-                    plan.Tier, Enum.Parse<Theme>(plan.Theme), plan.Chests, arena);
+                    plan.Tier, Enum.Parse<Theme>(plan.Theme), plan.Chests, memory);
             }
 
             // The wildlife groups the contents already decided.

@@ -113,10 +113,10 @@ namespace Prinodex.Player
 
             // A second later: no more islands awake than the ceiling allows, and none far from everyone.
             yield return new WaitForSeconds(1f);
-            int far2 = _waker.Entries.Count(e => e.Isle != null && !e.HandBuilt
+            int farAwake = _waker.Entries.Count(e => e.Isle != null && !e.HandBuilt
                 && Prinodex.Core.ChunkFocus.All.All(f => Vector3.Distance(e.Position, f.position) - e.Radius > 1350f));
-            Report($"{_waker.AwakeCount} islands awake at the end (at most 8), {far2} far off",
-                _waker.AwakeCount <= 9 && far2 == 0);
+            Report($"{_waker.AwakeCount} islands awake at the end (at most 8), {farAwake} far off",
+                _waker.AwakeCount <= 9 && farAwake == 0);
 
             Debug.Log($"[Prinodex] WORLD worst wake {_waker.WorstWakeMs:F0} ms, memory {Profiler.GetTotalAllocatedMemoryLong() / 1048576} MB allocated with {_waker.AwakeCount} awake.");
 
@@ -210,9 +210,9 @@ namespace Prinodex.Player
                 crewed.Item1 == 1 && chart.Chart.HasSeen(stranger.Plan.Id) && !chart.Chart.HasVisited(stranger.Plan.Id) && PlayerChart.Known.HasSeen(stranger.Plan.Id));
 
             // And it is what is saved with the character.
-            var sealing = _mover.GetComponent<PlayerSaving>();
-            sealing.LabSaveNow();
-            var stored = CharacterService.SavedState(sealing.Key)?.Chart;
+            var saving = _mover.GetComponent<PlayerSaving>();
+            saving.LabSaveNow();
+            var stored = CharacterService.SavedState(saving.Key)?.Chart;
             Report($"chart: saved with the character ({stored?.Seen.Count} seen, {stored?.Visited.Count} set foot on, {stored?.Notes.Count} notes)",
                 stored != null && stored.Seen.Count == chart.Chart.Seen.Count && stored.Visited.Count == chart.Chart.Visited.Count && stored.Notes.Count == chart.Chart.Notes.Count);
 
@@ -233,23 +233,23 @@ namespace Prinodex.Player
             Report($"chart: {other.Plan.Name}'s {rolled.Count} unopened chests stand where they were with what they rolled after it slept ({kept} the same)", rolled.Count > 0 && kept == rolled.Count);
 
             // The panel's two views, around the start and of the island, as pictures.
-            var console = _mover.GetComponent<ChartPanel>();
-            if (console != null && !Application.isBatchMode)
+            var chartPanel = _mover.GetComponent<ChartPanel>();
+            if (chartPanel != null && !Application.isBatchMode)
             {
                 string folder = Path.GetFullPath(Path.Combine(Application.dataPath, "..", "..", "..", "..", "tools", "logs", "world-shots"));
                 Directory.CreateDirectory(folder);
 
-                console.LabView(new Vector2(start.x, start.z), 9000f);
+                chartPanel.LabView(new Vector2(start.x, start.z), 9000f);
                 yield return new WaitForSeconds(0.5f);
                 ScreenCapture.CaptureScreenshot(Path.Combine(folder, "chart-around.png"));
                 yield return new WaitForSeconds(0.5f);
 
-                console.LabView(new Vector2(other.Position.x, other.Position.z), other.Plan.Across * 2.2f);
+                chartPanel.LabView(new Vector2(other.Position.x, other.Position.z), other.Plan.Across * 2.2f);
                 yield return new WaitForSeconds(0.5f);
                 ScreenCapture.CaptureScreenshot(Path.Combine(folder, "chart-island.png"));
                 yield return new WaitForSeconds(0.5f);
 
-                console.Hide(true);
+                chartPanel.Hide(true);
                 Debug.Log($"[Prinodex] WORLD info chart pictures in {folder}");
             }
         }
@@ -387,7 +387,7 @@ namespace Prinodex.Player
 
                 int CountNamed(string name) => isle.GetComponentsInChildren<Transform>(true).Count(t => t.name == name);
 
-                var plan = isle.Layout;
+                var layout = isle.Layout;
                 string what = $"{entry.Plan.Name}'s {(entry.Plan.Landmark ? "landmark " : "")}{entry.Plan.Signature} ({entry.Plan.Shape}, {entry.Plan.Size})";
                 string signature = entry.Plan.Signature;
                 switch (signature)
@@ -395,53 +395,53 @@ namespace Prinodex.Player
                     case "Colossus":
                     {
                         var mark = isle.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == "Colossus");
-                        float tall = mark != null && mark.TryGetComponent(out MeshFilter far) ? far.sharedMesh.bounds.size.y * mark.lossyScale.y : 0f;
-                        Report($"signature: {what} stands {tall:F0} m tall", tall > 30f * plan.SignatureScale);
+                        float tall = mark != null && mark.TryGetComponent(out MeshFilter filter) ? filter.sharedMesh.bounds.size.y * mark.lossyScale.y : 0f;
+                        Report($"signature: {what} stands {tall:F0} m tall", tall > 30f * layout.SignatureScale);
                         break;
                     }
                     case "GiantTree":
                     {
                         var crown = isle.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == "Signature Tree");
                         float tall = crown != null && crown.TryGetComponent(out Renderer canopy) ? canopy.bounds.size.y : 0f;
-                        Report($"signature: {what} stands {tall:F0} m tall", tall > 25f * plan.SignatureScale);
+                        Report($"signature: {what} stands {tall:F0} m tall", tall > 25f * layout.SignatureScale);
                         break;
                     }
                     case "StoneArch":
                     {
-                        var bridge = plan.Spans.Last(s => s.Radius > 0f);
+                        var bridge = layout.Spans.Last(s => s.Radius > 0f);
                         var over = bridge.Points[bridge.Points.Length / 2];
                         float below = Mathf.Min(bridge.Points[0].y, bridge.Points[^1].y) + bridge.Radius * 1.2f;
                         float gap = over.y - below;
                         bool rock = isle.Shape.Density(over.x, over.y, over.z) > 0f;
                         bool open = isle.Shape.Density(over.x, over.y - bridge.Radius - Mathf.Max(4f, gap * 0.3f), over.z) < 0f;
-                        Report($"signature: {what}: its crown is solid ({rock}), {gap:F0} m over its feet, open under it ({open})", rock && open && gap > 15f * plan.SignatureScale);
+                        Report($"signature: {what}: its crown is solid ({rock}), {gap:F0} m over its feet, open under it ({open})", rock && open && gap > 15f * layout.SignatureScale);
                         break;
                     }
                     case "Waterfall":
                     {
-                        var spot = new Vector3(plan.LakeCentre.x, 0f, plan.LakeCentre.y);
+                        var spot = new Vector3(layout.LakeCentre.x, 0f, layout.LakeCentre.y);
                         float floor = isle.Shape.SurfaceHeight(spot.x, spot.z);
-                        Report($"signature: {what}: the lake's floor is {plan.LakeLevel - floor:F1} m under its water, and the fall and lake are drawn ({CountNamed("Signature Waterfall")}, {CountNamed("Signature Lake")})",
-                            plan.LakeLevel - floor > 1.5f && CountNamed("Signature Waterfall") == 1 && CountNamed("Signature Lake") == 1);
+                        Report($"signature: {what}: the lake's floor is {layout.LakeLevel - floor:F1} m under its water, and the fall and lake are drawn ({CountNamed("Signature Waterfall")}, {CountNamed("Signature Lake")})",
+                            layout.LakeLevel - floor > 1.5f && CountNamed("Signature Waterfall") == 1 && CountNamed("Signature Lake") == 1);
                         break;
                     }
                     case "FloatingShards":
                     {
                         var shards = isle.GetComponentsInChildren<Transform>(true).Where(t => t.name == "Floating Shard").ToList();
                         int standing = shards.Count(t => Physics.Raycast(t.position + Vector3.down * 30f, Vector3.down, 400f, ~(1 << 8), QueryTriggerInteraction.Ignore));
-                        Report($"signature: {what}: {shards.Count} shards of {plan.Shards.Count}, {standing} with ground under them",
-                            shards.Count == plan.Shards.Count && shards.Count > 0 && standing == 0);
+                        Report($"signature: {what}: {shards.Count} shards of {layout.Shards.Count}, {standing} with ground under them",
+                            shards.Count == layout.Shards.Count && shards.Count > 0 && standing == 0);
                         break;
                     }
                     case "CrystalCave":
                     {
                         int crystals = CountNamed("Crystals") + CountNamed("Signature Crystals");
-                        Report($"signature: {what}: {crystals} crystal clusters ({(plan.Caves.Count > 0 ? "in its cave" : "a field in the open")})", crystals >= 10);
+                        Report($"signature: {what}: {crystals} crystal clusters ({(layout.Caves.Count > 0 ? "in its cave" : "a field in the open")})", crystals >= 10);
                         break;
                     }
                     case "Hollow":
                         Report($"signature: {what}: its chasm, with its waterfall and lake ({CountNamed("Hollow Waterfall")}, {CountNamed("Hollow Lake")})",
-                            plan.Hollow != null && CountNamed("Hollow Waterfall") == 1 && CountNamed("Hollow Lake") == 1);
+                            layout.Hollow != null && CountNamed("Hollow Waterfall") == 1 && CountNamed("Hollow Lake") == 1);
                         break;
                 }
             }
@@ -624,7 +624,7 @@ namespace Prinodex.Player
 
             // Every kind of wall at sail height, and a wind wall once more high up.
             var flights = new List<(WorldWalls.Wall, string, ShipController, bool)>();
-            foreach (var (kind, yawOffset) in Enum.GetValues(typeof(WallKind)).Cast<WallKind>().Select(k => (k, 60f)).Append((WallKind.Wind, 1300f)))
+            foreach (var (kind, altitude) in Enum.GetValues(typeof(WallKind)).Cast<WallKind>().Select(k => (k, 60f)).Append((WallKind.Wind, 1300f)))
             {
                 var wall = all.Where(w => w.Line.Kind == kind && !w.Line.TwoWay && w.Line.Length > 400f)
                     .OrderBy(w => Vector3.Distance(w.Middle, start)).First();
@@ -632,10 +632,10 @@ namespace Prinodex.Player
                 var side = Vector3.Cross(Vector3.up, wall.Through);
                 for (int d = 0; d < ShipPresets.Designs.Length; d++)
                 {
-                    var place = new Vector3(wall.Middle.x, yawOffset, wall.Middle.z) - wall.Through * (depth * 0.5f + 120f) + side * ((d - 1.5f) * 90f);
+                    var place = new Vector3(wall.Middle.x, altitude, wall.Middle.z) - wall.Through * (depth * 0.5f + 120f) + side * ((d - 1.5f) * 90f);
                     var ship = spawner.SpawnDesign(d, place, Quaternion.LookRotation(wall.Through), out string refusal);
                     if (ship == null) Report($"{kind}: spawning the {ShipPresets.Designs[d].Name}: {refusal}", false);
-                    else flights.Add((wall, ShipPresets.Designs[d].Name, ship.GetComponent<ShipController>(), yawOffset > 100f));
+                    else flights.Add((wall, ShipPresets.Designs[d].Name, ship.GetComponent<ShipController>(), altitude > 100f));
                 }
             }
 
