@@ -1,5 +1,5 @@
 // Stand-in for Unity's engine (UnityEngine): Object — names, instance ids, Unity's null comparison for
-// destroyed objects, Instantiate (tree cloning lives in Runtime/Cloner.cs), Destroy and the Find*ByType queries.
+// destroyed objects, Instantiate (tree cloning lives in Core/Cloner.cs), Destroy and the Find*ByType queries.
 using System;
 using System.Collections.Generic;
 using System.Linq;

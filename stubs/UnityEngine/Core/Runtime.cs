@@ -70,12 +70,12 @@ namespace UnityEngine.StandIn
 
         internal static IEnumerable<T> Find<T>(bool includeInactive) where T : Object
         {
-            bool wantsObject = typeof(T) == typeof(GameObject);
+            bool wantsGameObjects = typeof(T) == typeof(GameObject);
             for (int i = 0; i < s_objects.Count; i++)
             {
                 var go = s_objects[i];
                 if (go._destroyed || (!includeInactive && !go._activeInHierarchy) || InPrefab(go)) continue;
-                if (wantsObject) { yield return (T)(Object)go; continue; }
+                if (wantsGameObjects) { yield return (T)(Object)go; continue; }
                 for (int j = 0; j < go._components.Count; j++) if (!go._components[j]._destroyed && go._components[j] is T t) yield return t;
             }
         }

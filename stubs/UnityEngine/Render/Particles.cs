@@ -243,7 +243,7 @@ namespace UnityEngine
         private ParticleSystemCollisionType _collisionType;
         private ParticleSystemCollisionMode _collisionMode;
         private ParticleSystemCollisionQuality _collisionQuality;
-        private LayerMask _collidesWith = -1;
+        private LayerMask _collidesWith = Physics.AllLayers;
 
         private sealed class Live
         {

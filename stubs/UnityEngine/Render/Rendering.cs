@@ -165,7 +165,7 @@ namespace UnityEngine
         public static float GetGlobalFloat(int nameID) => Globals.TryGetValue(nameID, out var v) && v is float f ? f : 0f;
         public static float GetGlobalFloat(string name) => GetGlobalFloat(PropertyToID(name));
         public static void SetGlobalVector(int nameID, Vector4 value) => Globals[nameID] = value;
-        public static Vector4 GetGlobalVector(int nameID) => Globals.TryGetValue(nameID, out var v) && v is Vector4 f ? f : Vector4.zero;
+        public static Vector4 GetGlobalVector(int nameID) => Globals.TryGetValue(nameID, out var v) && v is Vector4 vector ? vector : Vector4.zero;
 
         internal static void ResetGlobals()
         {
