@@ -17,11 +17,11 @@ namespace Prinodex.Tests
     using Gui = UnityEngine.StandIn.Gui;
     using Input = UnityEngine.StandIn.Input;
 
-    /// The front end (jobs A3–A8) as a player uses it: -client through PrinodexScene, clicks and typing, the screen read back.
+    /// The front end as a player uses it: -client through PrinodexScene, clicks and typing, the screen read back.
     [Collection("Scene")]
     public class FrontEndTests
     {
-        // ---- A3: the title ----
+        // ---- the title ----
 
         [Fact]
         public void TitleShowsItsVersionAndLeadsToSettingsAndServersAndBack()
@@ -47,7 +47,7 @@ namespace Prinodex.Tests
             finally { Scene.Reset(); }
         }
 
-        // ---- A4: the server browser ----
+        // ---- the server browser ----
 
         [Fact]
         public void BrowserShowsAServerThatAnswersAndKeepsItsListsAfterARestart()
@@ -146,7 +146,7 @@ namespace Prinodex.Tests
             finally { Scene.Reset(); }
         }
 
-        // ---- A5: joining a server that isn't in this process ----
+        // ---- joining a server that isn't in this process ----
 
         [Fact]
         public void JoiningAServerElsewhereRetriesThenSaysItCouldNotReachIt()
@@ -239,7 +239,7 @@ namespace Prinodex.Tests
             }
         }
 
-        // ---- A6: host on this PC, make a character, play ----
+        // ---- host on this PC, make a character, play ----
 
         [Fact]
         public void HostOnThisPcMakesACharacterAndPlaysIntoTheWorld()
@@ -362,7 +362,7 @@ namespace Prinodex.Tests
             finally { Scene.Reset(); }
         }
 
-        // ---- A7: settings ----
+        // ---- settings ----
 
         [Fact]
         public void SettingsAreSavedAndAppliedAfterARestart()
@@ -419,7 +419,7 @@ namespace Prinodex.Tests
             finally { Scene.Reset(); }
         }
 
-        // ---- A8: the net overlay and the screenshot key ----
+        // ---- the net overlay and the screenshot key ----
 
         [Fact]
         public void F3TogglesTheNetOverlayAndItsLogAndF5SavesAScreenshot()

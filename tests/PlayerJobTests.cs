@@ -18,7 +18,7 @@ namespace Prinodex.Tests
     using Gui = UnityEngine.StandIn.Gui;
     using Input = UnityEngine.StandIn.Input;
 
-    /// The player's jobs in the world (B1-B9), each through the player PrinodexScene spawns on a host: keys and the mouse
+    /// The player's jobs in the world, each through the player PrinodexScene spawns on a host: keys and the mouse
     /// through the stand-in input, the panels through their buttons. The spawn is on Hearthfall facing +z; the ground
     /// behind it (-z) is in the spawn's own chunk for 55 m, so the walks there need no other chunk's collider.
     [Collection("Scene")]

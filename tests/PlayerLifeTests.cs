@@ -19,7 +19,7 @@ namespace Prinodex.Tests
     using Gui = UnityEngine.StandIn.Gui;
     using Input = UnityEngine.StandIn.Input;
 
-    /// The player's life in the world (B10–B19): crew, chat, chart, the admin panel, the pistol, taming,
+    /// The player's life in the world: crew, chat, chart, the admin panel, the pistol, taming,
     /// vitals and death, logging out and back in, the look, and a second player; each through the player
     /// PrinodexScene spawns in a host run, with the keys and buttons a player uses, then the rules those jobs rest on.
     [Collection("Scene")]
@@ -31,7 +31,7 @@ namespace Prinodex.Tests
 
         static string Read(string data, string file) => File.ReadAllText(Path.Combine(data, file));
 
-        // ---- B10 crew ----
+        // ---- crew ----
 
         [Fact]
         public void CrewPanelStartsJoinsHandsOverAndLeaves()
@@ -78,7 +78,7 @@ namespace Prinodex.Tests
             finally { Scene.Reset(); }
         }
 
-        // ---- B11 chat ----
+        // ---- chat ----
 
         [Fact]
         public void ChatSaysNearRefusesCrewWithoutOneAndTheMuted()
@@ -128,7 +128,7 @@ namespace Prinodex.Tests
             Assert.False(PlayerChat.Hears(PlayerChat.Channel.Crew, Vector3.zero, Vector3.zero, false));
         }
 
-        // ---- B12 chart ----
+        // ---- chart ----
 
         [Fact]
         public void ChartShowsWhatWasSeenAndSharesOnlyWithACrew()
@@ -151,7 +151,7 @@ namespace Prinodex.Tests
             finally { Scene.Reset(); }
         }
 
-        // ---- B13 admin panel ----
+        // ---- admin panel ----
 
         [Fact]
         public void AdminPanelGivesHealsTeachesSetsTheWorldAndWritesItsLogs()
@@ -249,7 +249,7 @@ namespace Prinodex.Tests
             finally { Scene.Reset(); }
         }
 
-        // ---- B14 pistol ----
+        // ---- pistol ----
 
         [Fact]
         public void PistolIsDrawnAimedFiredAtADeerAndReloaded()
@@ -294,7 +294,7 @@ namespace Prinodex.Tests
             return Creature.All.OfType<T>().OrderBy(c => Vector3.Distance(c.transform.position, at)).First();
         }
 
-        // ---- B15 taming ----
+        // ---- taming ----
 
         [Fact]
         public void AHoundOfferedItsBaitIsTamedFollowsAndIsSavedAsAPet()
@@ -322,7 +322,7 @@ namespace Prinodex.Tests
             finally { Scene.Reset(); }
         }
 
-        // ---- B16 vitals ----
+        // ---- vitals ----
 
         [Fact]
         public void HungerDrainsBitesKillDeathDropsThePackAndTheTempleTakesThemBack()
@@ -423,7 +423,7 @@ namespace Prinodex.Tests
             finally { Scene.Reset(); }
         }
 
-        // ---- B17 logging out ----
+        // ---- logging out ----
 
         [Fact]
         public void LogOutCountsDownSavesTheCharacterAndPlayingAgainRestoresIt()
@@ -482,7 +482,7 @@ namespace Prinodex.Tests
             finally { Scene.Reset(); }
         }
 
-        // ---- B18 the look ----
+        // ---- the look ----
 
         [Fact]
         public void TheChosenLookDressesThePlayersBody()
@@ -507,7 +507,7 @@ namespace Prinodex.Tests
             finally { Scene.Reset(); }
         }
 
-        // ---- B19 two players ----
+        // ---- two players ----
 
         /// A second player joins the host from another process: each sees the other, outside the safe skies the host's
         /// pistol hurts them, and a ban sends them away for good (bans.json; coming back, they are turned away).

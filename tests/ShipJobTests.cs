@@ -15,7 +15,7 @@ using Stow = Prinodex.Ship.ShipStowing;
 
 namespace Prinodex.Tests
 {
-    /// The ship jobs C1-C6 through the scene host/ starts (a slipway placed, the Sloop launched, keys and clicks for the
+    /// The ship jobs through the scene host/ starts (a slipway placed, the Sloop launched, keys and clicks for the
     /// rest), and the rules they rest on: launch problems and costs, the helm's share, the guns' reload and ammunition,
     /// how damage spreads and which ships are stowed.
     [Collection("Scene")]

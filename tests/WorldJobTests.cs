@@ -24,7 +24,7 @@ namespace Prinodex.Tests
     using Gui = UnityEngine.StandIn.Gui;
     using Input = UnityEngine.StandIn.Input;
 
-    /// The world and creature jobs (D1-D4, E1-E3), each through PrinodexScene in host mode.
+    /// The world and creature jobs, each through PrinodexScene in host mode.
     [Collection("Scene")]
     public class WorldJobTests
     {

@@ -127,8 +127,7 @@ namespace FishNet.Managing.Server
         internal void Ticked()
         {
             if (_byPeer.Count == 0) return;
-            uint tick = NetworkManager.TimeManager.Tick;
-            var ticked = Packets.Frame(Packet.Tick, w => w.WriteUInt32(tick));
+            var ticked = Packets.Frame(Packet.Tick, w => w.WriteUInt32(NetworkManager.TimeManager.Tick));
             foreach (var connection in _byPeer.Values) NetworkManager.TransportManager.Transport.SendToClient(connection.Peer, ticked, Channel.Unreliable);
             if (UnityEngine.Time.unscaledTime < _observersCheckedAt + 0.5f) return;
             _observersCheckedAt = UnityEngine.Time.unscaledTime;

@@ -172,7 +172,7 @@ namespace FishNet.Serializing
             [typeof(Vector3)] = ((Action<Writer, Vector3>)((w, v) => w.WriteVector3(v)), (Func<Reader, Vector3>)(r => r.ReadVector3())),
             [typeof(Quaternion)] = ((Action<Writer, Quaternion>)((w, v) => w.WriteQuaternion(v)), (Func<Reader, Quaternion>)(r => r.ReadQuaternion())),
             [typeof(NetworkObject)] = ((Action<Writer, NetworkObject>)((w, v) => w.WriteNetworkObject(v)), (Func<Reader, NetworkObject>)(r => r.ReadNetworkObject())),
-            [typeof(NetworkConnection)] = ((Action<Writer, NetworkConnection>)((w, v) => w.WriteInt32(v?.ClientId ?? -1)), (Func<Reader, NetworkConnection>)(r => r.ReadNetworkConnection())),
+            [typeof(NetworkConnection)] = ((Action<Writer, NetworkConnection>)((w, v) => w.WriteInt32(v?.ClientId ?? NetworkConnection.UNSET_CLIENTID_VALUE)), (Func<Reader, NetworkConnection>)(r => r.ReadNetworkConnection())),
         };
 
         internal static Delegate Writer(Type type)
