@@ -49,12 +49,11 @@ namespace Prinodex.Net
             public System.Collections.Generic.List<string> Banned = new System.Collections.Generic.List<string>();
         }
 
+        private static BanFile LoadBans() => System.IO.File.Exists(BansPath) ? JsonUtility.FromJson<BanFile>(System.IO.File.ReadAllText(BansPath)) ?? new BanFile() : new BanFile();
+
         private static BanFile ReadBans()
         {
-            try
-            {
-                if (System.IO.File.Exists(BansPath)) return JsonUtility.FromJson<BanFile>(System.IO.File.ReadAllText(BansPath)) ?? new BanFile();
-            }
+            try { return LoadBans(); }
             catch (Exception e) { Debug.LogWarning("[Prinodex] Admins: couldn't read " + BansPath + " (" + e.Message + ")."); }
             return new BanFile();
         }
@@ -65,7 +64,7 @@ namespace Prinodex.Net
         public static void Ban(string owner)
         {
             BanFile file;
-            try { file = System.IO.File.Exists(BansPath) ? JsonUtility.FromJson<BanFile>(System.IO.File.ReadAllText(BansPath)) ?? new BanFile() : new BanFile(); }
+            try { file = LoadBans(); }
             catch (Exception e) { Debug.LogWarning("[Prinodex] Admins: couldn't read " + BansPath + " (" + e.Message + "); leaving it as it is."); return; }
             if (owner == null || file.Banned.Contains(owner)) return;
             file.Banned.Add(owner);
