@@ -54,10 +54,7 @@ namespace Prinodex.Ship
                 {
                     if (b == null) continue;
                     Vector3 worldPos = position + rotation * b.transform.localPosition;
-                    Vector3 scale = b.transform.lossyScale;
-                    Vector3 boxCentre = worldPos + rotation * Vector3.Scale(b.center, scale);
-                    Vector3 halfExtents = Vector3.Scale(b.size * 0.5f,
-                        new Vector3(Mathf.Abs(scale.x), Mathf.Abs(scale.y), Mathf.Abs(scale.z)));
+                    Vector3 boxCentre = BoxAt(b, worldPos, rotation, out Vector3 halfExtents);
                     int hits = Physics.OverlapBoxNonAlloc(boxCentre, halfExtents, Overlaps,
                         rotation, SolidMask, QueryTriggerInteraction.Ignore);
                     for (int i = 0; i < hits; i++)
@@ -94,6 +91,15 @@ namespace Prinodex.Ship
             return c;
         }
 
+        /// <summary>The bumper's box with its transform at worldPos and rotation: its centre and half extents, the
+        /// collider's own centre offset and scale taken in.</summary>
+        static Vector3 BoxAt(BoxCollider b, Vector3 worldPos, Quaternion rotation, out Vector3 halfExtents)
+        {
+            Vector3 scale = b.transform.lossyScale;
+            halfExtents = Vector3.Scale(b.size * 0.5f, new Vector3(Mathf.Abs(scale.x), Mathf.Abs(scale.y), Mathf.Abs(scale.z)));
+            return worldPos + rotation * Vector3.Scale(b.center, scale);
+        }
+
         /// <summary>
         /// True if any bumper overlaps a solid collider that `ignore`
         /// doesn't reject.
@@ -105,10 +111,7 @@ namespace Prinodex.Ship
             foreach (var b in bumpers)
             {
                 if (b == null) continue;
-                Vector3 scale = b.transform.lossyScale;
-                Vector3 boxCentre = position + rotation * (b.transform.localPosition + Vector3.Scale(b.center, scale));
-                Vector3 halfExtents = Vector3.Scale(b.size * 0.5f,
-                    new Vector3(Mathf.Abs(scale.x), Mathf.Abs(scale.y), Mathf.Abs(scale.z)));
+                Vector3 boxCentre = BoxAt(b, position + rotation * b.transform.localPosition, rotation, out Vector3 halfExtents);
                 int hits = Physics.OverlapBoxNonAlloc(boxCentre, halfExtents, Overlaps,
                     rotation, SolidMask, QueryTriggerInteraction.Ignore);
                 for (int i = 0; i < hits; i++)
