@@ -123,6 +123,21 @@ namespace Prinodex.Tests
                 Scene.RunUntil(() => false, 0.5f);
                 Input.Press(Key.E, 0.05f);
                 Assert.True(Scene.RunUntil(() => !ship.Moored, 2f), "not cast off from the post");
+
+                // Held long, the post comes up, but not into a full bag, and neither does the slipway: both stay.
+                bag.AddItem("berries", 10_000);
+                Input.Press(Key.E, 1f);
+                Assert.True(Scene.RunUntil(() => PlayerInventory.LastSaid == "There's no room in your bag for the mooring post.", 2f), "no room told");
+                bag.Take("berries", bag.Count("berries"));
+                Scene.RunUntil(() => false, 0.3f);
+                Input.Press(Key.E, 1f);
+                Assert.True(Scene.RunUntil(() => MooringPost.All.Count == 0 && bag.Count("mooring_post") == 1, 2f), "the post was not picked up");
+                bag.AddItem("berries", 10_000);
+                mover.ServerTeleport(slip.transform.position + Vector3.up * 5f);
+                Scene.RunUntil(() => false, 0.3f);
+                slip.RequestPickUp();
+                Assert.True(Scene.RunUntil(() => Scene.Logged("There's no room in your bag for the slipway."), 1f), "no room told for the slipway");
+                Assert.Single(ShipyardSlip.All);
                 Assert.Empty(Scene.Errors);
             }
             finally { Scene.Reset(); }

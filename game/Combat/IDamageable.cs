@@ -25,6 +25,9 @@ namespace Prinodex.Combat
     {
         int Count(string id);
 
+        /// <summary>How many of <paramref name="count"/> of an item there is room for.</summary>
+        int Room(string id, int count);
+
         /// <summary>Takes <paramref name="count"/> of an item and says whether it did;
         /// <paramref name="taken"/>, if given, lists what was removed.</summary>
         bool Take(string id, int count, System.Collections.Generic.List<(string item, int count)> taken = null);

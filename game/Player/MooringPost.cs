@@ -129,6 +129,11 @@ namespace Prinodex.Player
 
             var inventory = caller.FirstObject.GetComponent<PlayerInventory>();
             if (inventory == null) return;
+            if (inventory.Room("mooring_post", 1) < 1)
+            {
+                inventory.ServerSay("There's no room in your bag for the mooring post.");
+                return;
+            }
             inventory.AddItem("mooring_post", 1);
             Despawn();
         }

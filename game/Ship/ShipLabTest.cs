@@ -1457,6 +1457,11 @@ namespace Prinodex.Ship
                 return _items.TryGetValue(id, out int count) ? count : 0;
             }
 
+            public int Room(string id, int count)
+            {
+                return count;
+            }
+
             public void AddItem(string id, int count)
             {
                 _items[id] = Count(id) + count;

@@ -561,13 +561,14 @@ namespace Prinodex.Ship {
 
         /// <summary>
         /// Packs the slipway back into the caller's inventory, if it's their crew's, nothing's
-        /// berthed and they're close by.
+        /// berthed, they're close by and it fits.
         /// </summary>
         [ServerRpc(RequireOwnership = false)]
         public void RequestPickUp(NetworkConnection caller = null) {
             if (caller == null || caller.FirstObject == null || !CanPickUp(caller.ClientId)
                 || Flat(caller.FirstObject.transform.position - transform.position) > 13f) return;
             if (!(caller.FirstObject.GetComponent<IInventory>() is { } inventory)) return;
+            if (inventory.Room(Large ? "large_slipway" : "slipway", 1) < 1) { Tell(caller, $"There's no room in your bag for the {(Large ? "large " : "")}slipway."); return; }
             inventory.AddItem(Large ? "large_slipway" : "slipway", 1);
             Debug.Log($"[Prinodex] Player {caller.ClientId} packed up their {(Large ? "large " : "")}slipway at {transform.position}.");
             Despawn();
