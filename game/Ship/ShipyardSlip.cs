@@ -568,8 +568,9 @@ namespace Prinodex.Ship {
             if (caller == null || caller.FirstObject == null || !CanPickUp(caller.ClientId)
                 || Flat(caller.FirstObject.transform.position - transform.position) > 13f) return;
             if (!(caller.FirstObject.GetComponent<IInventory>() is { } inventory)) return;
-            if (inventory.Room(Large ? "large_slipway" : "slipway", 1) < 1) { Tell(caller, $"There's no room in your bag for the {(Large ? "large " : "")}slipway."); return; }
-            inventory.AddItem(Large ? "large_slipway" : "slipway", 1);
+            var item = Large ? "large_slipway" : "slipway";
+            if (inventory.Room(item, 1) < 1) { Tell(caller, $"There's no room in your bag for the {Items.Name(item)}."); return; }
+            inventory.AddItem(item, 1);
             Debug.Log($"[Prinodex] Player {caller.ClientId} packed up their {(Large ? "large " : "")}slipway at {transform.position}.");
             Despawn();
         }
